@@ -1,0 +1,45 @@
+using System;
+
+namespace Draderel.Utils {
+    public class Option<T> {
+        private readonly T value;
+
+        protected Option() {
+        }
+
+        protected Option(T value) {
+            this.value = value;
+        }
+
+        public virtual bool IsEmpty => false;
+
+        public static Option<T> Create(T value) {
+            return value == null ? new None<T>() : new Option<T>(value);
+        }
+
+        public T Get() {
+            if (IsEmpty) throw new InvalidOperationException("Option is empty");
+            return value;
+        }
+
+        public T GetOrDefault(T defaultValue) {
+            return IsEmpty ? defaultValue : value;
+        }
+
+        public Option<TResult> Map<TResult>(Func<T, TResult> mapper) {
+            return IsEmpty ? new None<TResult>() : Option<TResult>.Create(mapper(value));
+        }
+
+        public Option<TResult> CatchMap<TResult>(Func<T, TResult> mapper) {
+            try {
+                return Map(mapper);
+            } catch (Exception) {
+                return new None<TResult>();
+            }
+        }
+    }
+
+    public class None<T> : Option<T> {
+        public override bool IsEmpty => true;
+    }
+}

@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace Draderel.Utils {
+    public static class ProxyUtils {
+        public static IWebProxy DefaultProxy {
+            get { return WebRequest.DefaultWebProxy; }
+        }
+    }
+}

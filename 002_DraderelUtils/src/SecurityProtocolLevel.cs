@@ -1,0 +1,11 @@
+namespace Draderel.Utils {
+    public enum SecurityProtocolLevel {
+        Unknown,
+        AllTls,
+        Tls,
+        Tls11,
+        Tls12,
+        Ssl3,
+        All
+    }
+}
