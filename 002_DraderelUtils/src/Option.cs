@@ -26,6 +26,17 @@ namespace Draderel.Utils {
             return IsEmpty ? defaultValue : value;
         }
 
+        public T GetOrDefault() {
+            return GetOrDefault(default(T));
+        }
+
+        /// <summary>
+        /// Runs the action with the value; does nothing when the option is empty.
+        /// </summary>
+        public void Apply(Action<T> action) {
+            if (!IsEmpty) action(value);
+        }
+
         public Option<TResult> Map<TResult>(Func<T, TResult> mapper) {
             return IsEmpty ? new None<TResult>() : Option<TResult>.Create(mapper(value));
         }

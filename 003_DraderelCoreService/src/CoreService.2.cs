@@ -938,7 +938,7 @@ namespace Draderel.Core.Service
 
                             // Attribute tasks are built only when Unicorn.LastChangeCacheInsert is
                             // 0 or less and the marketplace is not async.
-                            if (Unicorn.LastChangeCacheInsert <= 0 && !Marketplaces.IsAsync(shop.Marketplace))
+                            if (Unicorn.LastChangeCacheInsert <= 0 && !MarketplacesExtension.IsAsync(shop.Marketplace))
                             {
                                 serialModTasks.AddRange(CreateAttributeTask.GetTasks(unicorn, shop));
                                 parallelModTasks.AddRange(UpdateAttributeTask.GetTasks(unicorn, shop));

@@ -5,6 +5,7 @@ namespace Draderel.Common
 {
     using Database;
     using Utils;
+    using Draderel.Utils;
     using Common.Database.Unicorn;
     using Common.Settings;
 

@@ -3,6 +3,7 @@ using System;
 namespace Draderel.Common
 {
     using Utils;
+    using Draderel.Utils;
 
     /// <summary>
     /// Controls the resources Windows service per instance, in the same way as CoreServiceProxy.

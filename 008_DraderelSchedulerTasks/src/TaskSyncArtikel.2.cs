@@ -280,7 +280,7 @@ namespace Draderel.Scheduler.Tasks
                         // template's body. The marketplace's disallowed tags are removed, or only
                         // its allowed tags are kept, and the result is trimmed. A failure leaves
                         // the previous description and logs a warning.
-                        artikel.Beschreibung = HtmlUtils.StripTagsExtension(HtmlUtils.ExtractBody(template.GetDescription(artikel)),
+                        artikel.Beschreibung = HtmlUtils.StripTags(HtmlUtils.ExtractBody(template.GetDescription(artikel)),
                             marketplace.DisallowedTags, marketplace.OnlyAllowedTags).Trim();
                     }
                 }

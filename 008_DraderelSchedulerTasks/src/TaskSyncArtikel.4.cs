@@ -254,7 +254,7 @@ namespace Draderel.Scheduler.Tasks
                             {
                                 hasPictureOnline = true;
                             }
-                        }, StatusValue.UPLOADED, StatusValue.INPROGRESS);
+                        }, StatusValue.Uploaded, StatusValue.InProgress);
                     ArtikelBild dummyArtikelBild = ArtikelBild.CreateDummyImage();
                     UArtikel existingDummyPicture = UArtikel.GetFromWawiId(unicorn, marketplace.Shop, artikel, dummyArtikelBild);
                     // The placeholder is looked up by its WawiId. Its shop id comes from the
@@ -397,7 +397,7 @@ namespace Draderel.Scheduler.Tasks
                     Delete(vako);
                     return;
                 case SyncType.LazyAdd:
-                    if (UVariant.ActionNotNeedetAnymore(unicorn, Shop, vako, ActionValue.ADD))
+                    if (UVariant.ActionNotNeedetAnymore(unicorn, Shop, vako, ActionValue.Add))
                     {
                         Log.ReleaseVerbose("HandleVako()syncType == LazyAdd not needet anymore");
                         Log.Verbose("~HandleArtikel({0})", vako);
@@ -481,7 +481,7 @@ namespace Draderel.Scheduler.Tasks
         {
             Log.Verbose("inactive => {0}", vako);
             SetJob($"inactive => {vako}");
-            UVariant.CheckAction(unicorn, shop, vako, ActionValue.DELETE);
+            UVariant.CheckAction(unicorn, shop, vako, ActionValue.Delete);
         }
 
         /// <summary>
@@ -521,7 +521,7 @@ namespace Draderel.Scheduler.Tasks
                             {
                                 hash = vako.Parent.CalculateUnicornHash();
                             }
-                            UArtikel.Success(unicorn, marketplace.Shop, vako.Parent, hash, ActionValue.ADD, true, "TaskSyncArtikel.Add().AdddVako().OnSuccess().VakoParent");
+                            UArtikel.Success(unicorn, marketplace.Shop, vako.Parent, hash, ActionValue.Add, true, "TaskSyncArtikel.Add().AdddVako().OnSuccess().VakoParent");
                         }
                     }
                     catch (Exception exception)
@@ -539,7 +539,7 @@ namespace Draderel.Scheduler.Tasks
                                 // The hash stored with the variant is the hash of its parent.
                                 hash = vako.Parent.CalculateUnicornHash();
                             }
-                            UArtikel.Success(unicorn, marketplace.Shop, vako, hash, ActionValue.ADD, true, "TaskSyncArtikel.Add().AdddVako().OnSuccess().Vako");
+                            UArtikel.Success(unicorn, marketplace.Shop, vako, hash, ActionValue.Add, true, "TaskSyncArtikel.Add().AdddVako().OnSuccess().Vako");
                         }
                     }
                     catch (Exception exception)
@@ -593,7 +593,7 @@ namespace Draderel.Scheduler.Tasks
                         {
                             hash = vako.Parent.CalculateUnicornHash();
                         }
-                        UArtikel.Success(unicorn, marketplace.Shop, vako.Parent, hash, ActionValue.UPDATE, true, "TaskSyncArtikel.Set().SettVako().VakoParent");
+                        UArtikel.Success(unicorn, marketplace.Shop, vako.Parent, hash, ActionValue.Update, true, "TaskSyncArtikel.Set().SettVako().VakoParent");
                     }
                 }
                 catch (Exception exception)
@@ -612,7 +612,7 @@ namespace Draderel.Scheduler.Tasks
                             {
                                 hash = vako.Parent.CalculateUnicornHash();
                             }
-                            UArtikel.Success(unicorn, marketplace.Shop, vako, hash, ActionValue.UPDATE, true, "TaskSyncArtikel.Set().SettVako().Vako");
+                            UArtikel.Success(unicorn, marketplace.Shop, vako, hash, ActionValue.Update, true, "TaskSyncArtikel.Set().SettVako().Vako");
                         }
                     }
                     catch (Exception exception)

@@ -601,7 +601,7 @@ namespace Draderel.Scheduler.Tasks
                     try
                     {
                         artikel.Beschreibung = HtmlUtils.ExtractBody(template.GetDescription(artikel))
-                            .StripTagsExtension(marketplace.DisallowedTags, marketplace.OnlyAllowedTags)
+                            .StripTags(marketplace.DisallowedTags, marketplace.OnlyAllowedTags)
                             .Trim();
                     }
                     catch (System.Exception exception)
@@ -636,7 +636,7 @@ namespace Draderel.Scheduler.Tasks
                     .Replace("<br />", "\r\n")
                     .Replace("<br / >", "\r\n")
                     .Replace("</p>", "</p>\r\n")
-                    .Replace("< /p>", "</p>\r\n").StripHtmlExtension(false);
+                    .Replace("< /p>", "</p>\r\n").StripHtml(false);
             }
         }
 

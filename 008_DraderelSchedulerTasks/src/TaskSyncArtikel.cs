@@ -20,6 +20,7 @@ namespace Draderel.Scheduler.Tasks
     using System.Text;
     using JTL = Draderel.Wawi.JTL.JtlConnector;
     using Draderel.Interface;
+    using Draderel.Interface.Exceptions;
     using Draderel.Addon;
     using Draderel.Wawi.JTL;
     using Draderel.Common.Exchange;

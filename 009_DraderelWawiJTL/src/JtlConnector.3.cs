@@ -154,7 +154,7 @@ namespace Draderel.Wawi.JTL
 								bestellung.Kunde.Geschlecht = Sex.GetSex(unicorn, bestellung.Kunde.Vorname ?? string.Empty);
 							}
 
-							bestellung.Kunde.Anrede = bestellung.Kunde.Geschlecht == Geschlecht.Maennlich
+							bestellung.Kunde.Anrede = bestellung.Kunde.Geschlecht == Geschlecht.Männlich
 								? "Herr"
 								: bestellung.Kunde.Geschlecht == Geschlecht.Weiblich
 									? "Frau"
@@ -168,7 +168,7 @@ namespace Draderel.Wawi.JTL
 								bestellung.Lieferanschrift.Geschlecht = Sex.GetSex(unicorn, bestellung.Lieferanschrift.Vorname ?? string.Empty);
 							}
 
-							bestellung.Lieferanschrift.Anrede = bestellung.Lieferanschrift.Geschlecht == Geschlecht.Maennlich
+							bestellung.Lieferanschrift.Anrede = bestellung.Lieferanschrift.Geschlecht == Geschlecht.Männlich
 								? "Herr"
 								: bestellung.Lieferanschrift.Geschlecht == Geschlecht.Weiblich
 									? "Frau"
@@ -223,7 +223,7 @@ namespace Draderel.Wawi.JTL
 									}
 								}
 
-								if (bestellung.Waehrung != Waehrung.Unknown)
+								if (bestellung.Waehrung != Waehrung.Undefined)
 								{
 									try
 									{
@@ -297,7 +297,7 @@ namespace Draderel.Wawi.JTL
 			{
 				if (!uBestellung.Canceled)
 				{
-					if (bestellung.Waehrung != Waehrung.Unknown)
+					if (bestellung.Waehrung != Waehrung.Undefined)
 					{
 						try
 						{

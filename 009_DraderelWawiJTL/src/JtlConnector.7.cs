@@ -46,7 +46,7 @@ namespace Draderel.Wawi.JTL
 
             // Every failure below is caught and only logged, so a failed cancellation never
             // reaches the caller; a retry depends on Canceled still being false.
-            if (!ubestellung.Canceled && (storno.Bestellung.BestellStatus == Status.Cancelled))
+            if (!ubestellung.Canceled && (storno.Bestellung.BestellStatus == Status.Storniert))
             {
                 try
                 {

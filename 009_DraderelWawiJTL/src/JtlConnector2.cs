@@ -771,7 +771,7 @@ namespace Draderel.Wawi.JTL
                         // salutation.
                         if (bestellung.Kunde != null && !bestellung.Kunde.Anrede.HasContent())
                         {
-                            if (bestellung.Kunde.Geschlecht == Geschlecht.Undefined)
+                            if (bestellung.Kunde.Geschlecht == Geschlecht.Unknown)
                                 bestellung.Kunde.Geschlecht = Sex.GetSex(unicorn, bestellung.Kunde.Vorname ?? string.Empty);
 
                             bestellung.Kunde.Anrede = bestellung.Kunde.Geschlecht == Geschlecht.Männlich ? "Herr" : bestellung.Kunde.Geschlecht == Geschlecht.Weiblich ? "Frau" : string.Empty;
@@ -779,7 +779,7 @@ namespace Draderel.Wawi.JTL
 
                         if (bestellung.Lieferanschrift != null && !bestellung.Lieferanschrift.Anrede.HasContent())
                         {
-                            if (bestellung.Lieferanschrift.Geschlecht == Geschlecht.Undefined)
+                            if (bestellung.Lieferanschrift.Geschlecht == Geschlecht.Unknown)
                                 bestellung.Lieferanschrift.Geschlecht = Sex.GetSex(unicorn, bestellung.Lieferanschrift.Vorname ?? string.Empty);
 
                             bestellung.Lieferanschrift.Anrede = bestellung.Lieferanschrift.Geschlecht == Geschlecht.Männlich ? "Herr" : bestellung.Lieferanschrift.Geschlecht == Geschlecht.Weiblich ? "Frau" : string.Empty;
@@ -1025,7 +1025,7 @@ namespace Draderel.Wawi.JTL
                                 .ExecuteFirst();
                             if (zahlungsart != null)
                             {
-                                if (!zahlungsart.Name.Equals(Zahlungsart.NichtBekannt.ToString()))
+                                if (!zahlungsart.Name.Equals(Zahlungsart.Unknown.ToString()))
                                 {
                                     tBestellung.ZahlungsArt = (int)zahlungsart.Id;
                                     wawi.Update(tBestellung).Execute();
@@ -3128,7 +3128,7 @@ namespace Draderel.Wawi.JTL
             if (uBestellung != null)
             {
                 var cancel = uBestellung.Canceled;
-                var newCancel = storno.Bestellung.BestellStatus == Status.Storno;
+                var newCancel = storno.Bestellung.BestellStatus == Status.Storniert;
                 // Acts only on the change from not cancelled to cancelled. A repeated cancellation
                 // does nothing.
                 if (!cancel && newCancel)

@@ -1618,7 +1618,7 @@ namespace Draderel.Wawi.JTL
             }
 
             //Währungskonvertierung
-            if (bestellung.Waehrung != Waehrung._UNKBEKANNT)
+            if (bestellung.Waehrung != Waehrung.Undefined)
             {
                 try
                 {

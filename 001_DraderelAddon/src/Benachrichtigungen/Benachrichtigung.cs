@@ -478,8 +478,8 @@ namespace Draderel.Addon.Benachrichtigungen
           // Salutation is derived from the first name only when the stored one is empty; otherwise
           // it is set to empty, so the stored salutation is never copied.
           kunde.Anrede = tKunde.Anrede == null || tKunde.Anrede.HasContent()==false?
-            (Draderel.Common.Database.Sex.Sex.GetSex(unicorn, tKunde.Vorname ?? string.Empty) == Geschlecht.Male ? "Herr" :
-              (Draderel.Common.Database.Sex.Sex.GetSex(unicorn, tKunde.Vorname ?? string.Empty) == Geschlecht.Female ? "Frau" : string.Empty)):
+            (Draderel.Common.Database.Sex.Sex.GetSex(unicorn, tKunde.Vorname ?? string.Empty) == Geschlecht.Männlich ? "Herr" :
+              (Draderel.Common.Database.Sex.Sex.GetSex(unicorn, tKunde.Vorname ?? string.Empty) == Geschlecht.Weiblich ? "Frau" : string.Empty)):
               string.Empty;
 
           kunde.Vorname = tKunde.Vorname;

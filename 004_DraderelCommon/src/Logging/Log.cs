@@ -31,7 +31,8 @@ namespace Draderel.Common.Logging
 			Warning,
 			Error,
 			Exception,
-			Wtf
+			Wtf,
+			VERBOSE = Verbose, TRACE = Verbose, DEBUG = Verbose, Debug = Verbose, Release = Verbose, BASE = Verbose, TRANSACTION = Transaction, Nothing = -1, Silent = -1
 		}
 		
 		/// <summary>
@@ -363,6 +364,14 @@ namespace Draderel.Common.Logging
 			var compileTime = (new DateTime(2000, 1, 1)).Add(new TimeSpan(TimeSpan.TicksPerDay * v.Build + // days since 1 January 2000
 							TimeSpan.TicksPerSecond * 2 * v.Revision));
 			Info("{0} build on {1:yyyy.MM.dd-HH.mm.ss}", assembly.GetName().Name, compileTime);
+		}
+
+		/// <summary>
+		/// The folder of the instance's log files, or of one service's below it.
+		/// </summary>
+		public static DirectoryInfo GetDefaultDirectory(string service = null)
+		{
+			return new DirectoryInfo(service == null ? JsonTxtProvider.InstanceBase : Path.Combine(JsonTxtProvider.InstanceBase, service));
 		}
 
 		public static void Identity(string app)

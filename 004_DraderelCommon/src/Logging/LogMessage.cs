@@ -49,5 +49,10 @@ namespace Draderel.Common.Logging
 			Message = message;
 			Source = source;
 		}
+
+		public override string ToString()
+		{
+			return $"{TimeStamp:yyyy.MM.dd HH:mm:ss.fff} [{Level}] {Class}.{Method} ({Thread}): {Message}";
+		}
 	}
 }

@@ -252,7 +252,7 @@ namespace Draderel.Marketplace.Draderel
                             Kunde = new Kunde()
                             {
                                 Kundennummer = String.Format("KD{0}", reader.GetString("kKdNr")),
-                                Geschlecht = reader.GetString("cGeschlecht").Equals("M") ? Geschlecht.Herr : Geschlecht.Frau,
+                                Geschlecht = reader.GetString("cGeschlecht").Equals("M") ? Geschlecht.Männlich : Geschlecht.Weiblich,
                                 Anrede = reader.GetString("cGeschlecht").Equals("M") ? "Herr" : "Frau",
                                 Titel = reader.GetString("cTitel"),
                                 Vorname = reader.GetString("cVorname"),
@@ -272,7 +272,7 @@ namespace Draderel.Marketplace.Draderel
                             },
                             Lieferanschrift = new Anschrift()
                             {
-                                Geschlecht = reader.GetString("cGeschlecht").Equals("M") ? Geschlecht.Herr : Geschlecht.Frau,
+                                Geschlecht = reader.GetString("cGeschlecht").Equals("M") ? Geschlecht.Männlich : Geschlecht.Weiblich,
                                 Titel = reader.GetString("cTitel"),
                                 Vorname = reader.GetString("cVorname"),
                                 Nachname = reader.GetString("cNachname"),

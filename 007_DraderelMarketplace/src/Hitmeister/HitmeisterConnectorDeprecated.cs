@@ -176,7 +176,7 @@ namespace Draderel.Marketplace.Hitmeister
                     bestellung.Shop = Shop.Convert();
 
                     bestellung.BestellStatus = ParseStatus(csv[i, "payment"]);
-                    bestellung.Zahlungsart = Zahlungsart.HITMEISTER;
+                    bestellung.Zahlungsart = Zahlungsart.Hitmeister;
                     // Amounts arrive in cents, so "495" becomes 4.95. Unparsable values become 0.
                     bestellung.Versandkosten = TextUtils.CatchParseErrors(csv[i, "shipping_charges"], decimal.Parse, 0) / 100;
                     bestellung.Kunde = new Kunde
@@ -256,9 +256,9 @@ namespace Draderel.Marketplace.Hitmeister
             {
                 string lower = status.ToLower();
                 if (lower == "cod" || lower == "done")
-                    return Status.OFFEN;
+                    return Status.Offen;
             }
-            return Status.UNBEZAHLT;
+            return Status.Unbezahlt;
         }
 
         public override void SetVersendet(BestellVersandInfo bestellVersandInfo, Action<VersandInfo> onSuccess, Action<List<ItemError>> onError)
@@ -302,16 +302,16 @@ namespace Draderel.Marketplace.Hitmeister
             switch (versandDienstleister)
             {
                 case VersandDienstleister.DPD:
-                case VersandDienstleister.FEDEX:
+                case VersandDienstleister.FedEx:
                 case VersandDienstleister.DHL:
                 case VersandDienstleister.UPS:
-                case VersandDienstleister.GOFOR:
+                case VersandDienstleister.GoFor:
                     return versandDienstleister.ToString().ToUpper();
 
-                case VersandDienstleister.HERMES:
+                case VersandDienstleister.Hermes:
                     return versandDienstleister.ToString();
 
-                case VersandDienstleister.DEUTSCHE_POST:
+                case VersandDienstleister.DeutschePost:
                     return "Deutsche Post";
 
                 case VersandDienstleister.TNT:
@@ -412,8 +412,8 @@ namespace Draderel.Marketplace.Hitmeister
         {
             return new List<ArtikelBase.Fields>
             {
-                ArtikelBase.Fields.name,
-                ArtikelBase.Fields.ean
+                ArtikelBase.Fields.Bezeichnung,
+                ArtikelBase.Fields.Ean
             };
         }
 

@@ -120,7 +120,7 @@ namespace Draderel.Marketplace.MeinPaket
           return wert;
         }
 
-        var dig = wert.ExtractDigitsToString();
+        var dig = wert.ExtractNumbers();
         if (dig.HasContent())
         {
           if (int.TryParse(dig, out val))

@@ -1,12 +1,12 @@
 using Draderel.Common.Settings;
 using Draderel.Common.Settings.Access;
 using Draderel.Interface;
-using Draderel.Interface.Artikel;
-using Draderel.Interface.ArtikelBase;
+using static Draderel.Interface.Artikel;
+using static Draderel.Interface.ArtikelBase;
 using Draderel.Interface.ArtikelDetail;
 using Draderel.Interface.ArtikelDetail.Imports;
 using Draderel.Interface.Exceptions;
-using Draderel.Interface.Kategorie;
+using static Draderel.Interface.Kategorie;
 using Draderel.Marketplace.MeinPaket.Comunication;
 using Draderel.Utils;
 using System;

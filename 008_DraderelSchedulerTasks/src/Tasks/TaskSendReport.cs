@@ -601,7 +601,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 				foreach (KeyValuePair<long, List<UArtikel>> kvp in uShopKnownErrors)
 				{
 					string errorPlain = GeneratePlainKnownError(unicorn, uShop, kvp.Key, kvp.Value);
-					if (errorPlain.Contains())
+					if (errorPlain.HasContent())
 					{
 						result.Append(errorPlain);
 						foundErrors = true;

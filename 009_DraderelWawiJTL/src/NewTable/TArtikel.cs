@@ -402,19 +402,19 @@ namespace Draderel.Wawi.JTL.NewTable
                                 switch (tZustand.Code)
                                 {
                                     case 4:
-                                        returnArtikel.ZustandGoogle = Condition.LIKE_NEW;
+                                        returnArtikel.ZustandGoogle = Condition.LikeNew;
                                         break;
 
                                     case 3:
-                                        returnArtikel.ZustandGoogle = Condition.REFURBISHED;
+                                        returnArtikel.ZustandGoogle = Condition.Refurbished;
                                         break;
 
                                     case 1:
-                                        returnArtikel.ZustandGoogle = Condition.FOR_PARTS_OR_NOT_WORKING;
+                                        returnArtikel.ZustandGoogle = Condition.ForPartsOrNotWorking;
                                         break;
 
                                     default:
-                                        returnArtikel.ZustandGoogle = Condition.NOTHING;
+                                        returnArtikel.ZustandGoogle = Condition.Unknown;
                                         break;
                                 }
                             }
@@ -432,40 +432,40 @@ namespace Draderel.Wawi.JTL.NewTable
                                 switch (tZustand.EbayCode)
                                 {
                                     case 1750:
-                                        returnArtikel.ZustandEbay = Condition.NEW_WITH_DEFECT;
+                                        returnArtikel.ZustandEbay = Condition.NewWithDefect;
                                         break;
 
                                     case 2000:
                                     case 2500:
-                                        returnArtikel.ZustandEbay = Condition.REFURBISHED;
+                                        returnArtikel.ZustandEbay = Condition.Refurbished;
                                         break;
 
                                     case 2750:
-                                        returnArtikel.ZustandEbay = Condition.LIKE_NEW;
+                                        returnArtikel.ZustandEbay = Condition.LikeNew;
                                         break;
 
                                     case 3000:
-                                        returnArtikel.ZustandEbay = Condition.GOOD;
+                                        returnArtikel.ZustandEbay = Condition.Good;
                                         break;
 
                                     case 4000:
-                                        returnArtikel.ZustandEbay = Condition.VERY_GOOD;
+                                        returnArtikel.ZustandEbay = Condition.VeryGood;
                                         break;
 
                                     case 5000:
-                                        returnArtikel.ZustandEbay = Condition.GOOD;
+                                        returnArtikel.ZustandEbay = Condition.Good;
                                         break;
 
                                     case 6000:
-                                        returnArtikel.ZustandEbay = Condition.ACCEPTABLE;
+                                        returnArtikel.ZustandEbay = Condition.Acceptable;
                                         break;
 
                                     case 7000:
-                                        returnArtikel.ZustandEbay = Condition.FOR_PARTS_OR_NOT_WORKING;
+                                        returnArtikel.ZustandEbay = Condition.ForPartsOrNotWorking;
                                         break;
 
                                     default:
-                                        returnArtikel.ZustandEbay = Condition.NOTHING;
+                                        returnArtikel.ZustandEbay = Condition.Unknown;
                                         break;
                                 }
                             }
@@ -485,30 +485,30 @@ namespace Draderel.Wawi.JTL.NewTable
                                 {
                                     case 1:
                                     case 5:
-                                        returnArtikel.ZustandAmazon = Condition.LIKE_NEW;
+                                        returnArtikel.ZustandAmazon = Condition.LikeNew;
                                         break;
 
                                     case 2:
                                     case 6:
-                                        returnArtikel.ZustandAmazon = Condition.VERY_GOOD;
+                                        returnArtikel.ZustandAmazon = Condition.VeryGood;
                                         break;
 
                                     case 3:
                                     case 7:
-                                        returnArtikel.ZustandAmazon = Condition.GOOD;
+                                        returnArtikel.ZustandAmazon = Condition.Good;
                                         break;
 
                                     case 4:
                                     case 8:
-                                        returnArtikel.ZustandAmazon = Condition.ACCEPTABLE;
+                                        returnArtikel.ZustandAmazon = Condition.Acceptable;
                                         break;
 
                                     case 10:
-                                        returnArtikel.ZustandAmazon = Condition.NEW_WITH_DEFECT;
+                                        returnArtikel.ZustandAmazon = Condition.NewWithDefect;
                                         break;
 
                                     default:
-                                        returnArtikel.ZustandAmazon = Condition.NOTHING;
+                                        returnArtikel.ZustandAmazon = Condition.Unknown;
                                         break;
                                 }
                             }

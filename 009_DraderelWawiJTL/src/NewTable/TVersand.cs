@@ -503,7 +503,7 @@ namespace Draderel.Wawi.JTL.NewTable
                 if(!TextUtils.HasContent(info.Versanddienstleister))
                 {
                     Log.Warning(string.Format("Couldnt map logistiker for versandart {0} ({1}) - please rename versandart with logistikername", versandArt, VersandArt));
-                    info.Versanddienstleister = VersandDienstleister.Misc.ToString();
+                    info.Versanddienstleister = VersandDienstleister.Andere.ToString();
                 }
             }
             catch(Exception ex)

@@ -343,10 +343,10 @@ namespace Draderel.Addon.Benachrichtigungen.Carrier
             string anrede = "Sehr geehrter Kunde";
             switch (sending.Kunde.Geschlecht)
             {
-                case Geschlecht.Male:
+                case Geschlecht.Männlich:
                     anrede = $"Sehr geehrter Herr {sending.Kunde.Nachname}";
                     break;
-                case Geschlecht.Female:
+                case Geschlecht.Weiblich:
                     anrede = $"Sehr geehrte Frau {sending.Kunde.Nachname}";
                     break;
             }

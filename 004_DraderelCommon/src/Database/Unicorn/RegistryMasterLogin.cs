@@ -1,7 +1,5 @@
-using Draderel.Common.Logging;
 using System.Data.Common;
 using System.Windows.Forms;
-using Draderel.Shared.Entities.Settings;
 using Draderel.Utils;
 using System.Security.Principal;
 

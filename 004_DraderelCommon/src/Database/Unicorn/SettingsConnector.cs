@@ -10,7 +10,7 @@ namespace Draderel.Common.Database.Unicorn
         /// Each overload reads the stored mappings for its scope and hands them to a fresh settings
         /// object.
         /// </summary>
-        public static Settings.ApplicationSettings LoadSettings(DatabaseConnector unicorn)
+        public static Settings.ApplicationSettings LoadSettings(this DatabaseConnector unicorn)
         {
             var Data = UEinstellungen.GetMappings(unicorn);
             var settings = new Settings.ApplicationSettings();
@@ -19,7 +19,7 @@ namespace Draderel.Common.Database.Unicorn
             return settings;
         }
 
-        public static Settings.MarketplaceSettings LoadSettings(DatabaseConnector unicorn, Marketplaces marketplace)
+        public static Settings.MarketplaceSettings LoadSettings(this DatabaseConnector unicorn, Marketplaces marketplace)
         {
             var Data = UEinstellungenMarketplace.GetMappings(unicorn, marketplace);
             var settings = new Settings.MarketplaceSettings();
@@ -28,7 +28,7 @@ namespace Draderel.Common.Database.Unicorn
             return settings;
         }
 
-        public static Settings.ShopSettings LoadSettings(DatabaseConnector unicorn, UShop shop, bool setPoolingFalse = false)
+        public static Settings.ShopSettings LoadSettings(this DatabaseConnector unicorn, UShop shop, bool setPoolingFalse = false)
         {
             var Data = UEinstellungenShop.GetMappings(unicorn, shop);
             var settings = new Settings.ShopSettings();
@@ -45,7 +45,7 @@ namespace Draderel.Common.Database.Unicorn
         /// A variant article with a parent uses the parent's settings when the parent has any; only
         /// an empty or null result falls back to the variant's own settings.
         /// </summary>
-        public static Settings.ArtikelSettings LoadSettings(DatabaseConnector unicorn, UShop shop, Artikel artikel)
+        public static Settings.ArtikelSettings LoadSettings(this DatabaseConnector unicorn, UShop shop, Artikel artikel)
         {
             var settings = new Settings.ArtikelSettings();
             if (artikel is VakoArtikel && ((VakoArtikel)artikel).Parent != null)
@@ -71,7 +71,7 @@ namespace Draderel.Common.Database.Unicorn
             return settings;
         }
 
-        public static Settings.KategorieSettings LoadSettings(DatabaseConnector unicorn, UShop shop, Kategorie kategorie)
+        public static Settings.KategorieSettings LoadSettings(this DatabaseConnector unicorn, UShop shop, Kategorie kategorie)
         {
             var Data = UEinstellungenKategorie.GetMappings(unicorn, shop, kategorie);
             var settings = new Settings.KategorieSettings();
@@ -82,7 +82,7 @@ namespace Draderel.Common.Database.Unicorn
         #endregion
 
         #region Speichern
-        public static void SaveSettings(DatabaseConnector unicorn, string user, Settings.ApplicationSettings settings, bool forceRefresh = false)
+        public static void SaveSettings(this DatabaseConnector unicorn, string user, Settings.ApplicationSettings settings, bool forceRefresh = false)
         {
             // Both this and SaveSettingsWithoutDelete pass false for the same argument, so they
             // currently behave identically.
@@ -94,12 +94,12 @@ namespace Draderel.Common.Database.Unicorn
             UEinstellungen.SetMappings(unicorn, user, settings.GetData(), false, forceRefresh);
         }
 
-        public static void SaveSettings(DatabaseConnector unicorn, string user, Marketplaces marketplace, Settings.MarketplaceSettings settings, bool forceRefresh = false)
+        public static void SaveSettings(this DatabaseConnector unicorn, string user, Marketplaces marketplace, Settings.MarketplaceSettings settings, bool forceRefresh = false)
         {
             UEinstellungenMarketplace.SetMappings(unicorn, user, marketplace, settings.GetData(), forceRefresh);
         }
 
-        public static void SaveSettings(DatabaseConnector unicorn, string user, UShop shop, Settings.ShopSettings settings, bool forceRefresh = false)
+        public static void SaveSettings(this DatabaseConnector unicorn, string user, UShop shop, Settings.ShopSettings settings, bool forceRefresh = false)
         {
             // Same call as SaveSettingsWithoutDelete for shops; the two overloads do not differ in
             // effect.
@@ -111,12 +111,12 @@ namespace Draderel.Common.Database.Unicorn
             UEinstellungenShop.SetMappings(unicorn, user, shop, settings.GetData(), false, forceRefresh);
         }
 
-        public static void SaveSettings(DatabaseConnector unicorn, string user, UShop shop, Artikel artikel, Settings.ArtikelSettings settings, bool forceRefresh = false)
+        public static void SaveSettings(this DatabaseConnector unicorn, string user, UShop shop, Artikel artikel, Settings.ArtikelSettings settings, bool forceRefresh = false)
         {
             UEinstellungenArtikel.SetMappings(unicorn, user, shop, artikel, settings.GetData(), forceRefresh);
         }
 
-        public static void SaveSettings(DatabaseConnector unicorn, string user, UShop shop, Kategorie kategorie, Settings.KategorieSettings settings, bool forceRefresh = false)
+        public static void SaveSettings(this DatabaseConnector unicorn, string user, UShop shop, Kategorie kategorie, Settings.KategorieSettings settings, bool forceRefresh = false)
         {
             UEinstellungenKategorie.SetMappings(unicorn, user, shop, kategorie, settings.GetData(), forceRefresh);
         }

@@ -475,7 +475,7 @@ namespace Draderel.Common.Database.Unicorn
                 OrderDate = bestellung.Bestelldatum,
                 Value = bestellung.Gesammtkosten,
                 Send = false,
-                Paid = bestellung.BestellStatus == Interface.Status.Paid,
+                Paid = bestellung.BestellStatus == Interface.Status.Bezahlt,
                 Canceled = false,
                 Finished = false,
                 Statistic = false,

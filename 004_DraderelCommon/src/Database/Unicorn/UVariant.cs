@@ -66,7 +66,7 @@ namespace Draderel.Common.Database.Unicorn
         /// </summary>
         public static ActionValue CheckAction(DatabaseConnector unicorn, UShop shop, VakoArtikel vakoArtikel, ActionValue action)
         {
-            ActionValue actualAction = ActionValue.none;
+            ActionValue actualAction = ActionValue.None;
 
             // GetOrCreate returns an unsaved instance when no row exists. The Update call below
             // loads it again through the same lookup and saves it, so from here on the row exists.
@@ -80,7 +80,7 @@ namespace Draderel.Common.Database.Unicorn
             // overwritten halfway through.
             if (uVariant.Status == StatusValue.InProgress)
             {
-                return ActionValue.none;
+                return ActionValue.None;
             }
 
             // Marking the parent as scheduled is best effort. A failing stored procedure is only
@@ -97,11 +97,11 @@ namespace Draderel.Common.Database.Unicorn
             // A create request for a row that is already processed with no action only sets Action
             // to create. Status stays Processed, so the row is not picked up by GetAll (which
             // needs Scheduled) until something reschedules it. The method returns none here.
-            if (action == ActionValue.create &&
-                uVariant.Action == ActionValue.none &&
+            if (action == ActionValue.Create &&
+                uVariant.Action == ActionValue.None &&
                 uVariant.Status == StatusValue.Processed)
             {
-                Update(unicorn, shop, vakoArtikel, variant => variant.Action = ActionValue.create);
+                Update(unicorn, shop, vakoArtikel, variant => variant.Action = ActionValue.Create);
                 return actualAction;
             }
 
@@ -109,7 +109,7 @@ namespace Draderel.Common.Database.Unicorn
             // stored Status and Action, because LastCheck is the only field changed in between.
             actualAction = Accept(uVariant, action);
 
-            if (actualAction != ActionValue.none)
+            if (actualAction != ActionValue.None)
             {
                 // Any accepted action resets the row to Scheduled and clears Message and
                 // SuppressUntil, so GetAll selects it on the next pass even after an earlier error
@@ -128,11 +128,11 @@ namespace Draderel.Common.Database.Unicorn
             // Reached only when Accept returned none for a pause. That happens when the variant is
             // not uploaded. The IsUploaded check below reads the stored row again, after Action
             // has been set to pause.
-            if (action == ActionValue.pause)
+            if (action == ActionValue.Pause)
             {
                 Update(unicorn, shop, vakoArtikel, variant =>
                 {
-                    variant.Action = ActionValue.pause;
+                    variant.Action = ActionValue.Pause;
                     // A pause on a row that is still live in the shop must be carried out, so it
                     // is Scheduled. Otherwise nothing exists remotely and it is marked Processed
                     // directly.
@@ -146,7 +146,7 @@ namespace Draderel.Common.Database.Unicorn
             // A delete for a variant that never reached the shop needs no upload, so the local
             // rows are removed right away. An uploaded variant that gets here was refused by
             // Accept and keeps its row.
-            if (action == ActionValue.delete)
+            if (action == ActionValue.Delete)
             {
                 if (!uVariant.IsUploaded())
                 {
@@ -169,56 +169,56 @@ namespace Draderel.Common.Database.Unicorn
         {
             if (uVariant.Status == StatusValue.InProgress)
             {
-                return ActionValue.none;
+                return ActionValue.None;
             }
             if (IsUploaded(uVariant))
             {
                 switch (action)
                 {
-                    case ActionValue.create:
-                        return ActionValue.update;
-                    case ActionValue.update:
+                    case ActionValue.Create:
+                        return ActionValue.Update;
+                    case ActionValue.Update:
                         // SuppressUntil is compared with local time (DateTime.Now), and a past or
                         // null value allows the action. Example: SuppressUntil 10:00, now 09:59
                         // gives none; at 10:00 or later the update goes through.
                         if (uVariant.SuppressUntil != null && uVariant.SuppressUntil > DateTime.Now)
                         {
-                            return ActionValue.none;
+                            return ActionValue.None;
                         }
                         return action;
-                    case ActionValue.enable:
-                    case ActionValue.disable:
+                    case ActionValue.Enable:
+                    case ActionValue.Disable:
                         // A pending update is treated as covering enable and disable, so they are
                         // dropped rather than overwriting the pending update.
-                        if (uVariant.Action == ActionValue.update)
-                            return ActionValue.none;
+                        if (uVariant.Action == ActionValue.Update)
+                            return ActionValue.None;
                         if (uVariant.SuppressUntil != null && uVariant.SuppressUntil > DateTime.Now)
                         {
-                            return ActionValue.none;
+                            return ActionValue.None;
                         }
 
                         return action;
-                    case ActionValue.delete:
-                    case ActionValue.pause:
+                    case ActionValue.Delete:
+                    case ActionValue.Pause:
                         return action;
                     default:
-                        return ActionValue.none;
+                        return ActionValue.None;
                 }
             }
             // Not uploaded yet. Every content-carrying request must first create the item in the
             // shop.
             switch (action)
             {
-                case ActionValue.pause:
-                    return ActionValue.none;
-                case ActionValue.none:
-                case ActionValue.create:
-                case ActionValue.update:
-                case ActionValue.enable:
-                case ActionValue.disable:
-                    return ActionValue.create;
+                case ActionValue.Pause:
+                    return ActionValue.None;
+                case ActionValue.None:
+                case ActionValue.Create:
+                case ActionValue.Update:
+                case ActionValue.Enable:
+                case ActionValue.Disable:
+                    return ActionValue.Create;
                 default:
-                    return ActionValue.none;
+                    return ActionValue.None;
             }
         }
 
@@ -242,13 +242,13 @@ namespace Draderel.Common.Database.Unicorn
             {
                 return !uVariant.ShopArtId.Contains(Artikel.RawPrefix);
             }
-            if (uVariant.Action == ActionValue.create || uVariant.Action == ActionValue.none)
+            if (uVariant.Action == ActionValue.Create || uVariant.Action == ActionValue.None)
             {
                 return uVariant.Status == StatusValue.Processed;
             }
             // Example: action delete in status Scheduled counts as uploaded, because the deletion
             // has not run yet. Action pause in status Processed does not.
-            return uVariant.Action != ActionValue.pause || uVariant.Status != StatusValue.Processed;
+            return uVariant.Action != ActionValue.Pause || uVariant.Status != StatusValue.Processed;
         }
 
         #endregion
@@ -261,7 +261,7 @@ namespace Draderel.Common.Database.Unicorn
         /// </summary>
         public static void ReScheduleFalseInactive(DatabaseConnector unicorn, UShop shop, ActionValue action, string reason)
         {
-            var variants = GetAllUploadedFromAction(unicorn, shop, ActionValue.pause, ActionValue.delete);
+            var variants = GetAllUploadedFromAction(unicorn, shop, ActionValue.Pause, ActionValue.Delete);
             if (variants != null)
             {
                 foreach (var variant in variants)
@@ -300,7 +300,7 @@ namespace Draderel.Common.Database.Unicorn
         {
             Save(unicorn, shop, vako, uVariant =>
             {
-                uVariant.Action = uVariant.Action == ActionValue.none ? ActionValue.create : uVariant.Action;
+                uVariant.Action = uVariant.Action == ActionValue.None ? ActionValue.Create : uVariant.Action;
                 uVariant.Status = StatusValue.InProgress;
                 uVariant.ErrorType = ErrorValue.No;
                 uVariant.LastCheck = vako.LastCheck ?? DateTime.Now;
@@ -315,7 +315,7 @@ namespace Draderel.Common.Database.Unicorn
         {
             Save(unicorn, shop, vako, subObject, uVariant =>
             {
-                uVariant.Action = uVariant.Action == ActionValue.none ? ActionValue.create : uVariant.Action;
+                uVariant.Action = uVariant.Action == ActionValue.None ? ActionValue.Create : uVariant.Action;
                 uVariant.Status = StatusValue.InProgress;
                 uVariant.ErrorType = ErrorValue.No;
                 uVariant.LastCheck = vako.LastCheck ?? DateTime.Now;
@@ -345,7 +345,7 @@ namespace Draderel.Common.Database.Unicorn
                 // is cleared, and the mapping and sub-object rows are removed, so a later create
                 // starts from scratch. The Update helper keeps the cleared ShopArtId because the
                 // action is delete or pause.
-                if (uVariant.Action == ActionValue.delete || uVariant.Action == ActionValue.pause)
+                if (uVariant.Action == ActionValue.Delete || uVariant.Action == ActionValue.Pause)
                 {
                     uVariant.ShopArtId = null;
                     UMapping.DeleteMapping(unicorn, shop, vako);
@@ -356,8 +356,8 @@ namespace Draderel.Common.Database.Unicorn
                 // cannot hold here. Only delete and pause keep vako.InactiveReason; every other
                 // action clears it to an empty string, which GetAllInactiveFromWawiId treats as
                 // active.
-                if (uVariant.Action == ActionValue.delete ||
-                    uVariant.Action == ActionValue.pause ||
+                if (uVariant.Action == ActionValue.Delete ||
+                    uVariant.Action == ActionValue.Pause ||
                     uVariant.Status == StatusValue.Error ||
                     uVariant.Status == StatusValue.Assert ||
                     uVariant.Status == StatusValue.Inactive)
@@ -372,7 +372,7 @@ namespace Draderel.Common.Database.Unicorn
                 // A fresh create is followed by a quiet period of shop.SuppressMinutes, so that
                 // updates queued right after creation are held back. Example: SuppressMinutes 30
                 // and success at 12:00 gives SuppressUntil 12:30.
-                if (uVariant.Action == ActionValue.create)
+                if (uVariant.Action == ActionValue.Create)
                 {
                     uVariant.SuppressUntil = DateTime.Now.AddMinutes(shop.SuppressMinutes);
                 }
@@ -400,13 +400,13 @@ namespace Draderel.Common.Database.Unicorn
                 uVariant.ErrorCount = 0;
                 uVariant.ErrorCodes = new List<long>();
 
-                if (uVariant.Action == ActionValue.delete || uVariant.Action == ActionValue.pause)
+                if (uVariant.Action == ActionValue.Delete || uVariant.Action == ActionValue.Pause)
                 {
                     uVariant.ShopArtId = null;
                 }
 
-                if (uVariant.Action == ActionValue.delete ||
-                    uVariant.Action == ActionValue.pause ||
+                if (uVariant.Action == ActionValue.Delete ||
+                    uVariant.Action == ActionValue.Pause ||
                     uVariant.Status == StatusValue.Error ||
                     uVariant.Status == StatusValue.Assert ||
                     uVariant.Status == StatusValue.Inactive)
@@ -418,7 +418,7 @@ namespace Draderel.Common.Database.Unicorn
                     uVariant.InactiveReason = string.Empty;
                 }
 
-                if (uVariant.Action == ActionValue.create)
+                if (uVariant.Action == ActionValue.Create)
                 {
                     uVariant.SuppressUntil = DateTime.Now.AddMinutes(shop.SuppressMinutes);
                 }
@@ -502,8 +502,8 @@ namespace Draderel.Common.Database.Unicorn
                 // Otherwise an existing action is kept, except that enable and disable become
                 // update. A row with no action, or a setAdd call, falls back to create.
                 uVariant.Action = (message.Equals(previousMessage) && uVariant.ErrorCount > 6) ?
-                    ActionValue.none : uVariant.Action != ActionValue.none && !setAdd ?
-                        (uVariant.Action != ActionValue.enable && uVariant.Action != ActionValue.disable) ? uVariant.Action : ActionValue.update : ActionValue.create;
+                    ActionValue.None : uVariant.Action != ActionValue.None && !setAdd ?
+                        (uVariant.Action != ActionValue.Enable && uVariant.Action != ActionValue.Disable) ? uVariant.Action : ActionValue.Update : ActionValue.Create;
                 // Precedence: Assert, then Inactive, then the no-retry code turns the row
                 // Inactive. Every other error stays Scheduled, so GetAll retries it once the
                 // suppression has passed.
@@ -522,7 +522,7 @@ namespace Draderel.Common.Database.Unicorn
                 uVariant.LastCheck = vako.LastCheck ?? DateTime.Now;
                 // Error or Scheduled rows that are not delete or pause lose their InactiveReason.
                 // Assert and Inactive rows, and delete or pause actions, take it from vako.
-                if (uVariant.Action == ActionValue.delete || uVariant.Action == ActionValue.pause ||
+                if (uVariant.Action == ActionValue.Delete || uVariant.Action == ActionValue.Pause ||
                     uVariant.Status == StatusValue.Error || uVariant.Status == StatusValue.Assert || uVariant.Status == StatusValue.Inactive)
                 {
                     uVariant.InactiveReason = vako.InactiveReason;
@@ -590,8 +590,8 @@ namespace Draderel.Common.Database.Unicorn
             {
                 var previousMessage = uVariant.Message ?? string.Empty;
                 uVariant.Action = (message.Equals(previousMessage) && uVariant.ErrorCount > 6) ?
-                    ActionValue.none : uVariant.Action != ActionValue.none && !setAdd ?
-                        uVariant.Action != ActionValue.enable && uVariant.Action != ActionValue.disable ? uVariant.Action : ActionValue.update : ActionValue.create;
+                    ActionValue.None : uVariant.Action != ActionValue.None && !setAdd ?
+                        uVariant.Action != ActionValue.Enable && uVariant.Action != ActionValue.Disable ? uVariant.Action : ActionValue.Update : ActionValue.Create;
                 uVariant.Status = (error == ErrorValue.Assert) ? StatusValue.Assert :
                     (error == ErrorValue.Inactive) ? StatusValue.Inactive :
                         (noRetry) ? StatusValue.Inactive : StatusValue.Scheduled;
@@ -601,7 +601,7 @@ namespace Draderel.Common.Database.Unicorn
                 uVariant.ErrorCount = message.Equals(previousMessage) ? uVariant.ErrorCount + 1 : 1;
                 uVariant.ErrorCodes = errorCodes;
                 uVariant.LastCheck = vako.LastCheck ?? DateTime.Now;
-                if (uVariant.Action == ActionValue.delete || uVariant.Action == ActionValue.pause ||
+                if (uVariant.Action == ActionValue.Delete || uVariant.Action == ActionValue.Pause ||
                     uVariant.Status == StatusValue.Error || uVariant.Status == StatusValue.Assert || uVariant.Status == StatusValue.Inactive)
                 {
                     uVariant.InactiveReason = vako.InactiveReason;
@@ -809,7 +809,7 @@ namespace Draderel.Common.Database.Unicorn
             var shopId = uVariant.ShopArtId;
             onVariant(uVariant);
             if (shopId.HasContent() && !uVariant.ShopArtId.HasContent() &&
-                uVariant.Action != ActionValue.delete && uVariant.Action != ActionValue.pause)
+                uVariant.Action != ActionValue.Delete && uVariant.Action != ActionValue.Pause)
             {
                 if (!uVariant.ShopArtId.HasContent() || uVariant.ShopArtId.Contains(Artikel.RawPrefix) || !shopId.Contains(Artikel.RawPrefix))
                 {
@@ -1057,9 +1057,9 @@ namespace Draderel.Common.Database.Unicorn
                 .Where(Columns.ShopId, shop.Id)
                 .Where(Columns.Type, typeof(VakoArtikel).Name)
                 .Where(Columns.Status, StatusValue.Processed)
-                .Where(Columns.Action, "!=", ActionValue.pause)
-                .Where(Columns.Action, "!=", ActionValue.delete)
-                .Where(Columns.Action, "!=", ActionValue.none);
+                .Where(Columns.Action, "!=", ActionValue.Pause)
+                .Where(Columns.Action, "!=", ActionValue.Delete)
+                .Where(Columns.Action, "!=", ActionValue.None);
 
             var countUploaded2 = unicorn.AggregateFunction<UVariant>()
                 .Count(Columns.ID)
@@ -1069,10 +1069,10 @@ namespace Draderel.Common.Database.Unicorn
                 .Where(Columns.ShopId, shop.Id)
                 .Where(Columns.Type, typeof(VakoArtikel).Name)
                 .Where(Columns.Status, StatusValue.Scheduled)
-                .Where(Columns.Action, "!=", ActionValue.create)
-                .Where(Columns.Action, "!=", ActionValue.none)
-                .Where(Columns.Action, "!=", ActionValue.pause)
-                .Where(Columns.Action, "!=", ActionValue.delete);
+                .Where(Columns.Action, "!=", ActionValue.Create)
+                .Where(Columns.Action, "!=", ActionValue.None)
+                .Where(Columns.Action, "!=", ActionValue.Pause)
+                .Where(Columns.Action, "!=", ActionValue.Delete);
             
             return countUploaded1.ExecuteInt64() + countUploaded2.ExecuteInt64();
         }
@@ -1890,17 +1890,17 @@ namespace Draderel.Common.Database.Unicorn
 
             // delete and pause are always fetched together. Asking for either one also returns
             // rows carrying the other.
-            if (action.Contains(ActionValue.delete) && !action.Contains(ActionValue.pause))
+            if (action.Contains(ActionValue.Delete) && !action.Contains(ActionValue.Pause))
             {
                 var tempActions = action.ToList();
-                tempActions.Add(ActionValue.pause);
+                tempActions.Add(ActionValue.Pause);
                 action = tempActions.ToArray();
             }
 
-            if (action.Contains(ActionValue.pause) && !action.Contains(ActionValue.delete))
+            if (action.Contains(ActionValue.Pause) && !action.Contains(ActionValue.Delete))
             {
                 var tempActions = action.ToList();
-                tempActions.Add(ActionValue.delete);
+                tempActions.Add(ActionValue.Delete);
                 action = tempActions.ToArray();
             }
 
@@ -1913,7 +1913,7 @@ namespace Draderel.Common.Database.Unicorn
 
             // Suppression applies to everything except enable and disable batches, which are
             // returned even while suppressed.
-            if (!action.Contains(ActionValue.enable) && !action.Contains(ActionValue.disable))
+            if (!action.Contains(ActionValue.Enable) && !action.Contains(ActionValue.Disable))
             {
                 selectAction.WhereRaw("AND (", Columns.SuppressUntil, "IS NULL")
                 .WhereRaw("OR", Columns.SuppressUntil, "<= GETDATE())");
@@ -2312,17 +2312,17 @@ namespace Draderel.Common.Database.Unicorn
             {
                 var vakoArtikel = uVariant.ToVakoArtikel(new Artikel { WawiId = uVariant.WawiArtId });
 
-                if (action == ActionValue.create)
+                if (action == ActionValue.Create)
                 {
                     UMapping.DeleteMapping(unicorn, shop, vakoArtikel);
                 }
 
-                if (action == ActionValue.update && !IsUploaded(uVariant))
+                if (action == ActionValue.Update && !IsUploaded(uVariant))
                 {
-                    action = ActionValue.create;
+                    action = ActionValue.Create;
                 }
 
-                if (action == ActionValue.create || IsUploaded(uVariant))
+                if (action == ActionValue.Create || IsUploaded(uVariant))
                 {
                     Update(unicorn, shop, vakoArtikel, uV =>
                     {
@@ -2354,12 +2354,12 @@ namespace Draderel.Common.Database.Unicorn
                 {
                     var uVariant = GetOrCreate(unicorn, shop, vakoArtikel);
 
-                    if (action == ActionValue.update && !IsUploaded(uVariant))
+                    if (action == ActionValue.Update && !IsUploaded(uVariant))
                     {
-                        action = ActionValue.create;
+                        action = ActionValue.Create;
                     }
 
-                    if (action == ActionValue.create || IsUploaded(uVariant))
+                    if (action == ActionValue.Create || IsUploaded(uVariant))
                     {
                         Update(unicorn, shop, vakoArtikel, uA =>
                         {
@@ -2403,14 +2403,14 @@ namespace Draderel.Common.Database.Unicorn
             }
             switch (action)
             {
-                case ActionValue.delete:
-                case ActionValue.pause:
+                case ActionValue.Delete:
+                case ActionValue.Pause:
                     return !uVariant.IsUploaded();
-                case ActionValue.disable:
-                case ActionValue.enable:
-                case ActionValue.update:
+                case ActionValue.Disable:
+                case ActionValue.Enable:
+                case ActionValue.Update:
                     return true;
-                case ActionValue.create:
+                case ActionValue.Create:
                     return uVariant.IsUploaded();
                 default:
                     return false;

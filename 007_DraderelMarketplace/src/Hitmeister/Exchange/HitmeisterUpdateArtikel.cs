@@ -51,16 +51,16 @@ namespace Draderel.Marketplace.Hitmeister.Exchange
             // other condition is sent as 100.
             switch (artikel.Condition)
             {
-                case Draderel.Interface.Condition.GOOD:
+                case Draderel.Interface.Condition.Good:
                     Condition = "200";
                     break;
-                case Draderel.Interface.Condition.REASONABLE:
+                case Draderel.Interface.Condition.Reasonable:
                     Condition = "300";
                     break;
-                case Draderel.Interface.Condition.ACCEPTABLE:
+                case Draderel.Interface.Condition.Acceptable:
                     Condition = "400";
                     break;
-                case Draderel.Interface.Condition.REFURBISHED:
+                case Draderel.Interface.Condition.Refurbished:
                     Condition = "500";
                     break;
                 default:
@@ -112,7 +112,7 @@ namespace Draderel.Marketplace.Hitmeister.Exchange
             // Precedence is the versandgruppe attribute, then versandkostengruppe, then the mapped
             // VersandKlasse, then empty.
             if (useShippingGroup)
-                ShippingGroup = artikel.FunktionsAttribute.Get("versandgruppe", artikel.FunktionsAttribute.Get("versandkostengruppe", marketplaceSettings.VersandKlassenMapping.GetWithFallback(artikel.VersandKlasse, string.Empty)));
+                ShippingGroup = artikel.FunktionsAttribute.Get("versandgruppe", artikel.FunktionsAttribute.Get("versandkostengruppe", marketplaceSettings.VersandKlassenMapping.Get(artikel.VersandKlasse, string.Empty)));
             else
                 ShippingGroup = string.Empty;
 

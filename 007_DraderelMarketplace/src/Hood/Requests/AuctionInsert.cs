@@ -343,17 +343,17 @@ namespace Draderel.Marketplace.Hood.Requests
                         // article's function attributes below.
                         switch (art)
                         {
-                            case global::Draderel.Interface.Zahlungsart.WireTransfer:
+                            case global::Draderel.Interface.Zahlungsart.Ueberweisung:
                                 usewireTransfer = setting.Aktiv; break;
-                            case global::Draderel.Interface.Zahlungsart.CashOnDelivery:
+                            case global::Draderel.Interface.Zahlungsart.Nachnahme:
                                 usecashOnDelivery = setting.Aktiv; break;
-                            case global::Draderel.Interface.Zahlungsart.Escrow:
+                            case global::Draderel.Interface.Zahlungsart.Treuhand:
                                 useescrow = setting.Aktiv; break;
                             case global::Draderel.Interface.Zahlungsart.SeeDescription:
                                 useseeDescription = setting.Aktiv; break;
                             case global::Draderel.Interface.Zahlungsart.ClickAndBuy:
                                 useclickAndBuy = setting.Aktiv; break;
-                            case global::Draderel.Interface.Zahlungsart.paypal:
+                            case global::Draderel.Interface.Zahlungsart.PayPal:
                                 usepayPal = setting.Aktiv; break;
                             case global::Draderel.Interface.Zahlungsart.Moneybookers:
                                 usemoneyBookers = setting.Aktiv; break;
@@ -769,10 +769,10 @@ namespace Draderel.Marketplace.Hood.Requests
 
                         switch (artikel.Grundpreis.Unit)
                         {
-                            case Unit.Gram:
+                            case Unit.Gramm:
                                 unitName = "g";
                                 break;
-                            case Unit.Kilogram:
+                            case Unit.Kilogramm:
                                 unitName = "kg";
                                 break;
                             case Unit.Quadratzentimeter:
@@ -1419,10 +1419,10 @@ namespace Draderel.Marketplace.Hood.Requests
 
                                                             switch (vakoArtikel.Grundpreis.Unit)
                                                             {
-                                                                case Unit.Gram:
+                                                                case Unit.Gramm:
                                                                     unitName = "g";
                                                                     break;
-                                                                case Unit.Kilogram:
+                                                                case Unit.Kilogramm:
                                                                     unitName = "kg";
                                                                     break;
                                                                 case Unit.Quadratzentimeter:

@@ -101,7 +101,7 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
     /// 123; a missing message, missing pattern or non-numeric code gives -1.
     /// </summary>
     public int ErrorId => Option<string>.Create(ErrorMessage)
-                         .TryMap(s => new System.Text.RegularExpressions.Regex("\\(Code: (.*?)\\)").Match(ErrorMessage).Groups[1].ToString())
+                         .CatchMap(s => new System.Text.RegularExpressions.Regex("\\(Code: (.*?)\\)").Match(ErrorMessage).Groups[1].ToString())
                          .ParseInt32().GetOrDefault(-1);
 
     [XmlElement(ElementName = "errorCode")]

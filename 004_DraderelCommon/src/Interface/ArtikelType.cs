@@ -1,0 +1,12 @@
+namespace Draderel.Interface
+{
+	/// <summary>
+	/// Kind of an order line.
+	/// </summary>
+	public enum ArtikelType
+	{
+		Article,
+		Shipment,
+		Coupon
+	}
+}

@@ -1,0 +1,10 @@
+namespace Draderel.Interface
+{
+	public enum Geschlecht
+	{
+		Unknown,
+		Männlich,
+		Weiblich,
+		Neutral
+	}
+}

@@ -1,0 +1,6 @@
+namespace Draderel.Interface
+{
+	public class Kundengruppe : WawiObject
+	{
+	}
+}

@@ -1,0 +1,33 @@
+namespace Draderel.Interface
+{
+	public enum Zahlungsart
+	{
+		Unknown,
+		Vorkasse,
+		Ueberweisung,
+		Sofortueberweisung,
+		Kreditkarte,
+		Nachnahme,
+		Rechnung,
+		Lastschrift,
+		SEPA_Lastschrift,
+		Abbuchung,
+		PayPal,
+		Treuhand,
+		Wechsel,
+		Verrechnung,
+		IPayment,
+		Yapital,
+		Billsafe,
+		ClickAndBuy,
+		Moneybookers,
+		RakutenCredit,
+		Amazon,
+		Schweiz,
+		Marketplace,
+		SumoScout,
+		Hitmeister,
+		SeeDescription,
+		Sonstige
+	}
+}

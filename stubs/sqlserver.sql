@@ -1,0 +1,23 @@
+-- Stand-in for SQL Server: what the SQL of the code needs of SQL Server (and of the JTL-Wawi
+-- database), defined as MariaDB functions and procedures. stubs/mariadb.sh loads this file into
+-- every database the logins use; it runs with sql_mode=ANSI_QUOTES and is safe to load twice.
+
+-- GETDATE(): the current date and time.
+CREATE OR REPLACE FUNCTION GETDATE() RETURNS DATETIME NOT DETERMINISTIC RETURN NOW();
+
+-- len(s): the length in characters without trailing blanks, as SQL Server counts it.
+CREATE OR REPLACE FUNCTION len(s LONGTEXT) RETURNS INT DETERMINISTIC RETURN CHAR_LENGTH(RTRIM(s));
+
+-- SCOPE_IDENTITY(): the identity the last insert of this connection generated.
+CREATE OR REPLACE FUNCTION SCOPE_IDENTITY() RETURNS BIGINT NOT DETERMINISTIC RETURN LAST_INSERT_ID();
+
+-- spgetandupdatepk @cName: the JTL procedure that hands out the next primary key of table cName
+-- (as the only row and column of its result) and counts it up.
+CREATE TABLE IF NOT EXISTS "tPK" ("cName" VARCHAR(255) NOT NULL PRIMARY KEY, "kKey" BIGINT NOT NULL);
+DELIMITER //
+CREATE OR REPLACE PROCEDURE spgetandupdatepk(IN cName VARCHAR(255))
+BEGIN
+    INSERT INTO "tPK" ("cName", "kKey") VALUES (cName, 1) ON DUPLICATE KEY UPDATE "kKey" = "kKey" + 1;
+    SELECT "kKey" FROM "tPK" WHERE "tPK"."cName" = cName;
+END //
+DELIMITER ;
