@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using Draderel.Common.Database.Unicorn;
+using Draderel.Common.Logging;
 
 namespace Draderel.Common.Database
 {
@@ -59,11 +60,19 @@ namespace Draderel.Common.Database
             DoWith(action, new UnicornLogin());
         }
 
+        /// <summary>
+        /// Runs the action on the Wawi database of the shop, reached with the shop's JtlAccess.
+        /// </summary>
+        public static void DoWithWawi(DatabaseConnector unicorn, UShop shop, Action<DatabaseConnector> action)
+        {
+            DoWith(action, unicorn.LoadSettings(shop).JtlAccess);
+        }
+
         #endregion static
 
         /// <summary>
-        /// Opens the connection of the login. A failure is thrown as ConnectException (logErrors is
-        /// for logging it too, which waits for Logging to be in the build).
+        /// Opens the connection of the login. A failure is thrown as ConnectException and, with
+        /// logErrors, also logged.
         /// </summary>
         public void Connect(ILogin login, bool logErrors = true)
         {
@@ -92,6 +101,8 @@ namespace Draderel.Common.Database
             catch (Exception ex)
             {
                 Disconnect();
+                if (logErrors)
+                    Log.Error(ex);
                 throw new ConnectException(string.Format("Connecting to {0} on {1} as {2} failed: {3}", login.Database, login.Instance, login.User, ex.Message), ex);
             }
         }
