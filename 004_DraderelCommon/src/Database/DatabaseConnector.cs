@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Logging;
 
 namespace Draderel.Common.Database
 {
@@ -71,8 +70,8 @@ namespace Draderel.Common.Database
         #endregion static
 
         /// <summary>
-        /// Opens the connection of the login. A failure is thrown as ConnectException and, with
-        /// logErrors, also logged.
+        /// Opens the connection of the login. A failure is thrown as ConnectException; it is not
+        /// logged here, since the DatabaseProvider of the log connects through this too.
         /// </summary>
         public void Connect(ILogin login, bool logErrors = true)
         {
@@ -101,8 +100,6 @@ namespace Draderel.Common.Database
             catch (Exception ex)
             {
                 Disconnect();
-                if (logErrors)
-                    Log.Error(ex);
                 throw new ConnectException(string.Format("Connecting to {0} on {1} as {2} failed: {3}", login.Database, login.Instance, login.User, ex.Message), ex);
             }
         }
