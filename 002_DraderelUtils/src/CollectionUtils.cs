@@ -15,6 +15,17 @@ namespace Draderel.Utils {
         }
 
         /// <summary>
+        /// The items by the key each gives; of items with the same key the last one is kept.
+        /// </summary>
+        public static Dictionary<TKey, T> Assoc<TKey, T>(this IEnumerable<T> items, Func<T, TKey> key) {
+            var result = new Dictionary<TKey, T>();
+            foreach (var item in items) {
+                result[key(item)] = item;
+            }
+            return result;
+        }
+
+        /// <summary>
         /// The value stored under key, or defaultValue when the key is missing (or null).
         /// </summary>
         public static TValue Get<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) {

@@ -29,7 +29,7 @@ namespace Draderel.Utils {
         /// <summary>
         /// Removes control characters; tab, line feed and carriage return stay.
         /// </summary>
-        public static string StripControlCharacters(this string text) {
+        public static string StripControlCharacters(string text) {
             return text == null ? null : new string(text.Where(c => !char.IsControl(c) || c == '\t' || c == '\n' || c == '\r').ToArray());
         }
 

@@ -651,7 +651,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 								// no longer exists are skipped.
 								if (error.Records >= 5)
 								{
-									var shop = unicorn.Select<UShop>().Where(UShop.Columns.Id, error.ShopId).ExecuteFirst();
+									var shop = unicorn.Select<UShop>().Where(UShop.Columns.ID, error.ShopId).ExecuteFirst();
 									if (shop != null)
 									{
 										Statistic.SendError(shop.Marketplace.ToString(), error.Message);

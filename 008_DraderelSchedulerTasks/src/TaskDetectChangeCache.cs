@@ -1,6 +1,5 @@
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Database.Wawi;
 using Draderel.Common.Logging;
 using Draderel.Common.Settings;
 using Draderel.Common.Settings.Access;
@@ -145,7 +144,7 @@ namespace Draderel.Scheduler.Tasks
                                             });
                                             long currentCount = currentCounts.GetOrCreateValue(shop, () =>
                                             {
-                                                return UArtikel.GetCountUploaded(unicorn, shop);
+                                                return UArtikel.GetCountAll(unicorn, shop);
                                             });
 
                                             Artikel artikel = pair.Key;
@@ -156,7 +155,7 @@ namespace Draderel.Scheduler.Tasks
                                             // later item in this pass gets true. Only a returned
                                             // Insert raises the count; updates and deletes leave
                                             // it alone.
-                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair.Value, true, artikel.IsVako && (marketplace.Supports(Features.Vakonfigurator__Varkombis__Vakonfigurator) || marketplace.Supports(Features.Vakonfigurator__StrictSearch) && shopSettings.ForceEmulatedVakos), true, null, "TaskDetectChanges (at article changes (quick))") == ActionValue.Insert)
+                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair.Value, true, artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), true, null, "TaskDetectChanges (at article changes (quick))") == ActionValue.Insert)
                                             {
                                                 try
                                                 {
@@ -243,12 +242,12 @@ namespace Draderel.Scheduler.Tasks
                                                 });
                                                 long currentCount = currentCounts.GetOrCreateValue(shop, () =>
                                                 {
-                                                    return UArtikel.GetCountUploaded(unicorn, shop);
+                                                    return UArtikel.GetCountAll(unicorn, shop);
                                                 });
 
 
                                                 Artikel artikel = pair.Key;
-                                                if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair.Value, true, artikel.IsVako && (marketplace.Supports(Features.Vakonfigurator__Varkombis__Vakonfigurator) || marketplace.Supports(Features.Vakonfigurator__StrictSearch) && shopSettings.ForceEmulatedVakos), false, null, "TaskDetectChangeCache (at article changes (lazy))") == ActionValue.Insert)
+                                                if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair.Value, true, artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), false, null, "TaskDetectChangeCache (at article changes (lazy))") == ActionValue.Insert)
                                                 {
                                                     try
                                                     {
@@ -334,7 +333,7 @@ namespace Draderel.Scheduler.Tasks
                                             });
                                             long currentCount = currentCounts.GetOrCreateValue(shop, () =>
                                             {
-                                                return UArtikel.GetCountUploaded(unicorn, shop);
+                                                return UArtikel.GetCountAll(unicorn, shop);
                                             });
                                             Kategorie kat = pair.Key;
 
@@ -364,7 +363,7 @@ namespace Draderel.Scheduler.Tasks
                                                             // the two configurator features. The second feature
                                                             // also needs ForceEmulatedVakos in the shop
                                                             // settings.
-                                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Manually, appSettings.UseShopInsteadOfTrigger, appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakonfigurator__Varkombis__Vakonfigurator) || marketplace.Supports(Features.Vakonfigurator__StrictSearch) && shopSettings.ForceEmulatedVakos), true, null, "TaskDetectChangeCache (at kategorie changes)") == ActionValue.Insert)
+                                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Manually, appSettings.UseShopInsteadOfTrigger, appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), true, null, "TaskDetectChangeCache (at kategorie changes)") == ActionValue.Insert)
                                                             {
                                                                 // Inside the visitor, only the local count is
                                                                 // raised. It is written back to the per-shop cache
@@ -446,7 +445,7 @@ namespace Draderel.Scheduler.Tasks
                         }
                         else
                         {
-                            dictAccess.Add(shopSettings.JtlAccess, shop);
+                            dictAccess.Add(shopSettings.JtlAccess, new List<UShop> { shop });
                         }
                     }
                 }
@@ -500,7 +499,7 @@ namespace Draderel.Scheduler.Tasks
                                             });
                                             long currentCount = currentCounts.GetOrCreateValue(shop, () =>
                                             {
-                                                return UArtikel.GetCountUploaded(unicorn, shop);
+                                                return UArtikel.GetCountAll(unicorn, shop);
                                             });
 
                                             Artikel artikel = pair2.Key;
@@ -588,7 +587,7 @@ namespace Draderel.Scheduler.Tasks
                                                 });
                                                 long currentCount = currentCounts.GetOrCreateValue(shop, () =>
                                                 {
-                                                    return UArtikel.GetCountUploaded(unicorn, shop);
+                                                    return UArtikel.GetCountAll(unicorn, shop);
                                                 });
 
                                                 Artikel artikel = pair2.Key;
@@ -675,7 +674,7 @@ namespace Draderel.Scheduler.Tasks
                                                     });
                                                     long currentCount = currentCounts.GetOrCreateValue(shop, () =>
                                                     {
-                                                        return UArtikel.GetCountUploaded(unicorn, shop);
+                                                        return UArtikel.GetCountAll(unicorn, shop);
                                                     });
                                                     Kategorie kat = pair2.Key;
 
@@ -685,7 +684,7 @@ namespace Draderel.Scheduler.Tasks
                                                         {
                                                             if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Manually,
                                                                 appSettings.UseShopInsteadOfTrigger,
-                                                                appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakonfigurator__Varkombis__Vakonfigurator) || marketplace.Supports(Features.Vakonfigurator__StrictSearch) && shopSettings.ForceEmulatedVakos),
+                                                                appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos),
                                                                 true, null, "TaskDetectChangeCache (at kategorie changes)") == ActionValue.Insert)
                                                             {
                                                                 currentCount++;
@@ -775,7 +774,7 @@ namespace Draderel.Scheduler.Tasks
                                             });
                                             long currentCount = currentCounts.GetOrCreateValue(shop, () =>
                                             {
-                                                return UArtikel.GetCountUploaded(unicorn, shop);
+                                                return UArtikel.GetCountAll(unicorn, shop);
                                             });
                                             Kundengruppe kat = pair2.Key;
 
@@ -791,7 +790,7 @@ namespace Draderel.Scheduler.Tasks
                                                     Artikel artikel = uArtikel.ToArtikel();
                                                     if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Manually,
                                                         appSettings.UseShopInsteadOfTrigger,
-                                                        appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakonfigurator__Varkombis__Vakonfigurator) || marketplace.Supports(Features.Vakonfigurator__StrictSearch) && shopSettings.ForceEmulatedVakos),
+                                                        appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos),
                                                         true, null, "TaskDetectChangeCache (at kundengruppenchanges)") == ActionValue.Insert)
                                                     {
                                                         try

@@ -75,7 +75,7 @@ namespace Draderel.Scheduler.Tasks
                       UArtikel local = UArtikel.GetOrCreate(unicorn, shop, artikel);
                       
                       UArtikel.CheckAction(unicorn, shop, artikel, marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace, ActionValue.Delete, true,
-                                                                   artikel.IsVako && shopSettings.ShopInsteadOfTrigger > 0 && (marketplace.Supports(Features.Vako) || (marketplace.Supports(Features.VaVa) && shopSettings.ForceEmulatedVakos)) && !(marketplace.Supports(Features.DeleteVariation)),
+                                                                   artikel.IsVako && shopSettings.ShopInsteadOfTrigger > 0 && (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos)) && !(marketplace.Supports(Features.DeleteVariation)),
                                                                    true, local, "TaskDetectDeletions");
                     }
                     else
@@ -85,14 +85,14 @@ namespace Draderel.Scheduler.Tasks
                       {
                         // Marketplaces that handle Vakos but cannot delete a single variation get
                         // a delete of the whole article instead.
-                        if (marketplace.Supports(Features.Vako) || (marketplace.Supports(Features.VaVa) && shopSettings.ForceEmulatedVakos))
+                        if (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos))
                         {
                           if (!marketplace.Supports(Features.DeleteVariation))
                           {
                             UArtikel local = UArtikel.GetOrCreate(unicorn, shop, artikel);
 
                             UArtikel.CheckAction(unicorn, shop, artikel, marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace, ActionValue.Delete, true,
-                              artikel.IsVako && shopSettings.ShopInsteadOfTrigger > 0 && (marketplace.Supports(Features.Vako) || (marketplace.Supports(Features.VaVa) && shopSettings.ForceEmulatedVakos)) && !(marketplace.Supports(Features.DeleteVariation)),
+                              artikel.IsVako && shopSettings.ShopInsteadOfTrigger > 0 && (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos)) && !(marketplace.Supports(Features.DeleteVariation)),
                               true, local, "TaskDetectDeletions");
 
                             // The queue entry is removed here because the continue skips the
@@ -122,7 +122,7 @@ namespace Draderel.Scheduler.Tasks
                           UArtikel local = UArtikel.GetOrCreate(unicorn, shop, artikel.Parent);
                           
                           UArtikel.CheckAction(unicorn, shop, artikel.Parent, marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace, ActionValue.Update, shopSettings.ShopInsteadOfTrigger > 0,
-                                                                              artikel.IsVako && shopSettings.ShopInsteadOfTrigger > 0 && (marketplace.Supports(Features.Vako) || (marketplace.Supports(Features.VaVa) && shopSettings.ForceEmulatedVakos)) && !(marketplace.Supports(Features.DeleteVariation)),
+                                                                              artikel.IsVako && shopSettings.ShopInsteadOfTrigger > 0 && (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos)) && !(marketplace.Supports(Features.DeleteVariation)),
                                                                               true, local, "TaskDetectDeletions");
                         }
                       }
@@ -191,7 +191,7 @@ namespace Draderel.Scheduler.Tasks
                           // logged and leave local null.
                           if (local != null)
                             UArtikel.CheckAction(unicorn, shop, artikel, false, ActionValue.Update, true,
-                                                              artikel.IsVako && (marketplace.Supports(Features.Vako) || (marketplace.Supports(Features.VaVa) && shopSettings.ForceEmulatedVakos)),
+                                                              artikel.IsVako && (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos)),
                                                               true, null, "TaskDetectDeletions (at kategorie changes)");
                         }
                       });

@@ -172,7 +172,7 @@ namespace Draderel.Scheduler.Tasks
                         checkResult.SetError(artikel, uArtikel, status);
                     }
                 });
-            });
+            }, false);
             return checkResult;
         }
 

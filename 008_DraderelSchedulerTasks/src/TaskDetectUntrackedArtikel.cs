@@ -152,7 +152,7 @@ namespace Draderel.Scheduler.Tasks
             TExistingArtikel.Insert(wawi, artikelIds);
 
             var query = wawi.Select<VExistingShopArtikel>()
-                .Where(VExistingShopArtikel.Columns.ShopNr, shopSettings.ShopInsteadOfTrigger);
+                .Where(VExistingShopArtikel.Columns.Shop, shopSettings.ShopInsteadOfTrigger);
             var list = query.Execute();
 
             Log.Info("Found {0} still existing article for shop {1}", list.Count, shop.Id);
@@ -228,7 +228,7 @@ namespace Draderel.Scheduler.Tasks
             }
 
             var query2 = wawi.Select<VExistingArtikel>()
-                .Where(VExistingArtikel.Columns.ArtikelNr, " % " + max + " = ", id);
+                .Where(VExistingArtikel.Columns.ID, " % " + max + " = ", id);
             var list2 = query2.Execute();
 
             Log.Info("Found {0} still existing article for shop {1}", list2.Count, shop.Id);

@@ -5,11 +5,8 @@ using System.Linq;
 
 using Draderel.Common;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Database.Wawi;
-using Draderel.Common.Error;
-using Draderel.Common.Exceptions;
 using Draderel.Common.Logging;
-using Draderel.Common.Marketplace;
+using Draderel.Common.Settings;
 using Draderel.Common.Utils;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
@@ -352,7 +349,7 @@ namespace Draderel.Scheduler.Tasks
                 (shopSettings.ShopInsteadOfTrigger > 0),
                 (artikel.IsVako && shopSettings.ShopInsteadOfTrigger > 0)
                 && (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos))
-                && !marketplace.Supports(Features.NoVakoChildListing), true, debug: "TaskSyncArtikel.HandleInactiveArtikel");
+                && !marketplace.Supports(Features.NoVakoChildListing), true, caller: "TaskSyncArtikel.HandleInactiveArtikel");
 
             // After the category check, a parent variation article is marked as successful without
             // being sent. Its children then go through CheckRest with Delete. This happens when
@@ -373,7 +370,7 @@ namespace Draderel.Scheduler.Tasks
                                 Log.Transaction("Parent vako: artikel {0}", artikel);
                                 this.SetJob(string.Format("Parent vako: artikel {0}", artikel));
 
-                                UArtikel.Success(unicorn, marketplace.Shop, artikel, string.Empty, ActionValue.None, debug: "TaskSyncArtikel.HandleInactiveArtikel().CheckKategorien()");
+                                UArtikel.Success(unicorn, marketplace.Shop, artikel, string.Empty, ActionValue.None, source: "TaskSyncArtikel.HandleInactiveArtikel().CheckKategorien()");
 
                                 CheckRest(artikel, ActionValue.Delete);
                             }
@@ -435,7 +432,7 @@ namespace Draderel.Scheduler.Tasks
                         Log.Transaction("Parent vako: artikel {0}", artikel);
 
                         UArtikel.Success(unicorn, marketplace.Shop, artikel, string.Empty,
-                            ActionValue.None, debug: "TaskSyncArtikel.Next()");
+                            ActionValue.None, source: "TaskSyncArtikel.Next()");
 
                         CheckRest(artikel, action);
 
@@ -610,7 +607,7 @@ namespace Draderel.Scheduler.Tasks
             if (shopArtikel != null)
             {
                 artikel.ShopId = shopArtikel.ShopId;
-                UArtikel.Success(unicorn, marketplace.Shop, artikel, hashArtikel, ActionValue.None, debug: "TaskSyncArtikel.AddArtikel().shopArtikel != null");
+                UArtikel.Success(unicorn, marketplace.Shop, artikel, hashArtikel, ActionValue.None, source: "TaskSyncArtikel.AddArtikel().shopArtikel != null");
                 return;
             }
 

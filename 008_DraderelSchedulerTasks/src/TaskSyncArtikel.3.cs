@@ -4,13 +4,10 @@ using System.Diagnostics;
 using System.Linq;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Logging;
-using Draderel.Common.Unicorn;
 using Draderel.Common.Utils;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
-using Draderel.Key;
 using Draderel.Marketplace;
-using Draderel.Shared.Interface;
 using Draderel.Utils;
 
 namespace Draderel.Scheduler.Tasks {

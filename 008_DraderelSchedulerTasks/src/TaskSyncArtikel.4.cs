@@ -336,7 +336,7 @@ namespace Draderel.Scheduler.Tasks
             }
 
             if ((marketplace.SupportsSome(Features.Vakos, Features.EditableVakos) ||
-                (marketplace.Supports(Features.FallbackVakos) && shopSettings.ForceEmulatedVakos)) && !shopSettings.NoVakoChildListing && !novakochildlisting)
+                (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos)) && !shopSettings.NoVakoChildListing && !novakochildlisting)
             {
                 List<VakoArtikel> updateVakos = new List<VakoArtikel>();
                 foreach (VakoArtikel vako in artikel.VakoArtikel)
@@ -508,7 +508,7 @@ namespace Draderel.Scheduler.Tasks
                 // that has the EmulatedVakoChilds shop id. The variant itself is also recorded as
                 // an uploaded article. Failures here are only logged, because the variant upload
                 // has already succeeded.
-                if (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.FallbackVakos) && shopSettings.ForceEmulatedVakos))
+                if (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos))
                 {
                     try
                     {
@@ -593,14 +593,14 @@ namespace Draderel.Scheduler.Tasks
                         {
                             hash = vako.Parent.CalculateUnicornHash();
                         }
-                        UArtikel.Success(unicorn, marketplace.Shop, vako.Parent, hash, ActionValue.Update, true, "TaskSyncArtikel.Set().SettVako().VakoParent");
+                        UArtikel.Success(unicorn, marketplace.Shop, vako.Parent, hash, ActionValue.Modified, true, "TaskSyncArtikel.Set().SettVako().VakoParent");
                     }
                 }
                 catch (Exception exception)
                 {
                     Log.Warning(exception);
                 }
-                if (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.FallbackVakos) && shopSettings.ForceEmulatedVakos))
+                if (marketplace.Supports(Features.Vakos) || (marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos))
                 {
                     try
                     {
@@ -612,7 +612,7 @@ namespace Draderel.Scheduler.Tasks
                             {
                                 hash = vako.Parent.CalculateUnicornHash();
                             }
-                            UArtikel.Success(unicorn, marketplace.Shop, vako, hash, ActionValue.Update, true, "TaskSyncArtikel.Set().SettVako().Vako");
+                            UArtikel.Success(unicorn, marketplace.Shop, vako, hash, ActionValue.Modified, true, "TaskSyncArtikel.Set().SettVako().Vako");
                         }
                     }
                     catch (Exception exception)

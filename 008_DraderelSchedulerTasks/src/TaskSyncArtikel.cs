@@ -3,12 +3,10 @@ namespace Draderel.Scheduler.Tasks
     using Common;
     using Common.Database;
     using Common.Database.Licence;
-    using Common.Database.Tables;
     using Common.Database.Unicorn;
     using Common.Logging;
     using Common.Settings;
     using Marketplace;
-    using Draderel.Common.Database.Tables.DSB;
     using Draderel.Wawi.JTL.Table;
     using Utils;
 
@@ -24,28 +22,9 @@ namespace Draderel.Scheduler.Tasks
     using Draderel.Addon;
     using Draderel.Wawi.JTL;
     using Draderel.Common.Exchange;
-    using Draderel.Common.Database.Unicorn.Mapping;
-    using Draderel.Common.Database.Unicorn.uMapping;
-    using Draderel.Functions;
-    using Draderel.Functions.Amazon;
     using Exceptions = Interface.Exceptions;
-    using Draderel.Marketplace.Help;
-    using Draderel.Common.Database.Unicorn.Produkt;
-    using Draderel.Functions.eBay;
-    using Draderel.Functions.eBay.Strategy;
-    using Draderel.Functions.eBay.Config;
-    using TWawiProperty = Draderel.Wawi.JTL.Table.WawiProperty.TWawiProperty;
-    using TWawiProperties = Draderel.Wawi.JTL.Table.WawiProperty.TWawiProperties;
-    using Draderel.Functions.eBay.Listing;
-    using Draderel.Common.Database.Unicorn.Search.eBay;
-    using Draderel.Addon.Connector;
     using IEnumerable = System.Collections.IEnumerable;
     using IDictionary = System.Collections.IDictionary;
-    using Draderel.Marketplace.Functions.eBay;
-    using Draderel.Functions.eBay.Task;
-    using Draderel.Functions.eBay.Compare;
-    using Draderel.Functions.eBay.Compare.Comparator;
-    using Draderel.Functions.eBay.Exceptions;
     using Draderel.Common.Utils;
 
     /// <summary>
@@ -641,7 +620,7 @@ namespace Draderel.Scheduler.Tasks
                             // variations, unless it supports VariationZero with ForceEmulatedVakos
                             // set. They are also not uploaded when child listing of vakos is
                             // turned off. In these cases they are only recorded as successful.
-                            if (artikel.Emulated && (!(this.marketplace.SupportsSome(Features.Variations) || (this.marketplace.Supports(Features.VariationZero) && this.shopSettings.ForceEmulatedVakos)) || this.shopSettings.NoVakoChildListing))
+                            if (artikel.Emulated && (!(this.marketplace.SupportsSome(Features.Vakos) || (this.marketplace.Supports(Features.EmulatedVakos) && this.shopSettings.ForceEmulatedVakos)) || this.shopSettings.NoVakoChildListing))
                             {
                                 // The emulated prefix is added only once, so repeated runs do not
                                 // stack it.

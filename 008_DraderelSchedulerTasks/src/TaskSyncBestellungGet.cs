@@ -17,6 +17,7 @@ using Draderel.Scheduler.Executor;
 using Draderel.Wawi.JTL;
 using Draderel.Wawi.JTL.NewTable;
 using Draderel.Wawi.JTL.Table;
+using THintergrundDienst = Draderel.Wawi.JTL.NewTable.THintergrundDienst;
 
 namespace Draderel.Scheduler.Tasks
 {
@@ -166,7 +167,7 @@ namespace Draderel.Scheduler.Tasks
                 // country column, so only the country name can be resolved there.
                 if (TVersion.GetVersion(wawi, marketplace.Shop) < JtlConnector.MinVersion)
                 {
-                  var tFirma = wawi.Select<Wawi.JTL.Table.TFirma>().Where(Wawi.JTL.NewTable.TFirma.Columns.kFirma, access.Company).ExecuteFirst();
+                  var tFirma = wawi.Select<Wawi.JTL.Table.TFirma>().Where(Wawi.JTL.NewTable.TFirma.Columns.ID, access.Company).ExecuteFirst();
                   if (tFirma != null)
                   {
                     landZip = tFirma.PLZ;
@@ -175,7 +176,7 @@ namespace Draderel.Scheduler.Tasks
                 }
                 else
                 {
-                  var firma = wawi.Select<Wawi.JTL.NewTable.TFirma>().Where(Wawi.JTL.NewTable.TFirma.Columns.kFirma, access.Company).ExecuteFirst();
+                  var firma = wawi.Select<Wawi.JTL.NewTable.TFirma>().Where(Wawi.JTL.NewTable.TFirma.Columns.ID, access.Company).ExecuteFirst();
                   if (firma != null)
                   {
                     landZip = firma.PLZ;
@@ -211,7 +212,7 @@ namespace Draderel.Scheduler.Tasks
                     var oldWawi = TVersion.GetVersion(wawi, marketplace.Shop) < JtlConnector.MinVersion;
                     switch (marketplace.OrderBestätigungsMethode)
                     {
-                      case OrderBestätigung.Lagerpruefung:
+                      case OrderBestätigung.LagerbestandVerfuegbar:
                         var inStock = true;
                         foreach (var article in bestellung.Artikel)
                         {
@@ -274,7 +275,7 @@ namespace Draderel.Scheduler.Tasks
                           });
                         }
                         break;
-                      case OrderBestätigung.Sofort:
+                      case OrderBestätigung.Immer:
                         marketplace.SettAuftragsbestätigung(new BestellVersandInfo(bestellung), suc =>
                         {
                           ExceptionUtils.DoCatched(() =>

@@ -16,6 +16,9 @@ using Draderel.Utils;
 using Draderel.Wawi.JTL.NewTable;
 using Draderel.Wawi.JTL.Table;
 using WawiProcedures = Draderel.Wawi.JTL.Procedures.Wawi;
+using THintergrundDienst = Draderel.Wawi.JTL.NewTable.THintergrundDienst;
+using TBestellung = Draderel.Wawi.JTL.NewTable.TBestellung;
+using TBestellpos = Draderel.Wawi.JTL.NewTable.TBestellpos;
 
 namespace Draderel.Scheduler.Tasks
 {
@@ -235,7 +238,7 @@ namespace Draderel.Scheduler.Tasks
                     try
                     {
                         UBestellung order = unicorn.Select<UBestellung>()
-                            .Where(UBestellung.Columns.Shop, marketplace.Shop.Id)
+                            .Where(UBestellung.Columns.ShopId, marketplace.Shop.Id)
                             .Where(UBestellung.Columns.MarketplaceOrderId, storno.Bestellung.ShopId)
                             .ExecuteFirst();
                         // The retry happens only when stored article ids exist. Otherwise the
@@ -426,7 +429,7 @@ namespace Draderel.Scheduler.Tasks
             {
                 // Only orders that are not cancelled and are at most three months old are checked.
                 List<UBestellung> orders = unicorn.Select<UBestellung>()
-                    .Where(UBestellung.Columns.Shop, marketplace.Shop.Id)
+                    .Where(UBestellung.Columns.ShopId, marketplace.Shop.Id)
                     .Where(UBestellung.Columns.Canceled, 0)
                     .Where(UBestellung.Columns.OrderDate, ">=", DateTime.Now.AddMonths(-3))
                     .Execute();
@@ -436,13 +439,13 @@ namespace Draderel.Scheduler.Tasks
                 foreach (UBestellung order in orders)
                 {
                     TBestellung wawiOrder = wawi.Select<TBestellung>()
-                        .Where(TBestellung.Columns.kBestellung, order.WawiOrderId)
+                        .Where(TBestellung.Columns.ID, order.WawiOrderId)
                         .ExecuteFirst();
                     // If the wawi order no longer exists, the local record is still deleted.
                     if (wawiOrder != null)
                     {
                         List<TBestellpos> positions = wawi.Select<TBestellpos>()
-                            .Where(TBestellpos.Columns.tBestellung_kBestellung, wawiOrder.Id)
+                            .Where(TBestellpos.Columns.Bestellung_kBestellung, wawiOrder.Id)
                             .Execute();
                         // Orders that still have positions are kept.
                         if (positions != null && positions.Count > 0)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Draderel.Addons.Interfaces;
 using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
@@ -15,6 +14,7 @@ using Draderel.Marketplace;
 using Draderel.Utils;
 using Draderel.Wawi.JTL.NewTable;
 using Draderel.Wawi.JTL.Table;
+using THintergrundDienst = Draderel.Wawi.JTL.NewTable.THintergrundDienst;
 
 namespace Draderel.Scheduler.Tasks
 {
@@ -210,7 +210,7 @@ namespace Draderel.Scheduler.Tasks
                                                                                 try
                                                                                 {
                                                                                   if (marketplace.Supports(Features.Bestellungen_SettAuftragsbestätigung) // hat eine eigene Bestätigung
-                                                                                      && marketplace.OrderBestätigungsMethode != OrderBestätigung.DurchHändler_AutoBypass) // aber wir nutzen nicht die eigene Funktion
+                                                                                      && marketplace.OrderBestätigungsMethode != OrderBestätigung.ManuellDurchHändler) // aber wir nutzen nicht die eigene Funktion
                                                                                   {
                                                                                     Common.Logging.Log.ReleaseVerbose("SettAuftragsbestätigunDurchHändler({0})", versendet.Bestellung);
                                                                                     SetJob($"SettAuftragsbestätigunDurchHändler({versendet.Bestellung})");
@@ -220,7 +220,7 @@ namespace Draderel.Scheduler.Tasks
                                                                                     // setting is not active. Errors from the
                                                                                     // confirmation are ignored, so the shipment report
                                                                                     // that follows still goes out.
-                                                                                    marketplace.SettAuftragsbestätigung(versendet, suc => ExceptionUtils.DoCatched(() => UBestellung.SetOrderConfirmation(unicorn, marketplace.Shop, versendet.Bestellung), false), err => { });
+                                                                                    marketplace.SettAuftragsbestätigung(versendet, suc => ExceptionUtils.DoCatched(() => UBestellung.SetOrderConfirmation(unicorn, marketplace.Shop, versendet.Bestellung, true), false), err => { });
                                                                                   }
                                                                                 }
                                                                                 catch (Exception e)
@@ -323,7 +323,7 @@ namespace Draderel.Scheduler.Tasks
                                                                                   {
                                                                                     marketplace.SetInLogistics(versendet, onSuccess =>
                                                                                                                           {
-                                                                                                                            UBestellung.SetInLogistics(unicorn, marketplace.Shop, versendet.Bestellung);
+                                                                                                                            UBestellung.SetInLogistics(unicorn, marketplace.Shop, versendet.Bestellung, true);
                                                                                                                           }, errors =>
                                                                                                                              {
                                                                                                                                // check error
@@ -333,7 +333,7 @@ namespace Draderel.Scheduler.Tasks
                                                                                                                                )
                                                                                                                                {
                                                                                                                                  // ignore this order now
-                                                                                                                                 UBestellung.SetInLogistics(unicorn, marketplace.Shop, versendet.Bestellung);
+                                                                                                                                 UBestellung.SetInLogistics(unicorn, marketplace.Shop, versendet.Bestellung, true);
                                                                                                                                }
                                                                                                                              });
                                                                                   }
@@ -371,7 +371,7 @@ namespace Draderel.Scheduler.Tasks
                                                                                   {
                                                                                     marketplace.SetInLogistics(versendet, onSuccess =>
                                                                                                                           {
-                                                                                                                            UBestellung.SetInLogistics(unicorn, marketplace.Shop, versendet.Bestellung);
+                                                                                                                            UBestellung.SetInLogistics(unicorn, marketplace.Shop, versendet.Bestellung, true);
                                                                                                                           }, errors =>
                                                                                                                              {
                                                                                                                                // check error
@@ -381,7 +381,7 @@ namespace Draderel.Scheduler.Tasks
                                                                                                                                )
                                                                                                                                {
                                                                                                                                  // ignore this order now
-                                                                                                                                 UBestellung.SetInLogistics(unicorn, marketplace.Shop, versendet.Bestellung);
+                                                                                                                                 UBestellung.SetInLogistics(unicorn, marketplace.Shop, versendet.Bestellung, true);
                                                                                                                                }
                                                                                                                              });
                                                                                   }
@@ -434,14 +434,14 @@ namespace Draderel.Scheduler.Tasks
                                                                                   try
                                                                                   {
                                                                                     if (marketplace.Supports(Features.Bestellungen_SettAuftragsbestätigung) // hat eine eigene Bestätigung
-                                                                                        && marketplace.OrderBestätigungsMethode != OrderBestätigung.DurchHändler_AutoBypass) // aber wir nutzen nicht die eigene Funktion
+                                                                                        && marketplace.OrderBestätigungsMethode != OrderBestätigung.ManuellDurchHändler) // aber wir nutzen nicht die eigene Funktion
                                                                                     {
                                                                                       Common.Logging.Log.ReleaseVerbose("SettAuftragsbestätigunDurchHändler({0})", versendet.Bestellung);
                                                                                       SetJob($"SettAuftragsbestätigunDurchHändler({versendet.Bestellung})");
 
                                                                                       // This confirmation follows the same rules as in the
                                                                                       // first pass, before the shipment report.
-                                                                                      marketplace.SettAuftragsbestätigung(versendet, suc => ExceptionUtils.DoCatched(() => UBestellung.SetOrderConfirmation(unicorn, marketplace.Shop, versendet.Bestellung), false), err => { });
+                                                                                      marketplace.SettAuftragsbestätigung(versendet, suc => ExceptionUtils.DoCatched(() => UBestellung.SetOrderConfirmation(unicorn, marketplace.Shop, versendet.Bestellung, true), false), err => { });
                                                                                     }
                                                                                   }
                                                                                   catch (Exception e)

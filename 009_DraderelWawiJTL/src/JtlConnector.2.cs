@@ -4,7 +4,6 @@ using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Logging;
-using Draderel.Common.OutputHandler;
 using Draderel.Common.Settings;
 using Draderel.Interface;
 using Draderel.Utils;

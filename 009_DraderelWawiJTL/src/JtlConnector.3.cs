@@ -19,6 +19,8 @@ using Draderel.Wawi.JTL.Workflow;
 using TBestellung = Draderel.Wawi.JTL.NewTable.TBestellung;
 using TKunde = Draderel.Wawi.JTL.NewTable.TKunde;
 using TZahlung = Draderel.Wawi.JTL.NewTable.TZahlung;
+using TBestellpos = Draderel.Wawi.JTL.NewTable.TBestellpos;
+using TBestellungEckDaten = Draderel.Wawi.JTL.NewTable.TBestellungEckDaten;
 
 namespace Draderel.Wawi.JTL
 {
@@ -27,7 +29,7 @@ namespace Draderel.Wawi.JTL
 		public virtual bool AddBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, String licence, String haendlerPlz, Land haendlerLand, Action<Bestellung> checkAddress, Action<Bestellung> onSucces,
 			Action<List<ItemError>> onError)
 		{
-			var uShop = unicorn.Select<UShop>().Where(UShop.Columns.ShopId, bestellung.Shop.Id).ExecuteFirst();
+			var uShop = unicorn.Select<UShop>().Where(UShop.Columns.ID, bestellung.Shop.Id).ExecuteFirst();
 			var settings = SettingsConnector.LoadSettings(unicorn, uShop);
 			if (uShop != null)
 			{

@@ -6,8 +6,6 @@ namespace Draderel.Wawi.JTL
     using System.Collections.Generic;
     using Draderel.Common.Database;
     using Draderel.Common.Database.Unicorn;
-    using Draderel.Common.Enum;
-    using Draderel.Common.IO;
     using Draderel.Common.Logging;
     using Draderel.Common.Settings;
     using Draderel.Common.Utils;
@@ -17,7 +15,7 @@ namespace Draderel.Wawi.JTL
     
     using Draderel.Wawi.JTL.Table;
     using Draderel.Wawi.JTL.Workflow;
-    using Draderel.Wawi.Worker;
+    using TBestellung = Draderel.Wawi.JTL.NewTable.TBestellung;
 
     public partial class JtlConnector
     {

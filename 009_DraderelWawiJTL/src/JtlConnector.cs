@@ -5,13 +5,11 @@ using System.Threading;
 using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Database.Unicorn.UnicornTable;
 using System.Data.Common;
 using Draderel.Common.Exchange;
 using Draderel.Common.Settings;
 using Draderel.Common.Utils;
 using Draderel.Common.Logging;
-using Draderel.Common.Assert;
 using Draderel.Utils;
 using Draderel.Wawi.JTL.NewTable;
 using Draderel.Interface;
@@ -20,7 +18,6 @@ using Draderel.Wawi.JTL.Table;
 using static Draderel.Wawi.JTL.NewTable.TArtikel;
 using System.Linq;
 using ExceptionUtils = Draderel.Common.Utils.ExceptionUtils;
-using Draderel.Common.Database.Unicorn.UnicornViews;
 
 
 namespace Draderel.Wawi.JTL

@@ -15,6 +15,12 @@ using Draderel.Utils;
 using Draderel.Common.Utils;
 using Draderel.Interface.Exceptions;
 using Draderel.Common.Database.Sex;
+using TInetzahlungsinfo = Draderel.Wawi.JTL.NewTable.TInetzahlungsinfo;
+using TKonfigitem = Draderel.Wawi.JTL.NewTable.TKonfigitem;
+using TKundenGruppe = Draderel.Wawi.JTL.NewTable.TKundenGruppe;
+using TLaufendeNummern = Draderel.Wawi.JTL.NewTable.TLaufendeNummern;
+using TLieferStatus = Draderel.Wawi.JTL.NewTable.TLieferStatus;
+using TReserviert = Draderel.Wawi.JTL.NewTable.TReserviert;
 
 namespace Draderel.Wawi.JTL
 {

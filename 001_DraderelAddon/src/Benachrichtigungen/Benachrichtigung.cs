@@ -273,7 +273,7 @@ namespace Draderel.Addon.Benachrichtigungen
                 {
                   var tLieferschein =
                     wawi.Select<Wawi.JTL.Table.TLieferschein>()
-                      .Where(Wawi.JTL.Table.TLieferschein.Columns.kLieferschein, tVersand.Lieferschein)
+                      .Where(Wawi.JTL.Table.TLieferschein.Columns.ID, tVersand.Lieferschein)
                       .ExecuteFirst();
                   if (tLieferschein != null)
                   {
@@ -284,7 +284,7 @@ namespace Draderel.Addon.Benachrichtigungen
                 {
                   var tLieferschein =
                     wawi.Select<Wawi.JTL.NewTable.TLieferschein>()
-                      .Where(TLieferschein.Columns.kLieferschein, tVersand.Lieferschein)
+                      .Where(TLieferschein.Columns.ID, tVersand.Lieferschein)
                       .ExecuteFirst();
                   if (tLieferschein != null)
                   {
@@ -304,7 +304,7 @@ namespace Draderel.Addon.Benachrichtigungen
                     {
                       var tBestellung =
                         wawi.Select<Wawi.JTL.Table.TBestellung>()
-                          .Where(Wawi.JTL.Table.TBestellung.Columns.kBestellung, lBestellungJTL).ExecuteFirst();
+                          .Where(Wawi.JTL.Table.TBestellung.Columns.ID, lBestellungJTL).ExecuteFirst();
                       if (tBestellung != null)
                       {
                         kLieferadresse = tBestellung.LieferAdresse;
@@ -314,7 +314,7 @@ namespace Draderel.Addon.Benachrichtigungen
                     {
                       var tBestellung =
                         wawi.Select<TBestellung>()
-                          .Where(TBestellung.Columns.kBestellung, lBestellungJTL).ExecuteFirst();
+                          .Where(TBestellung.Columns.ID, lBestellungJTL).ExecuteFirst();
                       if (tBestellung != null)
                       {
                         kLieferadresse = tBestellung.LieferAdresse;
@@ -326,13 +326,13 @@ namespace Draderel.Addon.Benachrichtigungen
                       // Orders with the attribute NoSMS = "True" are skipped completely, including
                       // for e-mail.
                       if (wawi.Select<TBestellungAttribute>()
-                            .Where(TBestellungAttribute.Columns.kBestellung, lBestellungJTL)
-                            .Where(TBestellungAttribute.Columns.cName, "NoSMS")
-                            .Where(TBestellungAttribute.Columns.cValue, "True").ExecuteFirst() == null)
+                            .Where(TBestellungAttribute.Columns.Bestellung, lBestellungJTL)
+                            .Where(TBestellungAttribute.Columns.Name, "NoSMS")
+                            .Where(TBestellungAttribute.Columns.Value, "True").ExecuteFirst() == null)
                       {
                         var lieferadresse =
                           wawi.Select<TLieferadresse>()
-                            .Where(TLieferadresse.Columns.kLieferadresse, kLieferadresse)
+                            .Where(TLieferadresse.Columns.ID, kLieferadresse)
                             .ExecuteFirst();
                         if (lieferadresse != null)
                         {
@@ -377,11 +377,11 @@ namespace Draderel.Addon.Benachrichtigungen
                                 // tracking code; it must match the fields written by
                                 // UBenachrichtigung.Save.
                                 if (unicorn.Select<UBenachrichtigung>()
-                                    .Where(UBenachrichtigung.Columns.kMarketplace, bestellung.Marketplace)
-                                    .Where(UBenachrichtigung.Columns.kShop, bestellung.ShopId)
-                                    .Where(UBenachrichtigung.Columns.kBestellung, bestellung.WawiOrderId)
-                                    .Where(UBenachrichtigung.Columns.cLogistik, sLogistik)
-                                    .Where(UBenachrichtigung.Columns.cIdentCode, tVersand.IdentCode).ExecuteFirst() == null)
+                                    .Where(UBenachrichtigung.Columns.Marketplace, bestellung.Marketplace)
+                                    .Where(UBenachrichtigung.Columns.ShopId, bestellung.ShopId)
+                                    .Where(UBenachrichtigung.Columns.WawiOrderId, bestellung.WawiOrderId)
+                                    .Where(UBenachrichtigung.Columns.Logistiker, sLogistik)
+                                    .Where(UBenachrichtigung.Columns.IdentCode, tVersand.IdentCode).ExecuteFirst() == null)
                                 {
                                   // Customer phone numbers take priority; the delivery address
                                   // only fills gaps, and mobile and landline fill in for each
@@ -469,10 +469,10 @@ namespace Draderel.Addon.Benachrichtigungen
     {
       var kunde=new Kunde();
 
-      var bestellung=wawi.Select<Wawi.JTL.Table.TBestellung>().Where(Wawi.JTL.Table.TBestellung.Columns.kBestellung, kBestellung).ExecuteFirst();
+      var bestellung=wawi.Select<Wawi.JTL.Table.TBestellung>().Where(Wawi.JTL.Table.TBestellung.Columns.ID, kBestellung).ExecuteFirst();
       if (bestellung != null)
       {
-        var tKunde=wawi.Select<TKunde>().Where(TKunde.Columns.kKunde, bestellung.Kunde_kKunde).ExecuteFirst();
+        var tKunde=wawi.Select<TKunde>().Where(TKunde.Columns.ID, bestellung.Kunde_kKunde).ExecuteFirst();
         if (tKunde != null)
         {
           // Salutation is derived from the first name only when the stored one is empty; otherwise

@@ -295,6 +295,24 @@ namespace Draderel.Common.Database
         }
 
         /// <summary>
+        /// Runs the stored procedure name with the given parameters (name, value, name, value, ...);
+        /// the first column of its first row, null for no row or NULL.
+        /// </summary>
+        internal object Procedure(string name, params object[] namesAndValues)
+        {
+            object value = Run(name, new List<object>(), command =>
+            {
+                command.CommandType = CommandType.StoredProcedure;
+                for (int i = 0; i + 1 < namesAndValues.Length; i += 2)
+                {
+                    AddParameter(command, "@" + namesAndValues[i], namesAndValues[i + 1]);
+                }
+                return command.ExecuteScalar();
+            });
+            return value is DBNull ? null : value;
+        }
+
+        /// <summary>
         /// The first column of the first row, null for no row or NULL.
         /// </summary>
         internal object Scalar(string sql, IList<object> parameters)

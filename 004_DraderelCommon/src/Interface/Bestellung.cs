@@ -10,6 +10,8 @@ namespace Draderel.Interface
 	{
 		public string ShopId { get; set; }
 
+		public Shop Shop { get; set; }
+
 		public string BestellNr { get; set; }
 
 		public string WawiAuftragsNummer { get; set; }
@@ -88,6 +90,11 @@ namespace Draderel.Interface
 	/// </summary>
 	public class BestellungsInfo
 	{
+		public BestellungsInfo(Bestellung bestellung)
+		{
+			Bestellung = bestellung;
+		}
+
 		public Bestellung Bestellung { get; set; }
 	}
 

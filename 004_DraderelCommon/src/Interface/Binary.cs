@@ -7,6 +7,8 @@ namespace Draderel.Interface
 	{
 		public string ShopId { get; set; }
 
+		public Shop Shop { get; set; }
+
 		public string Key { get; set; }
 
 		public string Version { get; set; }

@@ -61,6 +61,14 @@ namespace Draderel.Interface
 			}
 			return result;
 		}
+
+		/// <summary>
+		/// Adds what ToString(Info.Both) wrote to the given list.
+		/// </summary>
+		public static void FromString(string both, List<WertEigenschaft> eigenschaften)
+		{
+			eigenschaften.AddRange(FromString(both));
+		}
 	}
 
 	/// <summary>

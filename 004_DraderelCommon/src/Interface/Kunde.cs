@@ -3,6 +3,7 @@ namespace Draderel.Interface
 	/// <summary>
 	/// A person or company at an address.
 	/// </summary>
+	[System.Serializable]
 	public class Anschrift
 	{
 		public Geschlecht Geschlecht { get; set; }
@@ -48,6 +49,7 @@ namespace Draderel.Interface
 	/// <summary>
 	/// The buyer of an order, with the billing address.
 	/// </summary>
+	[System.Serializable]
 	public class Kunde : Anschrift
 	{
 		public string Kundennummer { get; set; }
@@ -61,6 +63,7 @@ namespace Draderel.Interface
 		public string Geburtstag { get; set; }
 	}
 
+	[System.Serializable]
 	public class Adresse
 	{
 		public string Straße { get; set; }

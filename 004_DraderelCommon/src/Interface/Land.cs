@@ -8,6 +8,7 @@ namespace Draderel.Interface
 	/// A country with its ISO codes, German and English name, whether it is in the EU and its
 	/// dialling code. The countries are static instances; GetLand and GetLandFromIso find them.
 	/// </summary>
+	[Serializable]
 	public class Land
 	{
 		public static readonly Land DE = new Land("DE", "Deutschland", "Germany", true, null, null, "DEU", null, null, "0049");

@@ -46,6 +46,7 @@ namespace Draderel.Common.Settings
         public string Token { get => GetString(); set => SetString(value); }
         public Version Version { get => GetVersion(); set => Set(value); }
         public int ThreadCount { get => GetInt(8); set => Set(value); }
+        public Draderel.Scheduler.Executor.ThrottleType ThrottleAction { get => GetEnum(Draderel.Scheduler.Executor.ThrottleType.None); set => SetEnum(value); }
         public int UploadThreadCount { get => GetInt(3); set => Set(value); }
         public int CheckProcessIntervallInSeconds { get => GetInt(15); set => Set(value); }
         public int AutoRestartCoreIntervall { get => GetInt(); set => Set(value); }

@@ -25,6 +25,11 @@ namespace Draderel.Common.Settings
 
         public string PortalName { get => GetString(); set => SetString(value); }
 
+        /// <summary>
+        /// The most stock offered for the article; 0 for no cap of its own.
+        /// </summary>
+        public long MaxMenge { get => GetLong(); set => Set(value); }
+
         public void Set(Artikel artikel)
         {
             this.PortalId = artikel.MultiPortalId.Value;

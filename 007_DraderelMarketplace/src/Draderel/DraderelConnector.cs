@@ -10,7 +10,7 @@ using MySql.Data.MySqlClient;
 using System.Data;
 using Draderel.Interface.Exceptions;
 
-namespace Draderel.Marketplace.Draderel
+namespace Draderel.Marketplace
 {
     /// <summary>
     /// Der Draderel Connector hat die Aufgabe Bestellungen aus draderel aus der draderel FullVersion für draderel Marketplace abzurufen

@@ -111,7 +111,7 @@ namespace Draderel.Marketplace.MeinPaket
       // Integer attributes accept a value that parses as it is, or else the digits pulled out of
       // it, for example "42 cm" gives "42". A value with no digits, or digits that overflow an
       // int, gives null. Other types pass through unchanged.
-      if (AllowedAttributes[property] == ValueType.Int32)
+      if (AllowedAttributes[property] == ValueType.Number)
       {
         int val;
 

@@ -15,7 +15,7 @@ using Draderel.Utils;
 
 namespace Draderel.Marketplace.MeinPaket
 {
-    public class MeinPaketConnector : BatchMarketplaceConnector
+    public partial class MeinPaketConnector : BatchMarketplaceConnector
     {
         private MeinPaketAccess access;
         #region abstract overrides

@@ -9,11 +9,9 @@ using Draderel.Common.Settings.Shops;
 using Draderel.Common.Utils;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
-using Draderel.Interface.WawiAbgleich.Filter;
 using Draderel.Marketplace.Shopgate.Json_Objects.Categories;
 using Draderel.Marketplace.Shopgate.Json_Objects.Orders;
 using Draderel.Utils;
-using Draderel.Utils.WebShop;
 using static Draderel.Utils.HtmlUtils;
 using System.Net;
 using System.IO;
@@ -153,7 +151,7 @@ namespace Draderel.Marketplace.Shopgate
         /// </summary>
         protected override void UploadArtikel(UploadType type, List<ResultTask<Artikel>> artikelList)
         {
-            var path = type == UploadType.INSERT ? "batch_add_items" : "batch_update_items";
+            var path = type == UploadType.Add ? "batch_add_items" : "batch_update_items";
             var postItems = new List<Dictionary<string, object>>();
 
             foreach (var resultTask in artikelList)
@@ -1955,7 +1953,7 @@ namespace Draderel.Marketplace.Shopgate
         /// A missing settings object or missing access data counts as invalid without any request
         /// being sent.
         /// </summary>
-        public override bool ValidateCredentials(ShopSettings shopSettings)
+        public override bool ValidateCredentials(Common.Settings.ShopSettings shopSettings)
         {
             if (shopSettings == null)
             {

@@ -1,7 +1,6 @@
 using Draderel.Common.Database;
 using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Database.Unicorn.Tasks;
 using Draderel.Common.Logging;
 using Draderel.Common.Utils;
 using Draderel.Interface;
@@ -107,7 +106,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 											Dictionary<UArtikel, string> uShopUnknownErrors = new Dictionary<UArtikel, string>();
 
 											// Lade/verarbeite alle fehlergeflaggten Artikel
-											foreach (List<UArtikel> batch in UArtikel.WithFlag(unicorn, uShop, UArtikel.Flag.ERROR).Part(200))
+											foreach (List<UArtikel> batch in UArtikel.WithFlag(unicorn, uShop, UArtikel.Flag.UploadReport).Part(200))
 											{
 												foreach (UArtikel uArtikel in batch)
 												{
@@ -156,7 +155,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 														}
 
 														// ...und setze das Flag zurück und gib der Erkennung Zeit um das richtig anzuzeigen
-														UArtikel.ReplaceFlag(unicorn, uShop, new Draderel.Interface.Artikel() { LastCheck = uArtikel.LastCheck, WawiId = uArtikel.WawiArtId }, UArtikel.Flag.ERROR, UArtikel.Flag.ERROR2);
+														UArtikel.ReplaceFlag(unicorn, uShop, new Draderel.Interface.Artikel() { LastCheck = uArtikel.LastCheck, WawiId = uArtikel.WawiArtId }, UArtikel.Flag.UploadReport, UArtikel.Flag.ReportUploaded, null);
 													}
 												}
 											}

@@ -135,9 +135,9 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                         // Items still flagged for export, plus items that earlier
                                         // failed with an "item with ean" error, are fetched so the
                                         // failed ones get another attempt.
-                                        var uArtikelListList = UArtikel.WithFlag(unicorn, uShop, UArtikel.Flag.ExportObject).Split(CSVLIMIT);
+                                        var uArtikelListList = UArtikel.WithFlag(unicorn, uShop, UArtikel.Flag.UploadEan).Split(CSVLIMIT);
                                         var uArtikelListList2 = UArtikel.WithError(unicorn, uShop, "item with ean").Split(CSVLIMIT);
-                                        var uVariantListList = UVariant.WithFlag(unicorn, uShop, UVariant.Flag.ExportObject).Split(CSVLIMIT);
+                                        var uVariantListList = UVariant.WithFlag(unicorn, uShop, UVariant.Flag.UploadEan).Split(CSVLIMIT);
                                         var uVariantListList2 = UVariant.WithError(unicorn, uShop, "item with ean").Split(CSVLIMIT);
 
                                         // Appending the retry chunks is wrapped, so a failure here
@@ -223,7 +223,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                                         }
                                                         else
                                                         {
-                                                            UArtikel.Error(unicorn, uShop, artikel, ItemError.Artikel.Allgemeines.ArticleHasNoEan.ToList(), false);
+                                                            UArtikel.Error(unicorn, uShop, artikel, ItemError.Artikel.Allgemeines.ArticleHasNoEan.ToList());
                                                         }
                                                     }
 
@@ -367,7 +367,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                                                     // time one hour ahead. Only items that passed the
                                                                     // EAN check are switched, including those skipped as
                                                                     // duplicates in the CSV.
-                                                                    artikelList.ForEach(artikel => UArtikel.ReplaceFlag(unicorn, uShop, artikel, UArtikel.Flag.ExportObject, UArtikel.Flag.ExportSend, DateTime.Now.AddHours(1)));
+                                                                    artikelList.ForEach(artikel => UArtikel.ReplaceFlag(unicorn, uShop, artikel, UArtikel.Flag.UploadEan, UArtikel.Flag.EanUploaded, DateTime.Now.AddHours(1)));
                                                                 }
                                                             },
                                                             errorList =>
@@ -610,7 +610,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                                                             {
                                                                                 try
                                                                                 {
-                                                                                    UVariant.ReplaceFlag(unicorn, uShop, uVariation.ToVakoArtikel(artikel), UVariant.Flag.ExportObject, UVariant.Flag.ExportSend, DateTime.Now.AddHours(1));
+                                                                                    UVariant.ReplaceFlag(unicorn, uShop, uVariation.ToVakoArtikel(artikel), UVariant.Flag.UploadEan, UVariant.Flag.EanUploaded, DateTime.Now.AddHours(1));
                                                                                 }
                                                                                 catch (Exception e)
                                                                                 {

@@ -406,7 +406,7 @@ namespace Draderel.Wawi.JTL.NewTable
                     if (tFirma != null)
                     {
                         ExceptionUtils.DoCatched(() => tSteuerzoneLand = wawi.Select<TSteuerzoneLand>()
-                            .Where(TSteuerzoneLand.Columns.sIso, tFirma.Land)
+                            .Where(TSteuerzoneLand.Columns.Iso, tFirma.Land)
                             .ExecuteFirst(), false, Log.LogLevel.Verbose);
                     }
 
@@ -415,7 +415,7 @@ namespace Draderel.Wawi.JTL.NewTable
                     if (tSteuerzoneLand == null)
                     {
                         ExceptionUtils.DoCatched(() => tSteuerzoneLand = wawi.Select<TSteuerzoneLand>()
-                            .Where(TSteuerzoneLand.Columns.iDefaultLand, 1)
+                            .Where(TSteuerzoneLand.Columns.DefaultLand, 1)
                             .ExecuteFirst(), false, Log.LogLevel.Verbose);
                     }
 

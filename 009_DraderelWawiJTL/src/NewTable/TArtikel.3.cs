@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Draderel.Common.Database;
-using Draderel.Common.Database.JTL;
 using Draderel.Interface;
 using Draderel.Wawi.JTL.Table;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Exchange;
 using Draderel.Common.Settings;
 using Draderel.Common.Utils;
-using Draderel.Interface.JTL;
 using Draderel.Utils;
 using Draderel.Common.Logging;
 

@@ -8,32 +8,12 @@ using Draderel.Common.Settings;
 using Draderel.Common.Utils;
 using Draderel.Interface;
 using Draderel.Utils;
+using TXSell = Draderel.Wawi.JTL.Table.TXSell;
 
 namespace Draderel.Wawi.JTL.NewTable
 {
     public partial class TArtikel : WawiTable
     {
-        /// <summary>
-        /// Ist der Artikel auf "aktiv" gestellt?
-        /// </summary>
-        public bool Aktiv { get; set; }
-        /// <summary>
-        /// Welcher Lagerbestand ist vorhanden?
-        /// </summary>
-        public decimal Lagerbestand { get; set; }
-        /// <summary>
-        /// Kommt der Artikel aus dem Lager?
-        /// </summary>
-        public bool LagerAktiv { get; set; }
-        /// <summary>
-        /// Darf der Bestand unter 0 sinken?
-        /// </summary>
-        public bool LagerKleinerNull { get; set; }
-        /// <summary>
-        /// Wird jede Variation gesondert überwacht?
-        /// </summary>
-        public bool LagerVariation { get; set; }
-        public int VaterArtikel { get; set; }
 
         public void AddQuerverweise(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop, List<Sprache> supportedLanguages, Artikel artikel, Dictionary<long, Artikel> knownArtikel)
         {

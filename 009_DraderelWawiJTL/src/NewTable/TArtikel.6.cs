@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Enums;
 using Draderel.Common.Logging;
 using Draderel.Common.Settings;
 using Draderel.Common.Utils;
@@ -406,7 +405,8 @@ namespace Draderel.Wawi.JTL.NewTable
                 vakoArtikel,
                 supportedFeatures,
                 maxPictures,
-                true);
+                true,
+                false);
 
 
             // The combination values of this child are keyed by attribute id. Assoc keeps one

@@ -1,15 +1,11 @@
 using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Exchange;
-using Draderel.Common.Formatter.FormatString;
 using Draderel.Common.Settings;
 using Draderel.Interface;
-using Draderel.Utils.Basic;
-using Draderel.Utils.Basic.Database;
 using Draderel.Wawi.JTL;
 using Draderel.Wawi.JTL.NewTable;
 using Draderel.Wawi.JTL.Table;
-using Draderel.Wawi.ShopCorrection;
 
 namespace Draderel.Wawi.JTL.NewTable
 {
@@ -33,7 +29,7 @@ namespace Draderel.Wawi.JTL.NewTable
             TopArtikel, Inet, DelInet, Gewicht, Neu, LagerArtikel, Teilbar, LagerAktiv, LagerKleinerNull, Midestbestand,
             EKNetto, EbayPreis, LagerVariation, Delete, Mod, Packeinheit, VPE, VPEWert, Suchbegriffe,
             Taric, Herkunftsland, Steuerklasse, Erstelldatum, Erscheinungsdatum, Sort, Versandklasse,
-            ArtGewicht, HAN, Name, ISBN, UNNummer, Gefahrnr, ASIN,
+            ArtGewicht, HAN, Serie, ISBN, UNNummer, Gefahrnr, ASIN,
             EigenschaftKombi, VaterArtikel, IstVater, IstMindestbestand, Abnahmeintervall, Stueckliste,
             UPC, Warengruppe, EPID, MHD, Charge, NichtBestellbar, AmazonVK, PufferTyp, Puffer,
             ProzentualePreisStaffelAktiv, SeriennummernVerfolgung, Hersteller, LieferStatus, MassEinheit, MassMenge, GrundPreisEinheit, GrundpreisMenge,

@@ -5,16 +5,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Draderel.Wawi.JTL.Table;
 using Draderel.Interface;
-using Draderel.Interface.MainClasses;
 using Draderel.Common.Exchange;
 using Draderel.Utils;
 using Draderel.Common.Settings;
-using Draderel.Interface.CustomerClasses;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Wawi.Classes;
 using Draderel.Common.Database;
-using Draderel.Common.Database.Unicorn.CustomerClasses;
-using Draderel.Common.Database.JTL;
 using Draderel.Common.Logging;
 using Draderel.Common.Utils;
 
@@ -181,7 +176,7 @@ namespace Draderel.Wawi.JTL.NewTable
             TLieferStatus lieferStatus = new TLieferStatus();
             if (filterList != null)
             {
-                if (filterList.Any(filter => filter.Type == Filter.Types.DELIVERY_STATUS))
+                if (filterList.Any(filter => filter.Type == FilterArtikel.Lieferstatus))
                 {
                     lieferStatus = (wawi.Select<TLieferStatus>().Where(TLieferStatus.Columns.ID, this.LieferStatus).ExecuteFirst() ?? new TLieferStatus());
                 }
@@ -225,8 +220,8 @@ namespace Draderel.Wawi.JTL.NewTable
                 // The special price is a net amount. Zero or less means there is no special price,
                 // so both the valid-until date and the reduced price are cleared. For example, a
                 // net special price of 10 at 19 percent becomes a gross reduced price of 11.90.
-                decimal sonderPreis = this.GetNettoSonderpreis(wawi, unicorn, shop, returnArtikel, Convert.ToInt32(shopSettings.ArticleDetailsFromShop));
-                returnArtikel.SonderpreisDatum = sonderPreis > 0m ? this.GetSonderpreisDatum(wawi, shop, returnArtikel) : null;
+                decimal sonderPreis = GetNettoSonderpreis(wawi, unicorn, shop, returnArtikel, Convert.ToInt32(shopSettings.ArticleDetailsFromShop));
+                returnArtikel.SonderpreisDatum = sonderPreis > 0m ? GetSonderpreisDatum(wawi, shop, returnArtikel) : null;
                 returnArtikel.PreisReduziert = sonderPreis > 0m ? CalcBrutto(sonderPreis, returnArtikel.MwSt) : 0;
             }
             catch (Exception e)
@@ -305,7 +300,7 @@ namespace Draderel.Wawi.JTL.NewTable
 
             if (filterList != null)
             {
-                if (filterList.Any(filter => filter.Type == Filter.Types.DROPSHIPPING_ARTICLE))
+                if (filterList.Any(filter => filter.Type == FilterArtikel.Dropshipping))
                 {
                     // Under a stock policy, only a drop-shipping supplier with stock above zero
                     // counts. Without one, any drop-shipping supplier counts.
@@ -342,7 +337,7 @@ namespace Draderel.Wawi.JTL.NewTable
 
             if (filterList != null)
             {
-                if (filterList.Any(filter => filter.Type == Filter.Types.REDUCE_WAREHOUSES))
+                if (filterList.Any(filter => filter.Type == FilterArtikel.Lager))
                 {
                     // Lists only warehouses where this product currently has stock above zero.
                     // Each warehouse is listed once. A row that fails is skipped silently, and the

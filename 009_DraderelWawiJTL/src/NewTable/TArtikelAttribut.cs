@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Draderel.Common.Logging;
 using Draderel.Interface;
-using Draderel.Wawi.Interface;
 using Draderel.Common.Database;
 using Draderel.Utils;
 using Draderel.Common.Settings;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Utilities;
 using Draderel.Interface;
 
 namespace Draderel.Wawi.JTL.NewTable

@@ -184,7 +184,7 @@ namespace Draderel.Wawi.JTL.NewTable
                                 ExceptionUtils.DoCatched(
                                     () =>
                                     {
-                                        result.Add(artikel, bestand <= Artikel.QuickPrioLimit ? ActionValue.QuickPrio : ActionValue.Quick);
+                                        result.Add(artikel, bestand <= Draderel.Interface.Artikel.QuickPrioLimit ? ActionValue.QuickPrio : ActionValue.Quick);
                                     });
                             }
                         }

@@ -5,6 +5,7 @@ using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Settings;
 using Draderel.Interface;
 using Draderel.Utils;
+using TZahlungsart = Draderel.Wawi.JTL.Table.TZahlungsart;
 
 namespace Draderel.Wawi.JTL.NewTable
 {

@@ -137,7 +137,7 @@ namespace Draderel.Wawi.JTL.NewTable {
 		/// </summary>
 		public static bool IsEnabled(DatabaseConnector wawi, UShop shop) {
 
-			int version = TVersion.GetVersion(wawi, shop);
+			var version = TVersion.GetVersion(wawi, shop);
 			if(version < JtlConnector.MinVersion) {
 				// auch mit Level10 kann das füllen der queue aktiviert sein
 				return Draderel.Wawi.JTL.Table.THintergrundDienst.IsEnabled(wawi);

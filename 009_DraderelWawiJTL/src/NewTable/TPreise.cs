@@ -3,6 +3,7 @@ namespace Draderel.Wawi.JTL.NewTable
     using System;
     using System.Collections.Generic;
     using Draderel.Common.Database;
+    using Draderel.Common.Database.Unicorn;
     using Draderel.Interface;
 
     /// <summary>

@@ -96,6 +96,11 @@ namespace Draderel.Wawi.JTL.NewTable
         /// Adds the ordered quantity to the reservation for this article and order line under
         /// platform 140, starting a new row at 0 when none exists.
         /// </summary>
+        public static void AddReserviert(DatabaseConnector wawi, Artikel artikel, Table.TBestellpos tBestellpos)
+        {
+            AddReserviert(wawi, artikel, new TBestellpos { Id = tBestellpos.Id });
+        }
+
         public static void AddReserviert(DatabaseConnector wawi, Artikel artikel, TBestellpos tBestellpos)
         {
             TReserviert reserviert = wawi.Select<TReserviert>()

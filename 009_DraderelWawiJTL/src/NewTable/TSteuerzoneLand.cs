@@ -14,7 +14,8 @@ namespace Draderel.Wawi.JTL.NewTable
         {
             Steuerzone,
             Iso,
-            KürzelBundesland
+            KürzelBundesland,
+            DefaultLand
         }
 
         public TSteuerzoneLand()
@@ -50,6 +51,7 @@ namespace Draderel.Wawi.JTL.NewTable
             this.RegisterColumn((int)Columns.Steuerzone, "kSteuerzone");
             this.RegisterColumn((int)Columns.Iso, "cISO");
             this.RegisterColumn((int)Columns.KürzelBundesland, "cKuerzelBundesland");
+            this.RegisterColumn((int)Columns.DefaultLand, "nDefaultLand");
         }
 
         /// <summary>

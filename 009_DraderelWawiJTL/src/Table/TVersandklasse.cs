@@ -1,5 +1,4 @@
 using Draderel.Common.Exchange;
-using Draderel.Common.Utils.Reflection;
 using Draderel.Interface;
 
 namespace Draderel.Wawi.JTL.Table

@@ -19,7 +19,9 @@ namespace Draderel.Wawi.JTL.Table
 			PrtStringVor,
 			PaymentOption,
 			Konto,
-			AusliefernVorZahlung
+			AusliefernVorZahlung,
+			Prioritaet,
+			MahnwesenAktiv
 		}
 
 		public TZahlungsart()
@@ -36,6 +38,8 @@ namespace Draderel.Wawi.JTL.Table
 		public string PaymentOption { get { return (string)this[(int)Columns.PaymentOption]; } set { this[(int)Columns.PaymentOption] = value; } }
 		public string Konto { get { return (string)this[(int)Columns.Konto]; } set { this[(int)Columns.Konto] = value; } }
 		public byte AusliefernVorZahlung { get { return GetByte((int)Columns.AusliefernVorZahlung); } set { this[(int)Columns.AusliefernVorZahlung] = value; } }
+		public int Prioritaet { get { return GetInt32((int)Columns.Prioritaet); } set { this[(int)Columns.Prioritaet] = value; } }
+		public byte MahnwesenAktiv { get { return GetByte((int)Columns.MahnwesenAktiv); } set { this[(int)Columns.MahnwesenAktiv] = value; } }
 
 		protected override void RegisterColumns()
 		{
@@ -47,6 +51,8 @@ namespace Draderel.Wawi.JTL.Table
 			RegisterColumn((int)Columns.PaymentOption, "cPaymentOption");
 			RegisterColumn((int)Columns.Konto, "cKonto");
 			RegisterColumn((int)Columns.AusliefernVorZahlung, "nAusliefernVorZahlung");
+			RegisterColumn((int)Columns.Prioritaet, "nPrioritaet");
+			RegisterColumn((int)Columns.MahnwesenAktiv, "nMahnwesenAktiv");
 		}
 
 		/// <summary>

@@ -7,6 +7,7 @@ namespace Draderel.Wawi.JTL.Views
     using Draderel.Utils;
     using Draderel.Wawi.JTL.Procedures;
     using Draderel.Wawi.JTL.Table;
+    using VLagerbestandEx = Draderel.Wawi.JTL.NewTable.VLagerbestandEx;
 
     /**
      * Klasse VArtikelQuick

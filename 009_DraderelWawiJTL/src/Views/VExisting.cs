@@ -1,6 +1,7 @@
 namespace Draderel.Wawi.JTL.Views
 {
     using Draderel.Common.Database;
+    using Draderel.Wawi.JTL.Table;
 
     /**
      * Klasse VExistingShopArtikel

@@ -4,6 +4,7 @@ namespace Draderel.Wawi.JTL.Views
     using System.Linq;
     using Draderel.Common.Database;
     using Draderel.Common.Logging;
+    using Draderel.Wawi.JTL.Table;
 
     /**
      * Klasse VUnhandledWawiVersionUpdate

@@ -8,6 +8,7 @@ namespace Draderel.Wawi.JTL.Workflow
     using Common.Settings.Access;
     using Interface;
     using JTL.Procedures;
+    using TBenutzer = Draderel.Wawi.JTL.Table.TBenutzer;
 
     /// <summary>
     /// Starts JTL order workflows through the external assembly, logged in as the unicorn Wawi

@@ -9,7 +9,7 @@ using System.Web;
 using Newtonsoft.Json;
 using Draderel.Addon.de.smstrade.gateway;
 using Draderel.Addon.Katalogdaten.unicornEAN.Response;
-using Draderel.Common;
+using Crypter = Draderel.Common.Crypter;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
@@ -23,6 +23,7 @@ using Draderel.Licence;
 using Draderel.Utils;
 using Draderel.Wawi;
 using Draderel.Wawi.JTL.Table;
+using TFirma = Draderel.Wawi.JTL.NewTable.TFirma;
 
 #endregion
 
@@ -67,7 +68,7 @@ namespace Draderel.Addon.Benachrichtigungen.Carrier
 
                             TFirma firma =
                                 wawi.Select<TFirma>()
-                                    .Where(TFirma.Columns.kFirma, jtlAccess.Company)
+                                    .Where(TFirma.Columns.ID, jtlAccess.Company)
                                     .ExecuteFirst();
                             if (firma != null)
                             {

@@ -7,6 +7,8 @@ using Draderel.Interface;
 using Draderel.Utils;
 using Draderel.Wawi.JTL.NewTable;
 using Draderel.Wawi.JTL.Table;
+using TAttribut = Draderel.Wawi.JTL.Table.TAttribut;
+using THersteller = Draderel.Wawi.JTL.Table.THersteller;
 
 namespace Draderel.Addon.Katalogdaten.codecheck
 {
@@ -139,7 +141,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
             TArtikel tArtikel = new TArtikel();
             try
             {
-                tArtikel = wawi.Select<TArtikel>().Where((Enum)TArtikel.Columns.Id, artikel.WawiId).ExecuteFirst();
+                tArtikel = wawi.Select<TArtikel>().Where((Enum)TArtikel.Columns.ID, artikel.WawiId).ExecuteFirst();
             }
             catch (Exception ex)
             {
@@ -224,7 +226,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                     TTextattr tTextattr2 = new TTextattr();
                     try
                     {
-                        tTextattr2 = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.Id, tAttribut.Text).ExecuteFirst();
+                        tTextattr2 = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.ID, tAttribut.Text).ExecuteFirst();
                     }
                     catch (Exception ex)
                     {

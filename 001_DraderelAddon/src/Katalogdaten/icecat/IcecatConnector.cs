@@ -7,6 +7,8 @@ using Draderel.Common.Settings;
 using Draderel.Interface;
 using Draderel.Utils;
 using Draderel.Wawi.JTL.Table;
+using TAttribut = Draderel.Wawi.JTL.Table.TAttribut;
+using THersteller = Draderel.Wawi.JTL.Table.THersteller;
 using Draderel.Wawi.JTL.NewTable;
 using System.IO;
 using System.Net;
@@ -240,7 +242,7 @@ namespace Draderel.Addon.Katalogdaten.icecat
             try
             {   
                 wawi_artikel = wawi.Select<TArtikel>()
-                        .Where(TArtikel.Columns.Id, artikel.WawiId)
+                        .Where(TArtikel.Columns.ID, artikel.WawiId)
                         .ExecuteFirst();
             }
             catch (Exception ex)
@@ -353,7 +355,7 @@ namespace Draderel.Addon.Katalogdaten.icecat
                         try
                         {
                             textattr = wawi.Select<TTextattr>()
-                                .Where(TTextattr.Columns.Id, wawi_attribut.Text)
+                                .Where(TTextattr.Columns.ID, wawi_attribut.Text)
                                 .ExecuteFirst();
                         }
                         catch (Exception ex)

@@ -13,6 +13,8 @@ namespace Draderel.Addon.Katalogdaten.openEan
     using Draderel.Utils;
     using Draderel.Wawi.JTL.NewTable;
     using Draderel.Wawi.JTL.Table;
+    using TAttribut = Draderel.Wawi.JTL.Table.TAttribut;
+    using THersteller = Draderel.Wawi.JTL.Table.THersteller;
 
     /// <summary>
     /// Class for retrieving product information from openEAN.
@@ -223,7 +225,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
             try
             {
                 attribute = wawi.Select<TArtikelAttribute>()
-                .Where(TArtikelAttribute.Columns.fkArtikel, artikel.WawiId)
+                .Where(TArtikelAttribute.Columns.Artikel, artikel.WawiId)
                 .Where(TArtikelAttribute.Columns.Name, attributLastUse).ExecuteFirst();
             }
             catch (Exception ex)
@@ -279,7 +281,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
             try
             {
                 wArtikel = wawi.Select<TArtikel>()
-                    .Where(TArtikel.Columns.Id, artikel.WawiId)
+                    .Where(TArtikel.Columns.ID, artikel.WawiId)
                     .ExecuteFirst();
             }
             catch (Exception ex)
@@ -290,7 +292,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
             if (wArtikel != null)
             {
                 TArtikelBeschreibung beschreibung = wawi.Select<TArtikelBeschreibung>()
-                                                        .Where(TArtikelBeschreibung.Columns.fkArtikel, wArtikel.Id)
+                                                        .Where(TArtikelBeschreibung.Columns.Artikel, wArtikel.Id)
                                                         .ExecuteFirst() ?? new TArtikelBeschreibung();
 
                 beschreibung.Name = artikel.Name;
@@ -316,7 +318,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
             THersteller h = new THersteller();
             try
             {
-                h = wawi.Select<THersteller>().Where(THersteller.Columns.Hersteller, artikel.Hersteller.Name).ExecuteFirst();
+                h = wawi.Select<THersteller>().Where(THersteller.Columns.Name, artikel.Hersteller.Name).ExecuteFirst();
             }
             catch (Exception ex)
             {
@@ -349,8 +351,8 @@ namespace Draderel.Addon.Katalogdaten.openEan
                 try
                 {
                     attribut = wawi.Select<TAttribut>()
-                        .Where(TAttribut.Columns.fkArtikel, artikel.WawiId)
-                        .Where(TAttribut.Columns.cName, a.Titel)
+                        .Where(TAttribut.Columns.Artikel, artikel.WawiId)
+                        .Where(TAttribut.Columns.Name, a.Titel)
                         .ExecuteFirst();
                 }
                 catch (Exception ex)
@@ -377,7 +379,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
                     try
                     {
                         attributValueExist = wawi.Select<TTextattr>()
-                            .Where(TTextattr.Columns.cValue, "LIKE", a.Wert).ExecuteFirst();
+                            .Where(TTextattr.Columns.Value, "LIKE", a.Wert).ExecuteFirst();
                     }
                     catch (Exception ex)
                     {
@@ -409,7 +411,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
                     try
                     {
                         attributValue = wawi.Select<TTextattr>()
-                            .Where(TTextattr.Columns.Id, attribut.Text).ExecuteFirst();
+                            .Where(TTextattr.Columns.ID, attribut.Text).ExecuteFirst();
                     }
                     catch (Exception ex)
                     {
@@ -447,7 +449,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
                         try
                         {
                             attributValueExist = wawi.Select<TTextattr>()
-                                .Where(TTextattr.Columns.cValue, "LIKE", a.Wert).ExecuteFirst();
+                                .Where(TTextattr.Columns.Value, "LIKE", a.Wert).ExecuteFirst();
                         }
                         catch (Exception ex)
                         {
@@ -485,7 +487,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
             try
             {
                 attribute = wawi.Select<TArtikelAttribute>()
-                .Where(TArtikelAttribute.Columns.fkArtikel, artikel.WawiId)
+                .Where(TArtikelAttribute.Columns.Artikel, artikel.WawiId)
                 .Where(TArtikelAttribute.Columns.Name, attributLastUse).ExecuteFirst();
             }
             catch (Exception ex)

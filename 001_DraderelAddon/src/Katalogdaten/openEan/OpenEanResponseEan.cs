@@ -41,7 +41,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
                     }
                     if ((first.Count > 0 || name.Count > 0))
                     {
-                        Success = SuccessValue.OK;
+                        Success = SuccessValue.Found;
                         Result = new OpenEanProduct();
                         Result.Attribute = new List<string>();
                         Result.EAN = (first.Count <= 0 ? name[0] : first[0]);

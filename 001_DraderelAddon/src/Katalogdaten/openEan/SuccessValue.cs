@@ -5,7 +5,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
     /// </summary>
     public enum SuccessValue
     {
-        OK = 0,
+        Found = 0,
         NotFound = 1,
         ChecksumFehler = 2,
         EANFalsch = 3,

@@ -4,14 +4,14 @@ using Draderel.Addon.Katalogdaten.unicornEAN.Communication;
 using Draderel.Addon.Katalogdaten.unicornEAN.Response;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Database.Wawi;
 using Draderel.Common.Logging;
 using Draderel.Common.Settings;
-using Draderel.Common.Settings.AppSettings;
 using Draderel.Interface;
 using Draderel.Utils;
 using Draderel.Wawi.JTL.NewTable;
 using Draderel.Wawi.JTL.Table;
+using TAttribut = Draderel.Wawi.JTL.Table.TAttribut;
+using THersteller = Draderel.Wawi.JTL.Table.THersteller;
 using UCrypter = Draderel.Common.Crypter;
 
 namespace Draderel.Addon.Katalogdaten.unicornEAN
@@ -242,7 +242,7 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
                                 try
                                 {
                                     s = wawi.Select<TString>()
-                                        .Where(TString.Columns.Id, nAttribut.String)
+                                        .Where(TString.Columns.ID, nAttribut.String)
                                         .ExecuteFirst();
                                 }
                                 catch (Exception ex)
@@ -258,7 +258,7 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
                                 try
                                 {
                                     t = wawi.Select<TTextattr>()
-                                        .Where(TTextattr.Columns.Id, nAttribut.Text)
+                                        .Where(TTextattr.Columns.ID, nAttribut.Text)
                                         .ExecuteFirst();
                                 }
                                 catch (Exception ex)
@@ -274,7 +274,7 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
                                 try
                                 {
                                     t = wawi.Select<TInt>()
-                                        .Where(TInt.Columns.Id, nAttribut.Int)
+                                        .Where(TInt.Columns.ID, nAttribut.Int)
                                         .ExecuteFirst();
                                 }
                                 catch (Exception ex)
@@ -305,7 +305,7 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
                                 try
                                 {
                                     f = wawi.Select<TFloat>()
-                                        .Where(TFloat.Columns.Id, nAttribut.Float)
+                                        .Where(TFloat.Columns.ID, nAttribut.Float)
                                         .ExecuteFirst();
                                 }
                                 catch (Exception ex)

@@ -163,7 +163,7 @@ namespace Draderel.Common.Database.Unicorn
         /// Flags are stored as names joined by ';'. An empty or null column gives an empty set, and
         /// names that are not a Flag are dropped.
         /// </summary>
-        public HashSet<Flag> Flags { get => Option<string>.Create((string)this[Columns.Flags]).Map<string>(s => s.Split(new[] { ';', })).Unflatten().ParseEnum<string, Flag>().Flatten().ToHashSet(); set => this[Columns.Flags] = value.ToList().Implode(";"); }
+        public HashSet<Flag> Flags { get => Option<string>.Create((string)this[Columns.Flags]).Map<string[]>(s => s.Split(new[] { ';', })).Unflatten().ParseEnum<string, Flag>().Flatten().ToHashSet(); set => this[Columns.Flags] = value.ToList().Implode(";"); }
 
         public DateTime? LastError { get => (DateTime?)this[Columns.LastError]; set => this[Columns.LastError] = value; }
 
@@ -2066,6 +2066,28 @@ namespace Draderel.Common.Database.Unicorn
 
             where.WhereRaw("AND (", Columns.InactiveReason, "IS NOT NULL")
                             .WhereRaw("AND", Columns.InactiveReason, "!= '')");
+
+            return where.Execute();
+        }
+
+        /// <summary>
+        /// Errors (ErrorValue.Error) that still carry a message; of all articles of the shop when
+        /// artikel is null.
+        /// </summary>
+        public static List<UArtikel> GetAllErrorFromWawiId(DatabaseConnector unicorn, UShop shop, Artikel artikel = null)
+        {
+            var where = unicorn.Select<UArtikel>()
+                 .Where(Columns.Playground, SettingsConnector.LoadSettings(unicorn, shop, false).UsePlayground)
+                 .Where(Columns.ShopId, shop.Id)
+                 .Where(Columns.Error, ErrorValue.Error);
+
+            if (artikel != null)
+            {
+                where.Where(Columns.WawiArtId, artikel.WawiId);
+            }
+
+            where.WhereRaw("AND (", Columns.Message, "IS NOT NULL")
+                            .WhereRaw("AND", Columns.Message, "!= '')");
 
             return where.Execute();
         }

@@ -17,6 +17,8 @@ namespace Draderel.Common.Database.Unicorn
 
         public override string TableName => "tMonitor";
 
+        public override bool HasId => false;
+
         protected override void RegisterColumns()
         {
             RegisterColumn((int)Columns.ShopId, "kShopId");

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Draderel.Common.Database.Unicorn.Procedures;
-using Draderel.Common.Database.Unicorn.Repositories;
 using Draderel.Common.Logging;
 using Draderel.Common.Settings;
 using Draderel.Common.Utils;
@@ -1257,6 +1256,31 @@ namespace Draderel.Common.Database.Unicorn
             selectAction
                 .WhereRaw("AND (", Columns.InactiveReason, "IS NOT NULL")
                 .WhereRaw("AND", Columns.InactiveReason, "!= '')");
+
+            return selectAction.Execute();
+        }
+
+        /// <summary>
+        /// Variants with an error (ErrorValue.Error) that still carries a message; of all articles
+        /// of the shop when artikel is null.
+        /// </summary>
+        public static List<UVariant> GetAllErrorFromWawiId(DatabaseConnector unicorn, UShop shop, Artikel artikel = null)
+        {
+            var shopSettings = SettingsConnector.LoadSettings(unicorn, shop);
+
+            var selectAction = unicorn.Select<UVariant>()
+                .Where(Columns.Playground, shopSettings.UsePlayground)
+                .Where(Columns.SubSubWawiArtId, -1)
+                .Where(Columns.ShopId, shop.Id)
+                .Where(Columns.Type, typeof(VakoArtikel).Name)
+                .Where(Columns.Error, ErrorValue.Error);
+            if (artikel != null)
+            {
+                selectAction.Where(Columns.WawiArtId, artikel.WawiId);
+            }
+            selectAction
+                .WhereRaw("AND (", Columns.Message, "IS NOT NULL")
+                .WhereRaw("AND", Columns.Message, "!= '')");
 
             return selectAction.Execute();
         }

@@ -1,8 +1,7 @@
 using Draderel.Common.Database;
 using Draderel.Interface;
-using Draderel.Wawi.CYLATRO.Interface;
 
-namespace Draderel.Wawi.CYLATRO.NewTable
+namespace Draderel.Wawi.JTL.NewTable
 {
 	public class VLagerbestandProLager : WawiTable
 	{

@@ -1,0 +1,29 @@
+-- Drops the triggers, views and procedures of the product in the Wawi database (also those of
+-- older versions) before they are created anew.
+DROP TRIGGER IF EXISTS "draderel_trArtikelInsert";
+DROP TRIGGER IF EXISTS "draderel_trArtikelUpdate";
+DROP TRIGGER IF EXISTS "draderel_trArtikelDelete";
+DROP TRIGGER IF EXISTS "draderel_trKategorieInsert";
+DROP TRIGGER IF EXISTS "draderel_trKategorieUpdate";
+DROP TRIGGER IF EXISTS "draderel_trKategorieDelete";
+DROP TRIGGER IF EXISTS "draderel_trKundengruppeInsert";
+DROP TRIGGER IF EXISTS "draderel_trKundengruppeUpdate";
+DROP TRIGGER IF EXISTS "draderel_trKundengruppeDelete";
+DROP TRIGGER IF EXISTS "draderel_trVersandInsert";
+DROP TRIGGER IF EXISTS "trDeleteOnArtikel";
+DROP VIEW IF EXISTS "draderel_vArtikel";
+DROP VIEW IF EXISTS "draderel_vArtikelQuick";
+DROP VIEW IF EXISTS "draderel_vKategorie";
+DROP VIEW IF EXISTS "draderel_vKundengruppe";
+DROP VIEW IF EXISTS "draderel_vVersand";
+DROP VIEW IF EXISTS "draderel_vExistingArtikel";
+DROP VIEW IF EXISTS "draderel_vExistingShopArtikel";
+DROP VIEW IF EXISTS "draderel_vUnhandledWawiVersionUpdate";
+DROP VIEW IF EXISTS "draderel_vKategorieStruktur";
+DROP VIEW IF EXISTS "draderel_vKategorieName";
+DROP PROCEDURE IF EXISTS "draderel_spSetAllArticleShopActive";
+DROP PROCEDURE IF EXISTS "draderel_spSetAllArticleShopInactive";
+DROP PROCEDURE IF EXISTS "draderel_spSetAllArticleUnicornShopActive";
+DROP PROCEDURE IF EXISTS "draderel_spSetAllArticleUnicornShopInactive";
+DROP PROCEDURE IF EXISTS "draderel_spSetSpecificArticleShopActive";
+DROP PROCEDURE IF EXISTS "draderel_spSetSpecificArticleShopInactive";
