@@ -55,4 +55,5 @@ fi
 for db in $DATABASES; do
   mariadb -uroot "$db" < sqlserver.sql
 done
+mariadb -uroot eazybusiness < jtlwawi.sql
 echo "MariaDB (SQL Server stand-in) runs on 127.0.0.1:3306, login sa"

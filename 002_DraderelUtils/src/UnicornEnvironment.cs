@@ -69,18 +69,21 @@ namespace Draderel.Utils {
             if (Directory.Exists(target)) Directory.Delete(target, true);
 
             foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)) {
-                if (file.StartsWith(RollupPath, StringComparison.OrdinalIgnoreCase) || file.StartsWith(UpdatePath, StringComparison.OrdinalIgnoreCase)) continue;
+                if (file.StartsWith(RollupPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || file.StartsWith(UpdatePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                 string copy = Path.Combine(target, file.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy, true);
             }
             File.WriteAllText(Path.Combine(target, OriginFile), source);
 
+            // Elevation (the shell's "runas") exists on Windows only; elsewhere (Mono) the copy
+            // starts directly, as the same user.
+            bool elevate = asAdministrator && Environment.OSVersion.Platform == PlatformID.Win32NT;
             var info = new ProcessStartInfo(Path.Combine(target, fileName)) {
                 WorkingDirectory = target,
-                UseShellExecute = asAdministrator
+                UseShellExecute = elevate
             };
-            if (asAdministrator) info.Verb = "runas";
+            if (elevate) info.Verb = "runas";
             Process.Start(info);
         }
     }

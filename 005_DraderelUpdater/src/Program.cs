@@ -883,7 +883,7 @@ namespace Draderel.Updater
 									DatabaseConnector.DoWith(wawi =>
 									{
 										TVersion verTable = wawi.Select<TVersion>().ExecuteFirst();
-										actualWawiVersion = verTable == null ? new Version("0.0.0.0") : verTable.Version;
+										actualWawiVersion = verTable == null ? new Version("0.0.0.0") : new Version(verTable.Version);
 									}, shopSettings.JtlAccess);
 									
 									// A shop exactly on ExceedingWawiVersion passes both bounds.

@@ -10,7 +10,6 @@ using Draderel.Common.Exchange;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
 using Draderel.Wawi.JTL.NewTable;
-using Draderel.Wawi.JTL.NewTable.Data;
 using Timer = System.Timers.Timer;
 using Action = System.Action;
 using Draderel.Utils;

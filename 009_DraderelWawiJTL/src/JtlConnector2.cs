@@ -227,13 +227,13 @@ namespace Draderel.Wawi.JTL
                             Log.Warning("Artikel (" + tArtikel.ArtNr + ") not supported: " + e.Message);
                             // Unsupported or invalid articles are stored as errors locally, and
                             // the error-article listing reads them back.
-                            UArtikel.Error(unicorn, Shop, new Artikel { WawiId = tArtikel.Id }, ErrorValue.Inactive, e.Message);
+                            UArtikel.Error(unicorn, Shop, new Artikel { WawiId = tArtikel.Id }, ErrorValue.Inactive, e.Message, new List<long> { -1 });
                             continue;
                         }
                         catch (ArgumentException e)
                         {
                             Log.Warning("Artikel (" + tArtikel.ArtNr + ") not valid: " + e.Message);
-                            UArtikel.Error(unicorn, Shop, new Artikel { WawiId = tArtikel.Id }, ErrorValue.NotValid, e.Message);
+                            UArtikel.Error(unicorn, Shop, new Artikel { WawiId = tArtikel.Id }, ErrorValue.NotValid, e.Message, new List<long> { -1 });
                             continue;
                         }
                     }
@@ -337,13 +337,13 @@ namespace Draderel.Wawi.JTL
                         catch (NotSupportedException e)
                         {
                             Log.Warning("Artikel (" + tArtikel.ArtNr + ") not supported: " + e.Message);
-                            UArtikel.Error(unicorn, Shop, new Artikel { WawiId = tArtikel.Id }, ErrorValue.Inactive, e.Message);
+                            UArtikel.Error(unicorn, Shop, new Artikel { WawiId = tArtikel.Id }, ErrorValue.Inactive, e.Message, new List<long> { -1 });
                             continue;
                         }
                         catch (ArgumentException e)
                         {
                             Log.Warning("Artikel (" + tArtikel.ArtNr + ") not valid: " + e.Message);
-                            UArtikel.Error(unicorn, Shop, new Artikel { WawiId = tArtikel.Id }, ErrorValue.NotValid, e.Message);
+                            UArtikel.Error(unicorn, Shop, new Artikel { WawiId = tArtikel.Id }, ErrorValue.NotValid, e.Message, new List<long> { -1 });
                             continue;
                         }
                     }

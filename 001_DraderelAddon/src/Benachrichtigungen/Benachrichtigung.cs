@@ -344,7 +344,7 @@ namespace Draderel.Addon.Benachrichtigungen
                           ExceptionUtils.DoCatched(() =>
                           {
                             tLogistik = wawi.Select<Wawi.JTL.Table.TLogistik>()
-                              .Where(Wawi.JTL.Table.TLogistik.Columns.kLogistik, tVersand.Logistik)
+                              .Where(Wawi.JTL.Table.TLogistik.Columns.ID, tVersand.Logistik)
                               .ExecuteFirst();
                           }, false);
 

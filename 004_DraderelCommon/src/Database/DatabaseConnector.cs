@@ -18,6 +18,16 @@ namespace Draderel.Common.Database
         public const string ProviderSetting = "DbProvider";
         public const string DefaultProvider = "System.Data.SqlClient";
 
+        /// <summary>
+        /// Read once: under Mono, System.Web's HttpUtility swaps the process's configuration for a
+        /// web one, after which the program's .config is no longer read.
+        /// </summary>
+        private static readonly Lazy<DbProviderFactory> Factory = new Lazy<DbProviderFactory>(() =>
+        {
+            string provider = ConfigurationManager.AppSettings[ProviderSetting];
+            return DbProviderFactories.GetFactory(string.IsNullOrEmpty(provider) ? DefaultProvider : provider);
+        }, System.Threading.LazyThreadSafetyMode.PublicationOnly);
+
         private DbConnection connection;
         private int commandTimeout;
 
@@ -78,8 +88,7 @@ namespace Draderel.Common.Database
             Disconnect();
             try
             {
-                string provider = ConfigurationManager.AppSettings[ProviderSetting];
-                DbProviderFactory factory = DbProviderFactories.GetFactory(string.IsNullOrEmpty(provider) ? DefaultProvider : provider);
+                DbProviderFactory factory = Factory.Value;
                 DbConnectionStringBuilder builder = factory.CreateConnectionStringBuilder();
                 builder["Data Source"] = login.Instance;
                 builder["Initial Catalog"] = login.Database;

@@ -15,5 +15,7 @@ namespace Draderel.Interface
 		public string Message { get; set; }
 
 		public long Position { get; set; }
+
+		public Shop Shop { get; set; }
 	}
 }

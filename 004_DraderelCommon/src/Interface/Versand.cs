@@ -17,6 +17,11 @@ namespace Draderel.Interface
 
 		public DateTime? Versanddatum { get; set; }
 
+		/// <summary>
+		/// When the delivery was created in the Wawi; null when unknown.
+		/// </summary>
+		public DateTime? Erstelldatum { get; set; }
+
 		public decimal Gewicht { get; set; }
 
 		public string Hinweis { get; set; }

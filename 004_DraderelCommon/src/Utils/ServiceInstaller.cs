@@ -122,6 +122,11 @@ namespace Draderel.Common.Utils
 			{
 				return ServiceState.NotFound;
 			}
+			catch (NotImplementedException)
+			{
+				// Mono has no service control manager, so no service is found.
+				return ServiceState.NotFound;
+			}
 		}
 
 		/// <summary>

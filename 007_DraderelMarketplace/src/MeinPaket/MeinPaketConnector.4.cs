@@ -9,7 +9,6 @@ using Draderel.Common.Settings.Access;
 using Draderel.Common.Upload;
 using Draderel.Common.Utils;
 using Draderel.Interface;
-using Draderel.Interface.Batch.BestellInfoUebergabe;
 using Draderel.Interface.Exceptions;
 using Draderel.Marketplace.MeinPaket.Comunication;
 using Draderel.Utils;

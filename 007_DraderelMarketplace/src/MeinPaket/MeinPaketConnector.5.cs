@@ -9,7 +9,6 @@ using Draderel.Common.Utils;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
 using Draderel.Marketplace.MeinPaket.Comunication;
-using Draderel.Marketplace.MeinPaket.Comunication.UploadObject;
 using Draderel.Utils;
 
 namespace Draderel.Marketplace.MeinPaket

@@ -3,8 +3,6 @@ using Draderel.Common.Settings.Access;
 using Draderel.Interface;
 using static Draderel.Interface.Artikel;
 using static Draderel.Interface.ArtikelBase;
-using Draderel.Interface.ArtikelDetail;
-using Draderel.Interface.ArtikelDetail.Imports;
 using Draderel.Interface.Exceptions;
 using static Draderel.Interface.Kategorie;
 using Draderel.Marketplace.MeinPaket.Comunication;
@@ -13,9 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using Draderel.Interface.EMails;
-using Draderel.Interface.SEO;
-using Draderel.Marketplace.MeinPaket.Comunication.BaseData.SellerCenterServiceV4;
 
 namespace Draderel.Marketplace.MeinPaket
 {

@@ -6,28 +6,16 @@ using System.Xml.Serialization;
 using Draderel.Addon;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.FtpTransfer;
-using Draderel.Common.FtpTransfer.Format;
 using Draderel.Common.Logging;
 using Draderel.Common.Settings;
 using Draderel.Common.Settings.Access;
 using Draderel.Common.Utils;
-using Draderel.Common.WebRequest;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
-using Draderel.Marketplace.MeinPaket.Data;
-using Draderel.Marketplace.MeinPaket.Xml;
-using Draderel.Marketplace.MeinPaket.Xml.Requests;
-using Draderel.Marketplace.MeinPaket.Xml.Requests.Upload;
 using Draderel.Utils;
-using Draderel.Utils.Shop;
 using Draderel.Wawi;
 using Draderel.Wawi.JTL.NewTable;
-using Draderel.Wawi.JTL.NewTable.Read;
-using Draderel.Wawi.JTL.NewTable.Write;
-using Condition = Draderel.Common.Database.Condition;
 using WawiShop = Draderel.Interface.WawiShop;
-using XmlHttpPostService = Draderel.Common.WebRequest.XmlHttpPostService;
 
 namespace Draderel.Marketplace.MeinPaket
 {

@@ -8,17 +8,12 @@ using System.ServiceModel.Syndication;
 using Newtonsoft.Json;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Logging;
-using Draderel.Common.Model.Manager;
+using Unicorn = Draderel.Common.Database.Unicorn;
 using Draderel.Common.Settings.Shops;
 using Draderel.Common.Utils;
 using Draderel.Interface;
-using Draderel.Interface.ArtikelDetails;
 using Draderel.Interface.Exceptions;
 using Draderel.Utils;
-using Draderel.Marketplace.Abstract;
-using Draderel.Wawi.Constants.Bestellung;
-using Draderel.Wawi.Constants.Versand;
-using Draderel.Licence.Feature.Shops;
 
 namespace Draderel.Marketplace.Rakuten {
     public partial class RakutenConnector : BatchMarketplaceConnector {
@@ -138,7 +133,7 @@ namespace Draderel.Marketplace.Rakuten {
                 // The shipping group comes from the "versandgruppe" attribute, then
                 // "versandkostengruppe", then the shipping class mapping, and "1" if none of these
                 // gives a value.
-                parameters["shipping_group"] = artikel.FunktionsAttribute.Get("versandgruppe", artikel.FunktionsAttribute.Get("versandkostengruppe", nw.VersandKlassenMapping.Get((Int64)artikel.VersandKlasse, "1")));
+                parameters["shipping_group"] = artikel.FunktionsAttribute.Get("versandgruppe", artikel.FunktionsAttribute.Get("versandkostengruppe", marketplaceSettings.VersandKlassenMapping.Get((Int64)artikel.VersandKlasse, "1")));
 
                 if (!rakutenSettings.NoManufacturer && artikel.Hersteller != null && artikel.Hersteller.Name.HasContent()) {
                     // Apostrophes and plus signs are removed and markup is stripped before the

@@ -1,16 +1,12 @@
-using Licence.Specifics;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Logging;
-using Draderel.Common.Mapping;
 using Draderel.Common.Utils;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
-using Draderel.Marketplace.Rakuten.Resources;
 using Draderel.Utils;
-using Wawi = Draderel.Common.WAWI;
 
 namespace Draderel.Marketplace.Rakuten
 {

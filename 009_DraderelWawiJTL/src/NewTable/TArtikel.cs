@@ -90,7 +90,7 @@ namespace Draderel.Wawi.JTL.NewTable
         public Artikel CreateChangeArtikel(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop, List<Sprache> supportedLanguages, List<Features> supportedFeatures, int maxPictures)
         {
             Artikel returnArtikel = new Artikel();
-            this.AddBasicProperties(wawi, unicorn, shop, returnArtikel, supportedLanguages, supportedFeatures, maxPictures);
+            this.AddBasicProperties(wawi, unicorn, shop, returnArtikel, supportedLanguages, supportedFeatures, maxPictures, null);
             return returnArtikel;
         }
 

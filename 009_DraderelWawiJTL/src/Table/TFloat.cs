@@ -21,7 +21,7 @@ namespace Draderel.Wawi.JTL.Table
 
 		public override string TableName { get { return "tfloat"; } }
 
-		public decimal Value { get { return GetDecimal((int)Columns.Value); } set { this[(int)Columns.Value] = value; } }
+		public float Value { get { return GetSingle((int)Columns.Value); } set { this[(int)Columns.Value] = value; } }
 
 		protected override void RegisterColumns()
 		{

@@ -1,5 +1,4 @@
 using Draderel.Common.Database.Unicorn;
-using Draderel.Marketplace.MeinPaket.Xml;
 
 // ReSharper disable UnusedTypeParameter
 // ReSharper disable LocalizableElement
