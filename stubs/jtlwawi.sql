@@ -548,6 +548,12 @@ CREATE TABLE IF NOT EXISTS "tFirmaUStIdNr" (
     "cUStId" VARCHAR(255) NULL,
     "nLieferschwelleErreicht" BIGINT NULL
 );
+-- TEbayItem
+CREATE TABLE IF NOT EXISTS "ebay_item" (
+    "kEbayItem" BIGINT NOT NULL PRIMARY KEY,
+    "ItemID" BIGINT NULL,
+    "PrimaryCategoryId" BIGINT NULL
+);
 -- TFloat
 CREATE TABLE IF NOT EXISTS "tfloat" (
     "kFloat" BIGINT NOT NULL PRIMARY KEY,
