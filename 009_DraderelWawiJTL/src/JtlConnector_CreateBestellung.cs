@@ -26,6 +26,7 @@ using TLieferadresse = Draderel.Wawi.JTL.NewTable.TLieferadresse;
 using TKontodaten = Draderel.Wawi.JTL.NewTable.TKontodaten;
 using TVersandart = Draderel.Wawi.JTL.NewTable.TVersandart;
 using TAdresse = Draderel.Wawi.JTL.NewTable.TAdresse;
+using TFirma = Draderel.Wawi.JTL.NewTable.TFirma;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
 using Draderel.Wawi.JTL.Workflow;

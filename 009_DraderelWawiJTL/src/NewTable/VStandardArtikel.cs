@@ -43,5 +43,14 @@ namespace Draderel.Wawi.JTL.NewTable
 		}
 
 		public override bool HasId { get { return false; } }
+
+		/// <summary>
+		/// Whether the Wawi keeps stock for the item (its cLagerAktiv).
+		/// </summary>
+		public static bool UseLagerbestand(DatabaseConnector wawi, Draderel.Interface.Artikel artikel)
+		{
+			var row = wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, artikel.WawiId).ExecuteFirst();
+			return row != null && row.LagerAktiv;
+		}
 	}
 }

@@ -11,6 +11,10 @@ CREATE TABLE "draderel_tChangeCache" (
   "dChangedDate" DATETIME
 );
 
+CREATE TABLE "draderel_tExistingArtikel" (
+  "kWawiId" BIGINT PRIMARY KEY
+);
+
 CREATE TABLE "draderel_tWawiVersionHistory" (
   "kId" BIGINT AUTO_INCREMENT PRIMARY KEY,
   "cVersion" VARCHAR(50),

@@ -20,10 +20,16 @@ SELECT ks."kKategorie", ks."cName" FROM "tKategorieSprache" ks
 WHERE ks."kSprache" = (SELECT MIN(k2."kSprache") FROM "tKategorieSprache" k2 WHERE k2."kKategorie" = ks."kKategorie");
 
 CREATE OR REPLACE VIEW "draderel_vExistingArtikel" AS
-SELECT "kArtikel" AS "kWawiId" FROM "tArtikel";
+SELECT a."kArtikel" AS "kWawiId" FROM "tArtikel" a
+WHERE a."kArtikel" IN (SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e);
+
+CREATE OR REPLACE VIEW "draderel_vNotExistingArtikel" AS
+SELECT a."kArtikel" AS "kWawiId" FROM "tArtikel" a
+WHERE a."kArtikel" NOT IN (SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e);
 
 CREATE OR REPLACE VIEW "draderel_vExistingShopArtikel" AS
-SELECT "kArtikel" AS "kWawiId", "kShop" FROM "tArtikelShop";
+SELECT s."kArtikel" AS "kWawiId", s."kShop" FROM "tArtikelShop" s
+WHERE s."kArtikel" IN (SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e);
 
 CREATE OR REPLACE VIEW "draderel_vUnhandledWawiVersionUpdate" AS
 SELECT "cVersion", "dInstallationDate" FROM "draderel_tWawiVersionHistory" WHERE "bHandled" = 0;

@@ -18,6 +18,7 @@ DROP VIEW IF EXISTS "draderel_vKundengruppe";
 DROP VIEW IF EXISTS "draderel_vVersand";
 DROP VIEW IF EXISTS "draderel_vExistingArtikel";
 DROP VIEW IF EXISTS "draderel_vExistingShopArtikel";
+DROP VIEW IF EXISTS "draderel_vNotExistingArtikel";
 DROP VIEW IF EXISTS "draderel_vUnhandledWawiVersionUpdate";
 DROP VIEW IF EXISTS "draderel_vKategorieStruktur";
 DROP VIEW IF EXISTS "draderel_vKategorieName";
