@@ -106,7 +106,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 											Dictionary<UArtikel, string> uShopUnknownErrors = new Dictionary<UArtikel, string>();
 
 											// Lade/verarbeite alle fehlergeflaggten Artikel
-											foreach (List<UArtikel> batch in UArtikel.WithFlag(unicorn, uShop, UArtikel.Flag.UploadReport).Part(200))
+											foreach (List<UArtikel> batch in UArtikel.WithFlag(unicorn, uShop, UArtikel.Flag.UploadReport).Split(200))
 											{
 												foreach (UArtikel uArtikel in batch)
 												{
@@ -696,7 +696,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 							// One query runs per article. Articles that cannot be converted are
 							// dropped as null. Any exception is logged and leaves the list empty,
 							// which removes the whole section.
-							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel2>().Where(TArtikel2.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
+							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel2>().Where(TArtikel2.Columns.ID, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
 						}
 						catch (Exception ex)
 						{
@@ -707,7 +707,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 					{
 						try
 						{
-							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel>().Where(TArtikel.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
+							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
 						}
 						catch (Exception ex)
 						{
@@ -769,7 +769,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 					{
 						try
 						{
-							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel2>().Where(TArtikel2.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
+							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel2>().Where(TArtikel2.Columns.ID, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
 						}
 						catch (Exception ex)
 						{
@@ -780,7 +780,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 					{
 						try
 						{
-							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel>().Where(TArtikel.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
+							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
 						}
 						catch (Exception ex)
 						{
@@ -828,7 +828,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 					{
 						try
 						{
-							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel2>().Where(TArtikel2.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
+							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel2>().Where(TArtikel2.Columns.ID, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
 						}
 						catch (Exception ex)
 						{
@@ -839,7 +839,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 					{
 						try
 						{
-							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel>().Where(TArtikel.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
+							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
 						}
 						catch (Exception ex)
 						{
@@ -890,7 +890,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 					{
 						try
 						{
-							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel2>().Where(TArtikel2.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
+							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel2>().Where(TArtikel2.Columns.ID, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
 						}
 						catch (Exception ex)
 						{
@@ -901,7 +901,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
 					{
 						try
 						{
-							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel>().Where(TArtikel.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
+							artikelList = uArtikelList.Select(uArtikel => wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, uArtikel.WawiArtId).ExecuteFirst()).Select(tArtikel => CreateArtikel(wawi, unicorn, uShop, tArtikel)).Where(artikel => artikel != null).ToList();
 						}
 						catch (Exception ex)
 						{

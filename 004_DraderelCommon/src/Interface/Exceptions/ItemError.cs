@@ -66,7 +66,7 @@ namespace Draderel.Interface.Exceptions
 		public string Description { get; set; }
 
 		/// <summary>Help page for the report; none by default.</summary>
-		public string Link { get; set; }
+		public Draderel.Utils.HtmlLink Link { get; set; }
 
 		public List<ItemError> ToList()
 		{
