@@ -167,6 +167,7 @@ CREATE TABLE IF NOT EXISTS "tArtikelBild" (
     "kArtikelBild" BIGINT NOT NULL PRIMARY KEY,
     "kArtikel" BIGINT NULL,
     "cPath" VARCHAR(255) NULL,
+    "bBild" LONGBLOB NULL,
     "nSize" BIGINT NULL,
     "cDelInet" VARCHAR(255) NULL,
     "cInet" VARCHAR(255) NULL,
