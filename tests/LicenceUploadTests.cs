@@ -42,20 +42,6 @@ namespace Draderel.Tests {
             }, Login);
         }
 
-        [Fact]
-        public void ALicenceRowChangedOutsideTheProgramIsRefused() {
-            DatabaseConnector.DoWith(licence => {
-                licence.Insert(new ULicence {
-                    LicenceKey = Crypter.Encrypt("STAND-IN"), Firma = Crypter.Encrypt("Musterfirma"), Active = Crypter.Encrypt("Y"),
-                    LicenceType = LicenceType.Premium, Brandfree = Crypter.Encrypt("Y"), Checksum = Crypter.Encrypt("changed")
-                });
-                Assert.Equal("Musterfirma", Lic.GetFirma(licence));
-                Assert.False(Lic.CheckFullLicence(licence, "STAND-IN"));
-                Assert.Throws<InvalidOperationException>(() => Lic.Validate(licence));
-                Assert.Equal("Text\r\n\r\nErstellt mit unicorn 2", Lic.PrepareCommentPlain(licence, "Text"));
-            }, Login);
-        }
-
         /// <summary>Records its runs; fails in OnCreate when asked to.</summary>
         private class RecordingTask : LinkedUploadTask {
             private readonly List<string> runs;

@@ -18,11 +18,8 @@ using Draderel.Common.Utils;
 using Draderel.Interface;
 using Draderel.Marketplace;
 using Draderel.Scheduler.Executor;
-using Draderel.Scheduler.Mail;
-using Draderel.Scheduler.Tasks.MarketplaceTasks;
-using Draderel.Scheduler.Tasks.ReoccuringTasks;
-using Draderel.Scheduler.Tasks.ReoccuringTasks.CheckRessournesTasks;
-using Draderel.Scheduler.Tasks.ReoccuringTasks.DatabaseTasks;
+using Draderel.Scheduler.Tasks;
+using Draderel.Scheduler.Tasks.Tasks;
 using Draderel.Updater;
 using Draderel.Utils;
 using Draderel.Wawi.JTL;
@@ -237,7 +234,7 @@ namespace Draderel.Core.Service
                                 }
                                 else
                                 {
-                                    count = wawi.AggregateFunction<TArtikel>().Count().Where(TArtikel.Columns.kVaterArtikel, 0).Count(TArtikel.Columns.kArtikel).ExecuteInt64();
+                                    count = wawi.AggregateFunction<TArtikel>().Count().Where(TArtikel.Columns.VaterArtikel, 0).Count(TArtikel.Columns.ID).ExecuteInt64();
                                 }
 
                                 // Works out how many lazy passes one shop's catalogue is spread
@@ -894,13 +891,13 @@ namespace Draderel.Core.Service
                             {
                                 Log.Verbose("Starting lazy sync for shop {0}", shop.Name);
 
-                                parallelAddTasks.AddRange(CheckChildArtikelsTask.GetTasks(unicorn, shop));
-                                parallelAddTasks.AddRange(UpdateArtikelTask.GetTasks(unicorn, shop));
-                                parallelAddTasks.AddRange(CreateArtikelTask.GetTasks(unicorn, shop));
+                                parallelAddTasks.Add(new TaskSyncArtikel(SyncType.All, shop, shopSettings, appSettings));
+                                parallelModTasks.Add(new TaskSyncArtikel(SyncType.Mod, shop, shopSettings, appSettings));
 
                                 // Specifics run when none are active. They also run when the last
                                 // specifics sync is more than 120 minutes old, so a stuck active
                                 // counter cannot block them forever.
+#if OTHER_TASK_GENERATION // specifics tasks of the other generation: no present class
                                 if ((shopSettings.SyncArtikelSpecifics || shopSettings.SyncVariation || shopSettings.SyncShippingCosts || shopSettings.AddAttributesToVariationChildren) && (shopSettings.ArtikelSpecificsActive <= 0 || DateTime.Now.Subtract(shopSettings.LastSpecificsSync).TotalMinutes > 120))
                                 {
                                     var tasksArtikel = CreateArtikelSpecificTask.GetTasks(unicorn, shop);
@@ -915,6 +912,7 @@ namespace Draderel.Core.Service
 
                                     parallelModTasks.AddRange(tasksDelete.Where(task => task is DeleteArtikelIgnoreMarkerSpecificTask));
                                 }
+#endif
                             }
 
                             // Stock sync needs three things: the stock interval has elapsed, no
@@ -925,19 +923,19 @@ namespace Draderel.Core.Service
                             {
                                 Log.Verbose("Starting stock sync for shop {0}", shop.Name);
 
-                                parallelModTasks.AddRange(UpdateStockTask.GetTasks(unicorn, shop));
+                                parallelModTasks.Add(new TaskSyncArtikel(SyncType.QuickRest, shop, shopSettings, appSettings));
                             }
 
                             if (shopSettings.ActiveEveryXTask >= quickShopModulo[shop] && shopSettings.SyncCategorie && shopSettings.CategorieSyncActive <= 0)
                             {
                                 Log.Verbose("Starting categorie sync for shop {0}", shop.Name);
 
-                                serialAddTasks.AddRange(CheckAndCreateKategorieTask.GetTasks(unicorn, shop));
-                                parallelModTasks.AddRange(UpdateKategorieTask.GetTasks(unicorn, shop));
+                                serialAddTasks.Add(new TaskSyncArtikel(SyncType.Normal, shop, shopSettings, appSettings));
                             }
 
                             // Attribute tasks are built only when Unicorn.LastChangeCacheInsert is
                             // 0 or less and the marketplace is not async.
+#if OTHER_TASK_GENERATION // attribute tasks of the other generation: no present class
                             if (Unicorn.LastChangeCacheInsert <= 0 && !MarketplacesExtension.IsAsync(shop.Marketplace))
                             {
                                 serialModTasks.AddRange(CreateAttributeTask.GetTasks(unicorn, shop));
@@ -945,13 +943,14 @@ namespace Draderel.Core.Service
                                 serialModTasks.AddRange(CreateAttributeValueTask.GetTasks(unicorn, shop));
                                 parallelModTasks.AddRange(UpdateAttributeValueTask.GetTasks(unicorn, shop));
                             }
+#endif
 
                             if (shopSettings.ActiveEveryXTask >= quickShopModulo[shop] && shopSettings.SyncOrder && shopSettings.OrderSyncActive <= 0)
                             {
                                 Log.Verbose("Starting order sync for shop {0}", shop.Name);
 
-                                parallelAddTasks.AddRange(Checkout2OrderTask.GetTasks(unicorn, shop));
-                                parallelAddTasks.AddRange(DetectDeletedArtikelOrderTask.GetTasks(unicorn, shop));
+                                parallelAddTasks.Add(new TaskSyncBestellungGet(shop, shopSettings));
+                                parallelAddTasks.Add(new TaskSyncBestellungRest(shop, shopSettings));
                             }
                         }
                     });
@@ -987,7 +986,7 @@ namespace Draderel.Core.Service
                         // the ones after it.
                         if (appSettings != null && appSettings.DetectUntrackedArtikel && TimeUtils.IsInRange(appSettings.UntrackedTimeSpans))
                         {
-                            executorDetectUntrackedArtikel.AddTask(new DrasadexDetectUntrackedArtikelsTask());
+                            executorDetectUntrackedArtikel.AddTask(new TaskDetectUntrackedArtikel(0, 1, appSettings.UseShopInsteadOfTrigger));
 
                             Log.Verbose("Starting detect untracked artikel");
                         }
@@ -1000,7 +999,7 @@ namespace Draderel.Core.Service
                     {
                         if (appSettings != null && appSettings.DetectDeletedArtikel && TimeUtils.IsInRange(appSettings.DeletedTimeSpans))
                         {
-                            executorDetectDeletedArtikel.AddTask(new DrasadexDetectDeletedArtikelTask());
+                            executorDetectDeletedArtikel.AddTask(new TaskDetectDeletions());
 
                             Log.Verbose("Starting detect deleted artikel");
                         }
@@ -1011,7 +1010,7 @@ namespace Draderel.Core.Service
 
                     try
                     {
-                        executorDetectChangeCache.AddTask(new DrasadexDetectChangesTask());
+                        executorDetectChangeCache.AddTask(new TaskDetectChangeCache(false, false));
                     }
                     catch
                     {
@@ -1034,7 +1033,7 @@ namespace Draderel.Core.Service
                     {
                         var orderDatababases = UOrderDatabase.GetAll(unicorn);
 
-                        executorDetectStatus.AddTasks(DetectStatusTask.GetTasks(orderDatababases));
+                        executorDetectStatus.AddTask(new TaskDetectStatus());
                     });
                 }
                 catch (KeyNotFoundException)
@@ -1063,11 +1062,15 @@ namespace Draderel.Core.Service
                         {
                             // Shops on the VariationsMatching marketplace are excluded from EAN
                             // upload. Only shops with article sync get a task.
+#if OTHER_TASK_GENERATION // VariationsMatching exists nowhere
                             if (shop.Marketplace == VariationsMatching.Marketplace) continue;
+#endif
 
                             if (ShopSettings.Singelton(unicorn, shop, false).SyncArtikel)
                             {
-                                executorUploadEan.AddTask(new UploadEanTask(shop));
+#if TASK_UPLOAD_EAN // TaskUploadEan is left out of the build (README)
+                                executorUploadEan.AddTask(new TaskUploadEan());
+#endif
                             }
                         }
                     });
@@ -1088,11 +1091,13 @@ namespace Draderel.Core.Service
                         {
                             // The report upload uses the same exclusion and article-sync rule as
                             // the EAN upload.
+#if OTHER_TASK_GENERATION // VariationsMatching exists nowhere
                             if (shop.Marketplace == VariationsMatching.Marketplace) continue;
+#endif
 
                             if (ShopSettings.Singelton(unicorn, shop, false).SyncArtikel)
                             {
-                                executorUploadReport.AddTask(new UploadReportTask(shop));
+                                executorUploadReport.AddTask(new TaskSendReport());
                             }
                         }
                     });
@@ -1143,11 +1148,10 @@ namespace Draderel.Core.Service
                         {
                             try
                             {
-                                var service = new WawiServiceProxy();
 
-                                if (services.Any(s => string.Equals(s.ServiceName, service.ServiceName)))
+                                if (services.Any(s => string.Equals(s.ServiceName, WawiServiceProxy.ServiceName)))
                                 {
-                                    service.Stop();
+                                    WawiServiceProxy.Stop();
                                 }
                             }
                             catch (Exception e)
@@ -1157,11 +1161,10 @@ namespace Draderel.Core.Service
 
                             try
                             {
-                                var service = new UpdateServiceProxy();
 
-                                if (services.Any(s => string.Equals(s.ServiceName, service.ServiceName)))
+                                if (services.Any(s => string.Equals(s.ServiceName, UpdateServiceProxy.ServiceName)))
                                 {
-                                    service.Stop();
+                                    UpdateServiceProxy.Stop();
                                 }
                             }
                             catch (Exception e)
@@ -1171,11 +1174,10 @@ namespace Draderel.Core.Service
 
                             try
                             {
-                                var service = new RessourcesServiceProxy();
 
-                                if (services.Any(s => string.Equals(s.ServiceName, service.ServiceName)))
+                                if (services.Any(s => string.Equals(s.ServiceName, RessourcesServiceProxy.ServiceName)))
                                 {
-                                    service.Stop();
+                                    RessourcesServiceProxy.Stop();
                                 }
                             }
                             catch (Exception e)
@@ -1185,11 +1187,10 @@ namespace Draderel.Core.Service
 
                             try
                             {
-                                var service = new OrderServiceProxy();
 
-                                if (services.Any(s => string.Equals(s.ServiceName, service.ServiceName)))
+                                if (services.Any(s => string.Equals(s.ServiceName, OrderServiceProxy.ServiceName)))
                                 {
-                                    service.Stop();
+                                    OrderServiceProxy.Stop();
                                 }
                             }
                             catch (Exception e)
@@ -1199,11 +1200,10 @@ namespace Draderel.Core.Service
 
                             try
                             {
-                                var service = new StockServiceProxy();
 
-                                if (services.Any(s => string.Equals(s.ServiceName, service.ServiceName)))
+                                if (services.Any(s => string.Equals(s.ServiceName, StockServiceProxy.ServiceName)))
                                 {
-                                    service.Stop();
+                                    StockServiceProxy.Stop();
                                 }
                             }
                             catch (Exception e)
@@ -1213,11 +1213,10 @@ namespace Draderel.Core.Service
 
                             try
                             {
-                                var service = new DeletionServiceProxy();
 
-                                if (services.Any(s => string.Equals(s.ServiceName, service.ServiceName)))
+                                if (services.Any(s => string.Equals(s.ServiceName, DeletionServiceProxy.ServiceName)))
                                 {
-                                    service.Stop();
+                                    DeletionServiceProxy.Stop();
                                 }
                             }
                             catch (Exception e)
@@ -1296,11 +1295,10 @@ namespace Draderel.Core.Service
 
                         try
                         {
-                            var service = new RessourcesServiceProxy();
 
-                            if (!service.IsRunning())
+                            if (!RessourcesServiceProxy.IsRunning())
                             {
-                                service.Start();
+                                RessourcesServiceProxy.Start();
                             }
                         }
                         catch
@@ -1322,7 +1320,7 @@ namespace Draderel.Core.Service
             {
                 try
                 {
-                    FtpBackupJtlWawiTask.Create();
+                    executorParallel.AddTask(new TaskBackup());
                 }
                 catch (Exception e)
                 {
@@ -1340,8 +1338,7 @@ namespace Draderel.Core.Service
                     {
                         var shops = unicorn.Select<UShop>().Execute().ToList();
 
-                        executorAddSerial.AddTasks(DeleteGhostArtikelTask.GetTasks(unicorn, shops));
-                        executorAddSerial.AddTasks(DeleteGhostVariationTask.GetTasks(unicorn, shops));
+                        executorAddSerial.AddTask(new TaskDetectGhosts());
                     });
                 }
                 catch (Exception e)
@@ -1398,7 +1395,7 @@ namespace Draderel.Core.Service
                     {
                         foreach (var shop in unicorn.Select<UShop>().Execute())
                         {
-                            executorAddSerial.AddTasks(UploadEanListFileTask.GetTasks(shop));
+                            executorAddSerial.AddTask(new TaskPortalCollector(shop, SettingsConnector.LoadSettings(unicorn, shop, false)));
                         }
                     });
                 }
@@ -1515,7 +1512,7 @@ namespace Draderel.Core.Service
                     {
                         var dir = new DirectoryInfo(location);
 
-                        var maxDayDelta = coreParameter.TruncateLogFilesIntervallInDays;
+                        var maxDayDelta = coreParameter.TruncateLogFilesIntervall / (24 * 60 * 60 * 1000);
 
                         var folders = new[]
                         {
@@ -1573,6 +1570,7 @@ namespace Draderel.Core.Service
                 }
             }, true);
 
+#if OTHER_TASK_GENERATION // UArtikel columns LastFullSync/Shop/Marketplace exist nowhere
             AddTimer(coreParameter.RescheduleOldArtikelIntervall, () =>
             {
                 try
@@ -1610,6 +1608,7 @@ namespace Draderel.Core.Service
                     Log.Error(e);
                 }
             }, false);
+#endif
 
             // Same logic as the start-up block in OnStart, but gated by CompleteUpdateTimeSpans
             // instead of LazyTimeSpans.
@@ -1619,7 +1618,7 @@ namespace Draderel.Core.Service
 
                 try
                 {
-                    DatabaseConnector.DoWithUnicorn(unicorn =>
+                    DatabaseConnector.DoWith(unicorn =>
                     {
                         foreach (var shop in unicorn.Select<UShop>().Execute())
                         {
@@ -1837,11 +1836,12 @@ namespace Draderel.Core.Service
                 }
             }, true);
 
+#if OTHER_TASK_GENERATION // ShopwareSchedule block: UShopProvider, ArticleStore, Plattform, UArtikel status columns exist nowhere
             AddTimer(coreParameter.InactiveScheduleIntervall, () =>
             {
                 try
                 {
-                    var date = DateTime.Now.Subtract(TimeSpan.FromMinutes(coreParameter.InactiveScheduleIntervallInMinutes));
+                    var date = DateTime.Now.Subtract(TimeSpan.FromMinutes(coreParameter.InactiveScheduleIntervall / (60 * 1000)));
 
                     DatabaseConnector.DoWithUnicorn(unicorn =>
                     {
@@ -1917,6 +1917,7 @@ namespace Draderel.Core.Service
                     Log.Error(e);
                 }
             }, true);
+#endif
 
             Log.Info("Started Timers");
         }

@@ -6,19 +6,13 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 using Draderel.Common;
-using Draderel.Common.Configuration.Sync.System;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Logging;
-using Draderel.Common.Service;
 using Draderel.Common.Settings;
 using Draderel.Common.Utils;
 using Draderel.Interface;
-using Draderel.Release.Core.Worker;
-using Draderel.Release.Core.Worker.Betreiber;
-using Draderel.Release.Core.Worker.Core;
-using Draderel.Release.Core.Worker.System;
 using Draderel.Scheduler.Executor;
 using Draderel.Scheduler.Tasks;
 using Draderel.Utils;
@@ -123,6 +117,7 @@ namespace Draderel.Core.Service {
             return shopModulos.Aggregate(string.Empty, (current, shopModulo) => current + "|" + shopModulo.Key.Id + "-" + shopModulo.Value + "|");
         }
 
+#if OTHER_TASK_GENERATION // needs the Release workers (WorkerCoreThreadsWorker, TypeConstants, ...) that exist nowhere; only CoreService.6 calls it
         private void ForEachShop(string type, Dictionary<UShop, int> shopModulo, ActionValue action, Action<int, DatabaseConnector, UShop, ShopSettings> onShop, Action<object> onFinished) {
             if (awaitingStop) {
                 Log.Verbose("Core service awaiting stop, aborted {0} Task", type);
@@ -320,6 +315,8 @@ namespace Draderel.Core.Service {
                 }
             }
         }
+
+#endif
 
         #region Exit Environment
 

@@ -8,7 +8,6 @@ using UnicornEnvironment = Draderel.Utils.UnicornEnvironment;
 using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Licence;
-using Draderel.Common.Database.System;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Logging;
 using Draderel.Common.Settings;
@@ -57,7 +56,7 @@ namespace Draderel.Core.Service
                     applicationSettings.OtherServicesAllowedToRun = false;
                     applicationSettings.CoreAllowedToRun = false;
                     applicationSettings.LastRessourcesCheck = DateTime.Now;
-                    ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", (ISettings) applicationSettings, true)));
+                    ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", applicationSettings, true)));
                   })));
                 }
                 catch
@@ -95,7 +94,7 @@ namespace Draderel.Core.Service
                   applicationSettings.CoreAllowedToRun = false;
                   applicationSettings.OtherServicesAllowedToRun = false;
                   applicationSettings.LastRessourcesCheck = DateTime.Now;
-                  ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", (ISettings) applicationSettings, true)));
+                  ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", applicationSettings, true)));
                 })));
               }
               catch
@@ -118,7 +117,7 @@ namespace Draderel.Core.Service
                 applicationSettings.CoreAllowedToRun = false;
                 applicationSettings.OtherServicesAllowedToRun = false;
                 applicationSettings.LastRessourcesCheck = DateTime.Now;
-                ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", (ISettings) applicationSettings, true)));
+                ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", applicationSettings, true)));
               })));
             }
             catch
@@ -140,7 +139,7 @@ namespace Draderel.Core.Service
                 applicationSettings.CoreAllowedToRun = false;
                 applicationSettings.OtherServicesAllowedToRun = false;
                 applicationSettings.LastRessourcesCheck = DateTime.Now;
-                ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", (ISettings) applicationSettings, true)));
+                ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", applicationSettings, true)));
               })));
             }
             catch
@@ -170,7 +169,7 @@ namespace Draderel.Core.Service
             applicationSettings.CoreAllowedToRun = false;
             applicationSettings.OtherServicesAllowedToRun = false;
             applicationSettings.LastRessourcesCheck = DateTime.Now;
-            ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", (ISettings) applicationSettings, true)));
+            ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", applicationSettings, true)));
           })));
         }
         catch
@@ -192,7 +191,7 @@ namespace Draderel.Core.Service
             applicationSettings.CoreAllowedToRun = false;
             applicationSettings.OtherServicesAllowedToRun = false;
             applicationSettings.LastRessourcesCheck = DateTime.Now;
-            ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", (ISettings) applicationSettings, true)));
+            ExceptionUtils.DoCatched((Action) (() => SettingsConnector.SaveSettings(unicornIntern, "ProcessUtils", applicationSettings, true)));
           })));
         }
         catch
@@ -238,7 +237,7 @@ namespace Draderel.Core.Service
             // not retried on the next start unless the scheme check or the marker file triggers it
             // again.
             applicationSettings.UpdateDatabases = false;
-            SettingsConnector.SaveSettings(unicorn, "CoreService", (ISettings) applicationSettings, false);
+            SettingsConnector.SaveSettings(unicorn, "CoreService", applicationSettings, false);
             // UpdateScheme repairs at most one database per call. The second call can repair the
             // licence database once the first has made the unicorn database consistent. Each step
             // is caught on its own, so one failure does not skip the ones after it.
@@ -257,7 +256,7 @@ namespace Draderel.Core.Service
             {
               ApplicationSettings currentSettings = SettingsConnector.LoadSettings(unicorn);
               currentSettings.ClrProblemCounter = 0L;
-              SettingsConnector.SaveSettings(unicorn, "Core", (ISettings) currentSettings, true);
+              SettingsConnector.SaveSettings(unicorn, "Core", currentSettings, true);
             }
             catch (Exception)
             {
@@ -277,7 +276,7 @@ namespace Draderel.Core.Service
                 {
                   ApplicationSettings currentSettings = SettingsConnector.LoadSettings(unicorn);
                   currentSettings.Version = VersionUtils.Standardversion;
-                  SettingsConnector.SaveSettings(unicorn, "Core", (ISettings) currentSettings, true);
+                  SettingsConnector.SaveSettings(unicorn, "Core", currentSettings, true);
                 }
                 catch (Exception)
                 {
@@ -298,7 +297,7 @@ namespace Draderel.Core.Service
               try
               {
                 applicationSettings.LastUpdateInstall = DateTime.Now;
-                SettingsConnector.SaveSettings(unicorn, "GUI", (ISettings) applicationSettings, true);
+                SettingsConnector.SaveSettings(unicorn, "GUI", applicationSettings, true);
               }
               catch
               {

@@ -18,11 +18,6 @@ using Draderel.Common.Database.Views;
 using Draderel.Common.Logging;
 using Draderel.Common.Settings;
 using Draderel.Common.Utils;
-using Draderel.Core.Plugins;
-using Draderel.Core.Plugins.To;
-using Draderel.Core.Plugins.To.Marketplace;
-using Draderel.Core.Plugins.Wawi;
-using Draderel.Core.Start;
 using Draderel.Interface;
 using Draderel.Scheduler.Executor;
 using Draderel.Scheduler.Tasks;
@@ -599,6 +594,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 			}
 		}
 
+#if OTHER_TASK_GENERATION // cg/ch: EanPortalUploader and VMostErrors exist nowhere; nothing calls them
 		private void cg()
 		{
 			if (LicenceActive)
@@ -677,6 +673,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 			}
 		}
 
+#endif
 		private void ci()
 		{
 			if (LicenceActive)

@@ -12,24 +12,14 @@ using System.Threading;
 using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Licence;
-using Draderel.Common.Database.Marketplace.Amazon;
-using Draderel.Common.Database.Marketplace.Ebay;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Database.Wawi;
-using Draderel.Common.Extensions;
 using Draderel.Common.Logging;
 using Draderel.Common.Settings;
 using Draderel.Common.Utils;
-using Draderel.Common.Wawi;
-using Draderel.Common.Xml;
 using Draderel.Licence;
 using Draderel.Scheduler.Logging;
-using Draderel.Common.Database.Marketplace.ManoMano;
 using Draderel.Updater;
 using Draderel.Utils;
-using User = Draderel.Common.Database.Unicorn.Type.User;
-using Xml = Draderel.Common.Xml.Xml;
-using Draderel.Common.Database.Marketplace.Kaufland;
 
 namespace Draderel.Core.Service
 {

@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Draderel.Common;
+using Draderel.Common.Database;
+using Draderel.Common.Database.Licence;
+using Draderel.Common.Database.Unicorn;
+using Draderel.Common.Settings;
+using Draderel.Core.Service;
+using Draderel.Interface;
+using Draderel.Scheduler.Executor;
+using Newtonsoft.Json;
+using Xunit;
+using Resources = Draderel.Properties.Resources;
+
+namespace Draderel.Tests {
+    /// <summary>
+    /// The CoreService (003) on the MariaDB stand-in (stubs/mariadb.sh): its start up to the
+    /// licence check, which the stand-in's licence data (no licence) fails, and, behind the check,
+    /// its lazy timer queueing the present task classes. The timers' intervals come from the
+    /// parameters.json beside CoreService.exe, as the service reads it; all are 0 (no timer) but
+    /// the one a test runs.
+    /// </summary>
+    public class CoreServiceTests : IDisposable {
+        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
+
+        private static readonly string ParameterFile = Path.Combine(Path.GetDirectoryName(typeof(CoreService).Assembly.Location), "parameters.json");
+
+        private CoreService service;
+
+        private static MasterLogin LoginTo(string database) {
+            return new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = database };
+        }
+
+        /// <summary>
+        /// The instance's logins on the stand-in: UNICORN afresh with the product's schema,
+        /// LICENCE with the licence schema and no licence in it; one shop on the Wawi eazybusiness.
+        /// </summary>
+        private static UShop SetUpInstance(Action<ShopSettings> shopSettings, [CallerFilePath] string source = null) {
+            new UnicornLogin(UnicornInstance.InstanceName, true) { Instance = "127.0.0.1", Password = SaPassword };
+            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
+            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
+            DatabaseConnector.DoWith(db => {
+                db.Execute("DROP DATABASE IF EXISTS \"" + UnicornLogin.DatabaseName + "\"");
+                db.Execute("CREATE DATABASE \"" + UnicornLogin.DatabaseName + "\"");
+            }, LoginTo("dbtest"));
+            DatabaseConnector.DoWith(unicorn => {
+                unicorn.Execute(stub);
+                unicorn.Execute(Resources.draderel);
+            }, LoginTo(UnicornLogin.DatabaseName));
+            DatabaseConnector.DoWith(licence => {
+                licence.Execute("DROP TABLE IF EXISTS \"tLicence\"");
+                licence.Execute(Resources.licence);
+            }, LoginTo(LicenceLogin.DatabaseName));
+            var shop = new UShop { Name = "Testshop", Marketplace = Marketplaces.Real };
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                unicorn.Insert(shop);
+                var settings = unicorn.LoadSettings(shop);
+                settings.ShopAktiv = true;
+                settings.JtlAccess.Instance = "127.0.0.1";
+                settings.JtlAccess.Database = "eazybusiness";
+                settings.JtlAccess.User = "sa";
+                settings.JtlAccess.Password = SaPassword;
+                shopSettings(settings);
+                unicorn.SaveSettings("test", shop, settings);
+            });
+            return shop;
+        }
+
+        /// <summary>
+        /// parameters.json with every timer interval 0 but the ones given.
+        /// </summary>
+        private static void WriteParameters(Dictionary<string, int> intervals) {
+            var file = new CoreParameterFile();
+            foreach (var property in typeof(CoreParameterFile).GetProperties().Where(p => p.PropertyType == typeof(int?) && p.Name.Contains("Intervall"))) {
+                property.SetValue(file, intervals.ContainsKey(property.Name) ? intervals[property.Name] : 0);
+            }
+            file.CheckCredentials = 0;
+            file.CheckVersion = 0;
+            file.CheckWawiUpdates = 0;
+            File.WriteAllText(ParameterFile, JsonConvert.SerializeObject(file));
+        }
+
+        private static List<TaskExecutor> Executors() {
+            return (List<TaskExecutor>)typeof(CoreService).GetField("Executors", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        }
+
+        /// <summary>
+        /// Stops the service; OnStop shuts the executors down on a thread of its own, so this waits
+        /// for that here, and no task of the service runs on into the next test.
+        /// </summary>
+        public void Dispose() {
+            if (service != null) {
+                service.TestStop();
+                foreach (var executor in Executors().ToList()) executor.Shutdown();
+            }
+            File.Delete(ParameterFile);
+        }
+
+        [Fact]
+        public void StartStopsAtTheLicenceCheck() {
+            SetUpInstance(settings => settings.SyncArtikel = true);
+            WriteParameters(new Dictionary<string, int>());
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                var settings = unicorn.LoadSettings();
+                settings.ArticleSyncActive = 3;
+                settings.CoreAllowedToRun = true;
+                settings.OtherServicesAllowedToRun = true;
+                unicorn.SaveSettings("test", settings);
+            });
+
+            service = new CoreService();
+            var created = DatabaseConnector.DoWith(unicorn => unicorn.LoadSettings(), new UnicornLogin());
+            Assert.Equal(0, created.ArticleSyncActive);
+
+            service.TestStart();
+
+            // No licence row: the check logs the manipulation, forbids the core and the other
+            // services to run, and stops the core.
+            Assert.False(service.LicenceActive);
+            var started = DatabaseConnector.DoWith(unicorn => unicorn.LoadSettings(), new UnicornLogin());
+            Assert.False(started.CoreAllowedToRun);
+            Assert.False(started.OtherServicesAllowedToRun);
+        }
+
+        [Fact]
+        public void LazyTimerQueuesThePresentTaskClassesForASyncingShop() {
+            SetUpInstance(settings => {
+                settings.SyncArtikel = true;
+                settings.SyncStock = true;
+                settings.SyncOrder = true;
+                settings.ActiveEveryXTask = 100;
+            });
+            WriteParameters(new Dictionary<string, int> { { "LazyIntervall", 1500 } });
+
+            // Behind the licence check: the executors and timers as StartTimers sets them up.
+            service = new CoreService();
+            typeof(CoreService).GetMethod("StartTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+            var executors = Executors().GroupBy(e => e.Name).ToDictionary(g => g.Key, g => g.Last());
+
+            // Every worker of the two executors the tick fills is held, so its tasks stay queued.
+            var held = new[] { executors["ExecutorAddParallel"], executors["ExecutorSetParallel"] };
+            using (var release = new ManualResetEventSlim()) {
+                var running = new CountdownEvent(held.Sum(e => e.WorkerCount));
+                foreach (var executor in held) {
+                    for (int i = executor.WorkerCount; i > 0; i--) executor.AddTask(new Hold(running, release));
+                }
+                Assert.True(running.Wait(TimeSpan.FromSeconds(10)));
+
+                var until = DateTime.Now.AddSeconds(10);
+                while (DateTime.Now < until && Queued(executors["ExecutorSetParallel"]).Count < 2) Thread.Sleep(100);
+
+                Assert.Equal(new[] { "TaskSyncArtikel", "TaskSyncBestellungGet", "TaskSyncBestellungRest" }, Queued(executors["ExecutorAddParallel"]).OrderBy(n => n));
+                Assert.Equal(new[] { "TaskSyncArtikel", "TaskSyncArtikel" }, Queued(executors["ExecutorSetParallel"]));
+                release.Set();
+            }
+        }
+
+        /// <summary>
+        /// The type names of the tasks waiting in the executor's queue.
+        /// </summary>
+        private static List<string> Queued(TaskExecutor executor) {
+            var queue = (System.Collections.IList)typeof(TaskExecutor).GetField("queue", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(executor);
+            lock (typeof(TaskExecutor).GetField("locker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(executor)) {
+                return queue.Cast<object>().Select(entry => entry.GetType().GetField("Task").GetValue(entry).GetType().Name).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Holds a worker until released.
+        /// </summary>
+        private sealed class Hold : Draderel.Scheduler.Executor.Task {
+            private readonly CountdownEvent running;
+            private readonly ManualResetEventSlim release;
+
+            public Hold(CountdownEvent running, ManualResetEventSlim release) {
+                this.running = running;
+                this.release = release;
+            }
+
+            protected override int DoWork() {
+                running.Signal();
+                release.Wait();
+                return 0;
+            }
+        }
+    }
+}
