@@ -15,9 +15,21 @@ using Draderel.Interface;
 using Draderel.Scheduler.Executor;
 using Newtonsoft.Json;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 using Resources = Draderel.Properties.Resources;
 
+// A service whose licence check refused keeps its threads running, as its code says; they end
+// with the test process, so the service's tests run after all others.
+[assembly: TestCollectionOrderer("Draderel.Tests.CoreServiceTestsLast", "Draderel.Tests")]
+
 namespace Draderel.Tests {
+    public class CoreServiceTestsLast : ITestCollectionOrderer {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) {
+            return testCollections.OrderBy(collection => collection.DisplayName.Contains(nameof(CoreServiceTests)));
+        }
+    }
+
     /// <summary>
     /// The CoreService (003) on the MariaDB stand-in (stubs/mariadb.sh): its start up to the
     /// licence check, which the stand-in's licence data (no licence) fails, and, behind the check,
