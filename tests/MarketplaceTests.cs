@@ -132,9 +132,9 @@ namespace Draderel.Tests {
             var connector = new SingleConnector();
 
             Assert.True(connector.Supports(Features.Kategorie));
-            Assert.False(connector.Supports(Features.Bestellung));
-            Assert.True(connector.SupportsSome(Features.Bestellung, Features.Artikel));
-            Assert.False(connector.SupportsSome(Features.Bestellung, Features.Vakos));
+            Assert.False(connector.Supports(Features.Bestellungen));
+            Assert.True(connector.SupportsSome(Features.Bestellungen, Features.Artikel));
+            Assert.False(connector.SupportsSome(Features.Bestellungen, Features.Vakos));
         }
 
         #endregion

@@ -8,14 +8,14 @@ namespace Draderel.Marketplace
 
     /// <summary>
     /// Starting point for a batch connector. Every operation receives a list of ResultTask items,
-    /// and the class advertises Features.VakoAll through the base constructor.
+    /// and the class advertises Features.Vakos through the base constructor.
     /// </summary>
     public class BatchMarketplaceConnectorTemplate : BatchMarketplaceConnector {
         /// <summary>
         /// The name string passed to the base matches the class name. A copy should pass its own
         /// name and the features it actually implements.
         /// </summary>
-        public BatchMarketplaceConnectorTemplate(UShop shop ) : base( shop,"BatchMarketplaceConnectorTemplate", Interface.Features.VakoAll ) {}
+        public BatchMarketplaceConnectorTemplate(UShop shop ) : base( shop,"BatchMarketplaceConnectorTemplate", Interface.Features.Vakos ) {}
 
         /// <summary>
         /// Empty lists mean no base, article or category fields are asserted.

@@ -8,14 +8,14 @@ namespace Draderel.Marketplace
 
     /// <summary>
     /// Starting point for a single-item connector. Each call gets one object plus onSuccess and
-    /// onError callbacks, and the class claims Features.VakoAll through the base constructor.
+    /// onError callbacks, and the class claims Features.Vakos through the base constructor.
     /// </summary>
     public class MarketPlaceConnectorTemplate : MarketplaceConnector {
         /// <summary>
         /// The name string mirrors the class name. A copy should supply its own name and only the
         /// features it implements.
         /// </summary>
-        public MarketPlaceConnectorTemplate(UShop shop ) : base( shop,"MarketPlaceConnectorTemplate", Interface.Features.VakoAll ) {}
+        public MarketPlaceConnectorTemplate(UShop shop ) : base( shop,"MarketPlaceConnectorTemplate", Interface.Features.Vakos ) {}
 
         public override List<ArtikelBase.Fields> AssertBase() {
             return new List<ArtikelBase.Fields>();

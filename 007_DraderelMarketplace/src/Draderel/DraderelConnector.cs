@@ -34,10 +34,10 @@ namespace Draderel.Marketplace
 };
 
         /// <summary>
-        /// Registers the connector as "Draderel" with Features.Bestellung only. The article and
+        /// Registers the connector as "Draderel" with Features.Bestellungen only. The article and
         /// category members below throw NotImplementedException.
         /// </summary>
-        public DraderelConnector(UShop shop) : base(shop, "Draderel", Features.Bestellung)
+        public DraderelConnector(UShop shop) : base(shop, "Draderel", Features.Bestellungen)
         {
         }
 

@@ -55,7 +55,7 @@ namespace Draderel.Marketplace.Rakuten
                 Features.NurMitPreis,
                 Features.ShopPflichtfelder,
                 Features.SoftwareFreitextKonfigShopeigenschaften,
-                Features.Variation,
+                Features.Vakos,
                 Features.VariationenAlsListe,
                 Features.VariationenAuswahlbox,
                 Features.VariationenBeschrnkungFlexibel,

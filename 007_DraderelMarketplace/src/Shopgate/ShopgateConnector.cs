@@ -103,7 +103,7 @@ namespace Draderel.Marketplace.Shopgate
         /// Declares the supported features: articles, categories, article images, orders and
         /// shipping.
         /// </summary>
-        public ShopgateConnector(UShop shop) : base(shop, "Shopgate", Features.Articel, Features.Kategorie, Features.Artikelbild, Features.Bestellung, Features.Versand)
+        public ShopgateConnector(UShop shop) : base(shop, "Shopgate", Features.Artikel, Features.Kategorie, Features.Artikelbild, Features.Bestellungen, Features.Versand)
         {
             schluesselSteuerMapping[1] = Steuer.MwSt19;
             schluesselSteuerMapping[2] = Steuer.MwSt7;

@@ -26,7 +26,7 @@ namespace Draderel.Marketplace.SumoScout
             : base(
                 shop, 
                 "SumoScout", 
-                Features.Artikel, Features.Bestellung)
+                Features.Artikel, Features.Bestellungen)
         {
             // Replaces whatever payment types the base registered, so SumoScout is the only
             // payment type this connector reports.
