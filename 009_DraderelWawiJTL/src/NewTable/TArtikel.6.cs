@@ -466,6 +466,43 @@ namespace Draderel.Wawi.JTL.NewTable
         private void AddMinimumKonfigartikel(DatabaseConnector wawi, DatabaseConnector unicorn, 
             UShop shop, Artikel artikel, List<Features> supportedFeatures, ShopSettings shopSettings)
         {
+            var konfigVariant = CollectKonfigVariant(wawi, unicorn, shop, artikel, shopSettings);
+            if (konfigVariant == null)
+            {
+                return;
+            }
+
+            // Expands the collected value lists into variants.
+            var vakoArtikels = GenerateMinimumVakosFromVariation(wawi, unicorn, shop, artikel, konfigVariant);
+
+            if (vakoArtikels != null)
+            {
+                foreach (var vakoArtikel in vakoArtikels)
+                {
+                    foreach (var wertEigenschaft in vakoArtikel.Eigenschaften)
+                    {
+                        // Every generated configuration value is forced active. This overrides
+                        // the Aktiv flag copied from the item article.
+                        wertEigenschaft.Wert.Aktiv = true;
+                    }
+                    // Here, unlike AddVakos, an existing variant with the same VakoHash is
+                    // kept and the new one is dropped.
+                    if (artikel.VakoArtikel.Any(vako => vako.VakoHash.Equals(vakoArtikel.VakoHash)))
+                    {
+                        continue;
+                    }
+                    artikel.VakoArtikel.Add(vakoArtikel);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The configuration groups of this article (Id) as value lists, one per group with active
+        /// items; null when it has no groups or the mode keeps it a plain article.
+        /// </summary>
+        private List<List<Eigenschaftswert>> CollectKonfigVariant(DatabaseConnector wawi, DatabaseConnector unicorn,
+            UShop shop, Artikel artikel, ShopSettings shopSettings)
+        {
             var konfigVariant = new List<List<Eigenschaftswert>>();
 
             var artikelKonfigGruppen = wawi.Select<TArtikelkonfiggruppe>()
@@ -487,7 +524,7 @@ namespace Draderel.Wawi.JTL.NewTable
                     shopSettings.KonfigartikelMode ==
                     ShopSettings.KonfigartikelModeEnum.FallbackArticle)
                 {
-                    return;
+                    return null;
                 }
 
                 artikel.IsKonfiguratorartikel = true;
@@ -617,29 +654,9 @@ namespace Draderel.Wawi.JTL.NewTable
                     }
                 }
 
-                // Expands the collected value lists into variants.
-                var vakoArtikels = GenerateMinimumVakosFromVariation(wawi, unicorn, shop, artikel, konfigVariant);
-
-                if (vakoArtikels != null)
-                {
-                    foreach (var vakoArtikel in vakoArtikels)
-                    {
-                        foreach (var wertEigenschaft in vakoArtikel.Eigenschaften)
-                        {
-                            // Every generated configuration value is forced active. This overrides
-                            // the Aktiv flag copied from the item article.
-                            wertEigenschaft.Wert.Aktiv = true;
-                        }
-                        // Here, unlike AddVakos, an existing variant with the same VakoHash is
-                        // kept and the new one is dropped.
-                        if (artikel.VakoArtikel.Any(vako => vako.VakoHash.Equals(vakoArtikel.VakoHash)))
-                        {
-                            continue;
-                        }
-                        artikel.VakoArtikel.Add(vakoArtikel);
-                    }
-                }
+                return konfigVariant;
             }
+            return null;
         }
     }
 }

@@ -174,186 +174,41 @@ namespace Draderel.Wawi.JTL.NewTable
 
         /// <summary>
         /// Turns configuration groups of the article into variants with all their details,
-        /// as AddMinimumKonfigartikel does with minimal ones: each group becomes an attribute and
-        /// each active item in it a value; the mode setting rejects (exception), skips or expands.
+        /// as AddMinimumKonfigartikel does with minimal ones, from the groups its Wawi row
+        /// collects (CollectKonfigVariant).
         /// </summary>
         private static void AddKonfigartikel(DatabaseConnector wawi, DatabaseConnector unicorn, 
             UShop shop, Artikel artikel, List<Features> supportedFeatures, ShopSettings shopSettings)
         {
-            var konfigVariant = new List<List<Eigenschaftswert>>();
-
-            var artikelKonfigGruppen = wawi.Select<TArtikelkonfiggruppe>()
-                .Where(TArtikelkonfiggruppe.Columns.Artikel, artikel.WawiId)
-                .Execute();
-            
-            if (artikelKonfigGruppen != null && artikelKonfigGruppen.Count > 0)
+            var tArtikel = wawi.Select<TArtikel>().Where(Columns.ID, artikel.WawiId).ExecuteFirst();
+            var konfigVariant = tArtikel?.CollectKonfigVariant(wawi, unicorn, shop, artikel, shopSettings);
+            if (konfigVariant == null)
             {
-                // These mode checks run only when the article has config groups. An article
-                // without groups is never rejected, whatever the mode.
-                if (artikel != null &&
-                    shopSettings.KonfigartikelMode ==
-                    ShopSettings.KonfigartikelModeEnum.Unsupported)
-                {
-                    throw new ArgumentException("Konfigartikel not supported");
-                }
+                return;
+            }
 
-                if (artikel != null &&
-                    shopSettings.KonfigartikelMode ==
-                    ShopSettings.KonfigartikelModeEnum.FallbackArticle)
-                {
-                    return;
-                }
+            // Expands the collected value lists into variants with all their details, as
+            // the variations of an item are (GenerateVakosFromVariation).
+            var vakoArtikels = GenerateVakosFromVariation(unicorn, wawi, shop, artikel, konfigVariant, supportedFeatures);
 
-                artikel.IsKonfiguratorartikel = true;
-
-                
-                foreach (var konfigGruppe in artikelKonfigGruppen)
+            if (vakoArtikels != null)
+            {
+                foreach (var vakoArtikel in vakoArtikels)
                 {
-                    var tKonfiggruppesprache = TKonfiggruppesprache.GetLanguage(wawi, unicorn, shop, konfigGruppe);
-                    if (tKonfiggruppesprache != null)
+                    foreach (var wertEigenschaft in vakoArtikel.Eigenschaften)
                     {
-                        var eigenschaftsWerte = new List<Eigenschaftswert>();
-
-                        var tKonfigitems =
-                            wawi.Select<TKonfigitem>().Where(TKonfigitem.Columns.Konfiggruppe, konfigGruppe.Konfiggruppe)
-                                .OrderBy(TKonfigitem.Columns.Sort).Execute();
-                        foreach (var tKonfigitem in tKonfigitems)
-                        {
-                            var tArtikel = wawi.Select<TArtikel>().Where(Columns.ID, tKonfigitem.Artikel)
-                                .Where(Columns.Aktiv, "Y").ExecuteFirst();
-
-                            if (tArtikel != null)
-                            {
-                                var tArtikelBeschreibung =
-                                    TArtikelBeschreibung.GetComplete(
-                                        wawi, new Artikel() {WawiId = tArtikel.Id}, Convert.ToInt32(shopSettings.ArticleDetailsFromShop));
-
-                                // The rate is taken from the first row of the configurable
-                                // article's Steuerklasse with no zone filter. A missing row throws
-                                // a NullReferenceException that is not caught here.
-                                var tSteuersatz = wawi.Select<TSteuersatz>()
-                                    .Where(TSteuersatz.Columns.Steuerklasse, wawi.Select<TArtikel>().Where(Columns.ID, artikel.WawiId).ExecuteFirst().Steuerklasse)
-                                    .ExecuteFirst();
-
-                                // Surcharge starts as the item article's gross price. Example:
-                                // VKNetto 10.00 at 19% gives 11.90 when CalcBrutto simply applies
-                                // the rate.
-                                var preisBrutto = JtlConnector.CalcBrutto(tArtikel.VKNetto, Steuer.GetSteuer(tSteuersatz.Steuersatz));
-
-                                // take language from articleofinterest
-                                if (!tKonfigitem.Name &&
-                                    TKonfigitemsprache.GetLanguage(wawi, unicorn, shop, tKonfigitem) != null
-                                    && tKonfiggruppesprache.Name.HasContent())
-                                {
-                                    tArtikelBeschreibung.Name = tKonfiggruppesprache.Name;
-                                }
-
-                                // Item-specific prices are added on top of the article's gross
-                                // price, not instead of it. They use tax zone 1 and the customer
-                                // group from TKundenGruppe.Get.
-                                if (tKonfigitem.Preis)
-                                {
-                                    var defLocaleKundenGruppe = TKundenGruppe.Get(wawi, unicorn, shop, artikel);
-                                    if (defLocaleKundenGruppe != null)
-                                    {
-                                        var tKonfigItemPrice = wawi
-                                            .Select<TKonfigitempreis>()
-                                            .Where(TKonfigitempreis.Columns.Konfigitem, tKonfigitem.Id)
-                                            .Where(TKonfigitempreis.Columns.Kundengruppe,
-                                                defLocaleKundenGruppe.Id)
-                                            .ExecuteFirst();
-
-                                        if (tKonfigItemPrice != null)
-                                        {
-                                            var tSteuersatz2 = wawi
-                                                .Select<TSteuersatz>()
-                                                .Where(TSteuersatz.Columns.Steuerzone, 1)
-                                                .Where(TSteuersatz.Columns.Steuerklasse,
-                                                    tKonfigItemPrice.Steuerklasse)
-                                                .ExecuteFirst();
-
-                                            if (tSteuersatz2 != null)
-                                            {
-                                                // Example: item price 5.00 with a 19% rate gives
-                                                // 5.00 * 1.19 = 5.95, added to preisBrutto.
-                                                var konfPreis =
-                                                    tKonfigItemPrice.Preis*
-                                                    (1.0m + tSteuersatz2.Steuersatz/100.0m);
-                                                preisBrutto += konfPreis;
-                                            }
-                                        }
-                                    }
-                                        
-                                }
-                                eigenschaftsWerte.Add(new Eigenschaftswert()
-                                {
-                                    WawiId = tKonfigitem.Id,
-                                    Wert = tArtikelBeschreibung.Name,
-                                    Aktiv = tArtikel.Aktiv,
-                                    Aufpreis = preisBrutto,
-                                    ArtNr = artikel.ArtikelNummer + tArtikel.ArtNr
-                                });
-                            }
-                        }
-
-                        // Groups with no active items add neither a variant dimension nor an
-                        // attribute name. The cross product therefore never contains an empty
-                        // group.
-                        if (eigenschaftsWerte.Count > 0)
-                        {
-                            konfigVariant.Add(eigenschaftsWerte);
-
-                            if (artikel.EigenschaftenNamen == null)
-                            {
-                                artikel.EigenschaftenNamen = new List<EigenschaftBase>();
-                            }
-
-                            // Id -1 marks a synthetic attribute that has no TEigenschaft row. Only
-                            // its converted base is used, and it is renamed to the group's
-                            // language name.
-                            var tEigenschaft = new TEigenschaft()
-                            {
-                                Artikel = Convert.ToInt32(artikel.WawiId),
-                                Id = -1
-                            };
-                            var eigenschaftBase = tEigenschaft.Convert(wawi);
-                            eigenschaftBase.Name = tKonfiggruppesprache.Name;
-
-                            // A name already present skips only the attribute name. The group's
-                            // values were already added to konfigVariant above.
-                            if (artikel.EigenschaftenNamen.Any(x => x.Name.Equals(eigenschaftBase.Name)))
-                            {
-                                continue;
-                            }
-
-                            artikel.EigenschaftenNamen.Add(eigenschaftBase);
-                        }
+                        wertEigenschaft.Wert.Aktiv = true;
                     }
-                }
-
-                // Expands the collected value lists into variants with all their details, as
-                // the variations of an item are (GenerateVakosFromVariation).
-                var vakoArtikels = GenerateVakosFromVariation(unicorn, wawi, shop, artikel, konfigVariant, supportedFeatures);
-
-                if (vakoArtikels != null)
-                {
-                    foreach (var vakoArtikel in vakoArtikels)
+                    // As with variations, a variant with a known VakoHash replaces the
+                    // existing one in place; a new one is appended.
+                    var index = artikel.VakoArtikel.FindIndex(vako => vako.VakoHash.Equals(vakoArtikel.VakoHash));
+                    if (index == -1)
                     {
-                        foreach (var wertEigenschaft in vakoArtikel.Eigenschaften)
-                        {
-                            wertEigenschaft.Wert.Aktiv = true;
-                        }
-                        // As with variations, a variant with a known VakoHash replaces the
-                        // existing one in place; a new one is appended.
-                        var index = artikel.VakoArtikel.FindIndex(vako => vako.VakoHash.Equals(vakoArtikel.VakoHash));
-                        if (index == -1)
-                        {
-                            artikel.VakoArtikel.Add(vakoArtikel);
-                        }
-                        else
-                        {
-                            artikel.VakoArtikel[index] = vakoArtikel;
-                        }
+                        artikel.VakoArtikel.Add(vakoArtikel);
+                    }
+                    else
+                    {
+                        artikel.VakoArtikel[index] = vakoArtikel;
                     }
                 }
             }
