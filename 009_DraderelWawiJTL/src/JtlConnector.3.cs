@@ -237,7 +237,7 @@ namespace Draderel.Wawi.JTL
 										// precedence over the Wawi currency table.
 										if (TVersion.GetVersion(wawi, uShop) < MinVersion)
 										{
-											kurs = uKurs != null ? UKurs.GetKurs(unicorn, bestellung.Waehrung) : Convert.ToDecimal(Table.TWaehrung.GetKurs(wawi, bestellung.Waehrung));
+											kurs = uKurs != null ? UKurs.GetKurs(unicorn, bestellung.Waehrung) : Convert.ToDecimal(NewTable.TWaehrung.GetKurs(wawi, bestellung.Waehrung));
 										}
 										else
 										{
@@ -308,7 +308,7 @@ namespace Draderel.Wawi.JTL
 							decimal kurs = 1;
 							if (TVersion.GetVersion(wawi, uShop) < MinVersion)
 							{
-								kurs = uKurs != null ? UKurs.GetKurs(unicorn, bestellung.Waehrung) : Convert.ToDecimal(Table.TWaehrung.GetKurs(wawi, bestellung.Waehrung));
+								kurs = uKurs != null ? UKurs.GetKurs(unicorn, bestellung.Waehrung) : Convert.ToDecimal(NewTable.TWaehrung.GetKurs(wawi, bestellung.Waehrung));
 							}
 							else
 							{

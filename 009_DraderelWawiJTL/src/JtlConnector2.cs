@@ -15,6 +15,8 @@ using Draderel.Utils;
 using Draderel.Common.Utils;
 using Draderel.Interface.Exceptions;
 using Draderel.Common.Database.Sex;
+using TWaehrung = Draderel.Wawi.JTL.NewTable.TWaehrung;
+using TAdresse = Draderel.Wawi.JTL.NewTable.TAdresse;
 using TInetzahlungsinfo = Draderel.Wawi.JTL.NewTable.TInetzahlungsinfo;
 using TKonfigitem = Draderel.Wawi.JTL.NewTable.TKonfigitem;
 using TKundenGruppe = Draderel.Wawi.JTL.NewTable.TKundenGruppe;
@@ -1780,7 +1782,7 @@ namespace Draderel.Wawi.JTL
                 {
                     tLieferAdresse = new TAdresse
                     {
-                        Kunde = tKunde.Id,
+                        Kunde = Convert.ToInt32(tKunde.Id),
                         InetAdresse = 0,
                         Firma = bestellung.Lieferanschrift.Firma ?? string.Empty,
                         Zusatz = bestellung.Lieferanschrift.FirmenZusatz,

@@ -1638,7 +1638,7 @@ namespace Draderel.Wawi.JTL
                     // A rate stored in unicorn takes precedence over both tables.
                     if (TVersion.GetVersion(wawi, Shop) < MinVersion)
                     {
-                        factor = (uKurs != null ? UKurs.GetKurs(unicorn, bestellung.Waehrung) : Convert.ToDecimal(Table.TWaehrung.GetKurs(wawi, bestellung.Waehrung)));
+                        factor = (uKurs != null ? UKurs.GetKurs(unicorn, bestellung.Waehrung) : Convert.ToDecimal(NewTable.TWaehrung.GetKurs(wawi, bestellung.Waehrung)));
                     }
                     else
                     {
