@@ -512,6 +512,13 @@ CREATE TABLE IF NOT EXISTS "teinstellungen" (
     "nAuftragAendern" BIGINT NULL,
     "nSNAbfragen" BIGINT NULL
 );
+-- TExportVorlage
+CREATE TABLE IF NOT EXISTS "tExportVorlage" (
+    "kExportVorlage" BIGINT NOT NULL PRIMARY KEY,
+    "cName" VARCHAR(255) NULL,
+    "cPathTemplate" VARCHAR(255) NULL,
+    "cFilenameTemplate" VARCHAR(255) NULL
+);
 -- TFirma
 CREATE TABLE IF NOT EXISTS "tfirma" (
     "kFirma" BIGINT NOT NULL PRIMARY KEY,
@@ -877,7 +884,8 @@ CREATE TABLE IF NOT EXISTS "tLog" (
 CREATE TABLE IF NOT EXISTS "tlogistik" (
     "kLogistik" BIGINT NOT NULL PRIMARY KEY,
     "cName" VARCHAR(255) NULL,
-    "cURL" VARCHAR(255) NULL
+    "cURL" VARCHAR(255) NULL,
+    "kExportVorlage" BIGINT NULL
 );
 -- TMassEinheit
 CREATE TABLE IF NOT EXISTS "tMassEinheit" (

@@ -23,7 +23,7 @@ namespace Draderel.Tests {
     /// executor runs them against the MariaDB stand-in (stubs/mariadb.sh), whose databases UNICORN
     /// and LICENCE the logins reach through the instance's registry values.
     /// </summary>
-    public class SchedulerTests {
+    public partial class SchedulerTests {
         private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
 
         private static MasterLogin LoginTo(string database) {

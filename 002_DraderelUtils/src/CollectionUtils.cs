@@ -69,16 +69,14 @@ namespace Draderel.Utils {
         /// <summary>
         /// The items in consecutive chunks of at most size items, in order.
         /// </summary>
-        public static IEnumerable<List<T>> Split<T>(this IEnumerable<T> items, int size) {
-            var chunk = new List<T>(size);
+        public static List<List<T>> Split<T>(this IEnumerable<T> items, int size) {
+            var chunks = new List<List<T>>();
             foreach (var item in items) {
-                chunk.Add(item);
-                if (chunk.Count >= size) {
-                    yield return chunk;
-                    chunk = new List<T>(size);
-                }
+                if (chunks.Count == 0 || chunks[chunks.Count - 1].Count >= size)
+                    chunks.Add(new List<T>(size));
+                chunks[chunks.Count - 1].Add(item);
             }
-            if (chunk.Count > 0) yield return chunk;
+            return chunks;
         }
 
         /// <summary>

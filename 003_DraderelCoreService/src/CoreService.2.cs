@@ -1068,9 +1068,7 @@ namespace Draderel.Core.Service
 
                             if (ShopSettings.Singelton(unicorn, shop, false).SyncArtikel)
                             {
-#if TASK_UPLOAD_EAN // TaskUploadEan is left out of the build (README)
                                 executorUploadEan.AddTask(new TaskUploadEan());
-#endif
                             }
                         }
                     });

@@ -176,7 +176,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                                     foreach (var uArtikel in uArtikelList)
                                                     {
                                                         SetJob(unicorn, uShop, $"Create artikelListPre {counter1} / {articleScanLimit}, Artikel {uArtikelSoFar++} / {uArtikelContin}");
-                                                        var tArtikel2 = wawi.Select<TArtikel2>().Where(TArtikel2.Columns.kArtikel, uArtikel.WawiArtId).ExecuteFirst();
+                                                        var tArtikel2 = wawi.Select<TArtikel2>().Where(TArtikel2.Columns.ID, uArtikel.WawiArtId).ExecuteFirst();
                                                         // Items whose merchandise record no longer exists
                                                         // are silently left out of this chunk. Their flag is
                                                         // not changed.
@@ -196,7 +196,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                                     foreach (var uArtikel in uArtikelList)
                                                     {
                                                         SetJob(unicorn, uShop, $"Create artikelListPre {counter1} / {articleScanLimit}, Artikel {uArtikelSoFar++} / {uArtikelContin}");
-                                                        var tArtikel = wawi.Select<TArtikel>().Where(TArtikel.Columns.ArtikelId, uArtikel.WawiArtId).ExecuteFirst();
+                                                        var tArtikel = wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, uArtikel.WawiArtId).ExecuteFirst();
                                                         if (tArtikel == null)
                                                             continue;
 
@@ -431,7 +431,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                                         // The most specific id that is set wins:
                                                         // SubWawiArtId first, then SubSubWawiArtId, then
                                                         // WawiArtId.
-                                                        var tArtikel2 = wawi.Select<TArtikel2>().Where(TArtikel2.Columns.kArtikel, uVariation.SubWawiArtId > 0 ? uVariation.SubWawiArtId : (uVariation.SubSubWawiArtId > 0 ? uVariation.SubSubWawiArtId : uVariation.WawiArtId)).ExecuteFirst();
+                                                        var tArtikel2 = wawi.Select<TArtikel2>().Where(TArtikel2.Columns.ID, uVariation.SubWawiArtId > 0 ? uVariation.SubWawiArtId : (uVariation.SubSubWawiArtId > 0 ? uVariation.SubSubWawiArtId : uVariation.WawiArtId)).ExecuteFirst();
                                                         if (tArtikel2 != null)
                                                         {
                                                             var artikel = CreateArtikel(wawi, unicorn, uShop, tArtikel2);
@@ -448,7 +448,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                                     foreach (var uVariation in uVariantList)
                                                     {
                                                         SetJob(unicorn, uShop, $"Create variantListPre {counter2} / {variationScanLimit}, Artikel {uVariationCSoFar++} / {uVariationCCount}");
-                                                        var tArtikel = wawi.Select<TArtikel>().Where(TArtikel.Columns.ArtikelId, uVariation.SubWawiArtId > 0
+                                                        var tArtikel = wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, uVariation.SubWawiArtId > 0
                                                                 ? uVariation.SubWawiArtId
                                                                 : (uVariation.SubSubWawiArtId > 0 ? uVariation.SubSubWawiArtId : uVariation.WawiArtId)).ExecuteFirst();
                                                         if (tArtikel != null)
@@ -585,21 +585,21 @@ namespace Draderel.Scheduler.Tasks.Tasks
                                                                             // only when exactly one row matches. SubProductId is
                                                                             // the last fallback, and there the first of any
                                                                             // number of matches is taken.
-                                                                            var uVariationList = unicorn.Select<UVariant>().Where(UVariant.Columns.IdShop, uShop.Id).Where(UVariant.Columns.pvID, artikel.WawiId).Execute();
+                                                                            var uVariationList = unicorn.Select<UVariant>().Where(UVariant.Columns.ShopId, uShop.Id).Where(UVariant.Columns.SubWawiArtId, artikel.WawiId).Execute();
 
                                                                             if (uVariationList != null && uVariationList.Count == 1)
                                                                                 uVariation = uVariationList[0];
 
                                                                             if (uVariation == null)
                                                                             {
-                                                                                uVariationList = unicorn.Select<UVariant>().Where(UVariant.Columns.IdShop, uShop.Id).Where(UVariant.Columns.kVariKombi, artikel.WawiId).Execute();
+                                                                                uVariationList = unicorn.Select<UVariant>().Where(UVariant.Columns.ShopId, uShop.Id).Where(UVariant.Columns.SubSubWawiArtId, artikel.WawiId).Execute();
                                                                                 if (uVariationList != null && uVariationList.Count == 1)
                                                                                     uVariation = uVariationList[0];
                                                                             }
 
                                                                             if (uVariation == null)
                                                                             {
-                                                                                uVariationList = unicorn.Select<UVariant>().Where(UVariant.Columns.IdShop, uShop.Id).Where(UVariant.Columns.SubProductId, artikel.WawiId).Execute();
+                                                                                uVariationList = unicorn.Select<UVariant>().Where(UVariant.Columns.ShopId, uShop.Id).Where(UVariant.Columns.WawiArtId, artikel.WawiId).Execute();
                                                                                 if (uVariationList != null && uVariationList.Count > 0)
                                                                                     uVariation = uVariationList[0];
                                                                             }
@@ -747,7 +747,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
         {
             try
             {
-                return TArtikel2.CreateArtikel(wawi, unicorn, shop, tArtikel, new List<Sprache>(), new List<Interface.Features>());
+                return tArtikel.CreateArtikel(wawi, unicorn, shop, new List<Sprache>(), new List<Interface.Features>());
             }
             catch (ArgumentException)
             {

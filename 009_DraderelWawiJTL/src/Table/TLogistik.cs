@@ -12,7 +12,8 @@ namespace Draderel.Wawi.JTL.Table
 		{
 			ID,
 			Name,
-			URL
+			URL,
+			ExportVorlage
 		}
 
 		public TLogistik()
@@ -24,12 +25,14 @@ namespace Draderel.Wawi.JTL.Table
 
 		public string Name { get { return (string)this[(int)Columns.Name]; } set { this[(int)Columns.Name] = value; } }
 		public string URL { get { return (string)this[(int)Columns.URL]; } set { this[(int)Columns.URL] = value; } }
+		public int ExportVorlage { get { return GetInt32((int)Columns.ExportVorlage); } set { this[(int)Columns.ExportVorlage] = value; } }
 
 		protected override void RegisterColumns()
 		{
 			RegisterColumn((int)Columns.ID, "kLogistik");
 			RegisterColumn((int)Columns.Name, "cName");
 			RegisterColumn((int)Columns.URL, "cURL");
+			RegisterColumn((int)Columns.ExportVorlage, "kExportVorlage");
 		}
 	}
 }
