@@ -23,7 +23,7 @@ namespace Draderel.Utils {
         /// <summary>
         /// The number without trailing zeros, with a dot ("1.500" gives "1.5", "2.00" gives "2").
         /// </summary>
-        public static string ShrinkDecimalToString(this decimal value) {
+        public static string ShrinkDecimalToString(this double value) {
             return value.ToString("0.############################", CultureInfo.InvariantCulture);
         }
 

@@ -9,8 +9,6 @@ using Draderel.Common.Logging;
 using Draderel.Utils;
 using Draderel.Common.Utils;
 using Draderel.Interface.Exceptions;
-using Draderel.Common.Shop;
-using Draderel.Common.Database.Unicorn.Query;
 using Draderel.Common.Settings;
 using Draderel.Common.Settings.Shops;
 

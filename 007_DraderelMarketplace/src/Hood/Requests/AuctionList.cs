@@ -1,5 +1,4 @@
 using System.Xml;
-using Draderel.Marketplace.Utils.XML;
 using Draderel.Utils;
 
 namespace Draderel.Marketplace.Hood.Requests

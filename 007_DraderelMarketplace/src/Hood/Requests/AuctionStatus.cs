@@ -1,6 +1,5 @@
 using System.Xml;
 using Draderel.Interface;
-using Draderel.Marketplace.Utils.XML;
 using Draderel.Utils;
 
 namespace Draderel.Marketplace.Hood.Requests
