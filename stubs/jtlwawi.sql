@@ -1134,7 +1134,9 @@ CREATE TABLE IF NOT EXISTS "tVersand" (
     "dVersendet" DATETIME NULL,
     "nStatus" BIGINT NULL,
     "kVersandLabel" BIGINT NULL,
-    "cShipmentId" VARCHAR(255) NULL
+    "cShipmentId" VARCHAR(255) NULL,
+    -- the datepart of DateAdd(mm, ...) in the query of the parcels (see DateAdd in sqlserver.sql)
+    "mm" CHAR(2) AS ('mm') VIRTUAL INVISIBLE
 );
 -- TVersandart
 CREATE TABLE IF NOT EXISTS "tversandart" (
