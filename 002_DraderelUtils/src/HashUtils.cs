@@ -14,6 +14,13 @@ namespace Draderel.Utils {
         }
 
         /// <summary>
+        /// MD5 of the parts written one after the other, e.g. a query, a secret and a timestamp.
+        /// </summary>
+        public static string CalculateMd5Hash(params string[] parts) {
+            return string.Concat(parts).CalculateMd5Hash();
+        }
+
+        /// <summary>
         /// MD5 of the bytes, e.g. of an image, as lower-case hex.
         /// </summary>
         public static string CalculateUnicornHash(byte[] data) {

@@ -2,7 +2,6 @@ using Marketplace.RicardoSecurity;
 using System;
 using System.Linq;
 using System.ServiceModel.Security;
-using Draderel.Common.Constants;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Logging;

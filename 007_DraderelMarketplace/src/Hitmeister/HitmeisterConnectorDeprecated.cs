@@ -21,6 +21,7 @@ namespace Draderel.Marketplace.Hitmeister
     public class HitmeisterConnectorDeprecated : MarketplaceConnector
     {
         private string ident = "", accessKey = "";
+        private ShopSettings set;
 
         public HitmeisterConnectorDeprecated(UShop shop)
             : base(shop, "Hitmeister", Features.PostableArtikel)

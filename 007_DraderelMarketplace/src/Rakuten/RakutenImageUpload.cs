@@ -10,6 +10,7 @@ using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Logging;
 using Draderel.Common.Properties;
+using Draderel.Common.Settings.Access;
 using Draderel.Common.Settings.Shops;
 using Draderel.Common.Upload;
 using Draderel.Interface;
@@ -297,7 +298,7 @@ namespace Draderel.Marketplace.Rakuten
             if(rakutenResult.Success == RakutenSuccess.Success) {
               artikelBild.ShopId = rakutenResult.ImageId;
 
-              unicorn.Success(shop, artikel, artikelBild, artikelBild.Hash ?? string.Empty, true);
+              UArtikel.Success(unicorn, shop, artikel, artikelBild, artikelBild.Hash ?? string.Empty, true);
               return base.Finish();
             } else {
               if(rakutenResult.Success == RakutenSuccess.Empty) {
@@ -310,11 +311,11 @@ namespace Draderel.Marketplace.Rakuten
                 if(rakutenResult.Errors.Any(error => error.Code == 1120)) {
                   count = retry;
                   task.OnError(ItemError.Artikel.Bilder.Max10PicturesAllowed.ToList());
-                  unicorn.Error(shop, artikel, artikelBild, ErrorValue.ApiError, ItemError.Artikel.Bilder.Max10PicturesAllowed.Message, new List<long>{ItemError.Artikel.Bilder.Max10PicturesAllowed.Code}, false);
+                  UArtikel.Error(unicorn, shop, artikel, artikelBild, ErrorValue.ApiError, ItemError.Artikel.Bilder.Max10PicturesAllowed.Message, new List<long>{ItemError.Artikel.Bilder.Max10PicturesAllowed.Code}, false);
                   throw new ImageException(ItemError.Artikel.Bilder.Max10PicturesAllowed.Message);
                 }
               }
-              unicorn.Error(shop, artikel, artikelBild, ErrorValue.ErrorOnUpload, errorDescription, new List<long>{-1}, false);
+              UArtikel.Error(unicorn, shop, artikel, artikelBild, ErrorValue.ErrorOnUpload, errorDescription, new List<long>{-1}, false);
               return HandleError(null);
             }
           }, new UnicornLogin());
@@ -339,7 +340,7 @@ namespace Draderel.Marketplace.Rakuten
 
     public override IUploadTask HandleExeption(Exception e) {
       DatabaseConnector.DoWith(unicorn => {
-                                 unicorn.Error(shop, artikel, artikelBild, ErrorValue.TechnicalError, e.Message, new List<long> { -1 }, false);
+                                 UArtikel.Error(unicorn, shop, artikel, artikelBild, ErrorValue.TechnicalError, e.Message, new List<long> { -1 }, false);
                                  settings = unicorn.LoadSettings(shop, false).To<RakutenShopSettings>();
                                },
                                new UnicornLogin());

@@ -1,3 +1,4 @@
+using SuccessValue = Draderel.Marketplace.Rakuten.RakutenSuccess;
 using System;
 using System.Collections.Generic;
 using System.IO;
