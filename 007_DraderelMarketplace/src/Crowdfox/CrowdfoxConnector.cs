@@ -4,16 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Draderel.Common.Database;
-using Draderel.Data.Containers;
-using Draderel.Data.Containers.Cacheable;
-using Draderel.Data.DataAdapter;
-using Draderel.Data.Enumeations;
-using Draderel.Data.Writer;
 using Draderel.Licence;
-using Draderel.Shared;
 using Draderel.Utils;
-using Draderel.Wawi.Report;
-using Draderel.Wawi.SevenDigital;
 
 namespace Draderel.Marketplace.Crowdfox
 {

@@ -745,6 +745,14 @@ namespace Draderel.Marketplace.Ricardoshops
 			string xml = XmlUtils.Serialize(parameters);
 			// The name combines the request group with the local time.
 			var datum = $"{group}_{DateTime.Now.ToString("yyyyMMddhhmmss")}";
+			var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), datum + ".xml");
+			System.IO.File.WriteAllText(file, xml);
+			using (var sftp = new Renci.SshNet.SftpClient(URL, user, pass))
+			using (var stream = System.IO.File.OpenRead(file))
+				{
+				sftp.Connect();
+				sftp.UploadFile(stream, datum + ".xml");
+				}
 			}
 		#endregion
 		}

@@ -6,19 +6,16 @@ namespace Draderel.Marketplace.SumoScout
     using System.Text;
     using Draderel.Common.Database.Unicorn;
     using Draderel.Common.Logging;
-    using Draderel.Common.Settings.Connector;
-    using Draderel.Addon.Interface;
     using Draderel.Interface;
     using Draderel.Utils;
     using Draderel.Wawi.JTL;
     using Attribute = Draderel.Marketplace.SumoScout.ServiceReference.Attribute;
-    using Draderel.Common.Exceptions;
     using Newtonsoft.Json;
     using Draderel.Interface.Exceptions;
 
     public class SumoScoutConnector : BatchMarketplaceConnector
     {
-        private readonly ServiceReference.auctionwsdlPortType client;
+        private readonly ServiceReference.auctionwsdlPortType client = new ServiceReference.auctionwsdlPortTypeClient();
         private readonly ServiceReference.Login login = new ServiceReference.Login();
 
         public SumoScoutConnector(
