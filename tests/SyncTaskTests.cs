@@ -1,0 +1,201 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Draderel.Common;
+using Draderel.Common.Database;
+using Draderel.Common.Database.Licence;
+using Draderel.Common.Database.Unicorn;
+using Draderel.Common.Settings;
+using Draderel.Interface;
+using Draderel.Scheduler.Executor;
+using Draderel.Scheduler.Tasks;
+using Xunit;
+using TBestellung = Draderel.Wawi.JTL.NewTable.TBestellung;
+using Resources = Draderel.Properties.Resources;
+using Task = Draderel.Scheduler.Executor.Task;
+
+namespace Draderel.Tests {
+    /// <summary>
+    /// The sync tasks as an executor runs them, from the stand-in Wawi eazybusiness
+    /// (stubs/jtlwawi.sql) through the Unicorn database to a shop on the Dummy connector.
+    /// </summary>
+    public class SyncTaskTests : IDisposable {
+        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
+
+        private static Artikel Tasse => new Artikel { WawiId = 10 };
+
+        private static MasterLogin LoginTo(string database) {
+            return new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = database };
+        }
+
+        /// <summary>
+        /// UNICORN afresh and LICENCE without a licence, as SchedulerTests sets them up; the
+        /// product's tables and views in the Wawi database anew, as CoreService loads them; and
+        /// in the Wawi item 10 "Tasse" (as WawiTests seeds it) of a Wawi version that fits.
+        /// </summary>
+        public SyncTaskTests() {
+            SetUp();
+        }
+
+        private static void SetUp([CallerFilePath] string source = null) {
+            new UnicornLogin(UnicornInstance.InstanceName, true) { Instance = "127.0.0.1", Password = SaPassword };
+            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
+            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
+            DatabaseConnector.DoWith(db => {
+                db.Execute("DROP DATABASE IF EXISTS \"" + UnicornLogin.DatabaseName + "\"");
+                db.Execute("CREATE DATABASE \"" + UnicornLogin.DatabaseName + "\"");
+            }, LoginTo("dbtest"));
+            DatabaseConnector.DoWith(unicorn => {
+                unicorn.Execute(stub);
+                unicorn.Execute(Resources.draderel);
+            }, LoginTo(UnicornLogin.DatabaseName));
+            DatabaseConnector.DoWith(licence => {
+                licence.Execute("DROP TABLE IF EXISTS \"tLicence\"");
+                licence.Execute(Resources.licence);
+            }, LoginTo(LicenceLogin.DatabaseName));
+            DatabaseConnector.DoWith(wawi => {
+                DropProductObjects(wawi);
+                wawi.Execute(Resources.draderelTrigger);
+                wawi.Execute(Resources.draderelView);
+                foreach (var table in new[] { "tArtikel", "tArtikelBeschreibung", "tSpracheUsed", "tFirma", "tSteuerzoneLand", "tSteuersatz", "vLagerbestandEx", "tBild", "tArtikelbildPlattform", "tversion" }) {
+                    wawi.Execute("DELETE FROM \"" + table + "\"");
+                }
+                wawi.Execute("INSERT INTO \"tversion\" (\"cVersion\") VALUES ('1.0.12.0')");
+                wawi.Execute("INSERT INTO \"tSpracheUsed\" (\"kSprache\", \"cNameDeu\", \"cISO\", \"nStandard\", \"cISO2\") VALUES (1, 'Deutsch', 'ger', 1, 'de')");
+                wawi.Execute("INSERT INTO \"tFirma\" (\"kFirma\", \"cLandISO\") VALUES (1, 'DE')");
+                wawi.Execute("INSERT INTO \"tSteuerzoneLand\" (\"kSteuerzone\", \"cISO\") VALUES (1, 'DE')");
+                wawi.Execute("INSERT INTO \"tSteuersatz\" (\"kSteuersatz\", \"kSteuerzone\", \"kSteuerklasse\", \"fSteuersatz\") VALUES (1, 1, 1, 19)");
+                wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"cBarcode\", \"kVaterArtikel\", \"dMod\") "
+                    + "VALUES (10, 'A-10', 10.00, 'Y', 1, '4006381333931', 0, NOW())");
+                wawi.Execute("INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\", \"cBeschreibung\") "
+                    + "VALUES (10, 1, 1, 0, 'Tasse', 'Eine Tasse')");
+                wawi.Execute("INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (10, 5, 5)");
+            }, LoginTo("eazybusiness"));
+        }
+
+        /// <summary>
+        /// Leaves the Wawi database without the product's objects, as stubs/mariadb.sh creates it.
+        /// </summary>
+        public void Dispose() {
+            DatabaseConnector.DoWith(DropProductObjects, LoginTo("eazybusiness"));
+        }
+
+        private static void DropProductObjects(DatabaseConnector wawi) {
+            wawi.Execute(Resources.wawiClear);
+            wawi.Execute("DROP TABLE IF EXISTS \"draderel_tChangeCache\", \"draderel_tExistingArtikel\", \"draderel_tWawiVersionHistory\"");
+        }
+
+        /// <summary>
+        /// An active shop that searches new articles and syncs them, on a marketplace without a
+        /// connector of its own (so on the Dummy connector), whose Wawi is eazybusiness.
+        /// </summary>
+        private static UShop AddShop() {
+            var shop = new UShop { Name = "Testshop", Marketplace = Marketplaces.Real };
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                unicorn.Insert(shop);
+                var settings = unicorn.LoadSettings(shop);
+                settings.ShopAktiv = true;
+                settings.SyncArtikel = true;
+                settings.SearchNewArtikel = true;
+                settings.JtlAccess.Instance = "127.0.0.1";
+                settings.JtlAccess.Database = "eazybusiness";
+                settings.JtlAccess.User = "sa";
+                settings.JtlAccess.Password = SaPassword;
+                unicorn.SaveSettings("test", shop, settings);
+            });
+            return shop;
+        }
+
+        private sealed class Done : Task {
+            public readonly ManualResetEventSlim Ran = new ManualResetEventSlim();
+
+            protected override int DoWork() {
+                Ran.Set();
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Runs the task on a serial executor and waits until it is done.
+        /// </summary>
+        private static void Run(Task task) {
+            var executor = new TaskExecutor("test", 1, true);
+            executor.StartUp();
+            var done = new Done();
+            Assert.True(executor.AddTask(task) && executor.AddTask(done));
+            Assert.True(done.Ran.Wait(TimeSpan.FromMinutes(1)));
+            executor.Shutdown();
+        }
+
+        [Fact]
+        public void DetectUntrackedArtikelQueuesAWawiArticleThatUnicornLacks() {
+            var shop = AddShop();
+
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                var row = UArtikel.GetFromWawiId(unicorn, shop, Tasse);
+                Assert.Equal(ActionValue.Add, row.Action);
+                Assert.Equal(StatusValue.Scheduled, row.Status);
+            });
+        }
+
+        /// <summary>
+        /// The article sync as the service runs it, keeping the count of articles it handled.
+        /// </summary>
+        private sealed class LazyAdd : TaskSyncArtikel {
+            public int Handled = -2;
+
+            public LazyAdd(UShop shop, ShopSettings shopSettings, ApplicationSettings appSettings)
+                : base(SyncType.LazyAdd, shop, shopSettings, appSettings) {
+            }
+
+            protected override int DoWork() {
+                return Handled = base.DoWork();
+            }
+        }
+
+        [Fact]
+        public void SyncArtikelHandsAScheduledArticleToTheDummyAndKeepsItScheduledWhenRefused() {
+            var shop = AddShop();
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                UArtikel.CheckAction(unicorn, shop, Tasse, false, ActionValue.Add, false, false);
+                var task = new LazyAdd(shop, unicorn.LoadSettings(shop), unicorn.LoadSettings());
+
+                Run(task);
+
+                // The Dummy answers that it does not support AddArtikel; a refused add is noted
+                // only when the upload limit is reached, so the article waits for the next run.
+                Assert.Equal(1, task.Handled);
+                var row = UArtikel.GetFromWawiId(unicorn, shop, Tasse);
+                Assert.Equal(ActionValue.Add, row.Action);
+                Assert.Equal(StatusValue.Scheduled, row.Status);
+            });
+        }
+
+        [Fact]
+        public void BestellungRestDeletesAnImportedOrderThatLostItsPositions() {
+            var shop = AddShop();
+            DatabaseConnector.DoWith(wawi => {
+                wawi.Execute("DELETE FROM \"tBestellung\"");
+                wawi.Execute("DELETE FROM \"tbestellpos\"");
+                wawi.Execute("INSERT INTO \"tBestellung\" (\"kBestellung\", \"cBestellNr\", \"nStorno\", \"dErstellt\") VALUES (50, 'AU-50', 0, NOW()), (51, 'AU-51', 0, NOW())");
+                wawi.Execute("INSERT INTO \"tbestellpos\" (\"kBestellPos\", \"tBestellung_kBestellung\", \"tArtikel_kArtikel\", \"nAnzahl\", \"fVKPreis\") VALUES (60, 50, 10, 1, 11.90)");
+            }, LoginTo("eazybusiness"));
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                foreach (var wawiOrderId in new[] { 50, 51 }) {
+                    UBestellung.Save(unicorn, shop, new Bestellung { WawiId = wawiOrderId, ShopId = "M-" + wawiOrderId, Shop = new Shop { Id = shop.Id, Marketplace = shop.Marketplace }, Bestelldatum = DateTime.Now });
+                }
+                // The Dummy has no paid or cancelled orders to take; the Wawi side is cleaned up.
+                Run(new TaskSyncBestellungRest(shop, unicorn.LoadSettings(shop)));
+
+                Assert.Equal(new long[] { 50 }, unicorn.Select<UBestellung>().Execute().Select(b => b.WawiOrderId));
+            });
+            DatabaseConnector.DoWith(wawi => {
+                Assert.Equal(new long[] { 50 }, wawi.Select<TBestellung>().Execute().Select(b => b.Id));
+            }, LoginTo("eazybusiness"));
+        }
+    }
+}
