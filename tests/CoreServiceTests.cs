@@ -13,6 +13,7 @@ using Draderel.Common.Settings;
 using Draderel.Core.Service;
 using Draderel.Interface;
 using Draderel.Scheduler.Executor;
+using Draderel.Scheduler.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 using Xunit.Abstractions;
@@ -166,8 +167,8 @@ namespace Draderel.Tests {
                 var until = DateTime.Now.AddSeconds(10);
                 while (DateTime.Now < until && Queued(executors["ExecutorSetParallel"]).Count < 2) Thread.Sleep(100);
 
-                Assert.Equal(new[] { "TaskSyncArtikel", "TaskSyncBestellungGet", "TaskSyncBestellungRest" }, Queued(executors["ExecutorAddParallel"]).OrderBy(n => n));
-                Assert.Equal(new[] { "TaskSyncArtikel", "TaskSyncArtikel" }, Queued(executors["ExecutorSetParallel"]));
+                Assert.Equal(new[] { "TaskSyncArtikel.LazyAdd", "TaskSyncBestellungGet", "TaskSyncBestellungRest" }, Queued(executors["ExecutorAddParallel"]).OrderBy(n => n));
+                Assert.Equal(new[] { "TaskSyncArtikel.LazyRest", "TaskSyncArtikel.QuickRest" }, Queued(executors["ExecutorSetParallel"]));
                 release.Set();
             }
         }
@@ -178,7 +179,8 @@ namespace Draderel.Tests {
         private static List<string> Queued(TaskExecutor executor) {
             var queue = (System.Collections.IList)typeof(TaskExecutor).GetField("queue", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(executor);
             lock (typeof(TaskExecutor).GetField("locker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(executor)) {
-                return queue.Cast<object>().Select(entry => entry.GetType().GetField("Task").GetValue(entry).GetType().Name).ToList();
+                return queue.Cast<object>().Select(entry => entry.GetType().GetField("Task").GetValue(entry))
+                    .Select(task => task is TaskSyncArtikel sync ? "TaskSyncArtikel." + sync.SyncType : task.GetType().Name).ToList();
             }
         }
 

@@ -145,11 +145,11 @@ namespace Draderel.Tests {
         /// <summary>
         /// The article sync as the service runs it, keeping the count of articles it handled.
         /// </summary>
-        private sealed class LazyAdd : TaskSyncArtikel {
+        private sealed class Counted : TaskSyncArtikel {
             public int Handled = -2;
 
-            public LazyAdd(UShop shop, ShopSettings shopSettings, ApplicationSettings appSettings)
-                : base(SyncType.LazyAdd, shop, shopSettings, appSettings) {
+            public Counted(SyncType syncType, UShop shop, ShopSettings shopSettings, ApplicationSettings appSettings)
+                : base(syncType, shop, shopSettings, appSettings) {
             }
 
             protected override int DoWork() {
@@ -162,7 +162,7 @@ namespace Draderel.Tests {
             var shop = AddShop();
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 UArtikel.CheckAction(unicorn, shop, Tasse, false, ActionValue.Add, false, false);
-                var task = new LazyAdd(shop, unicorn.LoadSettings(shop), unicorn.LoadSettings());
+                var task = new Counted(SyncType.LazyAdd, shop, unicorn.LoadSettings(shop), unicorn.LoadSettings());
 
                 Run(task);
 
@@ -172,6 +172,12 @@ namespace Draderel.Tests {
                 var row = UArtikel.GetFromWawiId(unicorn, shop, Tasse);
                 Assert.Equal(ActionValue.Add, row.Action);
                 Assert.Equal(StatusValue.Scheduled, row.Status);
+
+                // A change is scheduled under the name UArtikel keeps (Modified), which the rest pass reads.
+                unicorn.Execute("UPDATE \"" + row.TableName + "\" SET \"cAction\" = 'Modified'");
+                var rest = new Counted(SyncType.LazyRest, shop, unicorn.LoadSettings(shop), unicorn.LoadSettings());
+                Run(rest);
+                Assert.Equal(1, rest.Handled);
             });
         }
 

@@ -891,8 +891,8 @@ namespace Draderel.Core.Service
                             {
                                 Log.Verbose("Starting lazy sync for shop {0}", shop.Name);
 
-                                parallelAddTasks.Add(new TaskSyncArtikel(SyncType.All, shop, shopSettings, appSettings));
-                                parallelModTasks.Add(new TaskSyncArtikel(SyncType.Mod, shop, shopSettings, appSettings));
+                                parallelAddTasks.Add(new TaskSyncArtikel(SyncType.LazyAdd, shop, shopSettings, appSettings));
+                                parallelModTasks.Add(new TaskSyncArtikel(SyncType.LazyRest, shop, shopSettings, appSettings));
 
                                 // Specifics run when none are active. They also run when the last
                                 // specifics sync is more than 120 minutes old, so a stuck active

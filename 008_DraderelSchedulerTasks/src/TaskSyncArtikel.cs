@@ -525,7 +525,7 @@ namespace Draderel.Scheduler.Tasks
                         result += this.Check(ActionValue.Add, !this.marketplace.Supports(Features.OnlyAddOnce));
                         break;
                     case SyncType.LazyRest:
-                        result += this.Check(ActionValue.Update,false);
+                        result += this.Check(ActionValue.Modified,false);
                         break;
                     case SyncType.QuickDelete:
                         result += this.Check(ActionValue.Delete,false);
