@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Draderel.Utils {
     public class Option<T> {
@@ -15,6 +16,14 @@ namespace Draderel.Utils {
 
         public static Option<T> Create(T value) {
             return value == null ? new None<T>() : new Option<T>(value);
+        }
+
+        /// <summary>
+        /// The first of the values; empty when there is none.
+        /// </summary>
+        public static Option<T> First(IEnumerable<T> values) {
+            foreach (var value in values) return Create(value);
+            return new None<T>();
         }
 
         public T Get() {

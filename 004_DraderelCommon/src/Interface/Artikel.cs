@@ -234,6 +234,9 @@ namespace Draderel.Interface
 
 		public bool PicturesLoaded { get; set; }
 
+		/// <summary>The ids of the article's images, comma separated ("3,7").</summary>
+		public string Bilder => string.Join(",", ArtikelBilder.Select(bild => bild.WawiId));
+
 		/// <summary>Whether the sync state has the article on the marketplace.</summary>
 		public bool IsUploaded { get; set; }
 

@@ -184,7 +184,7 @@ namespace Draderel.Marketplace.MeinPaket
 						if (!artikel.PicturesLoaded)
 						{
 							// ReSharper disable ConvertClosureToMethodGroup
-							ExceptionUtils.DoCatched(() => artikel.LoadPictures(this.licence));
+							ExceptionUtils.DoCatched(() => artikel.LoadPictures(this.unicorn, this.wawi));
 							// ReSharper restore ConvertClosureToMethodGroup
 							artikel.PicturesLoaded = true;
 
@@ -289,7 +289,7 @@ namespace Draderel.Marketplace.MeinPaket
 						if (!artikel.PicturesLoaded)
 						{
 							// ReSharper disable ConvertClosureToMethodGroup
-							ExceptionUtils.DoCatched(() => artikel.LoadPictures(this.licence));
+							ExceptionUtils.DoCatched(() => artikel.LoadPictures(this.unicorn, this.wawi));
 							// ReSharper restore ConvertClosureToMethodGroup
 							artikel.PicturesLoaded = true;
 

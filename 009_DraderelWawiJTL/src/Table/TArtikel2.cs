@@ -223,6 +223,16 @@ namespace Draderel.Wawi.JTL.Table
 			}, supportedFeatures, shopSettings);
 		}
 
+		/// <summary>
+		/// Adds this item's active children to the item's variants (AddVakos); the old schema has
+		/// no other kind of children.
+		/// </summary>
+		public void AddChildren(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop, List<Sprache> supportedLanguages, Dictionary<long, Artikel> knownArtikel,
+			Artikel artikel, List<Features> supportedFeatures, ShopSettings shopSettings)
+		{
+			AddVakos(wawi, unicorn, shop, supportedLanguages, knownArtikel, artikel, supportedFeatures, shopSettings);
+		}
+
 		private static List<TArtikel2> GetKinder(DatabaseConnector wawi, Artikel artikel)
 		{
 			return wawi.Select<TArtikel2>().Where(Columns.VaterArtikel, artikel.WawiId).Where(Columns.Aktiv, "Y").OrderBy(Columns.ID).Execute();

@@ -126,7 +126,7 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
   /// </summary>
   public static class OrderHelpers
   {
-    public static T CreateArtikel<T>(string shopId, OrderEntry orderEntry) where T : Artikel, new()
+    public static T CreateArtikel<T>(this OrderEntry orderEntry, string shopId) where T : Artikel, new()
     {
       var a = new T();
       a.ShopId = shopId;
@@ -144,7 +144,7 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
     /// For a Packstation address, the street, the house number and the note carry the station, the
     /// station number and the customer number.
     /// </summary>
-    public static T ToAnschrift<T>(Address address) where T : Anschrift, new()
+    public static T ToAnschrift<T>(this Address address) where T : Anschrift, new()
     {
       string straße = address.Street;
       string hausnummer = address.HouseNumber;

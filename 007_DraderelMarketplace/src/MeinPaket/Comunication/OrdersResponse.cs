@@ -130,7 +130,7 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                                                     if (TVersion.GetVersion(wawi, shop) < JtlConnector.MinVersion)
                                                     {
                                                         var wawiArtikel = wawi.Select<TArtikel2>()
-                                                                        .Where(TArtikel2.Columns.kArtikel, art2.WawiId)
+                                                                        .Where(TArtikel2.Columns.ID, art2.WawiId)
                                                                         .ExecuteFirst();
 
                                                         if (wawiArtikel != null)
@@ -156,7 +156,7 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                                                     else
                                                     {
                                                         var wawiArtikel = wawi.Select<TArtikel>()
-                                                                            .Where(TArtikel.Columns.kArtikel, art2.WawiId)
+                                                                            .Where(TArtikel.Columns.ID, art2.WawiId)
                                                                             .ExecuteFirst();
 
                                                         if (wawiArtikel != null)
@@ -212,7 +212,7 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                                         if (TVersion.GetVersion(wawi, shop) < JtlConnector.MinVersion)
                                         {
                                             var wawiArtikel = wawi.Select<TArtikel2>()
-                                                            .Where(TArtikel2.Columns.kArtikel, art2.WawiId)
+                                                            .Where(TArtikel2.Columns.ID, art2.WawiId)
                                                             .ExecuteFirst();
 
                                             if (wawiArtikel != null)
@@ -234,7 +234,7 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                                         else
                                         {
                                             var wawiArtikel = wawi.Select<TArtikel>()
-                                                                .Where(TArtikel.Columns.kArtikel, art2.WawiId)
+                                                                .Where(TArtikel.Columns.ID, art2.WawiId)
                                                                 .ExecuteFirst();
 
                                             if (wawiArtikel != null)
