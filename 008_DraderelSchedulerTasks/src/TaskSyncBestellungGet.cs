@@ -76,6 +76,7 @@ namespace Draderel.Scheduler.Tasks
         settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 0 : settings.OrderSyncActive - 1;
         SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
       }, new UnicornLogin());
+      base.OnDestroy();
     }
 
     public void SetJob(string job)

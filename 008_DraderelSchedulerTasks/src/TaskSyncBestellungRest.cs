@@ -73,6 +73,7 @@ namespace Draderel.Scheduler.Tasks
                 settings.OrderSyncActive = settings.OrderSyncActive <= 0L ? 0L : settings.OrderSyncActive - 1L;
                 SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings, false);
             }, new UnicornLogin());
+            base.OnDestroy();
         }
 
         /// <summary>

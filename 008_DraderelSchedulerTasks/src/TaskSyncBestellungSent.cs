@@ -64,6 +64,7 @@ namespace Draderel.Scheduler.Tasks
                                  // save settings
                                  SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
                                }, new UnicornLogin());
+      base.OnDestroy();
     }
 
     /// <summary>
