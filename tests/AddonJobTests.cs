@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Draderel.Addon.Benachrichtigungen;
 using Draderel.Addon.Katalogdaten.codecheck;
-using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Settings;
@@ -16,7 +14,7 @@ using Draderel.Interface;
 using Draderel.Utils;
 using Draderel.Wawi.JTL.Table;
 using Xunit;
-using Resources = Draderel.Properties.Resources;
+using static Draderel.Tests.StandIn;
 using TArtikel = Draderel.Wawi.JTL.NewTable.TArtikel;
 
 namespace Draderel.Tests {
@@ -26,34 +24,14 @@ namespace Draderel.Tests {
     /// stand-in's JTL schema; the catalogue and carrier hosts are answered by a local proxy.
     /// </summary>
     public class AddonJobTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
-        private static readonly MasterLogin Wawi = new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = "dbaddonwawi" };
+        private static readonly MasterLogin Wawi = LoginTo("dbaddonwawi");
 
         private readonly UShop shop = new UShop { Name = "Testshop", Marketplace = Marketplaces.Real };
 
         public AddonJobTests() {
-            new UnicornLogin(UnicornInstance.InstanceName, true) { Instance = "127.0.0.1", Password = SaPassword };
-            CreateDatabase(new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = UnicornLogin.DatabaseName }, Resources.draderel);
-            CreateDatabase(Wawi, Stub("jtlwawi.sql"));
+            SetUpInstance();
+            NewDatabase(Wawi.Database, Script("sqlserver.sql"), Script("jtlwawi.sql"));
             DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Insert(shop));
-        }
-
-        /// <summary>
-        /// The database made afresh with stubs/sqlserver.sql and the given schema.
-        /// </summary>
-        private static void CreateDatabase(MasterLogin login, string schema) {
-            DatabaseConnector.DoWith(db => db.Execute("DROP DATABASE IF EXISTS \"" + login.Database + "\"; CREATE DATABASE \"" + login.Database + "\""),
-                new MasterLogin { Instance = login.Instance, Password = login.Password, Database = "dbtest" });
-            DatabaseConnector.DoWith(db => { db.Execute(Stub("sqlserver.sql")); db.Execute(schema); }, login);
-        }
-
-        /// <summary>
-        /// A stub script as one batch: its procedures end in ";" instead of the client's delimiter.
-        /// </summary>
-        private static string Stub(string name, [CallerFilePath] string source = null) {
-            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", name));
-            return string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
         }
 
         private void SaveShopSettings(Action<ShopSettings> change) {

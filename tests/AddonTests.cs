@@ -20,9 +20,7 @@ namespace Draderel.Tests {
     /// stand-in (stubs/mariadb.sh) with the shop settings table in the test database dbtest.
     /// </summary>
     public class AddonTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
-        private static readonly ILogin Login = new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = "dbtest" };
+        private static readonly ILogin Login = StandIn.LoginTo("dbtest");
 
         private static readonly UShop Shop = new UShop { Id = 1 };
 

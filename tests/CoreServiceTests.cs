@@ -3,22 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using Draderel.Common;
 using Draderel.Common.Database;
-using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Settings;
 using Draderel.Core.Service;
-using Draderel.Interface;
 using Draderel.Scheduler.Executor;
 using Draderel.Scheduler.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
-using Resources = Draderel.Properties.Resources;
+using static Draderel.Tests.StandIn;
 
 // A service whose licence check refused keeps its threads running, as its code says; they end
 // with the test process, so the service's tests run after all others.
@@ -39,50 +35,9 @@ namespace Draderel.Tests {
     /// the one a test runs.
     /// </summary>
     public class CoreServiceTests : IDisposable {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
         private static readonly string ParameterFile = Path.Combine(Path.GetDirectoryName(typeof(CoreService).Assembly.Location), "parameters.json");
 
         private CoreService service;
-
-        private static MasterLogin LoginTo(string database) {
-            return new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = database };
-        }
-
-        /// <summary>
-        /// The instance's logins on the stand-in: UNICORN afresh with the product's schema,
-        /// LICENCE with the licence schema and no licence in it; one shop on the Wawi eazybusiness.
-        /// </summary>
-        private static UShop SetUpInstance(Action<ShopSettings> shopSettings, [CallerFilePath] string source = null) {
-            new UnicornLogin(UnicornInstance.InstanceName, true) { Instance = "127.0.0.1", Password = SaPassword };
-            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
-            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"" + UnicornLogin.DatabaseName + "\"");
-                db.Execute("CREATE DATABASE \"" + UnicornLogin.DatabaseName + "\"");
-            }, LoginTo("dbtest"));
-            DatabaseConnector.DoWith(unicorn => {
-                unicorn.Execute(stub);
-                unicorn.Execute(Resources.draderel);
-            }, LoginTo(UnicornLogin.DatabaseName));
-            DatabaseConnector.DoWith(licence => {
-                licence.Execute("DROP TABLE IF EXISTS \"tLicence\"");
-                licence.Execute(Resources.licence);
-            }, LoginTo(LicenceLogin.DatabaseName));
-            var shop = new UShop { Name = "Testshop", Marketplace = Marketplaces.Real };
-            DatabaseConnector.DoWithUnicorn(unicorn => {
-                unicorn.Insert(shop);
-                var settings = unicorn.LoadSettings(shop);
-                settings.ShopAktiv = true;
-                settings.JtlAccess.Instance = "127.0.0.1";
-                settings.JtlAccess.Database = "eazybusiness";
-                settings.JtlAccess.User = "sa";
-                settings.JtlAccess.Password = SaPassword;
-                shopSettings(settings);
-                unicorn.SaveSettings("test", shop, settings);
-            });
-            return shop;
-        }
 
         /// <summary>
         /// parameters.json with every timer interval 0 but the ones given.
@@ -116,7 +71,8 @@ namespace Draderel.Tests {
 
         [Fact]
         public void StartStopsAtTheLicenceCheck() {
-            SetUpInstance(settings => settings.SyncArtikel = true);
+            SetUpInstance();
+            AddShop(settings => settings.SyncArtikel = true);
             WriteParameters(new Dictionary<string, int>());
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 var settings = unicorn.LoadSettings();
@@ -142,7 +98,8 @@ namespace Draderel.Tests {
 
         [Fact]
         public void LazyTimerQueuesThePresentTaskClassesForASyncingShop() {
-            SetUpInstance(settings => {
+            SetUpInstance();
+            AddShop(settings => {
                 settings.SyncArtikel = true;
                 settings.SyncStock = true;
                 settings.SyncOrder = true;

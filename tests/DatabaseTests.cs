@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
@@ -13,11 +12,7 @@ namespace Draderel.Tests {
     /// UEAN in the database dbtest.
     /// </summary>
     public class DatabaseTests {
-        private static readonly ILogin Login = new MasterLogin {
-            Instance = "127.0.0.1",
-            Password = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1",
-            Database = "dbtest"
-        };
+        private static readonly ILogin Login = StandIn.LoginTo("dbtest");
 
         public DatabaseTests() {
             DatabaseConnector.DoWith(db => {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
@@ -12,6 +11,7 @@ using Draderel.Interface.Exceptions;
 using Draderel.Marketplace;
 using Draderel.Marketplace.SumoScout;
 using Xunit;
+using static Draderel.Tests.StandIn;
 using Resources = Draderel.Properties.Resources;
 
 namespace Draderel.Tests {
@@ -21,36 +21,13 @@ namespace Draderel.Tests {
     /// stand-in's (stubs/mariadb.sh), a Unicorn database of their own and the Wawi eazybusiness.
     /// </summary>
     public class FeedConnectorTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
-        private static MasterLogin LoginTo(string database) {
-            return new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = database };
-        }
-
-        /// <summary>
-        /// The Unicorn database dbfeed from the schema resources, with what stubs/mariadb.sh loads
-        /// into each database.
-        /// </summary>
-        private static void CreateUnicorn([CallerFilePath] string source = null) {
-            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
-            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"dbfeed\"");
-                db.Execute("CREATE DATABASE \"dbfeed\"");
-            }, LoginTo("dbtest"));
-            DatabaseConnector.DoWith(unicorn => {
-                unicorn.Execute(stub);
-                unicorn.Execute(Resources.draderel);
-            }, LoginTo("dbfeed"));
-        }
-
         private static void SetField(object connector, string name, object value) {
             typeof(MarketplaceConnector).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connector, value);
         }
 
         [Fact]
         public void RicardoshopsFeedIsBuiltFromTheArticleWithItsImagesAndAttributes() {
-            CreateUnicorn();
+            NewDatabase("dbfeed", Script("sqlserver.sql"), Resources.draderel);
             var connector = MarketplaceConnectors.Create(new UShop { Marketplace = Marketplaces.Ricardoshops });
             Assert.Equal("RicardoshopsConnector", connector.GetType().Name);
             var artikel = new Artikel {

@@ -20,9 +20,7 @@ namespace Draderel.Tests {
     /// and answers; the article's shipping costs come from the settings in the database dbhood.
     /// </summary>
     public class HoodTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
-        private static readonly ILogin Login = new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = "dbhood" };
+        private static readonly ILogin Login = StandIn.LoginTo("dbhood");
 
         private static readonly UShop HoodShop = new UShop { Id = 1, Marketplace = Marketplaces.Hood };
 
@@ -74,10 +72,7 @@ namespace Draderel.Tests {
                 WawiId = 4711, Name = "Lampe", ArtikelNummer = "L-1", PortalFallbackId = "1234", Preis = 20m, PreisReduziert = 15m,
                 LagerbestandWawi = 3.7m, Ean = "012345678905", MwSt = Steuer.MwSt19
             };
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"dbhood\"");
-                db.Execute("CREATE DATABASE \"dbhood\"");
-            }, new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = "dbtest" });
+            StandIn.NewDatabase("dbhood");
             string shopId = null;
             XmlDocument request = null;
             DatabaseConnector.DoWith(db => {

@@ -18,11 +18,7 @@ namespace Draderel.Tests {
     /// rules the update relies on.
     /// </summary>
     public class LicenceUploadTests {
-        private static readonly ILogin Login = new MasterLogin {
-            Instance = "127.0.0.1",
-            Password = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1",
-            Database = "licence"
-        };
+        private static readonly ILogin Login = StandIn.LoginTo("licence");
 
         public LicenceUploadTests() {
             DatabaseConnector.DoWith(db => {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -18,6 +17,7 @@ using Draderel.Marketplace;
 using Draderel.Marketplace.MeinPaket;
 using Draderel.Utils;
 using Xunit;
+using static Draderel.Tests.StandIn;
 using Resources = Draderel.Properties.Resources;
 
 namespace Draderel.Tests {
@@ -27,8 +27,6 @@ namespace Draderel.Tests {
     /// connector works on a Unicorn (dbmeinpaket) and a Wawi (dbmeinpaketwawi) of its own.
     /// </summary>
     public class MeinPaketTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
         private static readonly XNamespace Products = "http://www.meinpaket.de/xsd/dietmar/1.0/products";
         private static readonly XNamespace Common = "http://www.meinpaket.de/xsd/dietmar/1.0/common";
 
@@ -50,27 +48,14 @@ namespace Draderel.Tests {
             }
         }
 
-        private static ILogin Login(string database) {
-            return new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = database };
-        }
-
-        private static string Script(string source, string file) {
-            string sql = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", file));
-            return string.Join("\n", sql.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-        }
-
         /// <summary>
         /// Runs the action on the connector of a new shop, with a local HttpListener as proxy that
         /// answers a quota query with ample quota and every other request with reply; returns the
         /// uploads sent.
         /// </summary>
-        private static List<XDocument> Upload(string reply, Action<DatabaseConnector> seedWawi, Action<MeinPaketConnector> action, [CallerFilePath] string source = null) {
-            DatabaseConnector.DoWith(db => {
-                foreach (var name in new[] { "dbmeinpaket", "dbmeinpaketwawi" }) {
-                    db.Execute("DROP DATABASE IF EXISTS \"" + name + "\"");
-                    db.Execute("CREATE DATABASE \"" + name + "\"");
-                }
-            }, Login("dbtest"));
+        private static List<XDocument> Upload(string reply, Action<DatabaseConnector> seedWawi, Action<MeinPaketConnector> action) {
+            NewDatabase("dbmeinpaket", Script("sqlserver.sql"), Resources.draderel, Resources.unicornProcedure);
+            NewDatabase("dbmeinpaketwawi", Script("jtlwawi.sql"), "INSERT INTO \"tversion\" (\"cVersion\") VALUES ('1.0.12.0')");
             var shop = new UShop { Name = "Paketshop", Marketplace = Marketplaces.MeinPaket };
             var sent = new List<string>();
             int port = new Random().Next(20000, 40000);
@@ -95,15 +80,10 @@ namespace Draderel.Tests {
             ProxyUtils.DefaultProxy = new WebProxy($"http://127.0.0.1:{port}/", true);
             try {
                 DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
-                    unicorn.Execute(Script(source, "sqlserver.sql"));
-                    unicorn.Execute(Resources.draderel);
-                    unicorn.Execute(Resources.unicornProcedure);
                     unicorn.Insert(shop);
-                    wawi.Execute(Script(source, "jtlwawi.sql"));
-                    wawi.Execute("INSERT INTO \"tversion\" (\"cVersion\") VALUES ('1.0.12.0')");
                     seedWawi(wawi);
                     action(new MeinPaket(shop, unicorn, wawi));
-                }, Login("dbmeinpaketwawi")), Login("dbmeinpaket"));
+                }, LoginTo("dbmeinpaketwawi")), LoginTo("dbmeinpaket"));
             } finally {
                 ProxyUtils.DefaultProxy = proxy;
                 listener.Stop();

@@ -1,20 +1,15 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
-using Draderel.Common;
 using Draderel.Common.Database;
-using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
-using Draderel.Common.Settings;
 using Draderel.Interface;
 using Draderel.Scheduler.Executor;
 using Draderel.Scheduler.Tasks;
 using Xunit;
 using Draderel.Wawi.JTL.NewTable;
-using Resources = Draderel.Properties.Resources;
+using static Draderel.Tests.StandIn;
 using Task = Draderel.Scheduler.Executor.Task;
 
 namespace Draderel.Tests {
@@ -24,54 +19,10 @@ namespace Draderel.Tests {
     /// and LICENCE the logins reach through the instance's registry values.
     /// </summary>
     public partial class SchedulerTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
-        private static MasterLogin LoginTo(string database) {
-            return new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = database };
-        }
-
         /// <summary>
-        /// Points the logins of this instance at the stand-in: the database UNICORN made afresh
-        /// with the product's schema (and stubs/sqlserver.sql, as stubs/mariadb.sh loads it), and
-        /// LICENCE with the product's licence schema and no licence in it.
+        /// An active shop syncing articles.
         /// </summary>
-        private static void SetUpInstance([CallerFilePath] string source = null) {
-            new UnicornLogin(UnicornInstance.InstanceName, true) { Instance = "127.0.0.1", Password = SaPassword };
-            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
-            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"" + UnicornLogin.DatabaseName + "\"");
-                db.Execute("CREATE DATABASE \"" + UnicornLogin.DatabaseName + "\"");
-            }, LoginTo("dbtest"));
-            DatabaseConnector.DoWith(unicorn => {
-                unicorn.Execute(stub);
-                unicorn.Execute(Resources.draderel);
-            }, LoginTo(UnicornLogin.DatabaseName));
-            DatabaseConnector.DoWith(licence => {
-                licence.Execute("DROP TABLE IF EXISTS \"tLicence\"");
-                licence.Execute(Resources.licence);
-            }, LoginTo(LicenceLogin.DatabaseName));
-        }
-
-        /// <summary>
-        /// An active shop syncing articles, on a marketplace without a connector of its own (so on
-        /// the Dummy connector), whose Wawi is the stand-in's eazybusiness.
-        /// </summary>
-        private static UShop AddShop() {
-            var shop = new UShop { Name = "Testshop", Marketplace = Marketplaces.Real };
-            DatabaseConnector.DoWithUnicorn(unicorn => {
-                unicorn.Insert(shop);
-                var settings = unicorn.LoadSettings(shop);
-                settings.ShopAktiv = true;
-                settings.SyncArtikel = true;
-                settings.JtlAccess.Instance = "127.0.0.1";
-                settings.JtlAccess.Database = "eazybusiness";
-                settings.JtlAccess.User = "sa";
-                settings.JtlAccess.Password = SaPassword;
-                unicorn.SaveSettings("test", shop, settings);
-            });
-            return shop;
-        }
+        private static UShop AddShop() => StandIn.AddShop(settings => settings.SyncArtikel = true);
 
         /// <summary>
         /// Runs the task on a serial executor and waits until it is done.

@@ -7,6 +7,7 @@ using Draderel.Common.Settings.Access;
 using Draderel.Common.Settings.Shops;
 using Draderel.Interface;
 using Xunit;
+using static Draderel.Tests.StandIn;
 
 namespace Draderel.Tests {
     /// <summary>
@@ -14,9 +15,7 @@ namespace Draderel.Tests {
     /// stand-in (stubs/mariadb.sh), with the settings tables in the database dbtest.
     /// </summary>
     public class SettingsTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
-        private static readonly ILogin Login = new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = "dbtest" };
+        private static readonly ILogin Login = LoginTo("dbtest");
 
         private static readonly UShop Shop = new UShop { Id = 1 };
 

@@ -1,17 +1,14 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
-using Draderel.Common;
 using Draderel.Common.Database;
-using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Settings;
 using Draderel.Interface;
 using Draderel.Scheduler.Executor;
 using Draderel.Scheduler.Tasks;
 using Xunit;
+using static Draderel.Tests.StandIn;
 using TBestellung = Draderel.Wawi.JTL.NewTable.TBestellung;
 using Resources = Draderel.Properties.Resources;
 using Task = Draderel.Scheduler.Executor.Task;
@@ -22,13 +19,7 @@ namespace Draderel.Tests {
     /// (stubs/jtlwawi.sql) through the Unicorn database to a shop on the Dummy connector.
     /// </summary>
     public class SyncTaskTests : IDisposable {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
         private static Artikel Tasse => new Artikel { WawiId = 10 };
-
-        private static MasterLogin LoginTo(string database) {
-            return new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = database };
-        }
 
         /// <summary>
         /// UNICORN afresh and LICENCE without a licence, as SchedulerTests sets them up; the
@@ -36,25 +27,7 @@ namespace Draderel.Tests {
         /// in the Wawi item 10 "Tasse" (as WawiTests seeds it) of a Wawi version that fits.
         /// </summary>
         public SyncTaskTests() {
-            SetUp();
-        }
-
-        private static void SetUp([CallerFilePath] string source = null) {
-            new UnicornLogin(UnicornInstance.InstanceName, true) { Instance = "127.0.0.1", Password = SaPassword };
-            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
-            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"" + UnicornLogin.DatabaseName + "\"");
-                db.Execute("CREATE DATABASE \"" + UnicornLogin.DatabaseName + "\"");
-            }, LoginTo("dbtest"));
-            DatabaseConnector.DoWith(unicorn => {
-                unicorn.Execute(stub);
-                unicorn.Execute(Resources.draderel);
-            }, LoginTo(UnicornLogin.DatabaseName));
-            DatabaseConnector.DoWith(licence => {
-                licence.Execute("DROP TABLE IF EXISTS \"tLicence\"");
-                licence.Execute(Resources.licence);
-            }, LoginTo(LicenceLogin.DatabaseName));
+            SetUpInstance();
             DatabaseConnector.DoWith(wawi => {
                 DropProductObjects(wawi);
                 wawi.Execute(Resources.draderelTrigger);
@@ -62,16 +35,7 @@ namespace Draderel.Tests {
                 foreach (var table in new[] { "tArtikel", "tArtikelBeschreibung", "tSpracheUsed", "tFirma", "tSteuerzoneLand", "tSteuersatz", "vLagerbestandEx", "tBild", "tArtikelbildPlattform", "tversion" }) {
                     wawi.Execute("DELETE FROM \"" + table + "\"");
                 }
-                wawi.Execute("INSERT INTO \"tversion\" (\"cVersion\") VALUES ('1.0.12.0')");
-                wawi.Execute("INSERT INTO \"tSpracheUsed\" (\"kSprache\", \"cNameDeu\", \"cISO\", \"nStandard\", \"cISO2\") VALUES (1, 'Deutsch', 'ger', 1, 'de')");
-                wawi.Execute("INSERT INTO \"tFirma\" (\"kFirma\", \"cLandISO\") VALUES (1, 'DE')");
-                wawi.Execute("INSERT INTO \"tSteuerzoneLand\" (\"kSteuerzone\", \"cISO\") VALUES (1, 'DE')");
-                wawi.Execute("INSERT INTO \"tSteuersatz\" (\"kSteuersatz\", \"kSteuerzone\", \"kSteuerklasse\", \"fSteuersatz\") VALUES (1, 1, 1, 19)");
-                wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"cBarcode\", \"kVaterArtikel\", \"dMod\") "
-                    + "VALUES (10, 'A-10', 10.00, 'Y', 1, '4006381333931', 0, NOW())");
-                wawi.Execute("INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\", \"cBeschreibung\") "
-                    + "VALUES (10, 1, 1, 0, 'Tasse', 'Eine Tasse')");
-                wawi.Execute("INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (10, 5, 5)");
+                WawiTests.AddTasse(wawi);
             }, LoginTo("eazybusiness"));
         }
 
@@ -88,25 +52,9 @@ namespace Draderel.Tests {
         }
 
         /// <summary>
-        /// An active shop that searches new articles and syncs them, on a marketplace without a
-        /// connector of its own (so on the Dummy connector), whose Wawi is eazybusiness.
+        /// An active shop that searches new articles and syncs them.
         /// </summary>
-        private static UShop AddShop() {
-            var shop = new UShop { Name = "Testshop", Marketplace = Marketplaces.Real };
-            DatabaseConnector.DoWithUnicorn(unicorn => {
-                unicorn.Insert(shop);
-                var settings = unicorn.LoadSettings(shop);
-                settings.ShopAktiv = true;
-                settings.SyncArtikel = true;
-                settings.SearchNewArtikel = true;
-                settings.JtlAccess.Instance = "127.0.0.1";
-                settings.JtlAccess.Database = "eazybusiness";
-                settings.JtlAccess.User = "sa";
-                settings.JtlAccess.Password = SaPassword;
-                unicorn.SaveSettings("test", shop, settings);
-            });
-            return shop;
-        }
+        private static UShop AddShop() => StandIn.AddShop(settings => settings.SyncArtikel = settings.SearchNewArtikel = true);
 
         private sealed class Done : Task {
             public readonly ManualResetEventSlim Ran = new ManualResetEventSlim();

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Runtime.CompilerServices;
 using System.Linq;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Interface;
 using Xunit;
+using static Draderel.Tests.StandIn;
 using Resources = Draderel.Properties.Resources;
 using UnicornProcedures = Draderel.Common.Database.Unicorn.Procedures.Unicorn;
 
@@ -20,38 +19,12 @@ namespace Draderel.Tests {
     public class UnicornTablesTests {
         private const string Database = "dbunicorntest";
 
-        private static MasterLogin LoginTo(string database) {
-            return new MasterLogin {
-                Instance = "127.0.0.1",
-                Password = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1",
-                Database = database
-            };
-        }
-
         private readonly UShop shop;
 
         public UnicornTablesTests() {
-            CreateEmpty(Database);
-            DatabaseConnector.DoWith(unicorn => {
-                unicorn.Execute(Resources.draderel);
-                unicorn.Execute(Resources.unicornProcedure);
-            }, LoginTo(Database));
+            NewDatabase(Database, Script("sqlserver.sql"), Resources.draderel, Resources.unicornProcedure);
             shop = new UShop { Name = "Testshop", Marketplace = Marketplaces.Rakuten, SuppressMinutes = 30 };
             DatabaseConnector.DoWith(unicorn => unicorn.Insert(shop), LoginTo(Database));
-        }
-
-        /// <summary>
-        /// A new database with what stubs/mariadb.sh loads into each database of the stand-in
-        /// (stubs/sqlserver.sql, its DELIMITER lines as the client reads them).
-        /// </summary>
-        private static void CreateEmpty(string database, [CallerFilePath] string source = null) {
-            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
-            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"" + database + "\"");
-                db.Execute("CREATE DATABASE \"" + database + "\"");
-            }, LoginTo("dbtest"));
-            DatabaseConnector.DoWith(db => db.Execute(stub), LoginTo(database));
         }
 
         private static void With(Action<DatabaseConnector> action) {
@@ -72,7 +45,7 @@ namespace Draderel.Tests {
                 Assert.Empty(unicorn.Select<Draderel.Common.Database.Views.VSonderpreisDatum>().Execute());
             });
 
-            CreateEmpty("dblicencetest");
+            NewDatabase("dblicencetest", Script("sqlserver.sql"));
             DatabaseConnector.DoWith(licence => {
                 licence.Execute(Resources.licence);
                 Assert.Empty(licence.CheckConsistencyOf(typeof(ULicence)));

@@ -6,13 +6,12 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml.Linq;
-using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Utils;
 using Draderel.Interface;
 using Xunit;
-using Resources = Draderel.Properties.Resources;
+using static Draderel.Tests.StandIn;
 
 namespace Draderel.Tests {
     /// <summary>
@@ -22,36 +21,22 @@ namespace Draderel.Tests {
     /// schema, one shop whose Wawi is the database dbupdaterwawi.
     /// </summary>
     public class UpdaterTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
-
         private const string WawiDatabase = "dbupdaterwawi";
-
-        private static MasterLogin LoginTo(string database) {
-            return new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = database };
-        }
 
         /// <summary>
         /// Installed version 2.1.0.31; the settings' Wawi bounds start at 0.0.0.0 (the feed's
         /// bounds raise them); the shop's Wawi tells wawiVersion.
         /// </summary>
-        private static void SetUp(string wawiVersion, List<Version> updatesToSkip, string source) {
-            new UnicornLogin(UnicornInstance.InstanceName, true) { Instance = "127.0.0.1", Password = SaPassword };
+        private static void SetUp(string wawiVersion, List<Version> updatesToSkip) {
+            SetUpInstance();
             VersionUtils.Version = new Version("2.1.0.31");
-            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
-            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"" + UnicornLogin.DatabaseName + "\"");
-                db.Execute("CREATE DATABASE \"" + UnicornLogin.DatabaseName + "\"");
-                db.Execute("CREATE DATABASE IF NOT EXISTS \"" + WawiDatabase + "\"");
-            }, LoginTo("dbtest"));
+            DatabaseConnector.DoWith(db => db.Execute("CREATE DATABASE IF NOT EXISTS \"" + WawiDatabase + "\""), LoginTo("dbtest"));
             DatabaseConnector.DoWith(wawi => {
                 wawi.Execute("DROP TABLE IF EXISTS \"tversion\"");
                 wawi.Execute("CREATE TABLE \"tversion\" (\"cVersion\" VARCHAR(255) NULL)");
                 wawi.Execute("INSERT INTO \"tversion\" (\"cVersion\") VALUES ('" + wawiVersion + "')");
             }, LoginTo(WawiDatabase));
             DatabaseConnector.DoWith(unicorn => {
-                unicorn.Execute(stub);
-                unicorn.Execute(Resources.draderel);
                 var settings = unicorn.LoadSettings();
                 settings.MinWawiVersion = new Version("0.0.0.0");
                 settings.MaxWawiVersion = new Version("0.0.0.0");
@@ -124,7 +109,7 @@ namespace Draderel.Tests {
 
         [Fact]
         public void WawiBelowTheUpdatesMinimumCancelsTheUpdate() {
-            SetUp("0.9.0.0", new List<Version>(), Source());
+            SetUp("0.9.0.0", new List<Version>());
             string install;
             string log = RunUpdater(Source(), null, out install);
             Assert.Contains("Update found, version 2.1.0.32", log);
@@ -136,7 +121,7 @@ namespace Draderel.Tests {
 
         [Fact]
         public void WawiAboveTheUpdatesMaximumCancelsTheUpdate() {
-            SetUp("1.6.0.0", new List<Version>(), Source());
+            SetUp("1.6.0.0", new List<Version>());
             string install;
             string log = RunUpdater(Source(), null, out install);
             Assert.Contains("does not achieve maximum wawi version of update (shop is: 1.6.0.0, update needs at most: 1.5.99.0)", log);
@@ -146,7 +131,7 @@ namespace Draderel.Tests {
 
         [Fact]
         public void WawiWithinTheUpdatesRangeGoesOnToInstall() {
-            SetUp("1.2.0.0", new List<Version>(), Source());
+            SetUp("1.2.0.0", new List<Version>());
             string install;
             string log = RunUpdater(Source(), "Wait 30 seconds", out install);
             Assert.Contains("Check wawi version for all shops", log);
@@ -158,7 +143,7 @@ namespace Draderel.Tests {
 
         [Fact]
         public void SkippedVersionIsNeitherDownloadedNorInstalled() {
-            SetUp("1.2.0.0", new List<Version> { new Version("2.1.0.32") }, Source());
+            SetUp("1.2.0.0", new List<Version> { new Version("2.1.0.32") });
             string install;
             string log = RunUpdater(Source(), null, out install);
             Assert.Contains("Update skipped, because of rollup for this version already done!", log);

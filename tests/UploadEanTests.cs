@@ -1,12 +1,11 @@
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
 using Draderel.Scheduler.Tasks.Tasks;
 using Xunit;
+using static Draderel.Tests.StandIn;
 
 namespace Draderel.Tests {
     /// <summary>
@@ -19,19 +18,9 @@ namespace Draderel.Tests {
             public int Run() => DoWork();
         }
 
-        private static void LoadUploadEanWawi([CallerFilePath] string source = null) {
-            string stubs = Path.Combine(Path.GetDirectoryName(source), "..", "stubs");
-            string sql = File.ReadAllText(Path.Combine(stubs, "sqlserver.sql")) + "\n" + File.ReadAllText(Path.Combine(stubs, "jtlwawi.sql"));
-            sql = string.Join("\n", sql.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"dbuploadean\"");
-                db.Execute("CREATE DATABASE \"dbuploadean\"");
-            }, LoginTo("dbtest"));
-            DatabaseConnector.DoWith(wawi => {
-                wawi.Execute(sql);
-                wawi.Execute("INSERT INTO \"tversion\" (\"cVersion\") VALUES ('1.0.12.0')");
-                wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"cAktiv\", \"cBarcode\", \"kVaterArtikel\") VALUES (21, 'A-21', 'Y', '4006381333931', 0), (22, 'A-22', 'Y', NULL, 0)");
-            }, LoginTo("dbuploadean"));
+        private static void LoadUploadEanWawi() {
+            NewDatabase("dbuploadean", Script("sqlserver.sql", "jtlwawi.sql"), "INSERT INTO \"tversion\" (\"cVersion\") VALUES ('1.0.12.0')",
+                "INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"cAktiv\", \"cBarcode\", \"kVaterArtikel\") VALUES (21, 'A-21', 'Y', '4006381333931', 0), (22, 'A-22', 'Y', NULL, 0)");
         }
 
         [Fact]

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Interface;
@@ -10,6 +8,7 @@ using Draderel.Interface.Exceptions;
 using Draderel.Wawi.JTL;
 using Draderel.Wawi.JTL.NewTable;
 using Xunit;
+using static Draderel.Tests.StandIn;
 using TZahlungsart = Draderel.Wawi.JTL.Table.TZahlungsart;
 using TVersion = Draderel.Wawi.JTL.Table.TVersion;
 using Sex = Draderel.Common.Database.Sex.Sex;
@@ -21,40 +20,37 @@ namespace Draderel.Tests {
     /// (stubs/jtlwawi.sql, loaded by stubs/mariadb.sh); rows are seeded with plain SQL.
     /// </summary>
     public class WawiTests {
-        private static readonly string SaPassword = Environment.GetEnvironmentVariable("MARIADB_SA_PASSWORD") ?? "Draderel-Stub-1";
+        private static readonly ILogin Wawi = LoginTo("eazybusiness");
 
-        private static readonly ILogin Wawi = new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = "eazybusiness" };
+        private static readonly ILogin Unicorn = LoginTo("dbtest");
 
-        private static readonly ILogin Unicorn = new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = "dbtest" };
+        private static readonly ILogin ShopUnicorn = LoginTo("dbwawiunicorn");
 
         /// <summary>
         /// A Unicorn database of its own from the schema resources, as CoreService loads them, with
         /// what stubs/mariadb.sh loads into each database (stubs/sqlserver.sql).
         /// </summary>
-        private static readonly ILogin ShopUnicorn = new MasterLogin { Instance = "127.0.0.1", Password = SaPassword, Database = "dbwawiunicorn" };
-
-        private static UShop CreateShopUnicorn([CallerFilePath] string source = null) {
-            string stub = File.ReadAllText(Path.Combine(Path.GetDirectoryName(source), "..", "stubs", "sqlserver.sql"));
-            stub = string.Join("\n", stub.Split('\n').Where(line => !line.StartsWith("DELIMITER"))).Replace("END //", "END;");
-            DatabaseConnector.DoWith(db => {
-                db.Execute("DROP DATABASE IF EXISTS \"dbwawiunicorn\"");
-                db.Execute("CREATE DATABASE \"dbwawiunicorn\"");
-            }, Unicorn);
+        private static UShop CreateShopUnicorn() {
+            NewDatabase("dbwawiunicorn", Script("sqlserver.sql"), Resources.draderel, Resources.unicornProcedure);
             var shop = new UShop { Name = "Testshop", Marketplace = Marketplaces.Rakuten };
-            DatabaseConnector.DoWith(unicorn => {
-                unicorn.Execute(stub);
-                unicorn.Execute(Resources.draderel);
-                unicorn.Execute(Resources.unicornProcedure);
-                unicorn.Insert(shop);
-            }, ShopUnicorn);
+            DatabaseConnector.DoWith(unicorn => unicorn.Insert(shop), ShopUnicorn);
             return shop;
         }
 
         /// <summary>
-        /// Item 10 "Tasse" (net 10.00, tax class 1 at 19 percent in zone 1 of the company's country),
-        /// 5 in stock, with one image and a valid barcode.
+        /// Item 10 "Tasse" with one image.
         /// </summary>
         private static void AddArtikel(DatabaseConnector wawi) {
+            AddTasse(wawi);
+            wawi.Execute("INSERT INTO \"tBild\" (\"kBild\", \"cHash\", \"nDateigroesse\") VALUES (1, 'h1', 100)");
+            wawi.Execute("INSERT INTO \"tArtikelbildPlattform\" (\"kArtikelbildPlattform\", \"kArtikel\", \"kBild\", \"nNr\", \"kPlattform\", \"kShop\") VALUES (3, 10, 1, 1, 1, 0)");
+        }
+
+        /// <summary>
+        /// Item 10 "Tasse" (net 10.00, tax class 1 at 19 percent in zone 1 of the company's country),
+        /// 5 in stock, with a valid barcode, in a Wawi of version 1.0.12.0.
+        /// </summary>
+        internal static void AddTasse(DatabaseConnector wawi) {
             wawi.Execute("INSERT INTO \"tversion\" (\"cVersion\") VALUES ('1.0.12.0')");
             wawi.Execute("INSERT INTO \"tSpracheUsed\" (\"kSprache\", \"cNameDeu\", \"cISO\", \"nStandard\", \"cISO2\") VALUES (1, 'Deutsch', 'ger', 1, 'de')");
             wawi.Execute("INSERT INTO \"tFirma\" (\"kFirma\", \"cLandISO\") VALUES (1, 'DE')");
@@ -65,8 +61,6 @@ namespace Draderel.Tests {
             wawi.Execute("INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\", \"cBeschreibung\") "
                 + "VALUES (10, 1, 1, 0, 'Tasse', 'Eine Tasse')");
             wawi.Execute("INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (10, 5, 5)");
-            wawi.Execute("INSERT INTO \"tBild\" (\"kBild\", \"cHash\", \"nDateigroesse\") VALUES (1, 'h1', 100)");
-            wawi.Execute("INSERT INTO \"tArtikelbildPlattform\" (\"kArtikelbildPlattform\", \"kArtikel\", \"kBild\", \"nNr\", \"kPlattform\", \"kShop\") VALUES (3, 10, 1, 1, 1, 0)");
         }
 
         public WawiTests() {
