@@ -18,6 +18,7 @@ bash stubs/mariadb.sh
 mariadb -uroot -e 'DROP DATABASE IF EXISTS "unicorn"; CREATE DATABASE "unicorn"'
 mariadb -uroot unicorn < stubs/sqlserver.sql
 mariadb -uroot unicorn < 004_DraderelCommon/src/Properties/Sql/draderel.sql
+mariadb -uroot unicorn < 004_DraderelCommon/src/Properties/Sql/unicornProcedure.sql
 # The LICENCE database holds the schema and no licence.
 mariadb -uroot -e 'DROP DATABASE IF EXISTS "licence"; CREATE DATABASE "licence"'
 mariadb -uroot licence < stubs/sqlserver.sql

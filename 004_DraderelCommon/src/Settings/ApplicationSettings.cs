@@ -80,7 +80,7 @@ namespace Draderel.Common.Settings
         #endregion
 
         #region Logging
-        public string LogPath { get => GetString(); set => SetString(value); }
+        public string LogPath { get => GetString(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)); set => SetString(value); }
         public bool LiveLogging { get => GetBool(); set => Set(value); }
         public int LogTruncationLimit { get => GetInt(); set => Set(value); }
         #endregion
