@@ -153,9 +153,9 @@ namespace Draderel.Scheduler.Tasks
                                             // of 500 and 499 uploaded, the flag is false. After
                                             // one insert, the cached count becomes 500, so every
                                             // later item in this pass gets true. Only a returned
-                                            // Add raises the count; updates and deletes leave
+                                            // Insert raises the count; updates and deletes leave
                                             // it alone.
-                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair.Value, true, artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), true, null, "TaskDetectChanges (at article changes (quick))") == ActionValue.Add)
+                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair.Value, true, artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), true, null, "TaskDetectChanges (at article changes (quick))") == ActionValue.Insert)
                                             {
                                                 try
                                                 {
@@ -247,7 +247,7 @@ namespace Draderel.Scheduler.Tasks
 
 
                                                 Artikel artikel = pair.Key;
-                                                if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair.Value, true, artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), false, null, "TaskDetectChangeCache (at article changes (lazy))") == ActionValue.Add)
+                                                if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair.Value, true, artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), false, null, "TaskDetectChangeCache (at article changes (lazy))") == ActionValue.Insert)
                                                 {
                                                     try
                                                     {
@@ -363,7 +363,7 @@ namespace Draderel.Scheduler.Tasks
                                                             // the two configurator features. The second feature
                                                             // also needs ForceEmulatedVakos in the shop
                                                             // settings.
-                                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Manually, appSettings.UseShopInsteadOfTrigger, appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), true, null, "TaskDetectChangeCache (at kategorie changes)") == ActionValue.Add)
+                                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Manually, appSettings.UseShopInsteadOfTrigger, appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos), true, null, "TaskDetectChangeCache (at kategorie changes)") == ActionValue.Insert)
                                                             {
                                                                 // Inside the visitor, only the local count is
                                                                 // raised. It is written back to the per-shop cache
@@ -506,7 +506,7 @@ namespace Draderel.Scheduler.Tasks
                                             // Quick entries from the shared change cache carry
                                             // their own action, but Always is passed here instead.
                                             // The full pass below passes the stored action.
-                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Always, false, false, true, null, "TaskDetectChangeCache (at article changes (quick))") == ActionValue.Add)
+                                            if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Always, false, false, true, null, "TaskDetectChangeCache (at article changes (quick))") == ActionValue.Insert)
                                             {
                                                 try
                                                 {
@@ -591,7 +591,7 @@ namespace Draderel.Scheduler.Tasks
                                                 });
 
                                                 Artikel artikel = pair2.Key;
-                                                if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair2.Value, false, false, false, null, "TaskDetectChangeCache (at article changes (lazy))") == ActionValue.Add)
+                                                if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, pair2.Value, false, false, false, null, "TaskDetectChangeCache (at article changes (lazy))") == ActionValue.Insert)
                                                 {
                                                     try
                                                     {
@@ -685,7 +685,7 @@ namespace Draderel.Scheduler.Tasks
                                                             if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Manually,
                                                                 appSettings.UseShopInsteadOfTrigger,
                                                                 appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos),
-                                                                true, null, "TaskDetectChangeCache (at kategorie changes)") == ActionValue.Add)
+                                                                true, null, "TaskDetectChangeCache (at kategorie changes)") == ActionValue.Insert)
                                                             {
                                                                 currentCount++;
                                                             }
@@ -791,7 +791,7 @@ namespace Draderel.Scheduler.Tasks
                                                     if (UArtikel.CheckAction(unicorn, shop, artikel, currentCount >= maxCount, ActionValue.Manually,
                                                         appSettings.UseShopInsteadOfTrigger,
                                                         appSettings.UseShopInsteadOfTrigger && artikel.IsVako && (marketplace.Supports(Features.Vakos) || marketplace.Supports(Features.EmulatedVakos) && shopSettings.ForceEmulatedVakos),
-                                                        true, null, "TaskDetectChangeCache (at kundengruppenchanges)") == ActionValue.Add)
+                                                        true, null, "TaskDetectChangeCache (at kundengruppenchanges)") == ActionValue.Insert)
                                                     {
                                                         try
                                                         {

@@ -214,7 +214,7 @@ namespace Draderel.Scheduler.Tasks
                 if (UArtikel.CheckAction(unicorn, shop, new Artikel()
                 {
                     WawiId = wawiArtikel.Id
-                }, marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace, ActionValue.Add, false, false, true, null, String.Format("TaskDetectUntrackedArtikel.Check (at NOT existing article)")) == ActionValue.Add)
+                }, marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace, ActionValue.New, false, false, true, null, String.Format("TaskDetectUntrackedArtikel.Check (at NOT existing article)")) == ActionValue.New)
                 {
                     marketplace.UploadedArticleCount++;
                 }

@@ -522,10 +522,10 @@ namespace Draderel.Scheduler.Tasks
                     case SyncType.LazyAdd:
                         // Inserts filter unreleased articles, except on marketplaces that take an
                         // article only once.
-                        result += this.Check(ActionValue.Add, !this.marketplace.Supports(Features.OnlyAddOnce));
+                        result += this.Check(ActionValue.Insert, !this.marketplace.Supports(Features.OnlyAddOnce));
                         break;
                     case SyncType.LazyRest:
-                        result += this.Check(ActionValue.Modified,false);
+                        result += this.Check(ActionValue.Update,false);
                         break;
                     case SyncType.QuickDelete:
                         result += this.Check(ActionValue.Delete,false);

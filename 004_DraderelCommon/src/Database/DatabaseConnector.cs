@@ -389,7 +389,7 @@ namespace Draderel.Common.Database
         {
             DbParameter parameter = command.CreateParameter();
             parameter.ParameterName = name;
-            parameter.Value = value == null ? DBNull.Value : value is Enum || value is char ? value.ToString() : value;
+            parameter.Value = value == null ? DBNull.Value : value is Enum ? TableObject.EnumName((Enum)value) : value is char ? value.ToString() : value;
             command.Parameters.Add(parameter);
         }
 

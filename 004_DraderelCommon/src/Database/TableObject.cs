@@ -209,7 +209,17 @@ namespace Draderel.Common.Database
 
         public void SetEnum<T>(int column, T value) where T : struct
         {
-            this[column] = value.ToString();
+            this[column] = EnumName((Enum)(object)value);
+        }
+
+        /// <summary>
+        /// The first declared name of the value, so that a value with several names is stored
+        /// under one.
+        /// </summary>
+        internal static string EnumName(Enum value)
+        {
+            Type type = value.GetType();
+            return Array.Find(Enum.GetNames(type), name => Enum.Parse(type, name).Equals(value)) ?? value.ToString();
         }
 
         public void SetEnum<T>(Enum column, T value) where T : struct

@@ -2,7 +2,9 @@ namespace Draderel.Interface
 {
 	/// <summary>
 	/// What is to be done with an object, as detected on the Wawi side or stored with the sync
-	/// state. Delete is the default value: a lookup that finds nothing reads as Delete.
+	/// state. Delete is the default value: a lookup that finds nothing reads as Delete. The names
+	/// the pieces give a new and a changed object are one value each (Add, Modified), stored under
+	/// the first.
 	/// </summary>
 	public enum ActionValue
 	{
@@ -10,13 +12,13 @@ namespace Draderel.Interface
 		None,
 		NoAction,
 		Add,
-		Insert,
-		New,
-		Create,
-		Update,
+		Insert = Add,
+		New = Add,
+		Create = Add,
 		Modified,
-		Mod,
-		Change,
+		Update = Modified,
+		Mod = Modified,
+		Change = Modified,
 		Remove,
 		HardDelete,
 		Inactive,

@@ -43,7 +43,7 @@ namespace Draderel.Common.Database.Unicorn.Procedures
         public static void SetArtikelModVariants(DatabaseConnector unicorn, long shopId)
         {
             unicorn.Update<UVariant>()
-                .Set(UVariant.Columns.Action, ActionValue.Modified.ToString())
+                .Set(UVariant.Columns.Action, ActionValue.Modified)
                 .Set(UVariant.Columns.Status, StatusValue.Scheduled.ToString())
                 .Set(UVariant.Columns.ScheduledReason, "Unicorn.SetArtikelModVariants")
                 .Where(UVariant.Columns.ShopId, shopId)
@@ -70,7 +70,7 @@ namespace Draderel.Common.Database.Unicorn.Procedures
 
         private static void ScheduleModified(UpdateAction update, string reason)
         {
-            update.Set(UArtikel.Columns.Action, ActionValue.Modified.ToString())
+            update.Set(UArtikel.Columns.Action, ActionValue.Modified)
                 .Set(UArtikel.Columns.Status, StatusValue.Scheduled.ToString())
                 .Set(UArtikel.Columns.ScheduledReason, reason)
                 .Where(UArtikel.Columns.Status, StatusValue.Uploaded.ToString())
