@@ -13,7 +13,7 @@ namespace Draderel.Wawi.JTL.Procedures
 	public static class Unicorn
 	{
 		/// <summary>
-		/// Deletes the cache entries with the ids given as "1, 2, 3".
+		/// Deletes the cache entries of the Wawi objects with the ids given as "1, 2, 3".
 		/// </summary>
 		public static void Delete(DatabaseConnector wawi, string ids)
 		{
@@ -21,7 +21,7 @@ namespace Draderel.Wawi.JTL.Procedures
 			{
 				return;
 			}
-			wawi.Delete<TChangeCache>().WhereOr(TChangeCache.Columns.Id, ParseIds(ids)).Execute();
+			wawi.Delete<TChangeCache>().WhereOr(TChangeCache.Columns.WawiId, ParseIds(ids)).Execute();
 		}
 
 		/// <summary>
