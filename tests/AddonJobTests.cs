@@ -46,7 +46,7 @@ namespace Draderel.Tests {
         /// Runs the job with every HTTP request going to a local proxy that answers with the page;
         /// returns the URLs requested.
         /// </summary>
-        private static List<string> WithProxy(string page, Action job) {
+        internal static List<string> WithProxy(string page, Action job) {
             var requests = new List<string>();
             var listener = new HttpListener();
             int port = new Random().Next(20000, 40000);

@@ -56,7 +56,7 @@ namespace Draderel.Tests {
         /// </summary>
         private static UShop AddShop() => StandIn.AddShop(settings => settings.SyncArtikel = settings.SearchNewArtikel = true);
 
-        private sealed class Done : Task {
+        internal sealed class Done : Task {
             public readonly ManualResetEventSlim Ran = new ManualResetEventSlim();
 
             protected override int DoWork() {
@@ -68,7 +68,7 @@ namespace Draderel.Tests {
         /// <summary>
         /// Runs the task on a serial executor and waits until it is done.
         /// </summary>
-        private static void Run(Task task) {
+        internal static void Run(Task task) {
             var executor = new TaskExecutor("test", 1, true);
             executor.StartUp();
             var done = new Done();

@@ -138,7 +138,7 @@ CREATE TABLE "tBinariesShop" (
 
 CREATE TABLE "tEAN" (
   "kId" BIGINT AUTO_INCREMENT PRIMARY KEY,
-  "kEAN" BIGINT,
+  "kEAN" VARCHAR(255),
   "bSync" CHAR(1),
   "cMPN" VARCHAR(255),
   "cHersteller" VARCHAR(255),
