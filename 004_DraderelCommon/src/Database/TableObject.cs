@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace Draderel.Common.Database
@@ -212,14 +213,15 @@ namespace Draderel.Common.Database
             this[column] = EnumName((Enum)(object)value);
         }
 
+        private static readonly ConcurrentDictionary<Enum, string> EnumNames = new ConcurrentDictionary<Enum, string>();
+
         /// <summary>
         /// The first declared name of the value, so that a value with several names is stored
         /// under one.
         /// </summary>
         internal static string EnumName(Enum value)
         {
-            Type type = value.GetType();
-            return Array.Find(Enum.GetNames(type), name => Enum.Parse(type, name).Equals(value)) ?? value.ToString();
+            return EnumNames.GetOrAdd(value, key => Array.Find(Enum.GetNames(key.GetType()), name => Enum.Parse(key.GetType(), name).Equals(key)) ?? key.ToString());
         }
 
         public void SetEnum<T>(Enum column, T value) where T : struct
