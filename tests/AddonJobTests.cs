@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
-using System.Threading;
 using Draderel.Addon.Benachrichtigungen;
 using Draderel.Addon.Katalogdaten.codecheck;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Settings;
 using Draderel.Interface;
-using Draderel.Utils;
 using Draderel.Wawi.JTL.Table;
 using Xunit;
 using static Draderel.Tests.StandIn;
@@ -42,41 +38,6 @@ namespace Draderel.Tests {
             });
         }
 
-        /// <summary>
-        /// Runs the job with every HTTP request going to a local proxy that answers with the page;
-        /// returns the URLs requested.
-        /// </summary>
-        internal static List<string> WithProxy(string page, Action job) {
-            var requests = new List<string>();
-            var listener = new HttpListener();
-            int port = new Random().Next(20000, 40000);
-            listener.Prefixes.Add($"http://*:{port}/");
-            listener.Start();
-            var server = new Thread(() => {
-                try {
-                    while (true) {
-                        var context = listener.GetContext();
-                        lock (requests) requests.Add(context.Request.RawUrl);
-                        var body = Encoding.UTF8.GetBytes(page);
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                } catch (Exception) {
-                    // the listener stopped
-                }
-            }) { IsBackground = true };
-            server.Start();
-            var proxy = ProxyUtils.DefaultProxy;
-            ProxyUtils.DefaultProxy = new WebProxy($"http://127.0.0.1:{port}");
-            try {
-                job();
-            } finally {
-                ProxyUtils.DefaultProxy = proxy;
-                listener.Stop();
-            }
-            return requests;
-        }
-
         [Fact]
         public void CodecheckFillsAMissingManufacturerAndAttributesAndWritesThemToTheWawi() {
             const string page = "<!-- Details zum Produkt --><span class=\"htit\">Hersteller / Vertrieb</span><p>Acme</p>"
@@ -89,9 +50,9 @@ namespace Draderel.Tests {
             DatabaseConnector.DoWithUnicorn(unicorn => DatabaseConnector.DoWith(wawi => {
                 var connector = new CodecheckConnector(shop, unicorn.LoadSettings(shop));
                 connector.OnCreate(wawi, unicorn);
-                first = WithProxy(page, () => connector.Apply(wawi, unicorn, artikel));
+                first = WithProxy(_ => page, () => connector.Apply(wawi, unicorn, artikel)).ConvertAll(request => request.Url);
                 // The article now carries this month's stamp: it is not asked for again.
-                second = WithProxy(page, () => connector.Apply(wawi, unicorn, artikel));
+                second = WithProxy(_ => page, () => connector.Apply(wawi, unicorn, artikel)).ConvertAll(request => request.Url);
             }, Wawi));
 
             Assert.Equal("http://www.codecheck.info/product.search?q=4006381333931", Assert.Single(first));
@@ -136,10 +97,10 @@ namespace Draderel.Tests {
             Console.SetOut(log);
             List<string> tracking;
             try {
-                tracking = WithProxy("Die Sendung ist auf Tour zur Zustellung", () => {
+                tracking = WithProxy(_ => "Die Sendung ist auf Tour zur Zustellung", () => {
                     Benachrichtigung.sendNotifications(shop);
                     Benachrichtigung.sendNotifications(shop);
-                });
+                }).ConvertAll(request => request.Url);
             } finally {
                 Console.SetOut(console);
             }

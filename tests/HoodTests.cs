@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using System.Threading;
 using System.Xml;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
@@ -11,7 +8,6 @@ using Draderel.Common.Settings.Access;
 using Draderel.Interface;
 using Draderel.Interface.Exceptions;
 using Draderel.Marketplace.Hood;
-using Draderel.Utils;
 using Xunit;
 
 namespace Draderel.Tests {
@@ -37,32 +33,12 @@ namespace Draderel.Tests {
         }
 
         /// <summary>
-        /// Runs the action with a local listener as proxy that answers one request with the reply;
-        /// returns the request's body.
+        /// Runs the action with a local proxy that answers with the reply; returns the first
+        /// request's body.
         /// </summary>
         private static XmlDocument Serve(string reply, Action action) {
-            int port = new Random().Next(20000, 40000);
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://*:{port}/");
-            listener.Start();
             var request = new XmlDocument();
-            var server = new Thread(() => {
-                var context = listener.GetContext();
-                request.Load(context.Request.InputStream);
-                var body = Encoding.UTF8.GetBytes(reply);
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            });
-            server.Start();
-            var proxy = ProxyUtils.DefaultProxy;
-            try {
-                ProxyUtils.DefaultProxy = new WebProxy("127.0.0.1", port);
-                action();
-            } finally {
-                ProxyUtils.DefaultProxy = proxy;
-                server.Join(5000);
-                listener.Stop();
-            }
+            request.LoadXml(StandIn.WithProxy(_ => reply, action)[0].Body);
             return request;
         }
 

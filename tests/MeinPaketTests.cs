@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
@@ -15,7 +11,6 @@ using Draderel.Interface;
 using Draderel.Interface.Exceptions;
 using Draderel.Marketplace;
 using Draderel.Marketplace.MeinPaket;
-using Draderel.Utils;
 using Xunit;
 using static Draderel.Tests.StandIn;
 using Resources = Draderel.Properties.Resources;
@@ -57,37 +52,12 @@ namespace Draderel.Tests {
             NewDatabase("dbmeinpaket", Script("sqlserver.sql"), Resources.draderel, Resources.unicornProcedure);
             NewDatabase("dbmeinpaketwawi", Script("jtlwawi.sql"), "INSERT INTO \"tversion\" (\"cVersion\") VALUES ('1.0.12.0')");
             var shop = new UShop { Name = "Paketshop", Marketplace = Marketplaces.MeinPaket };
-            var sent = new List<string>();
-            int port = new Random().Next(20000, 40000);
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://*:{port}/");
-            listener.Start();
-            new Thread(() => {
-                try {
-                    while (true) {
-                        var context = listener.GetContext();
-                        string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                        lock (sent) sent.Add(body);
-                        byte[] answer = Encoding.UTF8.GetBytes(body.Contains("<dataRequest") ? Quota : reply);
-                        context.Response.OutputStream.Write(answer, 0, answer.Length);
-                        context.Response.Close();
-                    }
-                } catch (Exception) {
-                    // the listener was stopped
-                }
-            }) { IsBackground = true }.Start();
-            var proxy = ProxyUtils.DefaultProxy;
-            ProxyUtils.DefaultProxy = new WebProxy($"http://127.0.0.1:{port}/", true);
-            try {
+            var sent = WithProxy(body => body.Contains("<dataRequest") ? Quota : reply, () =>
                 DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
                     unicorn.Insert(shop);
                     seedWawi(wawi);
                     action(new MeinPaket(shop, unicorn, wawi));
-                }, LoginTo("dbmeinpaketwawi")), LoginTo("dbmeinpaket"));
-            } finally {
-                ProxyUtils.DefaultProxy = proxy;
-                listener.Stop();
-            }
+                }, LoginTo("dbmeinpaketwawi")), LoginTo("dbmeinpaket"))).ConvertAll(request => request.Body);
             return sent.Where(body => body.Contains("<uploadRequest")).Select(XDocument.Parse).ToList();
         }
 

@@ -106,7 +106,7 @@ namespace Draderel.Tests {
                 unicorn.Execute("UPDATE \"tArtikel\" SET \"cFlags\" = 'UploadReport', \"kErrorCount\" = 10, \"cErrorCodes\" = '[0]', \"cMessage\" = 'Bild zu klein'");
             });
 
-            var requests = AddonJobTests.WithProxy("http://storage.telmevik-software.example/files/txt/bericht.txt", () => Run(new TaskSendReport()));
+            var requests = WithProxy(_ => "http://storage.telmevik-software.example/files/txt/bericht.txt", () => Run(new TaskSendReport())).ConvertAll(request => request.Url);
 
             // The text and the HTML report go to the storage server; the mail server of the
             // report cannot be reached, so the report stays due for the next run.

@@ -1,13 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
 using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Settings;
 using Draderel.Interface;
+using Draderel.Utils;
 using Resources = Draderel.Properties.Resources;
 
 namespace Draderel.Tests {
@@ -76,6 +81,41 @@ namespace Draderel.Tests {
                 unicorn.SaveSettings("test", shop, settings);
             });
             return shop;
+        }
+
+        /// <summary>
+        /// Runs the job with every HTTP request going to a local proxy that answers a request with
+        /// reply(its body); returns the requests' URLs and bodies in order.
+        /// </summary>
+        public static List<(string Url, string Body)> WithProxy(Func<string, string> reply, Action job) {
+            var requests = new List<(string Url, string Body)>();
+            var listener = new HttpListener();
+            int port = new Random().Next(20000, 40000);
+            listener.Prefixes.Add($"http://*:{port}/");
+            listener.Start();
+            new Thread(() => {
+                try {
+                    while (true) {
+                        var context = listener.GetContext();
+                        string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                        lock (requests) requests.Add((context.Request.RawUrl, body));
+                        byte[] answer = Encoding.UTF8.GetBytes(reply(body));
+                        context.Response.OutputStream.Write(answer, 0, answer.Length);
+                        context.Response.Close();
+                    }
+                } catch (Exception) {
+                    // the listener stopped
+                }
+            }) { IsBackground = true }.Start();
+            var proxy = ProxyUtils.DefaultProxy;
+            ProxyUtils.DefaultProxy = new WebProxy($"http://127.0.0.1:{port}");
+            try {
+                job();
+            } finally {
+                ProxyUtils.DefaultProxy = proxy;
+                listener.Stop();
+            }
+            return requests;
         }
     }
 }
