@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Common.Settings;
+using Draderel.Common.Settings.Access;
 using Draderel.Interface;
 using Draderel.Scheduler.Executor;
 using Draderel.Scheduler.Tasks;
@@ -32,7 +35,8 @@ namespace Draderel.Tests {
                 DropProductObjects(wawi);
                 wawi.Execute(Resources.draderelTrigger);
                 wawi.Execute(Resources.draderelView);
-                foreach (var table in new[] { "tArtikel", "tArtikelBeschreibung", "tSpracheUsed", "tFirma", "tSteuerzoneLand", "tSteuersatz", "vLagerbestandEx", "tBild", "tArtikelbildPlattform", "tversion" }) {
+                foreach (var table in new[] { "tArtikel", "tArtikelBeschreibung", "tSpracheUsed", "tFirma", "tSteuerzoneLand", "tSteuersatz", "vLagerbestandEx", "tBild", "tArtikelbildPlattform", "tversion",
+                                            "tHersteller", "tZustand", "tZustandSprache", "tAttribut", "tTextattr", "tArtikelBild", "tArtikelAttribute" }) {
                     wawi.Execute("DELETE FROM \"" + table + "\"");
                 }
                 WawiTests.AddTasse(wawi);
@@ -52,9 +56,12 @@ namespace Draderel.Tests {
         }
 
         /// <summary>
-        /// An active shop that searches new articles and syncs them.
+        /// An active shop on the marketplace that searches new articles and syncs them.
         /// </summary>
-        private static UShop AddShop() => StandIn.AddShop(settings => settings.SyncArtikel = settings.SearchNewArtikel = true);
+        private static UShop AddShop(Marketplaces marketplace = Marketplaces.Real, Action<ShopSettings> change = null) => StandIn.AddShop(settings => {
+            settings.SyncArtikel = settings.SearchNewArtikel = true;
+            change?.Invoke(settings);
+        }, marketplace);
 
         internal sealed class Done : Task {
             public readonly ManualResetEventSlim Ran = new ManualResetEventSlim();
@@ -78,16 +85,126 @@ namespace Draderel.Tests {
         }
 
         [Fact]
-        public void DetectUntrackedArtikelQueuesAWawiArticleThatUnicornLacks() {
+        public void DetectUntrackedArtikelQueuesAWawiArticleThatUnicornLacksKeepsItAndDeletesOneTheWawiLost() {
             var shop = AddShop();
+            // Item 99 is listed, and the Wawi no longer holds it.
+            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tArtikel\" (\"bPlayground\", \"kWawiArtId\", \"kSubWawiArtId\", \"kShopId\", \"cType\", \"cAction\", \"cStatus\", \"cShopArtId\") "
+                + "VALUES (0, 99, -1, " + shop.Id + ", 'Artikel', 'None', 'Uploaded', 'M-99')"));
 
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
             Run(new TaskDetectUntrackedArtikel(0, 1, false));
 
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 var row = UArtikel.GetFromWawiId(unicorn, shop, Tasse);
                 Assert.Equal(ActionValue.Add, row.Action);
                 Assert.Equal(StatusValue.Scheduled, row.Status);
+                var lost = UArtikel.GetFromWawiId(unicorn, shop, new Artikel { WawiId = 99 });
+                Assert.Equal((ActionValue.Delete, StatusValue.Scheduled), (lost.Action, lost.Status));
             });
+        }
+
+        /// <summary>
+        /// The article sync of the shop as the lazy timer queues it, with the marketplace's API
+        /// answered by reply; returns the requests sent.
+        /// </summary>
+        private static List<(string Url, string Body)> Sync(UShop shop, Func<(string Url, string Body), string> reply) {
+            return WithProxy(reply, () => DatabaseConnector.DoWithUnicorn(unicorn =>
+                Run(new TaskSyncArtikel(SyncType.LazyAdd, shop, unicorn.LoadSettings(shop), unicorn.LoadSettings()))));
+        }
+
+        private static UArtikel Row(UShop shop) => DatabaseConnector.DoWith(unicorn => UArtikel.GetFromWawiId(unicorn, shop, Tasse), new UnicornLogin());
+
+        [Fact]
+        public void LazyAddRecordsTheListingUnderTheMarketplacesIdAndDoesNotSendItAgain() {
+            var shop = AddShop(Marketplaces.Hood, settings => settings.Access.To<HoodAccess>().User = "haendler");
+            // The shop's shipping costs (group of item -1).
+            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tEinstellungenArtikel\" (\"cGroup\", \"cKey\", \"cValue\", \"kShopId\", \"kWawiArtId\") "
+                + "VALUES ('Artikel', 'VersandkostenGroup', '{\"standard_nat\":4.9}', " + shop.Id + ", -1)"));
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+            const string inserted = "<response><auction><status>success</status><referenceID>10</referenceID><auctionID>99</auctionID></auction></response>";
+
+            Assert.Contains("<itemNumber>A-10</itemNumber>", Assert.Single(Sync(shop, _ => inserted)).Body);
+            Assert.Equal((StatusValue.Uploaded, "99"), (Row(shop).Status, Row(shop).ShopArtId));
+            Assert.Empty(Sync(shop, _ => inserted));
+        }
+
+        [Fact]
+        public void ShopgateGetsTheArticlesAddedInAPassByItsEnd() {
+            var shop = AddShop(Marketplaces.Shopgate, settings => {
+                var access = settings.Access.To<ShopgateAccess>();
+                (access.ApiKey, access.CustomerNumber, access.ShopNumber) = ("key", "4711", "815");
+            });
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+
+            var request = Assert.Single(Sync(shop, _ => "{\"error\":0,\"error_text\":\"\",\"errors\":[]}"));
+
+            Assert.Equal("https://api.shopgate.com/merchant", request.Url);
+            Assert.StartsWith("action=batch_add_items&shop_number=815&items[0][name]=Tasse&items[0][item_number]=10&", request.Body);
+            Assert.Equal((StatusValue.Uploaded, "10"), (Row(shop).Status, Row(shop).ShopArtId));
+        }
+
+        [Fact]
+        public void RakutenLooksANewArticleUpByItsNumberAndAddsItWithItsPriceInCentsAndItsDescriptionEncodedOnce() {
+            var shop = AddShop(Marketplaces.Rakuten, settings => settings.Access.To<RakutenAccess>().ApiKey = "key");
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+
+            var requests = Sync(shop, _ => "{\"result\":{\"success\":\"1\",\"product_id\":\"777\"}}");
+
+            Assert.Equal(new[] { "https://webservice.rakuten.de/merchants/products/getProducts?format=json", "https://webservice.rakuten.de/merchants/products/addProduct?format=json" },
+                requests.Select(request => request.Url));
+            Assert.StartsWith("search=A-10&search_field=product_art_no&", requests[0].Body);
+            Assert.StartsWith("price=11.90&price_reduced=0.00&", requests[1].Body);
+            Assert.Contains("&description=Eine%20Tasse%0d%0a", requests[1].Body);
+            Assert.Equal((StatusValue.Uploaded, "777"), (Row(shop).Status, Row(shop).ShopArtId));
+        }
+
+        [Fact]
+        public void MeinPaketGetsANewArticleAsNewGoodsAndAUsedOneAsUsedGoodsWithTheWawisCondition() {
+            var shop = AddShop(Marketplaces.MeinPaket, settings => (settings.Access.To<MeinPaketAccess>().User, settings.Access.To<MeinPaketAccess>().Password) = ("haendler", "geheim"));
+            // Item 11 "Kanne" in the Wawi's condition 2 "Gebraucht" (eBay's used).
+            DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tZustand\" (\"kZustand\", \"nEbayCode\") VALUES (2, 3000);"
+                + "INSERT INTO \"tZustandSprache\" (\"kZustand\", \"kSprache\", \"cName\") VALUES (2, 1, 'Gebraucht');"
+                + "INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"cBarcode\", \"kVaterArtikel\", \"kZustand\", \"dMod\") VALUES (11, 'A-11', 20.00, 'Y', 1, '4006381333948', 0, 2, NOW());"
+                + "INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\", \"cBeschreibung\") VALUES (11, 1, 1, 0, 'Kanne', 'Eine Kanne');"
+                + "INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (11, 1, 1)"), LoginTo("eazybusiness"));
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+            XNamespace products = "http://www.meinpaket.de/xsd/dietmar/1.0/products", common = "http://www.meinpaket.de/xsd/dietmar/1.0/common";
+
+            var uploads = Sync(shop, request => request.Body.Contains("<dataRequest")
+                ? "<dataResponse xmlns=\"http://www.meinpaket.de/xsd/dietmar/1.0/data\"><quotaData><restrictedService name=\"productUpload\" availableSingleRequest=\"5000\"/></quotaData></dataResponse>"
+                : "<uploadResponse xmlns=\"http://www.meinpaket.de/xsd/dietmar/1.0/products\" xmlns:c=\"http://www.meinpaket.de/xsd/dietmar/1.0/common\"><confirmation><productOffer><c:productId>A-10 (10)</c:productId></productOffer></confirmation>"
+                  + "<confirmation><productOffer><c:productId>A-11 (11)</c:productId></productOffer></confirmation></uploadResponse>")
+                .Where(request => request.Body.Contains("<uploadRequest")).Select(request => XDocument.Parse(request.Body));
+
+            var descriptions = uploads.SelectMany(upload => upload.Descendants(products + "productDescription")).ToDictionary(d => (string)d.Element(common + "productId"));
+            Assert.Equal(("Tasse", "4006381333931"), ((string)descriptions["A-10 (10)"].Element(products + "name"), (string)descriptions["A-10 (10)"].Element(common + "ean")));
+            Assert.DoesNotContain(descriptions["A-10 (10)"].Elements(products + "attribute"), attribute => (string)attribute.Element(products + "name") == "Zustand");
+            Assert.Equal("Gebraucht: Kanne", (string)descriptions["A-11 (11)"].Element(products + "name"));
+            Assert.Contains(descriptions["A-11 (11)"].Elements(products + "attribute"), attribute => (string)attribute.Element(products + "value") == "B-Ware");
+            Assert.Equal((StatusValue.Uploaded, "A-10 (10)"), (Row(shop).Status, Row(shop).ShopArtId));
+        }
+
+        [Fact]
+        public void CatalogueDataOfAKnownArticleReachTheWawiOnASyncOfAShopWithKatalogdaten() {
+            var shop = AddShop(change: settings => settings.Katalogdaten = true);
+            DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tHersteller\" (\"kHersteller\", \"cName\") VALUES (4, 'Acme');"
+                + "UPDATE \"tArtikel\" SET \"kHersteller\" = 4"), LoginTo("eazybusiness"));
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+            // The catalogue service knows the EAN; the other services know nothing.
+            const string product = "<ICECAT-interface><Product Code=\"1\" Prod_id=\"T-1\" Name=\"Tasse\" Title=\"Acme Tasse\" HighPic=\"http://images.icecat.biz/img/1.jpg\" HighPicSize=\"2048\">"
+                + "<EANCode EAN=\"4006381333931\"/><ProductFeature Presentation_Value=\"300 ml\"><Feature><Name Value=\"Inhalt\"/></Feature></ProductFeature></Product></ICECAT-interface>";
+
+            Sync(shop, request => request.Url.StartsWith("https://data.icecat.biz/xml_s3/xml_server3.cgi?ean_upc=4006381333931;") ? product
+                : request.Url == "http://images.icecat.biz/img/1.jpg" ? "HTTP/1.1 200 OK\r\nContent-Type: image/jpeg\r\nContent-Length: 4\r\n\r\nJPEG"
+                : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n");
+
+            DatabaseConnector.DoWith(wawi => {
+                var attribut = Assert.Single(wawi.Select<Draderel.Wawi.JTL.Table.TAttribut>().Where(Draderel.Wawi.JTL.Table.TAttribut.Columns.Artikel, 10).Execute());
+                Assert.Equal("Inhalt", attribut.Name);
+                Assert.Equal("300 ml", wawi.Select<Draderel.Wawi.JTL.Table.TTextattr>().Where(Draderel.Wawi.JTL.Table.TTextattr.Columns.ID, attribut.Text).ExecuteFirst().Value);
+                var bild = Assert.Single(wawi.Select<Draderel.Wawi.JTL.Table.TArtikelBildFull>().Where(Draderel.Wawi.JTL.Table.TArtikelBildFull.Columns.Artikel, 10).Execute());
+                Assert.Equal("JPEG", System.Text.Encoding.ASCII.GetString(bild.Pict));
+            }, LoginTo("eazybusiness"));
         }
 
         /// <summary>
@@ -106,7 +223,7 @@ namespace Draderel.Tests {
         }
 
         [Fact]
-        public void SyncArtikelHandsAScheduledArticleToTheDummyAndKeepsItScheduledWhenRefused() {
+        public void SyncArtikelHandsAScheduledArticleToTheDummyAndKeepsItScheduledWithTheErrorWhenRefused() {
             var shop = AddShop();
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 UArtikel.CheckAction(unicorn, shop, Tasse, false, ActionValue.Add, false, false);
@@ -114,12 +231,13 @@ namespace Draderel.Tests {
 
                 Run(task);
 
-                // The Dummy answers that it does not support AddArtikel; a refused add is noted
-                // only when the upload limit is reached, so the article waits for the next run.
+                // The Dummy answers that it does not support AddArtikel: the article carries that
+                // error and waits for the next run.
                 Assert.Equal(1, task.Handled);
                 var row = UArtikel.GetFromWawiId(unicorn, shop, Tasse);
                 Assert.Equal(ActionValue.Add, row.Action);
                 Assert.Equal(StatusValue.Scheduled, row.Status);
+                Assert.Equal("AddArtikel is not supported by Dummy", row.Message);
 
                 // A change is scheduled under the name UArtikel keeps (Modified), which the rest pass reads.
                 unicorn.Execute("UPDATE \"" + row.TableName + "\" SET \"cAction\" = 'Modified'");

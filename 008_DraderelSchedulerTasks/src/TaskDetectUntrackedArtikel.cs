@@ -135,8 +135,8 @@ namespace Draderel.Scheduler.Tasks
         }
 
         /// <summary>
-        /// Refreshes LastCheck for tracked items that still exist in the ERP shop numbered
-        /// ShopInsteadOfTrigger and re-evaluates the Delete action for them.
+        /// Refreshes LastCheck for tracked items that the ERP shop numbered ShopInsteadOfTrigger no
+        /// longer holds (draderel_vExistingShopArtikel) and re-evaluates the Delete action for them.
         /// </summary>
         private int CheckShops(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop, ShopSettings shopSettings, IEnumerable<long> artikelIds)
         {

@@ -629,9 +629,10 @@ namespace Draderel.Scheduler.Tasks
                     CheckNoStockPolicyDefaultStock(artikel);
 
                     marketplace.SettArtikel(artikel,
-                        vid => vid += "#" + originalShopId,
+                        vid => Added(artikel, vid, hashArtikel),
                         err =>
                         {
+                            UArtikel.Error(unicorn, marketplace.Shop, artikel, err);
                             if (marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace
                                 || marketplace.CheckUploadedArticleCount() >= marketplace.MaxArticleOnMarketplace)
                             {
@@ -663,9 +664,10 @@ namespace Draderel.Scheduler.Tasks
 
             this.SetJob(string.Format("Try add article now {0}({1})", artikel.Name, artikel.WawiId));
             marketplace.AdddArtikel(artikel,
-                vid => vid += "#" + artikel.ShopId,
+                vid => Added(artikel, vid, hashArtikel),
                 err =>
                 {
+                    UArtikel.Error(unicorn, marketplace.Shop, artikel, err);
                     // After a failed add, the article is marked as suppressed by the upload limit
                     // only when the limit has been reached. Any other error is not recorded here.
                     if (marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace
@@ -675,6 +677,21 @@ namespace Draderel.Scheduler.Tasks
                         this.SetJob(string.Format("Set Suppress By Upload Limit {0}({1})", artikel.Name, artikel.WawiId));
                     }
                 });
+        }
+
+        /// <summary>
+        /// Records an added listing under the id the marketplace gave it (the article's own when
+        /// it names none).
+        /// </summary>
+        private void Added(Artikel artikel, string shopId, string hashArtikel)
+        {
+            if (shopId != null)
+            {
+                artikel.ShopId = shopId;
+            }
+            UArtikel.Success(unicorn, marketplace.Shop, artikel, hashArtikel, ActionValue.Add, true, "TaskSyncArtikel.AddArtikel()");
+            Log.Info("Successfully added {0}", artikel);
+            SetJob(string.Format("Successfully added {0}", artikel));
         }
     }
 }

@@ -17,7 +17,6 @@ using Draderel.Marketplace;
 using Draderel.Utils;
 using Draderel.Wawi.JTL;
 using Draderel.Wawi.JTL.NewTable;
-using KategorieAddon = Draderel.Addon.Katalogdaten.KatalogDatenConnector;
 
 
 namespace Draderel.Scheduler.Tasks
@@ -658,9 +657,10 @@ namespace Draderel.Scheduler.Tasks
                 foreach (var addon in addons)
                 {
                     ProcessUtilsSettings.CheckAndThrottleCPU();
-                    // EAN collection, category data, text spinning and translation are skipped in
-                    // this loop, so this method never applies them.
-                    if ((addon is EanPortalCollector) || (addon is KategorieAddon) || (addon is TextSpinner) ||
+                    // EAN collection, text spinning and translation are skipped in this loop, so this
+                    // method never applies them; the catalogue data addons fill the article and
+                    // the Wawi here.
+                    if ((addon is EanPortalCollector) || (addon is TextSpinner) ||
                         addon is GoogleTranslator)
                     {
                         //don't do anything yet, handle later

@@ -550,6 +550,7 @@ namespace Draderel.Scheduler.Tasks
                 Log.Verbose("Finish()");
                 // Finish is reached only when no exception occurred. Items already handled still
                 // count in result.
+                this.marketplace.Flush();
                 this.marketplace.Finish();
             }
             catch (ThreadInterruptedException)

@@ -19,8 +19,8 @@ namespace Draderel.Interface
 			EAN
 		}
 
-		/// <summary>Marks a ShopId the marketplace has not confirmed yet.</summary>
-		public const string RawPrefix = "RAW_";
+		/// <summary>Marks a ShopId the marketplace has not confirmed yet (Rakuten looks for "Raw").</summary>
+		public const string RawPrefix = "Raw_";
 
 		/// <summary>Marks an article that stands for a variant emulated as a single article.</summary>
 		public const string EmulatedPrefix = "EMU_";

@@ -145,6 +145,7 @@ namespace Draderel.Wawi.JTL.NewTable
                 Log.Warning(ex);
             }
             #endregion
+            AddZustand(wawi, artikel);
             #region Versandklassen
             try
             {

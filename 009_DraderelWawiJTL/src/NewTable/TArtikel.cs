@@ -365,6 +365,144 @@ namespace Draderel.Wawi.JTL.NewTable
             // EKNetto
             returnArtikel.EkNetto = this.EKNetto;
 
+            AddZustand(wawi, returnArtikel);
+
+            returnArtikel.FunktionsAttribute = TArtikelAttribut.GetAttributes(wawi, shop.Marketplace, returnArtikel.WawiId);
+
+            // filterList is iterated without a null check here, unlike the checks above.
+            foreach (FilterArtikel filter in filterList)
+                filter.Apply(returnArtikel);
+
+            // Shop settings are applied after the filters, so a setting overrides a value a filter
+            // set.
+            SettingsConnector.LoadSettings(unicorn, shop, returnArtikel).Apply(returnArtikel);
+
+            List<UArtikel> errorList = UArtikel.GetAllErrorFromWawiId(unicorn, shop, returnArtikel);
+            List<UArtikel> assereList = UArtikel.GetAllAssertsFromWawiId(unicorn, shop, returnArtikel);
+            List<UArtikel> inactiveList = UArtikel.GetAllInactiveFromWawiId(unicorn, shop, returnArtikel);
+            List<UVariant> variantErrorList = UVariant.GetAllErrorFromWawiId(unicorn, shop, returnArtikel);
+            List<UVariant> variantAssereList = UVariant.GetAllAssertsFromWawiId(unicorn, shop, returnArtikel);
+            List<UVariant> variantInactiveList = UVariant.GetAllInactiveFromWawiId(unicorn, shop, returnArtikel);
+
+            string errorMessage = string.Empty;
+            string inactiveMessage = string.Empty;
+
+            foreach (UArtikel uArtikel in errorList)
+            {
+                // Messages containing "WasSuppressed", "NotFound" or "zugewiesen" are skipped, as
+                // is any message containing "already" in any letter case. A message whose text
+                // already occurs in the collected text is skipped, so duplicates and substrings of
+                // earlier messages appear once.
+                if (uArtikel.Message.HasContent() && !uArtikel.Message.Contains("WasSuppressed") && !uArtikel.Message.Contains("NotFound") && !uArtikel.Message.Contains("zugewiesen") && !uArtikel.Message.ToLower().Contains("already") && !errorMessage.Contains(uArtikel.Message))
+                {
+                    errorMessage += (errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + uArtikel.Message;
+                }
+            }
+            foreach (UArtikel uArtikel in assereList)
+            {
+                if (uArtikel.Message.HasContent() && !uArtikel.Message.Contains("WasSuppressed") && !uArtikel.Message.Contains("NotFound") && !uArtikel.Message.Contains("zugewiesen") && !uArtikel.Message.ToLower().Contains("already") && !errorMessage.Contains(uArtikel.Message))
+                {
+                    errorMessage += (errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + uArtikel.Message;
+                }
+            }
+
+            foreach (UArtikel uArtikel in inactiveList)
+            {
+                if (uArtikel.InactiveReason.HasContent())
+                {
+                    // Reasons are stored separated by "|". Each trimmed reason is added once, and
+                    // only if the record's own InactiveReason does not already contain it. For
+                    // example, "a| b|a" adds "a" and "b" on separate lines.
+                    string[] reasons = uArtikel.InactiveReason.Split(new[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (reasons != null)
+                    {
+                        foreach (string s in reasons)
+                        {
+                            if (s.Trim().HasContent() && !inactiveMessage.Contains(s.Trim()) && !returnArtikel.InactiveReason.Contains(s.Trim()))
+                            {
+                                inactiveMessage += (inactiveMessage.HasContent() ? System.Environment.NewLine : string.Empty) + s.Trim();
+                            }
+                        }
+                    }
+                }
+            }
+
+            foreach (UVariant uVariant in variantErrorList)
+            {
+                if (uVariant.Message.HasContent() && !uVariant.Message.Contains("WasSuppressed") && !uVariant.Message.Contains("NotFound") && !uVariant.Message.Contains("zugewiesen") && !uVariant.Message.ToLower().Contains("already") && !errorMessage.Contains(uVariant.Message))
+                {
+                    errorMessage += (errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + uVariant.Message;
+                }
+            }
+            foreach (UVariant uVariant in variantAssereList)
+            {
+                if (uVariant.Message.HasContent() && !uVariant.Message.Contains("WasSuppressed") && !uVariant.Message.Contains("NotFound") && !uVariant.Message.Contains("zugewiesen") && !uVariant.Message.ToLower().Contains("already") && !errorMessage.Contains(uVariant.Message))
+                {
+                    errorMessage += (errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + uVariant.Message;
+                }
+            }
+
+            foreach (UVariant uVariant in variantInactiveList)
+            {
+                if (uVariant.InactiveReason.HasContent())
+                {
+                    string[] reasons = uVariant.InactiveReason.Split(new[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (reasons != null)
+                    {
+                        foreach (string s in reasons)
+                        {
+                            if (s.Trim().HasContent() && !inactiveMessage.Contains(s.Trim()) && !returnArtikel.InactiveReason.Contains(s.Trim()))
+                            {
+                                inactiveMessage += (inactiveMessage.HasContent() ? System.Environment.NewLine : string.Empty) + s.Trim();
+                            }
+                        }
+                    }
+                }
+            }
+
+            // A newline is inserted only when both the existing text and the new text are
+            // non-empty, so no blank lines appear at either end.
+            returnArtikel.ErrorMessages += (returnArtikel.ErrorMessages.HasContent() && errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + errorMessage;
+            returnArtikel.InactiveReason += (returnArtikel.InactiveReason.HasContent() && inactiveMessage.HasContent() ? System.Environment.NewLine : string.Empty) + inactiveMessage;
+
+            returnArtikel.MultiAktiv.ValueWawi = this.Aktiv;
+
+            // Fakebestand setzen
+            if (!returnArtikel.StockPolicy && Math.Floor(returnArtikel.Lagerbestand) == 0)
+            {
+                returnArtikel.LagerbestandWawi = shopSettings.NoStockPolicyDefaultStock;
+            }
+            // A "fakebestand" attribute overrides any stock computed above and turns the stock
+            // policy on. A value that cannot be converted leaves both unchanged.
+            if ((returnArtikel.FunktionsAttribute != null) && (returnArtikel.FunktionsAttribute.ContainsKey("fakebestand")))
+            {
+                try
+                {
+                    returnArtikel.LagerbestandWawi = Convert.ToDecimal(returnArtikel.FunktionsAttribute["fakebestand"]);
+                    returnArtikel.StockPolicyWawi = true;
+                }
+                catch
+                { }
+            }
+
+            // Deaktivate if there are no warehouse articles
+            if (returnArtikel.StockPolicy && returnArtikel.Lagerbestand <= 0 && !supportedFeatures.Contains(Features.DisableActiveStateByStockZero))
+            {
+                returnArtikel.MultiAktiv.ValueFinal = false;
+            }
+
+            InheritCategories(wawi, shop, returnArtikel);
+
+            return returnArtikel;
+        }
+
+        /// <summary>
+        /// The Wawi's condition of this article: its codes for the marketplaces and its names; the
+        /// article's Condition is the eBay or else the Google grade they map to, new when neither
+        /// names one, with the German name as its text.
+        /// </summary>
+        private void AddZustand(DatabaseConnector wawi, Artikel returnArtikel)
+        {
             // Zustand
             try
             {
@@ -555,133 +693,9 @@ namespace Draderel.Wawi.JTL.NewTable
                 Log.Warning(e);
             }
 
-            returnArtikel.FunktionsAttribute = TArtikelAttribut.GetAttributes(wawi, shop.Marketplace, returnArtikel.WawiId);
-
-            // filterList is iterated without a null check here, unlike the checks above.
-            foreach (FilterArtikel filter in filterList)
-                filter.Apply(returnArtikel);
-
-            // Shop settings are applied after the filters, so a setting overrides a value a filter
-            // set.
-            SettingsConnector.LoadSettings(unicorn, shop, returnArtikel).Apply(returnArtikel);
-
-            List<UArtikel> errorList = UArtikel.GetAllErrorFromWawiId(unicorn, shop, returnArtikel);
-            List<UArtikel> assereList = UArtikel.GetAllAssertsFromWawiId(unicorn, shop, returnArtikel);
-            List<UArtikel> inactiveList = UArtikel.GetAllInactiveFromWawiId(unicorn, shop, returnArtikel);
-            List<UVariant> variantErrorList = UVariant.GetAllErrorFromWawiId(unicorn, shop, returnArtikel);
-            List<UVariant> variantAssereList = UVariant.GetAllAssertsFromWawiId(unicorn, shop, returnArtikel);
-            List<UVariant> variantInactiveList = UVariant.GetAllInactiveFromWawiId(unicorn, shop, returnArtikel);
-
-            string errorMessage = string.Empty;
-            string inactiveMessage = string.Empty;
-
-            foreach (UArtikel uArtikel in errorList)
-            {
-                // Messages containing "WasSuppressed", "NotFound" or "zugewiesen" are skipped, as
-                // is any message containing "already" in any letter case. A message whose text
-                // already occurs in the collected text is skipped, so duplicates and substrings of
-                // earlier messages appear once.
-                if (uArtikel.Message.HasContent() && !uArtikel.Message.Contains("WasSuppressed") && !uArtikel.Message.Contains("NotFound") && !uArtikel.Message.Contains("zugewiesen") && !uArtikel.Message.ToLower().Contains("already") && !errorMessage.Contains(uArtikel.Message))
-                {
-                    errorMessage += (errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + uArtikel.Message;
-                }
-            }
-            foreach (UArtikel uArtikel in assereList)
-            {
-                if (uArtikel.Message.HasContent() && !uArtikel.Message.Contains("WasSuppressed") && !uArtikel.Message.Contains("NotFound") && !uArtikel.Message.Contains("zugewiesen") && !uArtikel.Message.ToLower().Contains("already") && !errorMessage.Contains(uArtikel.Message))
-                {
-                    errorMessage += (errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + uArtikel.Message;
-                }
-            }
-
-            foreach (UArtikel uArtikel in inactiveList)
-            {
-                if (uArtikel.InactiveReason.HasContent())
-                {
-                    // Reasons are stored separated by "|". Each trimmed reason is added once, and
-                    // only if the record's own InactiveReason does not already contain it. For
-                    // example, "a| b|a" adds "a" and "b" on separate lines.
-                    string[] reasons = uArtikel.InactiveReason.Split(new[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (reasons != null)
-                    {
-                        foreach (string s in reasons)
-                        {
-                            if (s.Trim().HasContent() && !inactiveMessage.Contains(s.Trim()) && !returnArtikel.InactiveReason.Contains(s.Trim()))
-                            {
-                                inactiveMessage += (inactiveMessage.HasContent() ? System.Environment.NewLine : string.Empty) + s.Trim();
-                            }
-                        }
-                    }
-                }
-            }
-
-            foreach (UVariant uVariant in variantErrorList)
-            {
-                if (uVariant.Message.HasContent() && !uVariant.Message.Contains("WasSuppressed") && !uVariant.Message.Contains("NotFound") && !uVariant.Message.Contains("zugewiesen") && !uVariant.Message.ToLower().Contains("already") && !errorMessage.Contains(uVariant.Message))
-                {
-                    errorMessage += (errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + uVariant.Message;
-                }
-            }
-            foreach (UVariant uVariant in variantAssereList)
-            {
-                if (uVariant.Message.HasContent() && !uVariant.Message.Contains("WasSuppressed") && !uVariant.Message.Contains("NotFound") && !uVariant.Message.Contains("zugewiesen") && !uVariant.Message.ToLower().Contains("already") && !errorMessage.Contains(uVariant.Message))
-                {
-                    errorMessage += (errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + uVariant.Message;
-                }
-            }
-
-            foreach (UVariant uVariant in variantInactiveList)
-            {
-                if (uVariant.InactiveReason.HasContent())
-                {
-                    string[] reasons = uVariant.InactiveReason.Split(new[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (reasons != null)
-                    {
-                        foreach (string s in reasons)
-                        {
-                            if (s.Trim().HasContent() && !inactiveMessage.Contains(s.Trim()) && !returnArtikel.InactiveReason.Contains(s.Trim()))
-                            {
-                                inactiveMessage += (inactiveMessage.HasContent() ? System.Environment.NewLine : string.Empty) + s.Trim();
-                            }
-                        }
-                    }
-                }
-            }
-
-            // A newline is inserted only when both the existing text and the new text are
-            // non-empty, so no blank lines appear at either end.
-            returnArtikel.ErrorMessages += (returnArtikel.ErrorMessages.HasContent() && errorMessage.HasContent() ? System.Environment.NewLine : string.Empty) + errorMessage;
-            returnArtikel.InactiveReason += (returnArtikel.InactiveReason.HasContent() && inactiveMessage.HasContent() ? System.Environment.NewLine : string.Empty) + inactiveMessage;
-
-            returnArtikel.MultiAktiv.ValueWawi = this.Aktiv;
-
-            // Fakebestand setzen
-            if (!returnArtikel.StockPolicy && Math.Floor(returnArtikel.Lagerbestand) == 0)
-            {
-                returnArtikel.LagerbestandWawi = shopSettings.NoStockPolicyDefaultStock;
-            }
-            // A "fakebestand" attribute overrides any stock computed above and turns the stock
-            // policy on. A value that cannot be converted leaves both unchanged.
-            if ((returnArtikel.FunktionsAttribute != null) && (returnArtikel.FunktionsAttribute.ContainsKey("fakebestand")))
-            {
-                try
-                {
-                    returnArtikel.LagerbestandWawi = Convert.ToDecimal(returnArtikel.FunktionsAttribute["fakebestand"]);
-                    returnArtikel.StockPolicyWawi = true;
-                }
-                catch
-                { }
-            }
-
-            // Deaktivate if there are no warehouse articles
-            if (returnArtikel.StockPolicy && returnArtikel.Lagerbestand <= 0 && !supportedFeatures.Contains(Features.DisableActiveStateByStockZero))
-            {
-                returnArtikel.MultiAktiv.ValueFinal = false;
-            }
-
-            InheritCategories(wawi, shop, returnArtikel);
-
-            return returnArtikel;
+            returnArtikel.Condition = returnArtikel.ZustandEbay != Condition.Unknown ? returnArtikel.ZustandEbay
+                : returnArtikel.ZustandGoogle != Condition.Unknown ? returnArtikel.ZustandGoogle : Condition.New;
+            returnArtikel.ConditionText = returnArtikel.ZustandStringDe;
         }
         #endregion
     }

@@ -218,7 +218,8 @@ namespace Draderel.Common.Database.Unicorn
             Artikel artikel = new Artikel
             {
                 WawiId = WawiArtId,
-                ShopId = ShopArtId,
+                // An article not listed yet carries its WawiId as a raw (unconfirmed) ShopId.
+                ShopId = ShopArtId.HasContent() ? ShopArtId : Artikel.RawPrefix + WawiArtId,
                 Action = Action,
                 Status = Status,
                 Message = Message,

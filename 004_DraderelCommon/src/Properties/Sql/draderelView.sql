@@ -19,17 +19,19 @@ CREATE OR REPLACE VIEW "draderel_vKategorieName" AS
 SELECT ks."kKategorie", ks."cName" FROM "tKategorieSprache" ks
 WHERE ks."kSprache" = (SELECT MIN(k2."kSprache") FROM "tKategorieSprache" k2 WHERE k2."kKategorie" = ks."kKategorie");
 
+-- The tracked articles (draderel_tExistingArtikel) that the Wawi no longer holds: their listings go.
 CREATE OR REPLACE VIEW "draderel_vExistingArtikel" AS
-SELECT a."kArtikel" AS "kWawiId" FROM "tArtikel" a
-WHERE a."kArtikel" IN (SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e);
+SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e
+WHERE e."kWawiId" NOT IN (SELECT a."kArtikel" FROM "tArtikel" a);
 
 CREATE OR REPLACE VIEW "draderel_vNotExistingArtikel" AS
 SELECT a."kArtikel" AS "kWawiId" FROM "tArtikel" a
 WHERE a."kArtikel" NOT IN (SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e);
 
+-- The tracked articles that a Wawi shop no longer holds, per shop.
 CREATE OR REPLACE VIEW "draderel_vExistingShopArtikel" AS
-SELECT s."kArtikel" AS "kWawiId", s."kShop" FROM "tArtikelShop" s
-WHERE s."kArtikel" IN (SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e);
+SELECT e."kWawiId", s."kShop" FROM "draderel_tExistingArtikel" e CROSS JOIN "tShop" s
+WHERE NOT EXISTS (SELECT 1 FROM "tArtikelShop" a WHERE a."kArtikel" = e."kWawiId" AND a."kShop" = s."kShop");
 
 CREATE OR REPLACE VIEW "draderel_vUnhandledWawiVersionUpdate" AS
 SELECT "cVersion", "dInstallationDate" FROM "draderel_tWawiVersionHistory" WHERE "bHandled" = 0;
