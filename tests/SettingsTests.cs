@@ -36,8 +36,8 @@ namespace Draderel.Tests {
                     + "UNIQUE (\"kShopId\", \"kWawiArtId\", \"cGroup\", \"cKey\"))");
                 db.Execute("CREATE TABLE \"tEinstellungenKategorie\" (" + Columns + ", \"kShopId\" BIGINT NOT NULL, \"kWawiKatId\" BIGINT NOT NULL, "
                     + "UNIQUE (\"kShopId\", \"kWawiKatId\", \"cGroup\", \"cKey\"))");
-                db.Execute("CREATE TABLE \"tEinstellungenMarketplace\" (" + Columns + ", \"cMarketplace\" VARCHAR(50) NOT NULL, "
-                    + "UNIQUE (\"cMarketplace\", \"cGroup\", \"cKey\"))");
+                db.Execute("CREATE TABLE \"tEinstellungenMarketplace\" (" + Columns + ", \"kMarketplaceId\" VARCHAR(50) NOT NULL, "
+                    + "UNIQUE (\"kMarketplaceId\", \"cGroup\", \"cKey\"))");
             }, Login);
         }
 

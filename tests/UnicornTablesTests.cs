@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
+using Draderel.Common.Settings;
 using Draderel.Interface;
 using Xunit;
 using static Draderel.Tests.StandIn;
@@ -78,6 +80,25 @@ namespace Draderel.Tests {
                 Assert.Equal(new[] { shop, logistics }, UShop.GetActiveShops(unicorn, false));
                 Assert.Equal(new[] { logistics }, UShop.GetActiveLogistican(unicorn));
                 Assert.Equal(new[] { shop, logistics }, UShop.GetShops(unicorn, Marketplaces.Rakuten));
+            });
+        }
+
+        [Fact]
+        public void UpdateQueriesDeleteTheDuplicatedMarketplaceSettingsOfAnOlderDatabase() {
+            With(unicorn => {
+                var settings = unicorn.LoadSettings(Marketplaces.Rakuten);
+                settings.VersandKlassenMapping = new Dictionary<long, string> { { 3, "9" } };
+                unicorn.SaveSettings("test", Marketplaces.Rakuten, settings);
+                // A database of a version before the unique key holds each row twice.
+                unicorn.Execute("ALTER TABLE \"tEinstellungenMarketplace\" DROP INDEX \"kMarketplaceId\"");
+                unicorn.Execute("INSERT INTO \"tEinstellungenMarketplace\" (\"cGroup\", \"cKey\", \"cValue\", \"kMarketplaceId\") "
+                    + "SELECT \"cGroup\", \"cKey\", \"cValue\", \"kMarketplaceId\" FROM \"tEinstellungenMarketplace\"");
+                int rows = unicorn.Select<UEinstellungenMarketplace>().Execute().Count;
+
+                UpdateQueries.CheckUnicorn(new ApplicationSettings(), unicorn);
+
+                Assert.Equal(rows / 2, unicorn.Select<UEinstellungenMarketplace>().Execute().Count);
+                Assert.Equal("9", unicorn.LoadSettings(Marketplaces.Rakuten).VersandKlassenMapping[3]);
             });
         }
 

@@ -834,7 +834,7 @@ namespace Draderel.Core.Service
 
             // Unsettled settings are checked once right away, not only after the first interval.
             AddTimer(coreParameter.CheckSettingsIntervall, CheckSettingsTasks.CheckForUnsettles, true);
-            AddTimer(coreParameter.SearchNewArtiklesCheckIntervall, CheckSettingsTasks.CheckNewArtikles);
+            AddTimer(coreParameter.SearchNewArtiklesCheckIntervall, () => CheckSettingsTasks.CheckNewArtikles(coreParameter.SearchNewArtiklesCheckIntervall));
 
             // These four lists are declared outside the lazy timer, so every tick adds to the same
             // instances. They are emptied at the end of each tick, after being handed to the

@@ -354,11 +354,10 @@ namespace Draderel.Core.Service
             /// As OnStart does once: each shop syncing articles, inside its LazyTimeSpans, whose last
             /// search for new articles is older than the check interval, searches again.
             /// </summary>
-            public static void CheckNewArtikles()
+            public static void CheckNewArtikles(int interval)
             {
                 DatabaseConnector.DoWithUnicorn(unicorn =>
                 {
-                    var interval = new CoreParameter(null).SearchNewArtiklesCheckIntervall;
                     foreach (var shop in unicorn.Select<UShop>().Execute())
                     {
                         ExceptionUtils.DoCatched(() =>

@@ -32,7 +32,7 @@ namespace Draderel.Core.Service
         /// </summary>
         public static int PendingRestartUpdates()
         {
-            var sessionType = Type.GetTypeFromProgID("Microsoft.Update.Session");
+            var sessionType = Environment.OSVersion.Platform == PlatformID.Win32NT ? Type.GetTypeFromProgID("Microsoft.Update.Session") : null;
             if (sessionType == null)
             {
                 return -1;

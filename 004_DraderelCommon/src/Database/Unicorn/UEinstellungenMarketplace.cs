@@ -39,7 +39,7 @@ namespace Draderel.Common.Database.Unicorn
             RegisterColumn((int)Columns.Value, "cValue");
             RegisterColumn((int)Columns.User, "cUser");
             RegisterColumn((int)Columns.Changed, "dChanged");
-            RegisterColumn((int)Columns.Marketplace, "cMarketplace");
+            RegisterColumn((int)Columns.Marketplace, "kMarketplaceId");
         }
 
         private static List<UEinstellungenMarketplace> GetRows(DatabaseConnector unicorn, Marketplaces marketplace)

@@ -343,6 +343,6 @@ CREATE TABLE "tEinstellungenMarketplace" (
   "cValue" LONGTEXT,
   "cUser" VARCHAR(255),
   "dChanged" DATETIME,
-  "cMarketplace" VARCHAR(50) NOT NULL,
-  UNIQUE ("cMarketplace", "cGroup", "cKey")
+  "kMarketplaceId" VARCHAR(50) NOT NULL,
+  UNIQUE ("kMarketplaceId", "cGroup", "cKey")
 );
