@@ -99,12 +99,8 @@ namespace Draderel.Tests {
         [Fact]
         public void LazyTimerQueuesThePresentTaskClassesForASyncingShop() {
             SetUpInstance();
-            AddShop(settings => {
-                settings.SyncArtikel = true;
-                settings.SyncStock = true;
-                settings.SyncOrder = true;
-                settings.ActiveEveryXTask = 100;
-            });
+            // Default settings else: the pass counter starts at 0.
+            AddShop(settings => settings.SyncArtikel = settings.SyncStock = settings.SyncCategorie = settings.SyncOrder = true);
             WriteParameters(new Dictionary<string, int> { { "LazyIntervall", 1500 } });
 
             // Behind the licence check: the executors and timers as StartTimers sets them up.
@@ -112,8 +108,8 @@ namespace Draderel.Tests {
             typeof(CoreService).GetMethod("StartTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
             var executors = Executors().GroupBy(e => e.Name).ToDictionary(g => g.Key, g => g.Last());
 
-            // Every worker of the two executors the tick fills is held, so its tasks stay queued.
-            var held = new[] { executors["ExecutorAddParallel"], executors["ExecutorSetParallel"] };
+            // Every worker of the four executors the tick fills is held, so its tasks stay queued.
+            var held = new[] { executors["ExecutorAddParallel"], executors["ExecutorSetParallel"], executors["ExecutorAddSerial"], executors["ExecutorSetSerial"] };
             using (var release = new ManualResetEventSlim()) {
                 var running = new CountdownEvent(held.Sum(e => e.WorkerCount));
                 foreach (var executor in held) {
@@ -122,10 +118,12 @@ namespace Draderel.Tests {
                 Assert.True(running.Wait(TimeSpan.FromSeconds(10)));
 
                 var until = DateTime.Now.AddSeconds(10);
-                while (DateTime.Now < until && Queued(executors["ExecutorSetParallel"]).Count < 2) Thread.Sleep(100);
+                while (DateTime.Now < until && Queued(executors["ExecutorSetSerial"]).Count < 1) Thread.Sleep(100);
 
-                Assert.Equal(new[] { "TaskSyncArtikel.LazyAdd", "TaskSyncBestellungGet", "TaskSyncBestellungRest" }, Queued(executors["ExecutorAddParallel"]).OrderBy(n => n));
+                Assert.Equal(new[] { "TaskSyncArtikel.LazyAdd", "TaskSyncBestellungGet", "TaskSyncBestellungRest", "TaskSyncBestellungSent", "TaskSyncLogistiker" }, Queued(executors["ExecutorAddParallel"]).OrderBy(n => n));
                 Assert.Equal(new[] { "TaskSyncArtikel.LazyRest", "TaskSyncArtikel.QuickRest" }, Queued(executors["ExecutorSetParallel"]));
+                Assert.Equal(new[] { "TaskSyncArtikel.QuickDelete" }, Queued(executors["ExecutorSetSerial"]));
+                Assert.Equal(new[] { "TaskSyncArtikel.Normal" }, Queued(executors["ExecutorAddSerial"]));
                 release.Set();
             }
         }

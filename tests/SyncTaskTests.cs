@@ -151,5 +151,68 @@ namespace Draderel.Tests {
                 Assert.Equal(new long[] { 50 }, wawi.Select<TBestellung>().Execute().Select(b => b.Id));
             }, LoginTo("eazybusiness"));
         }
+
+        /// <summary>
+        /// Item 10 as listed on the shop's marketplace under the id.
+        /// </summary>
+        private static void AddListed(UShop shop, string shopArtId) {
+            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tArtikel\" (\"bPlayground\", \"kWawiArtId\", \"kSubWawiArtId\", \"kShopId\", \"cType\", \"cAction\", \"cStatus\", \"cShopArtId\") "
+                + "VALUES (0, 10, -1, " + shop.Id + ", 'Artikel', 'None', 'Uploaded', '" + shopArtId + "')"));
+        }
+
+        [Fact]
+        public void StockPassSendsAPriceChangeThatTheWawiMarkedForTheShop() {
+            // The change cache reads the Wawi's shop 1 (shop mode), where the Wawi marks a price change
+            // with a quick action; item 10's stock is above the quick-prio limit.
+            var shop = StandIn.AddShop(settings => { settings.SyncArtikel = true; settings.ShopInsteadOfTrigger = 1; });
+            AddListed(shop, "M-10");
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                var appSettings = unicorn.LoadSettings();
+                appSettings.UseShopInsteadOfTrigger = true;
+                unicorn.SaveSettings("test", appSettings);
+            });
+            DatabaseConnector.DoWith(wawi => {
+                wawi.Execute("UPDATE \"vLagerbestandEx\" SET \"fLagerbestand\" = 20");
+                wawi.Execute("UPDATE \"tArtikel\" SET \"fVKNetto\" = 12.00 WHERE \"kArtikel\" = 10");
+                wawi.Execute("DELETE FROM \"tArtikelShop\"");
+                wawi.Execute("INSERT INTO \"tArtikelShop\" (\"kArtikel\", \"kShop\", \"cInet\", \"cDelInet\", \"nAktion\", \"nInBearbeitung\") VALUES (10, 1, 'Y', 'N', 2, 0)");
+            }, LoginTo("eazybusiness"));
+
+            Run(new TaskDetectChangeCache(false, false));
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                Run(new TaskSyncArtikel(SyncType.QuickRest, shop, unicorn.LoadSettings(shop), unicorn.LoadSettings()));
+
+                // The Dummy's answer to the quick update is kept on the article.
+                Assert.Equal("SetArtikel is not supported by Dummy", UArtikel.GetFromWawiId(unicorn, shop, Tasse).Message);
+            });
+        }
+
+        [Fact]
+        public void QuickDeleteDeletesAnArticleDeletedInTheWawiOnTheMarketplace() {
+            var shop = StandIn.AddShop(settings => { settings.SyncArtikel = true; settings.Access.To<Common.Settings.Access.HoodAccess>().User = "haendler"; });
+            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("UPDATE \"tShop\" SET \"cMarketplace\" = 'Hood'"));
+            shop.Marketplace = Marketplaces.Hood;
+            AddListed(shop, "99");
+            DatabaseConnector.DoWith(wawi => {
+                wawi.Execute("DELETE FROM \"draderel_tChangeCache\"");
+                wawi.Execute("DELETE FROM \"tArtikel\" WHERE \"kArtikel\" = 10");
+            }, LoginTo("eazybusiness"));
+
+            // Hood answers the deletion without an error.
+            var requests = WithProxy(body => "<response></response>", () => {
+                Run(new TaskDetectChangeCache(false, false));
+                DatabaseConnector.DoWithUnicorn(unicorn => Run(new TaskSyncArtikel(SyncType.QuickDelete, shop, unicorn.LoadSettings(shop), unicorn.LoadSettings())));
+            });
+
+            var request = new System.Xml.XmlDocument();
+            request.LoadXml(Assert.Single(requests).Body);
+            Assert.Equal("auctionDelete", request.SelectSingleNode("/api/function").InnerText);
+            Assert.Equal("99", request.SelectSingleNode("/api/auctions/auction/auctionID").InnerText);
+            DatabaseConnector.DoWithUnicorn(unicorn => {
+                var row = UArtikel.GetFromWawiId(unicorn, shop, Tasse);
+                Assert.Equal(ActionValue.Delete, row.Action);
+                Assert.Null(row.ShopArtId);
+            });
+        }
     }
 }

@@ -870,6 +870,11 @@ namespace Draderel.Core.Service
                                 continue;
                             }
 
+                            // Counts the shop's lazy passes (read by the modulo checks below) up to its
+                            // lazy modulo, then starts again at 1.
+                            shopSettings.ActiveEveryXTask = shopSettings.ActiveEveryXTask >= lazyShopModulo[shop] ? 1 : shopSettings.ActiveEveryXTask + 1;
+                            SettingsConnector.SaveSettings(unicorn, "Core", shop, shopSettings, false);
+
                             if (shopSettings.SyncArtikel && shopSettings.ArticleSyncActive <= 0)
                             {
                                 if (!TimeUtils.IsInRange(shopSettings.LazyTimeSpans))
@@ -893,6 +898,9 @@ namespace Draderel.Core.Service
 
                                 parallelAddTasks.Add(new TaskSyncArtikel(SyncType.LazyAdd, shop, shopSettings, appSettings));
                                 parallelModTasks.Add(new TaskSyncArtikel(SyncType.LazyRest, shop, shopSettings, appSettings));
+                                // A quick delete collides with every other article pass of the shop in one
+                                // executor, so it goes to the serial one.
+                                serialModTasks.Add(new TaskSyncArtikel(SyncType.QuickDelete, shop, shopSettings, appSettings));
 
                                 // Specifics run when none are active. They also run when the last
                                 // specifics sync is more than 120 minutes old, so a stuck active
@@ -951,6 +959,8 @@ namespace Draderel.Core.Service
 
                                 parallelAddTasks.Add(new TaskSyncBestellungGet(shop, shopSettings));
                                 parallelAddTasks.Add(new TaskSyncBestellungRest(shop, shopSettings));
+                                parallelAddTasks.Add(new TaskSyncBestellungSent(shop, shopSettings));
+                                parallelAddTasks.Add(new TaskSyncLogistiker(shop, shopSettings));
                             }
                         }
                     });
@@ -1383,6 +1393,9 @@ namespace Draderel.Core.Service
                 }
             }, true);
 
+            // Parcel notifications to the buyers go out on the same interval.
+            AddTimer(coreParameter.SMSIntervall, cf);
+
             AddTimer(coreParameter.EANPortalUploadIntervall, () =>
             {
                 Log.Verbose("Check for upload eanlist");
@@ -1606,6 +1619,8 @@ namespace Draderel.Core.Service
                     Log.Error(e);
                 }
             }, false);
+#else
+            AddTimer(coreParameter.RescheduleOldArtikelIntervall, ci, false);
 #endif
 
             // Same logic as the start-up block in OnStart, but gated by CompleteUpdateTimeSpans
@@ -1915,6 +1930,8 @@ namespace Draderel.Core.Service
                     Log.Error(e);
                 }
             }, true);
+#else
+            AddTimer(coreParameter.InactiveScheduleIntervall, cj, true);
 #endif
 
             Log.Info("Started Timers");

@@ -4,7 +4,8 @@ namespace Draderel.Interface
 	/// What is to be done with an object, as detected on the Wawi side or stored with the sync
 	/// state. Delete is the default value: a lookup that finds nothing reads as Delete. The names
 	/// the pieces give a new and a changed object are one value each (Add, Modified), stored under
-	/// the first.
+	/// the first; so are a quick change and the one the quick pass reads (Sync), and a quick change
+	/// at low stock and the one the quick-prio pass reads (PriorityUpdate).
 	/// </summary>
 	public enum ActionValue
 	{
@@ -32,12 +33,12 @@ namespace Draderel.Interface
 		Always,
 		Start,
 		Sync,
-		Quick,
-		QuickPrio,
+		Quick = Sync,
 		LowPrio,
 		PriceUpdate,
 		StockUpdate,
 		PriorityUpdate,
+		QuickPrio = PriorityUpdate,
 		LazyAdd,
 		LazyUpdate,
 		RelatedUpdate,
