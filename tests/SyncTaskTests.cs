@@ -84,12 +84,19 @@ namespace Draderel.Tests {
             executor.Shutdown();
         }
 
+        /// <summary>
+        /// The Wawi's item as listed on the shop's marketplace under the id.
+        /// </summary>
+        private static void AddListed(UShop shop, long wawiId, string shopArtId) {
+            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tArtikel\" (\"bPlayground\", \"kWawiArtId\", \"kSubWawiArtId\", \"kShopId\", \"cType\", \"cAction\", \"cStatus\", \"cShopArtId\") "
+                + "VALUES (0, " + wawiId + ", -1, " + shop.Id + ", 'Artikel', 'None', 'Uploaded', '" + shopArtId + "')"));
+        }
+
         [Fact]
         public void DetectUntrackedArtikelQueuesAWawiArticleThatUnicornLacksKeepsItAndDeletesOneTheWawiLost() {
             var shop = AddShop();
             // Item 99 is listed, and the Wawi no longer holds it.
-            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tArtikel\" (\"bPlayground\", \"kWawiArtId\", \"kSubWawiArtId\", \"kShopId\", \"cType\", \"cAction\", \"cStatus\", \"cShopArtId\") "
-                + "VALUES (0, 99, -1, " + shop.Id + ", 'Artikel', 'None', 'Uploaded', 'M-99')"));
+            AddListed(shop, 99, "M-99");
 
             Run(new TaskDetectUntrackedArtikel(0, 1, false));
             Run(new TaskDetectUntrackedArtikel(0, 1, false));
@@ -270,20 +277,12 @@ namespace Draderel.Tests {
             }, LoginTo("eazybusiness"));
         }
 
-        /// <summary>
-        /// Item 10 as listed on the shop's marketplace under the id.
-        /// </summary>
-        private static void AddListed(UShop shop, string shopArtId) {
-            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tArtikel\" (\"bPlayground\", \"kWawiArtId\", \"kSubWawiArtId\", \"kShopId\", \"cType\", \"cAction\", \"cStatus\", \"cShopArtId\") "
-                + "VALUES (0, 10, -1, " + shop.Id + ", 'Artikel', 'None', 'Uploaded', '" + shopArtId + "')"));
-        }
-
         [Fact]
         public void StockPassSendsAPriceChangeThatTheWawiMarkedForTheShop() {
             // The change cache reads the Wawi's shop 1 (shop mode), where the Wawi marks a price change
             // with a quick action; item 10's stock is above the quick-prio limit.
             var shop = StandIn.AddShop(settings => { settings.SyncArtikel = true; settings.ShopInsteadOfTrigger = 1; });
-            AddListed(shop, "M-10");
+            AddListed(shop, 10, "M-10");
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 var appSettings = unicorn.LoadSettings();
                 appSettings.UseShopInsteadOfTrigger = true;
@@ -307,10 +306,8 @@ namespace Draderel.Tests {
 
         [Fact]
         public void QuickDeleteDeletesAnArticleDeletedInTheWawiOnTheMarketplace() {
-            var shop = StandIn.AddShop(settings => { settings.SyncArtikel = true; settings.Access.To<Common.Settings.Access.HoodAccess>().User = "haendler"; });
-            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("UPDATE \"tShop\" SET \"cMarketplace\" = 'Hood'"));
-            shop.Marketplace = Marketplaces.Hood;
-            AddListed(shop, "99");
+            var shop = AddShop(Marketplaces.Hood, settings => settings.Access.To<HoodAccess>().User = "haendler");
+            AddListed(shop, 10, "99");
             DatabaseConnector.DoWith(wawi => {
                 wawi.Execute("DELETE FROM \"draderel_tChangeCache\"");
                 wawi.Execute("DELETE FROM \"tArtikel\" WHERE \"kArtikel\" = 10");
@@ -322,10 +319,9 @@ namespace Draderel.Tests {
                 DatabaseConnector.DoWithUnicorn(unicorn => Run(new TaskSyncArtikel(SyncType.QuickDelete, shop, unicorn.LoadSettings(shop), unicorn.LoadSettings())));
             });
 
-            var request = new System.Xml.XmlDocument();
-            request.LoadXml(Assert.Single(requests).Body);
-            Assert.Equal("auctionDelete", request.SelectSingleNode("/api/function").InnerText);
-            Assert.Equal("99", request.SelectSingleNode("/api/auctions/auction/auctionID").InnerText);
+            var request = XDocument.Parse(Assert.Single(requests).Body);
+            Assert.Equal("auctionDelete", (string)request.Root.Element("function"));
+            Assert.Equal("99", (string)request.Root.Element("auctions").Element("auction").Element("auctionID"));
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 var row = UArtikel.GetFromWawiId(unicorn, shop, Tasse);
                 Assert.Equal(ActionValue.Delete, row.Action);
