@@ -127,7 +127,7 @@ namespace Draderel.Tests {
                                     if (!answer.StartsWith("HTTP/")) {
                                         answer = "HTTP/1.1 200 OK\r\nContent-Length: " + Encoding.UTF8.GetByteCount(answer) + "\r\n\r\n" + answer;
                                     }
-                                    byte[] bytes = Encoding.UTF8.GetBytes(answer.Replace("\r\n\r\n", "\r\nConnection: close\r\n\r\n"));
+                                    byte[] bytes = Encoding.UTF8.GetBytes(answer.Insert(answer.IndexOf("\r\n\r\n"), "\r\nConnection: close"));
                                     stream.Write(bytes, 0, bytes.Length);
                                     stream.Flush();
                                 } catch (Exception) {
