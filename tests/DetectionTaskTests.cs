@@ -1,15 +1,11 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
+using System.Linq;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
+using Draderel.Common.Settings.Access;
 using Draderel.Interface;
 using Draderel.Scheduler.Tasks;
 using Draderel.Scheduler.Tasks.Tasks;
-using Draderel.Utils;
 using Draderel.Wawi.JTL.Table;
 using Xunit;
 using static Draderel.Tests.StandIn;
@@ -19,7 +15,7 @@ namespace Draderel.Tests {
     /// <summary>
     /// The detection tasks of 008 as the executor runs them (DoWork), on the stand-in Wawi
     /// eazybusiness with the product's triggers and views, for shops on the Dummy connector or, where
-    /// a task asks the marketplace, on Rakuten up to the request that leaves.
+    /// a task asks the marketplace, on Rakuten answered by the local proxy.
     /// </summary>
     public class DetectionTaskTests : IDisposable {
         private static readonly Artikel Tasse = new Artikel { WawiId = 10 };
@@ -89,33 +85,21 @@ namespace Draderel.Tests {
         }
 
         [Fact]
-        public void GhostsAsksTheMarketplaceOfAShopOlderThanAWeekForItsListings() {
-            foreach (var created in new[] { DateTime.Now.AddDays(-8), DateTime.Now }) {
-                AddShop(settings => { settings.SyncArtikel = settings.DetectGhosts = true; settings.Created = created; });
-            }
-            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("UPDATE \"tShop\" SET \"cMarketplace\" = 'Rakuten'"));
-            // A local proxy notes the first line of each request that leaves and closes it.
-            var requests = new List<string>();
-            var proxy = new TcpListener(IPAddress.Loopback, 0);
-            proxy.Start();
-            var server = new Thread(() => {
-                try {
-                    while (true) using (var client = proxy.AcceptTcpClient()) requests.Add(new StreamReader(client.GetStream()).ReadLine());
-                } catch (Exception) {
-                }
-            });
-            server.Start();
-            var defaultProxy = ProxyUtils.DefaultProxy;
-            try {
-                ProxyUtils.DefaultProxy = new WebProxy("127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port);
-                // No answer, no listings: nothing is compared and nothing deleted.
-                Assert.Equal(0, new Ghosts().Run());
-            } finally {
-                ProxyUtils.DefaultProxy = defaultProxy;
-                proxy.Stop();
-                server.Join();
-            }
-            Assert.Equal(new[] { "CONNECT webservice.rakuten.de:443 HTTP/1.1" }, requests);
+        public void GhostsDeletesTheListingsThatAShopOlderThanAWeekDoesNotTrack() {
+            var shops = new[] { DateTime.Now.AddDays(-8), DateTime.Now }.Select(created => AddShop(settings => {
+                (settings.SyncArtikel, settings.DetectGhosts, settings.Created) = (true, true, created);
+                settings.Access.To<RakutenAccess>().ApiKey = "key";
+            }, Marketplaces.Rakuten)).ToList();
+            // Item 10 is listed as R-5150, as the sync records it; R-9 is a listing no row tracks.
+            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tArtikel\" (\"bPlayground\", \"kWawiArtId\", \"kSubWawiArtId\", \"kShopId\", \"cType\", \"cAction\", \"cStatus\", \"cShopArtId\") "
+                + "VALUES (0, 10, -1, " + shops[0].Id + ", 'Artikel', 'Add', 'Uploaded', 'R-5150')"));
+
+            var requests = WithProxy(body => body.StartsWith("product_id=") ? "{\"result\":{\"success\":\"1\"}}"
+                : "{\"result\":{\"success\":\"1\",\"products\":{\"product\":[{\"product_id\":\"R-5150\"},{\"product_id\":\"R-9\"}]}}}", () => Assert.Equal(2, new Ghosts().Run()));
+
+            Assert.Equal(new[] { "https://webservice.rakuten.de/merchants/products/getProducts?format=json", "https://webservice.rakuten.de/merchants/products/deleteProduct?format=json" },
+                requests.Select(request => request.Url));
+            Assert.StartsWith("product_id=R-9&", requests[1].Body);
         }
 
         private sealed class Status : TaskDetectStatus {

@@ -36,7 +36,8 @@ namespace Draderel.Tests {
                 wawi.Execute(Resources.draderelTrigger);
                 wawi.Execute(Resources.draderelView);
                 foreach (var table in new[] { "tArtikel", "tArtikelBeschreibung", "tSpracheUsed", "tFirma", "tSteuerzoneLand", "tSteuersatz", "vLagerbestandEx", "tBild", "tArtikelbildPlattform", "tversion",
-                                            "tHersteller", "tZustand", "tZustandSprache", "tAttribut", "tTextattr", "tArtikelBild", "tArtikelAttribute" }) {
+                                            "tHersteller", "tZustand", "tZustandSprache", "tAttribut", "tTextattr", "tArtikelBild", "tArtikelAttribute",
+                                            "teigenschaft", "tEigenschaftSprache", "teigenschaftwert", "tEigenschaftWertSprache", "tEigenschaftKombiWert" }) {
                     wawi.Execute("DELETE FROM \"" + table + "\"");
                 }
                 WawiTests.AddTasse(wawi);
@@ -136,18 +137,24 @@ namespace Draderel.Tests {
         }
 
         [Fact]
-        public void ShopgateGetsTheArticlesAddedInAPassByItsEnd() {
+        public void ShopgateGetsTheArticlesAddedInAPassByItsEndAndAnItemItRefusesKeepsItsError() {
             var shop = AddShop(Marketplaces.Shopgate, settings => {
                 var access = settings.Access.To<ShopgateAccess>();
                 (access.ApiKey, access.CustomerNumber, access.ShopNumber) = ("key", "4711", "815");
             });
+            DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"kVaterArtikel\", \"dMod\") VALUES (54, 'A-54', 5.00, 'Y', 1, 0, NOW());"
+                + "INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\") VALUES (54, 1, 1, 0, 'Teller');"
+                + "INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (54, 1, 1)"), LoginTo("eazybusiness"));
             Run(new TaskDetectUntrackedArtikel(0, 1, false));
 
-            var request = Assert.Single(Sync(shop, _ => "{\"error\":0,\"error_text\":\"\",\"errors\":[]}"));
+            var request = Assert.Single(Sync(shop, _ => "{\"error\":0,\"error_text\":\"\",\"errors\":[{\"error\":220,\"error_text\":\"Bild fehlt\",\"item_number\":\"54\"}]}"));
 
             Assert.Equal("https://api.shopgate.com/merchant", request.Url);
             Assert.StartsWith("action=batch_add_items&shop_number=815&items[0][name]=Tasse&items[0][item_number]=10&", request.Body);
+            Assert.Contains("&items[1][item_number]=54&", request.Body);
             Assert.Equal((StatusValue.Uploaded, "10"), (Row(shop).Status, Row(shop).ShopArtId));
+            var refused = DatabaseConnector.DoWith(unicorn => UArtikel.GetFromWawiId(unicorn, shop, new Artikel { WawiId = 54 }), new UnicornLogin());
+            Assert.Equal((StatusValue.Scheduled, "Bild fehlt (article)"), (refused.Status, refused.Message));
         }
 
         [Fact]
@@ -165,9 +172,24 @@ namespace Draderel.Tests {
             Assert.Equal((StatusValue.Uploaded, "777"), (Row(shop).Status, Row(shop).ShopArtId));
         }
 
+        private static readonly XNamespace Products = "http://www.meinpaket.de/xsd/dietmar/1.0/products", Common = "http://www.meinpaket.de/xsd/dietmar/1.0/common";
+
+        private static UShop AddMeinPaketShop() => AddShop(Marketplaces.MeinPaket, settings => (settings.Access.To<MeinPaketAccess>().User, settings.Access.To<MeinPaketAccess>().Password) = ("haendler", "geheim"));
+
+        /// <summary>
+        /// The uploads of a MeinPaket sync whose API grants ample quota and confirms the products.
+        /// </summary>
+        private static List<XDocument> MeinPaketSync(UShop shop, params string[] confirmed) {
+            return Sync(shop, request => request.Body.Contains("<dataRequest")
+                ? "<dataResponse xmlns=\"http://www.meinpaket.de/xsd/dietmar/1.0/data\"><quotaData><restrictedService name=\"productUpload\" availableSingleRequest=\"5000\"/></quotaData></dataResponse>"
+                : "<uploadResponse xmlns=\"http://www.meinpaket.de/xsd/dietmar/1.0/products\" xmlns:c=\"http://www.meinpaket.de/xsd/dietmar/1.0/common\">"
+                  + string.Concat(confirmed.Select(id => "<confirmation><productOffer><c:productId>" + id + "</c:productId></productOffer></confirmation>")) + "</uploadResponse>")
+                .Where(request => request.Body.Contains("<uploadRequest")).Select(request => XDocument.Parse(request.Body)).ToList();
+        }
+
         [Fact]
         public void MeinPaketGetsANewArticleAsNewGoodsAndAUsedOneAsUsedGoodsWithTheWawisCondition() {
-            var shop = AddShop(Marketplaces.MeinPaket, settings => (settings.Access.To<MeinPaketAccess>().User, settings.Access.To<MeinPaketAccess>().Password) = ("haendler", "geheim"));
+            var shop = AddMeinPaketShop();
             // Item 11 "Kanne" in the Wawi's condition 2 "Gebraucht" (eBay's used).
             DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tZustand\" (\"kZustand\", \"nEbayCode\") VALUES (2, 3000);"
                 + "INSERT INTO \"tZustandSprache\" (\"kZustand\", \"kSprache\", \"cName\") VALUES (2, 1, 'Gebraucht');"
@@ -175,20 +197,39 @@ namespace Draderel.Tests {
                 + "INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\", \"cBeschreibung\") VALUES (11, 1, 1, 0, 'Kanne', 'Eine Kanne');"
                 + "INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (11, 1, 1)"), LoginTo("eazybusiness"));
             Run(new TaskDetectUntrackedArtikel(0, 1, false));
-            XNamespace products = "http://www.meinpaket.de/xsd/dietmar/1.0/products", common = "http://www.meinpaket.de/xsd/dietmar/1.0/common";
 
-            var uploads = Sync(shop, request => request.Body.Contains("<dataRequest")
-                ? "<dataResponse xmlns=\"http://www.meinpaket.de/xsd/dietmar/1.0/data\"><quotaData><restrictedService name=\"productUpload\" availableSingleRequest=\"5000\"/></quotaData></dataResponse>"
-                : "<uploadResponse xmlns=\"http://www.meinpaket.de/xsd/dietmar/1.0/products\" xmlns:c=\"http://www.meinpaket.de/xsd/dietmar/1.0/common\"><confirmation><productOffer><c:productId>A-10 (10)</c:productId></productOffer></confirmation>"
-                  + "<confirmation><productOffer><c:productId>A-11 (11)</c:productId></productOffer></confirmation></uploadResponse>")
-                .Where(request => request.Body.Contains("<uploadRequest")).Select(request => XDocument.Parse(request.Body));
+            var uploads = MeinPaketSync(shop, "A-10 (10)", "A-11 (11)");
 
-            var descriptions = uploads.SelectMany(upload => upload.Descendants(products + "productDescription")).ToDictionary(d => (string)d.Element(common + "productId"));
-            Assert.Equal(("Tasse", "4006381333931"), ((string)descriptions["A-10 (10)"].Element(products + "name"), (string)descriptions["A-10 (10)"].Element(common + "ean")));
-            Assert.DoesNotContain(descriptions["A-10 (10)"].Elements(products + "attribute"), attribute => (string)attribute.Element(products + "name") == "Zustand");
-            Assert.Equal("Gebraucht: Kanne", (string)descriptions["A-11 (11)"].Element(products + "name"));
-            Assert.Contains(descriptions["A-11 (11)"].Elements(products + "attribute"), attribute => (string)attribute.Element(products + "value") == "B-Ware");
+            var descriptions = uploads.SelectMany(upload => upload.Descendants(Products + "productDescription")).ToDictionary(d => (string)d.Element(Common + "productId"));
+            Assert.Equal(("Tasse", "4006381333931"), ((string)descriptions["A-10 (10)"].Element(Products + "name"), (string)descriptions["A-10 (10)"].Element(Common + "ean")));
+            Assert.DoesNotContain(descriptions["A-10 (10)"].Elements(Products + "attribute"), attribute => (string)attribute.Element(Products + "name") == "Zustand");
+            Assert.Equal("Gebraucht: Kanne", (string)descriptions["A-11 (11)"].Element(Products + "name"));
+            Assert.Contains(descriptions["A-11 (11)"].Elements(Products + "attribute"), attribute => (string)attribute.Element(Products + "value") == "B-Ware");
             Assert.Equal((StatusValue.Uploaded, "A-10 (10)"), (Row(shop).Status, Row(shop).ShopArtId));
+        }
+
+        [Fact]
+        public void MeinPaketGetsTheVariantsOfAParentArticleInItsVariantGroupAndTheyGetTheirRows() {
+            var shop = AddMeinPaketShop();
+            // Item 20 "Shirt" with the property "Farbe" and its variants 21 (Rot) and 22 (Blau).
+            DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"cBarcode\", \"kVaterArtikel\", \"nIstVater\", \"kEigenschaftKombi\", \"dMod\") "
+                + "VALUES (20, 'S-20', 20.00, 'Y', 1, '4006381333948', 0, 1, 0, NOW()), (21, 'S-21', 20.00, 'Y', 1, '4006381333955', 20, 0, 1, NOW()), (22, 'S-22', 20.00, 'Y', 1, '4006381333962', 20, 0, 2, NOW());"
+                + "INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\", \"cBeschreibung\") VALUES (20, 1, 1, 0, 'Shirt', 'Ein Shirt'), (21, 1, 1, 0, 'Shirt Rot', 'Ein Shirt'), (22, 1, 1, 0, 'Shirt Blau', 'Ein Shirt');"
+                + "INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (20, 4, 4), (21, 2, 2), (22, 2, 2);"
+                + "INSERT INTO \"teigenschaft\" (\"kEigenschaft\", \"kArtikel\", \"nSort\", \"cTyp\", \"cAktiv\") VALUES (1, 20, 1, '', 'Y');"
+                + "INSERT INTO \"tEigenschaftSprache\" (\"kEigenschaft\", \"kSprache\", \"cName\") VALUES (1, 1, 'Farbe');"
+                + "INSERT INTO \"teigenschaftwert\" (\"kEigenschaftWert\", \"kEigenschaft\", \"nSort\", \"cAktiv\", \"cName\") VALUES (11, 1, 1, 'Y', 'Rot'), (12, 1, 2, 'Y', 'Blau');"
+                + "INSERT INTO \"tEigenschaftWertSprache\" (\"kEigenschaftWert\", \"kSprache\", \"cName\") VALUES (11, 1, 'Rot'), (12, 1, 'Blau');"
+                + "INSERT INTO \"tEigenschaftKombiWert\" (\"kEigenschaftKombi\", \"kEigenschaft\", \"kEigenschaftWert\") VALUES (1, 1, 11), (2, 1, 12)"), LoginTo("eazybusiness"));
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+
+            var descriptions = MeinPaketSync(shop, "A-10 (10)", "S-21 (21)", "S-22 (22)").SelectMany(upload => upload.Descendants(Products + "productDescription"))
+                .Where(d => d.Element(Products + "variantGroupInfo") != null).ToList();
+
+            Assert.Equal(new[] { "S-21 (21)=variantgroup-20=Rot", "S-22 (22)=variantgroup-20=Blau" }, descriptions.Select(d => (string)d.Element(Common + "productId") + "="
+                + (string)d.Element(Products + "variantGroupInfo").Attribute("code") + "=" + (string)d.Elements(Products + "attribute").Single(a => (string)a.Element(Products + "name") == "Farbe").Element(Products + "value")));
+            DatabaseConnector.DoWithUnicorn(unicorn => Assert.Equal(new[] { "20/21=S-21 (21)", "20/22=S-22 (22)" },
+                unicorn.Select<UVariant>().Execute().Select(variant => variant.WawiArtId + "/" + variant.SubWawiArtId + "=" + variant.ShopArtId).OrderBy(row => row)));
         }
 
         [Fact]

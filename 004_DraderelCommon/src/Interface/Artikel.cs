@@ -245,8 +245,8 @@ namespace Draderel.Interface
 		/// <summary>The article stands for a variant listed as a single article.</summary>
 		public bool Emulated { get; set; }
 
-		/// <summary>A child of another article (a variant).</summary>
-		public bool IsVako => Parent != null;
+		/// <summary>A variation parent whose variants (VakoArtikel) go with it, or a child of another article (a variant).</summary>
+		public bool IsVako => Parent != null || VakoArtikel?.Count > 0;
 
 		public MultiValue<bool> MultiAktiv { get; } = new MultiValue<bool>();
 

@@ -1,7 +1,8 @@
 namespace Draderel.Interface
 {
 	/// <summary>
-	/// Sync state of an object in the Unicorn database.
+	/// Sync state of an object in the Unicorn database. A listed object is Uploaded, the state
+	/// the ghost check reads as Active.
 	/// </summary>
 	public enum StatusValue
 	{
@@ -14,9 +15,9 @@ namespace Draderel.Interface
 		Processed,
 		Transmitted,
 		Uploaded,
+		Active = Uploaded,
 		Done,
 		Success,
-		Active,
 		CurrentlyActive,
 		Inactive,
 		Deleted,

@@ -191,7 +191,7 @@ namespace Draderel.Marketplace.Shopgate
                             var itemNumber = 0L;
                             try
                             {
-                                itemNumber = Convert.ToInt64(error.item_number);
+                                itemNumber = Convert.ToInt64(errror.item_number);
                             }
                             catch
                             {
@@ -201,11 +201,11 @@ namespace Draderel.Marketplace.Shopgate
                                 }
                                 catch
                                 {
-                                    if (error.item_number.Contains("-"))
+                                    if (errror.item_number.Contains("-"))
                                     {
                                         try
                                         {
-                                            itemNumber = Convert.ToInt64(error.item_number.Substring(0, error.item_number.IndexOf("-", StringComparison.Ordinal)));
+                                            itemNumber = Convert.ToInt64(errror.item_number.Substring(0, errror.item_number.IndexOf("-", StringComparison.Ordinal)));
                                         }
                                         catch
                                         {
@@ -225,7 +225,7 @@ namespace Draderel.Marketplace.Shopgate
                                 }
                             }
 
-                            errorMapping[itemNumber] = error;
+                            errorMapping[itemNumber] = errror;
                         }
                     }
 

@@ -1151,6 +1151,8 @@ namespace Draderel.Common.Database.Unicorn
                 OriginName = vakoArtikel.Eigenschaften.ToString(Interface.Info.Name),
                 OriginBoth = vakoArtikel.Eigenschaften.ToString(Interface.Info.Both),
                 Type = typeof(VakoArtikel).Name,
+                // No action yet: IsUploaded would read a missing one as Delete, an uploaded row.
+                Action = ActionValue.None,
             };
             return uVariant;
         }
