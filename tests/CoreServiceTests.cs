@@ -7,9 +7,12 @@ using System.Threading;
 using Draderel.Common;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
+using Draderel.Common.Settings.Access;
 using Draderel.Core.Service;
+using Draderel.Interface;
 using Draderel.Scheduler.Executor;
 using Draderel.Scheduler.Tasks;
+using Draderel.Utils;
 using Newtonsoft.Json;
 using Xunit;
 using Xunit.Abstractions;
@@ -121,10 +124,65 @@ namespace Draderel.Tests {
                 while (DateTime.Now < until && Queued(executors["ExecutorSetSerial"]).Count < 1) Thread.Sleep(100);
 
                 Assert.Equal(new[] { "TaskSyncArtikel.LazyAdd", "TaskSyncBestellungGet", "TaskSyncBestellungRest", "TaskSyncBestellungSent", "TaskSyncLogistiker" }, Queued(executors["ExecutorAddParallel"]).OrderBy(n => n));
-                Assert.Equal(new[] { "TaskSyncArtikel.LazyRest", "TaskSyncArtikel.QuickRest" }, Queued(executors["ExecutorSetParallel"]));
+                Assert.Equal(new[] { "TaskSyncArtikel.LazyRest", "TaskSyncArtikel.QuickRest", "TaskSyncArtikel.QuickRestPrio" }, Queued(executors["ExecutorSetParallel"]));
                 Assert.Equal(new[] { "TaskSyncArtikel.QuickDelete" }, Queued(executors["ExecutorSetSerial"]));
                 Assert.Equal(new[] { "TaskSyncArtikel.Normal" }, Queued(executors["ExecutorAddSerial"]));
                 release.Set();
+            }
+        }
+
+        [Fact]
+        public void SettingsCheckResetsARootCategoryThatTheWawiLacks() {
+            SetUpInstance();
+            // Category 77 is in no Wawi: eazybusiness holds none of that id.
+            var shop = AddShop(settings => (settings.SyncArtikel, settings.RootKategorie) = (true, 77));
+            WriteParameters(new Dictionary<string, int> { { "CheckSettingsIntervall", 500 } });
+
+            // Behind the licence check, as its success leaves the service.
+            service = new CoreService { LicenceActive = true };
+            typeof(CoreService).GetMethod("StartTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+
+            var until = DateTime.Now.AddSeconds(10);
+            while (DateTime.Now < until && DatabaseConnector.DoWith(unicorn => unicorn.LoadSettings(shop), new UnicornLogin()).RootKategorie != 0) Thread.Sleep(100);
+            Assert.Equal(0, DatabaseConnector.DoWith(unicorn => unicorn.LoadSettings(shop), new UnicornLogin()).RootKategorie);
+        }
+
+        [Fact]
+        public void StockPassOfTheLazyTimerSendsALowStockChangeToTheMarketplace() {
+            // The Wawi as the sync tasks' tests set it up; item 10 listed on Rakuten as R-10 and, in
+            // the Wawi's shop 1 (shop mode), changed at a stock of 1.
+            using (new SyncTaskTests()) {
+                var shop = AddShop(settings => {
+                    (settings.SyncArtikel, settings.SyncStock, settings.ShopInsteadOfTrigger) = (true, true, 1);
+                    settings.Access.To<RakutenAccess>().ApiKey = "key";
+                }, Marketplaces.Rakuten);
+                SyncTaskTests.AddListed(shop, 10, "R-10");
+                DatabaseConnector.DoWithUnicorn(unicorn => {
+                    var appSettings = unicorn.LoadSettings();
+                    appSettings.UseShopInsteadOfTrigger = true;
+                    unicorn.SaveSettings("test", appSettings);
+                });
+                DatabaseConnector.DoWith(wawi => wawi.Execute("UPDATE \"vLagerbestandEx\" SET \"fLagerbestand\" = 1; DELETE FROM \"tArtikelShop\";"
+                    + "INSERT INTO \"tArtikelShop\" (\"kArtikel\", \"kShop\", \"cInet\", \"cDelInet\", \"nAktion\", \"nInBearbeitung\") VALUES (10, 1, 'Y', 'N', 2, 0)"), LoginTo("eazybusiness"));
+                SyncTaskTests.Run(new TaskDetectChangeCache(false, false));
+                WriteParameters(new Dictionary<string, int> { { "LazyIntervall", 1500 } });
+
+                using (var edited = new ManualResetEventSlim()) {
+                    var requests = WithProxy(request => {
+                        if (request.Url.Contains("/editProduct")) edited.Set();
+                        return "{\"result\":{\"success\":\"1\"}}";
+                    }, () => {
+                        var proxy = ProxyUtils.DefaultProxy;
+                        service = new CoreService();
+                        // The service takes its proxy from the settings (none here): the stand-in's stays.
+                        ProxyUtils.DefaultProxy = proxy;
+                        typeof(CoreService).GetMethod("StartTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+                        Assert.True(edited.Wait(TimeSpan.FromSeconds(30)));
+                        Dispose();
+                    });
+
+                    Assert.Contains("&stock=1&", Assert.Single(requests, request => request.Url.Contains("/editProduct")).Body + "&");
+                }
             }
         }
 

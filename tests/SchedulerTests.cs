@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Draderel.Common.Database;
+using Draderel.Common.Database.Licence;
 using Draderel.Common.Database.Unicorn;
 using Draderel.Interface;
 using Draderel.Scheduler.Executor;
@@ -185,6 +186,39 @@ namespace Draderel.Tests {
             Assert.True(Within(() => parallel.WorkerCount == 1));
             parallel.Shutdown();
             serial.Shutdown();
+        }
+
+        /// <summary>
+        /// A job that logs in to UNICORN and LICENCE, as the tasks do, and keeps what failed.
+        /// </summary>
+        private sealed class LoginTask : Task {
+            public volatile bool Done;
+            public Exception Failed;
+
+            protected override int DoWork() {
+                try {
+                    DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Select<UShop>().Execute());
+                    DatabaseConnector.DoWith(licence => licence.Execute("SELECT 1"), new LicenceLogin());
+                } catch (Exception e) {
+                    Failed = e;
+                }
+                Done = true;
+                return 1;
+            }
+        }
+
+        [Fact]
+        public void ParallelLoginsOnAMultiThreadedExecutorAllConnect() {
+            SetUpInstance();
+            var executor = new TaskExecutor("test", 8, false);
+            executor.StartUp();
+            var tasks = Enumerable.Range(0, 64).Select(_ => new LoginTask()).ToList();
+
+            executor.AddTasks(tasks);
+
+            Assert.True(Within(() => tasks.All(task => task.Done)));
+            executor.Shutdown();
+            Assert.Empty(tasks.Where(task => task.Failed != null).Select(task => task.Failed.Message));
         }
 
         [Fact]

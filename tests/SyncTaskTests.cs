@@ -88,7 +88,7 @@ namespace Draderel.Tests {
         /// <summary>
         /// The Wawi's item as listed on the shop's marketplace under the id.
         /// </summary>
-        private static void AddListed(UShop shop, long wawiId, string shopArtId) {
+        internal static void AddListed(UShop shop, long wawiId, string shopArtId) {
             DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tArtikel\" (\"bPlayground\", \"kWawiArtId\", \"kSubWawiArtId\", \"kShopId\", \"cType\", \"cAction\", \"cStatus\", \"cShopArtId\") "
                 + "VALUES (0, " + wawiId + ", -1, " + shop.Id + ", 'Artikel', 'None', 'Uploaded', '" + shopArtId + "')"));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -81,6 +82,36 @@ namespace Draderel.Tests {
                 Assert.True(missing.Entity.IsEmpty);
             } finally {
                 server.Join(5000);
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ThreeGetsToOneHostAllAnswer() {
+            // The stand-in keeps its connections open (HTTP/1.1 keep-alive), as a web server does.
+            var listener = new HttpListener();
+            int port = new Random().Next(20000, 40000);
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var server = new Thread(() => {
+                try {
+                    while (true) {
+                        var context = listener.GetContext();
+                        var body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath);
+                        context.Response.ContentLength64 = body.Length;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                } catch (Exception) {
+                    // the listener stopped
+                }
+            }) { IsBackground = true };
+            server.Start();
+            try {
+                var gets = System.Threading.Tasks.Task.Run(() => new[] { "/1", "/2", "/3" }.Select(path => HttpUtils.Get($"http://127.0.0.1:{port}{path}")).ToList());
+                Assert.True(gets.Wait(TimeSpan.FromSeconds(20)));
+                Assert.Equal(new[] { "/1", "/2", "/3" }, gets.Result);
+            } finally {
                 listener.Stop();
             }
         }

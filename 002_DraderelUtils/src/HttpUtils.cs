@@ -82,7 +82,8 @@ namespace Draderel.Utils {
                     webClient.Headers.Add(header.Key, header.Value);
                 }
                 try {
-                    var stream = webClient.OpenRead(uri);
+                    // Closed once read: Mono keeps the connection of an open stream.
+                    using (var stream = webClient.OpenRead(uri))
                     if (stream != null) {
                         var t = new StreamReader(stream, encoding);
                         data = t.ReadToEnd();
@@ -336,6 +337,7 @@ namespace Draderel.Utils {
                 } catch (WebException e) {
                     responseFromServer = e.Message;
                     try {
+                        using (e.Response)
                         responseFromServer = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
                     } catch {
                     }

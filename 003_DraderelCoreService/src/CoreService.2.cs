@@ -834,6 +834,8 @@ namespace Draderel.Core.Service
 
             // Unsettled settings are checked once right away, not only after the first interval.
             AddTimer(coreParameter.CheckSettingsIntervall, CheckSettingsTasks.CheckForUnsettles, true);
+            // A shop's root category that the Wawi no longer holds is reset on the same interval.
+            AddTimer(coreParameter.CheckSettingsIntervall, cc);
             AddTimer(coreParameter.SearchNewArtiklesCheckIntervall, () => CheckSettingsTasks.CheckNewArtikles(coreParameter.SearchNewArtiklesCheckIntervall));
 
             // These four lists are declared outside the lazy timer, so every tick adds to the same
@@ -932,6 +934,8 @@ namespace Draderel.Core.Service
                                 Log.Verbose("Starting stock sync for shop {0}", shop.Name);
 
                                 parallelModTasks.Add(new TaskSyncArtikel(SyncType.QuickRest, shop, shopSettings, appSettings));
+                                // The quick changes at low stock (QuickPrio) go in a pass of their own.
+                                parallelModTasks.Add(new TaskSyncArtikel(SyncType.QuickRestPrio, shop, shopSettings, appSettings));
                             }
 
                             if (shopSettings.ActiveEveryXTask >= quickShopModulo[shop] && shopSettings.SyncCategorie && shopSettings.CategorieSyncActive <= 0)

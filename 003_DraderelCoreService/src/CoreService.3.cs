@@ -92,7 +92,8 @@ namespace Draderel.Core.Service {
                             // Execute every shop in a different thread
                             new Thread(() => {
                                 ExceptionUtils.DoCatched(() => {
-                                    onShop(unicorn, shop, shopSettings.Get(shop, new ShopSettings()));
+                                    // The listing's connection is closed by now: each shop's thread opens its own.
+                                    DatabaseConnector.DoWithUnicorn(shopUnicorn => onShop(shopUnicorn, shop, shopSettings.Get(shop, new ShopSettings())));
                                 });
                             }).Start();
                         }

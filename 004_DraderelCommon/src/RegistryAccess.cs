@@ -12,6 +12,8 @@ namespace Draderel.Common
     {
         private const string BaseKey = @"SOFTWARE\Draderel";
         private const string InstanceFolder = "Instanz";
+        // Under Mono two open handles on one key share one entry, which closing either empties.
+        private static readonly object Sync = new object();
         private readonly string path;
         private readonly bool writeAccess;
 
@@ -36,6 +38,7 @@ namespace Draderel.Common
         /// </summary>
         public static int GetLastInstance()
         {
+            lock (Sync)
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(BaseKey))
             {
                 if (key == null)
@@ -53,6 +56,7 @@ namespace Draderel.Common
         {
             get
             {
+                lock (Sync)
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
                 {
                     return key == null ? null : key.GetValue(name) as string;
@@ -64,6 +68,7 @@ namespace Draderel.Common
                 {
                     throw new UnauthorizedAccessException(string.Format("No write access to {0}", path));
                 }
+                lock (Sync)
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
                 {
                     key.SetValue(name, value ?? string.Empty);

@@ -788,7 +788,8 @@ namespace Draderel.Addon.Katalogdaten.icecat
 
                 try
                 {
-                    content = new StreamReader(wc.OpenRead(uri)).ReadToEnd();
+                    using (var stream = wc.OpenRead(uri))
+                    content = new StreamReader(stream).ReadToEnd();
                 }
                 catch (WebException ex)
                 {
