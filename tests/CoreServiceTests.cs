@@ -72,6 +72,11 @@ namespace Draderel.Tests {
             File.Delete(ParameterFile);
         }
 
+        /// <summary>
+        /// The executors and timers of the service as StartTimers sets them up, behind the licence check.
+        /// </summary>
+        private void StartTimers() => typeof(CoreService).GetMethod("StartTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+
         [Fact]
         public void StartStopsAtTheLicenceCheck() {
             SetUpInstance();
@@ -108,7 +113,7 @@ namespace Draderel.Tests {
 
             // Behind the licence check: the executors and timers as StartTimers sets them up.
             service = new CoreService();
-            typeof(CoreService).GetMethod("StartTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+            StartTimers();
             var executors = Executors().GroupBy(e => e.Name).ToDictionary(g => g.Key, g => g.Last());
 
             // Every worker of the four executors the tick fills is held, so its tasks stay queued.
@@ -140,11 +145,12 @@ namespace Draderel.Tests {
 
             // Behind the licence check, as its success leaves the service.
             service = new CoreService { LicenceActive = true };
-            typeof(CoreService).GetMethod("StartTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+            StartTimers();
 
+            long RootKategorie() => DatabaseConnector.DoWith(unicorn => unicorn.LoadSettings(shop), new UnicornLogin()).RootKategorie;
             var until = DateTime.Now.AddSeconds(10);
-            while (DateTime.Now < until && DatabaseConnector.DoWith(unicorn => unicorn.LoadSettings(shop), new UnicornLogin()).RootKategorie != 0) Thread.Sleep(100);
-            Assert.Equal(0, DatabaseConnector.DoWith(unicorn => unicorn.LoadSettings(shop), new UnicornLogin()).RootKategorie);
+            while (DateTime.Now < until && RootKategorie() != 0) Thread.Sleep(100);
+            Assert.Equal(0, RootKategorie());
         }
 
         [Fact]
@@ -156,15 +162,7 @@ namespace Draderel.Tests {
                     (settings.SyncArtikel, settings.SyncStock, settings.ShopInsteadOfTrigger) = (true, true, 1);
                     settings.Access.To<RakutenAccess>().ApiKey = "key";
                 }, Marketplaces.Rakuten);
-                SyncTaskTests.AddListed(shop, 10, "R-10");
-                DatabaseConnector.DoWithUnicorn(unicorn => {
-                    var appSettings = unicorn.LoadSettings();
-                    appSettings.UseShopInsteadOfTrigger = true;
-                    unicorn.SaveSettings("test", appSettings);
-                });
-                DatabaseConnector.DoWith(wawi => wawi.Execute("UPDATE \"vLagerbestandEx\" SET \"fLagerbestand\" = 1; DELETE FROM \"tArtikelShop\";"
-                    + "INSERT INTO \"tArtikelShop\" (\"kArtikel\", \"kShop\", \"cInet\", \"cDelInet\", \"nAktion\", \"nInBearbeitung\") VALUES (10, 1, 'Y', 'N', 2, 0)"), LoginTo("eazybusiness"));
-                SyncTaskTests.Run(new TaskDetectChangeCache(false, false));
+                SyncTaskTests.MarkQuickChange(shop, "R-10", 1);
                 WriteParameters(new Dictionary<string, int> { { "LazyIntervall", 1500 } });
 
                 using (var edited = new ManualResetEventSlim()) {
@@ -176,7 +174,7 @@ namespace Draderel.Tests {
                         service = new CoreService();
                         // The service takes its proxy from the settings (none here): the stand-in's stays.
                         ProxyUtils.DefaultProxy = proxy;
-                        typeof(CoreService).GetMethod("StartTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+                        StartTimers();
                         Assert.True(edited.Wait(TimeSpan.FromSeconds(30)));
                         Dispose();
                     });

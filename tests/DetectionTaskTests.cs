@@ -91,8 +91,7 @@ namespace Draderel.Tests {
                 settings.Access.To<RakutenAccess>().ApiKey = "key";
             }, Marketplaces.Rakuten)).ToList();
             // Item 10 is listed as R-5150, as the sync records it; R-9 is a listing no row tracks.
-            DatabaseConnector.DoWithUnicorn(unicorn => unicorn.Execute("INSERT INTO \"tArtikel\" (\"bPlayground\", \"kWawiArtId\", \"kSubWawiArtId\", \"kShopId\", \"cType\", \"cAction\", \"cStatus\", \"cShopArtId\") "
-                + "VALUES (0, 10, -1, " + shops[0].Id + ", 'Artikel', 'Add', 'Uploaded', 'R-5150')"));
+            SyncTaskTests.AddListed(shops[0], 10, "R-5150");
 
             var requests = WithProxy(body => body.StartsWith("product_id=") ? "{\"result\":{\"success\":\"1\"}}"
                 : "{\"result\":{\"success\":\"1\",\"products\":{\"product\":[{\"product_id\":\"R-5150\"},{\"product_id\":\"R-9\"}]}}}", () => Assert.Equal(2, new Ghosts().Run()));

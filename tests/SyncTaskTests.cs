@@ -318,25 +318,32 @@ namespace Draderel.Tests {
             }, LoginTo("eazybusiness"));
         }
 
-        [Fact]
-        public void StockPassSendsAPriceChangeThatTheWawiMarkedForTheShop() {
-            // The change cache reads the Wawi's shop 1 (shop mode), where the Wawi marks a price change
-            // with a quick action; item 10's stock is above the quick-prio limit.
-            var shop = StandIn.AddShop(settings => { settings.SyncArtikel = true; settings.ShopInsteadOfTrigger = 1; });
-            AddListed(shop, 10, "M-10");
+        /// <summary>
+        /// Item 10 listed under the id and, at the stock, marked by the Wawi with a quick action in its
+        /// shop 1 (shop mode, which the change cache then reads); the change cache has taken the mark.
+        /// </summary>
+        internal static void MarkQuickChange(UShop shop, string shopArtId, int stock) {
+            AddListed(shop, 10, shopArtId);
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 var appSettings = unicorn.LoadSettings();
                 appSettings.UseShopInsteadOfTrigger = true;
                 unicorn.SaveSettings("test", appSettings);
             });
             DatabaseConnector.DoWith(wawi => {
-                wawi.Execute("UPDATE \"vLagerbestandEx\" SET \"fLagerbestand\" = 20");
-                wawi.Execute("UPDATE \"tArtikel\" SET \"fVKNetto\" = 12.00 WHERE \"kArtikel\" = 10");
+                wawi.Execute("UPDATE \"vLagerbestandEx\" SET \"fLagerbestand\" = " + stock);
                 wawi.Execute("DELETE FROM \"tArtikelShop\"");
                 wawi.Execute("INSERT INTO \"tArtikelShop\" (\"kArtikel\", \"kShop\", \"cInet\", \"cDelInet\", \"nAktion\", \"nInBearbeitung\") VALUES (10, 1, 'Y', 'N', 2, 0)");
             }, LoginTo("eazybusiness"));
-
             Run(new TaskDetectChangeCache(false, false));
+        }
+
+        [Fact]
+        public void StockPassSendsAPriceChangeThatTheWawiMarkedForTheShop() {
+            // A price change, with item 10's stock above the quick-prio limit.
+            var shop = StandIn.AddShop(settings => { settings.SyncArtikel = true; settings.ShopInsteadOfTrigger = 1; });
+            DatabaseConnector.DoWith(wawi => wawi.Execute("UPDATE \"tArtikel\" SET \"fVKNetto\" = 12.00 WHERE \"kArtikel\" = 10"), LoginTo("eazybusiness"));
+            MarkQuickChange(shop, "M-10", 20);
+
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 Run(new TaskSyncArtikel(SyncType.QuickRest, shop, unicorn.LoadSettings(shop), unicorn.LoadSettings()));
 
