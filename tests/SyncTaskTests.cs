@@ -136,12 +136,14 @@ namespace Draderel.Tests {
             Assert.Empty(Sync(shop, _ => inserted));
         }
 
+        private static UShop AddShopgateShop() => AddShop(Marketplaces.Shopgate, settings => {
+            var access = settings.Access.To<ShopgateAccess>();
+            (access.ApiKey, access.CustomerNumber, access.ShopNumber) = ("key", "4711", "815");
+        });
+
         [Fact]
         public void ShopgateGetsTheArticlesAddedInAPassByItsEndAndAnItemItRefusesKeepsItsError() {
-            var shop = AddShop(Marketplaces.Shopgate, settings => {
-                var access = settings.Access.To<ShopgateAccess>();
-                (access.ApiKey, access.CustomerNumber, access.ShopNumber) = ("key", "4711", "815");
-            });
+            var shop = AddShopgateShop();
             DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"kVaterArtikel\", \"dMod\") VALUES (54, 'A-54', 5.00, 'Y', 1, 0, NOW());"
                 + "INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\") VALUES (54, 1, 1, 0, 'Teller');"
                 + "INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (54, 1, 1)"), LoginTo("eazybusiness"));
@@ -208,19 +210,23 @@ namespace Draderel.Tests {
             Assert.Equal((StatusValue.Uploaded, "A-10 (10)"), (Row(shop).Status, Row(shop).ShopArtId));
         }
 
+        /// <summary>
+        /// Item 20 "Shirt" with the property "Farbe" and its variants 21 (Rot) and 22 (Blau).
+        /// </summary>
+        private static void AddShirt() => DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"cBarcode\", \"kVaterArtikel\", \"nIstVater\", \"kEigenschaftKombi\", \"dMod\") "
+            + "VALUES (20, 'S-20', 20.00, 'Y', 1, '4006381333948', 0, 1, 0, NOW()), (21, 'S-21', 20.00, 'Y', 1, '4006381333955', 20, 0, 1, NOW()), (22, 'S-22', 20.00, 'Y', 1, '4006381333962', 20, 0, 2, NOW());"
+            + "INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\", \"cBeschreibung\") VALUES (20, 1, 1, 0, 'Shirt', 'Ein Shirt'), (21, 1, 1, 0, 'Shirt Rot', 'Ein Shirt'), (22, 1, 1, 0, 'Shirt Blau', 'Ein Shirt');"
+            + "INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (20, 4, 4), (21, 2, 2), (22, 2, 2);"
+            + "INSERT INTO \"teigenschaft\" (\"kEigenschaft\", \"kArtikel\", \"nSort\", \"cTyp\", \"cAktiv\") VALUES (1, 20, 1, '', 'Y');"
+            + "INSERT INTO \"tEigenschaftSprache\" (\"kEigenschaft\", \"kSprache\", \"cName\") VALUES (1, 1, 'Farbe');"
+            + "INSERT INTO \"teigenschaftwert\" (\"kEigenschaftWert\", \"kEigenschaft\", \"nSort\", \"cAktiv\", \"cName\") VALUES (11, 1, 1, 'Y', 'Rot'), (12, 1, 2, 'Y', 'Blau');"
+            + "INSERT INTO \"tEigenschaftWertSprache\" (\"kEigenschaftWert\", \"kSprache\", \"cName\") VALUES (11, 1, 'Rot'), (12, 1, 'Blau');"
+            + "INSERT INTO \"tEigenschaftKombiWert\" (\"kEigenschaftKombi\", \"kEigenschaft\", \"kEigenschaftWert\") VALUES (1, 1, 11), (2, 1, 12)"), LoginTo("eazybusiness"));
+
         [Fact]
         public void MeinPaketGetsTheVariantsOfAParentArticleInItsVariantGroupAndTheyGetTheirRows() {
             var shop = AddMeinPaketShop();
-            // Item 20 "Shirt" with the property "Farbe" and its variants 21 (Rot) and 22 (Blau).
-            DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"cBarcode\", \"kVaterArtikel\", \"nIstVater\", \"kEigenschaftKombi\", \"dMod\") "
-                + "VALUES (20, 'S-20', 20.00, 'Y', 1, '4006381333948', 0, 1, 0, NOW()), (21, 'S-21', 20.00, 'Y', 1, '4006381333955', 20, 0, 1, NOW()), (22, 'S-22', 20.00, 'Y', 1, '4006381333962', 20, 0, 2, NOW());"
-                + "INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\", \"cBeschreibung\") VALUES (20, 1, 1, 0, 'Shirt', 'Ein Shirt'), (21, 1, 1, 0, 'Shirt Rot', 'Ein Shirt'), (22, 1, 1, 0, 'Shirt Blau', 'Ein Shirt');"
-                + "INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (20, 4, 4), (21, 2, 2), (22, 2, 2);"
-                + "INSERT INTO \"teigenschaft\" (\"kEigenschaft\", \"kArtikel\", \"nSort\", \"cTyp\", \"cAktiv\") VALUES (1, 20, 1, '', 'Y');"
-                + "INSERT INTO \"tEigenschaftSprache\" (\"kEigenschaft\", \"kSprache\", \"cName\") VALUES (1, 1, 'Farbe');"
-                + "INSERT INTO \"teigenschaftwert\" (\"kEigenschaftWert\", \"kEigenschaft\", \"nSort\", \"cAktiv\", \"cName\") VALUES (11, 1, 1, 'Y', 'Rot'), (12, 1, 2, 'Y', 'Blau');"
-                + "INSERT INTO \"tEigenschaftWertSprache\" (\"kEigenschaftWert\", \"kSprache\", \"cName\") VALUES (11, 1, 'Rot'), (12, 1, 'Blau');"
-                + "INSERT INTO \"tEigenschaftKombiWert\" (\"kEigenschaftKombi\", \"kEigenschaft\", \"kEigenschaftWert\") VALUES (1, 1, 11), (2, 1, 12)"), LoginTo("eazybusiness"));
+            AddShirt();
             Run(new TaskDetectUntrackedArtikel(0, 1, false));
 
             var descriptions = MeinPaketSync(shop, "A-10 (10)", "S-21 (21)", "S-22 (22)").SelectMany(upload => upload.Descendants(Products + "productDescription"))
@@ -230,6 +236,22 @@ namespace Draderel.Tests {
                 + (string)d.Element(Products + "variantGroupInfo").Attribute("code") + "=" + (string)d.Elements(Products + "attribute").Single(a => (string)a.Element(Products + "name") == "Farbe").Element(Products + "value")));
             DatabaseConnector.DoWithUnicorn(unicorn => Assert.Equal(new[] { "20/21=S-21 (21)", "20/22=S-22 (22)" },
                 unicorn.Select<UVariant>().Execute().Select(variant => variant.WawiArtId + "/" + variant.SubWawiArtId + "=" + variant.ShopArtId).OrderBy(row => row)));
+        }
+
+        [Fact]
+        public void ShopgateGetsTheVariantsOfAParentArticleRightAfterItWithTheirValuesAndSavesThem() {
+            var shop = AddShopgateShop();
+            AddShirt();
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+
+            var body = Assert.Single(Sync(shop, _ => "{\"error\":0,\"error_text\":\"\",\"errors\":[]}")).Body;
+
+            Assert.Contains("&items[1][item_number]=20&", body);
+            Assert.Contains("&items[1][attribute_1]=Farbe&items[2][name]=Shirt%20Rot&items[2][item_number]=20-0&", body);
+            Assert.Contains("&items[2][attribute_1]=Rot&items[2][parent_item_number]=20&items[3][name]=Shirt%20Blau&items[3][item_number]=20-1&", body);
+            Assert.Contains("&items[3][attribute_1]=Blau&items[3][parent_item_number]=20&", body);
+            DatabaseConnector.DoWithUnicorn(unicorn => Assert.Equal(new[] { "20/21", "20/22" },
+                unicorn.Select<UVariant>().Execute().Select(variant => variant.WawiArtId + "/" + variant.SubWawiArtId).OrderBy(row => row)));
         }
 
         [Fact]

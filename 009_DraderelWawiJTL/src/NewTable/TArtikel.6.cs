@@ -332,6 +332,8 @@ namespace Draderel.Wawi.JTL.NewTable
                 }
             }
 
+            // The minimal variants of AddMinimumVakos (no WawiId, no values) give way to the full ones.
+            artikel.VakoArtikel.RemoveAll(vako => vako.WawiId == 0);
 
             var tArtikel = wawi
                 .Select<TArtikel>()
