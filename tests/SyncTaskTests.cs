@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Draderel.Common.Database;
@@ -232,48 +233,57 @@ namespace Draderel.Tests {
             var descriptions = MeinPaketSync(shop, "A-10 (10)", "S-21 (21)", "S-22 (22)").SelectMany(upload => upload.Descendants(Products + "productDescription"))
                 .Where(d => d.Element(Products + "variantGroupInfo") != null).ToList();
 
-            Assert.Equal(new[] { "S-21 (21)=variantgroup-20=Rot", "S-22 (22)=variantgroup-20=Blau" }, descriptions.Select(d => (string)d.Element(Common + "productId") + "="
+            Assert.Equal(new[] { "S-21 (21)=Shirt=variantgroup-20=Rot", "S-22 (22)=Shirt=variantgroup-20=Blau" }, descriptions.Select(d => (string)d.Element(Common + "productId") + "=" + (string)d.Element(Products + "name") + "="
                 + (string)d.Element(Products + "variantGroupInfo").Attribute("code") + "=" + (string)d.Elements(Products + "attribute").Single(a => (string)a.Element(Products + "name") == "Farbe").Element(Products + "value")));
             DatabaseConnector.DoWithUnicorn(unicorn => Assert.Equal(new[] { "20/21=S-21 (21)", "20/22=S-22 (22)" },
                 unicorn.Select<UVariant>().Execute().Select(variant => variant.WawiArtId + "/" + variant.SubWawiArtId + "=" + variant.ShopArtId).OrderBy(row => row)));
         }
 
         [Fact]
-        public void ShopgateGetsTheVariantsOfAParentArticleRightAfterItWithTheirValuesAndSavesThem() {
+        public void ShopgateGetsAParentOnceWithItsVariantsRightAfterItAVariantWithoutTextAmongThemAndSavesThem() {
             var shop = AddShopgateShop();
             AddShirt();
+            DatabaseConnector.DoWith(wawi => wawi.Execute("UPDATE \"tArtikelBeschreibung\" SET \"cBeschreibung\" = NULL WHERE \"kArtikel\" = 22"), LoginTo("eazybusiness"));
             Run(new TaskDetectUntrackedArtikel(0, 1, false));
 
             var body = Assert.Single(Sync(shop, _ => "{\"error\":0,\"error_text\":\"\",\"errors\":[]}")).Body;
 
-            Assert.Contains("&items[1][item_number]=20&", body);
+            Assert.Equal(new[] { "10", "20", "20-0", "20-1" }, Regex.Matches(body, @"items\[\d+\]\[item_number\]=([^&]*)").Cast<Match>().Select(m => m.Groups[1].Value));
             Assert.Contains("&items[1][attribute_1]=Farbe&items[2][name]=Shirt%20Rot&items[2][item_number]=20-0&", body);
             Assert.Contains("&items[2][attribute_1]=Rot&items[2][parent_item_number]=20&items[3][name]=Shirt%20Blau&items[3][item_number]=20-1&", body);
-            Assert.Contains("&items[3][attribute_1]=Blau&items[3][parent_item_number]=20&", body);
+            Assert.EndsWith("&items[3][attribute_1]=Blau&items[3][parent_item_number]=20", body);
             DatabaseConnector.DoWithUnicorn(unicorn => Assert.Equal(new[] { "20/21", "20/22" },
                 unicorn.Select<UVariant>().Execute().Select(variant => variant.WawiArtId + "/" + variant.SubWawiArtId).OrderBy(row => row)));
         }
 
         [Fact]
-        public void CatalogueDataOfAKnownArticleReachTheWawiOnASyncOfAShopWithKatalogdaten() {
+        public void CatalogueDataOfAKnownArticleReachTheWawiOnceOnTwoSyncsOfAShopWithKatalogdaten() {
             var shop = AddShop(change: settings => settings.Katalogdaten = true);
             DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tHersteller\" (\"kHersteller\", \"cName\") VALUES (4, 'Acme');"
                 + "UPDATE \"tArtikel\" SET \"kHersteller\" = 4"), LoginTo("eazybusiness"));
             Run(new TaskDetectUntrackedArtikel(0, 1, false));
-            // The catalogue service knows the EAN; the other services know nothing.
-            const string product = "<ICECAT-interface><Product Code=\"1\" Prod_id=\"T-1\" Name=\"Tasse\" Title=\"Acme Tasse\" HighPic=\"http://images.icecat.biz/img/1.jpg\" HighPicSize=\"2048\">"
-                + "<EANCode EAN=\"4006381333931\"/><ProductFeature Presentation_Value=\"300 ml\"><Feature><Name Value=\"Inhalt\"/></Feature></ProductFeature></Product></ICECAT-interface>";
+            // The catalogue service knows the EAN; its main picture and the first of its gallery's
+            // are pages, the other two images; the other services know nothing.
+            const string product = "<ICECAT-interface><Product Code=\"1\" Prod_id=\"T-1\" Name=\"Tasse\" Title=\"Acme Tasse\" HighPic=\"http://images.icecat.biz/img/1.htm\" HighPicSize=\"2048\">"
+                + "<EANCode EAN=\"4006381333931\"/><ProductDescription LongDesc=\"Aus Porzellan\" ShortDesc=\"Porzellan\"/><ProductFeature Presentation_Value=\"300 ml\"><Feature><Name Value=\"Inhalt\"/></Feature></ProductFeature><ProductGallery>"
+                + "<ProductPicture Pic=\"http://images.icecat.biz/img/2.htm\" Size=\"2048\"/><ProductPicture Pic=\"http://images.icecat.biz/img/3.jpg\" Size=\"2048\"/><ProductPicture Pic=\"http://images.icecat.biz/img/4.jpg\" Size=\"3072\"/></ProductGallery></Product></ICECAT-interface>";
+            string Reply((string Url, string Body) request) => request.Url.StartsWith("https://data.icecat.biz/xml_s3/xml_server3.cgi?ean_upc=4006381333931;") ? product
+                : request.Url.StartsWith("http://images.icecat.biz/img/") ? "HTTP/1.1 200 OK\r\nContent-Type: " + (request.Url.EndsWith(".jpg") ? "image/jpeg\r\nContent-Length: 4\r\n\r\nJPEG" : "text/html\r\nContent-Length: 4\r\n\r\nPAGE")
+                : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n";
 
-            Sync(shop, request => request.Url.StartsWith("https://data.icecat.biz/xml_s3/xml_server3.cgi?ean_upc=4006381333931;") ? product
-                : request.Url == "http://images.icecat.biz/img/1.jpg" ? "HTTP/1.1 200 OK\r\nContent-Type: image/jpeg\r\nContent-Length: 4\r\n\r\nJPEG"
-                : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n");
+            var started = DateTime.Now;
+            Sync(shop, Reply);
+            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(60));
+            Sync(shop, Reply);
 
             DatabaseConnector.DoWith(wawi => {
                 var attribut = Assert.Single(wawi.Select<Draderel.Wawi.JTL.Table.TAttribut>().Where(Draderel.Wawi.JTL.Table.TAttribut.Columns.Artikel, 10).Execute());
                 Assert.Equal("Inhalt", attribut.Name);
                 Assert.Equal("300 ml", wawi.Select<Draderel.Wawi.JTL.Table.TTextattr>().Where(Draderel.Wawi.JTL.Table.TTextattr.Columns.ID, attribut.Text).ExecuteFirst().Value);
-                var bild = Assert.Single(wawi.Select<Draderel.Wawi.JTL.Table.TArtikelBildFull>().Where(Draderel.Wawi.JTL.Table.TArtikelBildFull.Columns.Artikel, 10).Execute());
-                Assert.Equal("JPEG", System.Text.Encoding.ASCII.GetString(bild.Pict));
+                Assert.Equal(new[] { "JPEG", "JPEG" }, wawi.Select<Draderel.Wawi.JTL.Table.TArtikelBildFull>().Where(Draderel.Wawi.JTL.Table.TArtikelBildFull.Columns.Artikel, 10).Execute()
+                    .Select(bild => System.Text.Encoding.ASCII.GetString(bild.Pict)));
+                var beschreibung = Assert.Single(wawi.Select<Draderel.Wawi.JTL.NewTable.TArtikelBeschreibung>().Where(Draderel.Wawi.JTL.NewTable.TArtikelBeschreibung.Columns.Artikel, 10).Execute());
+                Assert.Equal("Eine Tasse<br><br>Aus Porzellan", beschreibung.Beschreibung);
             }, LoginTo("eazybusiness"));
         }
 

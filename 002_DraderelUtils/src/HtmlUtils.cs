@@ -65,10 +65,10 @@ namespace Draderel.Utils {
         }
 
         /// <summary>
-        /// Line breaks (CR LF, LF, CR) replaced by replacement.
+        /// Line breaks (CR LF, LF, CR) replaced by replacement; no text gives an empty one.
         /// </summary>
         public static string ReplaceNewLine(this string text, string replacement = " ") {
-            return text?.Replace("\r\n", replacement).Replace("\n", replacement).Replace("\r", replacement);
+            return (text ?? string.Empty).Replace("\r\n", replacement).Replace("\n", replacement).Replace("\r", replacement);
         }
 
         /// <summary>

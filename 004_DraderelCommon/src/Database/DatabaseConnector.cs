@@ -207,13 +207,22 @@ namespace Draderel.Common.Database
         }
 
         /// <summary>
-        /// Updates a row that has an Id, inserts any other.
+        /// Updates a row that has an Id, or that was read and has a Key; inserts any other.
         /// </summary>
         public void Save(TableObject row)
         {
             if (row.HasId && row.Id > 0)
             {
                 Update(row).Execute();
+            }
+            else if (row.Read && row.Key != null)
+            {
+                UpdateAction update = Update(row);
+                foreach (Enum column in row.Key)
+                {
+                    update.WhereEquals(row.GetColumnName(column), row[column]);
+                }
+                update.Execute();
             }
             else
             {

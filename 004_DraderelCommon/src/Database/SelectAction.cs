@@ -121,6 +121,7 @@ namespace Draderel.Common.Database
             {
                 row[Table.Columns[i].Key] = values[i];
             }
+            row.Read = true;
             return row;
         }
     }

@@ -32,6 +32,19 @@ namespace Draderel.Common.Database
         }
 
         /// <summary>
+        /// Of a table without Id: the columns that name a row, by which Save updates a row that was read.
+        /// </summary>
+        public virtual Enum[] Key
+        {
+            get { return null; }
+        }
+
+        /// <summary>
+        /// The row was read from the database.
+        /// </summary>
+        internal bool Read { get; set; }
+
+        /// <summary>
         /// The database generates the Id on insert.
         /// </summary>
         public virtual bool AutoIncrement

@@ -55,6 +55,8 @@ namespace Draderel.Wawi.JTL.NewTable
 
 		public override bool HasId { get { return false; } }
 
+		public override Enum[] Key { get { return new Enum[] { Columns.Artikel, Columns.Sprache, Columns.Plattform, Columns.Shop }; } }
+
 		/// <summary>
 		/// The item's texts in the standard language: those of the shop when shop is above 0 and
 		/// it has a row, else the Wawi's; empty texts of the shop row are taken from the Wawi's.

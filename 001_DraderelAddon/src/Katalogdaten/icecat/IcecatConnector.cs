@@ -507,6 +507,7 @@ namespace Draderel.Addon.Katalogdaten.icecat
             }
             else
             {
+                response.Close();
                 System.Console.WriteLine("No Picture found on " + uri);
                 return null;
             }

@@ -24,9 +24,10 @@ CREATE OR REPLACE VIEW "draderel_vExistingArtikel" AS
 SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e
 WHERE e."kWawiId" NOT IN (SELECT a."kArtikel" FROM "tArtikel" a);
 
+-- The Wawi's top-level articles that are not tracked: variants are reached through their parent.
 CREATE OR REPLACE VIEW "draderel_vNotExistingArtikel" AS
 SELECT a."kArtikel" AS "kWawiId" FROM "tArtikel" a
-WHERE a."kArtikel" NOT IN (SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e);
+WHERE COALESCE(a."kVaterArtikel", 0) = 0 AND a."kArtikel" NOT IN (SELECT e."kWawiId" FROM "draderel_tExistingArtikel" e);
 
 -- The tracked articles that a Wawi shop no longer holds, per shop.
 CREATE OR REPLACE VIEW "draderel_vExistingShopArtikel" AS

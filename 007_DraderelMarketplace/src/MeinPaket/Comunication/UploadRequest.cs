@@ -346,7 +346,7 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
 
                         // The condition text is prepended only after the empty check. For example,
                         // with condition text "Used" the name "Shirt" becomes "Used: Shirt".
-                        if (richArtikel.Condition != Condition.Unknown)
+                        if (richArtikel.Condition != Condition.New)
                         {
                             productDescritpion.Name = string.Format("{0}: {1}", richArtikel.ConditionText, productDescritpion.Name);
                         }
