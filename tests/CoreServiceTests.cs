@@ -137,6 +137,39 @@ namespace Draderel.Tests {
         }
 
         [Fact]
+        public void LazyTimerQueuesNoOrderTasksWhileAnOrderTaskIsCountedAsRunning() {
+            SetUpInstance();
+            AddShop(settings => settings.SyncArtikel = settings.SyncOrder = true);
+            WriteParameters(new Dictionary<string, int> { { "LazyIntervall", 500 } });
+            void OrderSyncActive(long count) => DatabaseConnector.DoWithUnicorn(unicorn => {
+                var settings = unicorn.LoadSettings();
+                settings.OrderSyncActive = count;
+                unicorn.SaveSettings("test", settings);
+            });
+
+            // Behind the licence check, with an order task counted as running (after the
+            // constructor's reset of the counters).
+            service = new CoreService();
+            OrderSyncActive(1);
+            StartTimers();
+            var executor = Executors().Last(e => e.Name == "ExecutorAddParallel");
+            using (var release = new ManualResetEventSlim()) {
+                var running = new CountdownEvent(executor.WorkerCount);
+                for (int i = executor.WorkerCount; i > 0; i--) executor.AddTask(new Hold(running, release));
+                Assert.True(running.Wait(TimeSpan.FromSeconds(10)));
+
+                Thread.Sleep(3000);
+                Assert.Equal(new[] { "TaskSyncArtikel.LazyAdd" }, Queued(executor).Distinct());
+
+                OrderSyncActive(0);
+                var until = DateTime.Now.AddSeconds(10);
+                while (DateTime.Now < until && !Queued(executor).Contains("TaskSyncBestellungGet")) Thread.Sleep(100);
+                Assert.Contains("TaskSyncBestellungGet", Queued(executor));
+                release.Set();
+            }
+        }
+
+        [Fact]
         public void SettingsCheckResetsARootCategoryThatTheWawiLacks() {
             SetUpInstance();
             // Category 77 is in no Wawi: eazybusiness holds none of that id.

@@ -852,9 +852,14 @@ namespace Draderel.Core.Service
                 {
                     DatabaseConnector.DoWithUnicorn(unicorn =>
                     {
+                        // The running article and order tasks are counted in the application
+                        // settings, shared by all workers; the gates below read them per shop.
+                        var counters = SettingsConnector.LoadSettings(unicorn);
                         foreach (var shop in unicorn.Select<UShop>().Execute())
                         {
                             var shopSettings = SettingsConnector.LoadSettings(unicorn, shop);
+                            shopSettings.ArticleSyncActive = counters.ArticleSyncActive;
+                            shopSettings.OrderSyncActive = counters.OrderSyncActive;
 
                             // Shops with no sync of any kind enabled are skipped before the
                             // workload and modulo checks.
