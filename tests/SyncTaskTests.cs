@@ -175,6 +175,22 @@ namespace Draderel.Tests {
             Assert.Equal((StatusValue.Uploaded, "777"), (Row(shop).Status, Row(shop).ShopArtId));
         }
 
+        [Fact]
+        public void RakutenListsAParentWithVariantsItselfWithItsVariantDefinitionAndRecordsItsId() {
+            var shop = AddShop(Marketplaces.Rakuten, settings => settings.Access.To<RakutenAccess>().ApiKey = "key");
+            AddShirt();
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+
+            var requests = Sync(shop, request => "{\"result\":{\"success\":\"1\",\"product_id\":\"" + (request.Body.Contains("&name=Shirt&") ? "R-20" : "777") + "\"}}")
+                .Where(request => !request.Url.Contains("getProducts")).ToList();
+
+            var parent = requests.FindIndex(request => request.Url.Contains("/addProduct?") && request.Body.Contains("&name=Shirt&"));
+            Assert.True(parent >= 0);
+            Assert.Contains("/addProductVariantDefinition?", requests[parent + 1].Url);
+            Assert.Contains("variant_1=Farbe", requests[parent + 1].Body);
+            Assert.Equal("R-20", DatabaseConnector.DoWith(unicorn => UArtikel.GetFromWawiId(unicorn, shop, new Artikel { WawiId = 20 }), new UnicornLogin()).ShopArtId);
+        }
+
         private static readonly XNamespace Products = "http://www.meinpaket.de/xsd/dietmar/1.0/products", Common = "http://www.meinpaket.de/xsd/dietmar/1.0/common";
 
         private static UShop AddMeinPaketShop() => AddShop(Marketplaces.MeinPaket, settings => (settings.Access.To<MeinPaketAccess>().User, settings.Access.To<MeinPaketAccess>().Password) = ("haendler", "geheim"));

@@ -59,6 +59,7 @@ namespace Draderel.Interface
 		SupportsSetArtikel,
 		Vakos,
 		VakosChildListing,
+		Variation,
 		VariationIntegrationTransaction,
 		VariationUeberschreibtFreitexte,
 		VariationenAlsListe,

@@ -55,7 +55,7 @@ namespace Draderel.Marketplace.Rakuten
                 Features.NurMitPreis,
                 Features.ShopPflichtfelder,
                 Features.SoftwareFreitextKonfigShopeigenschaften,
-                Features.Vakos,
+                Features.Variation,
                 Features.VariationenAlsListe,
                 Features.VariationenAuswahlbox,
                 Features.VariationenBeschrnkungFlexibel,
