@@ -165,6 +165,19 @@ namespace Draderel.Tests {
             }, LoginTo("eazybusiness")));
         }
 
+        [Fact]
+        public void OrderTasksEndingAtOnceOnAMultiThreadedExecutorLeaveNoOrderTaskCounted() {
+            var shop = AddShop();
+            var executor = new TaskExecutor("test", 8, false);
+            executor.StartUp();
+
+            executor.AddTasks(Enumerable.Range(0, 8).Select(_ => new TaskSyncBestellungRest(shop, Settings(shop), new ModuloSplit(1, 0))));
+            System.Threading.Thread.Sleep(1000);
+            executor.Shutdown();
+
+            Assert.Equal(0, DatabaseConnector.DoWith(SettingsConnector.LoadSettings, new UnicornLogin()).OrderSyncActive);
+        }
+
         /// <summary>
         /// The columns of the billing data that the Draderel connector reads its orders from.
         /// </summary>

@@ -70,6 +70,25 @@ namespace Draderel.Tests {
         }
 
         [Fact]
+        public void ASaveOfACopyLeavesAValueThatAnotherCopyChangedAfterItWasLoaded() {
+            DatabaseConnector.DoWith(db => {
+                var counters = SettingsConnector.LoadSettings(db);
+                (counters.ArticleSyncActive, counters.OrderSyncActive) = (0, 0);
+                SettingsConnector.SaveSettings(db, "test", counters);
+                var article = SettingsConnector.LoadSettings(db);
+                var order = SettingsConnector.LoadSettings(db);
+
+                order.OrderSyncActive = 1;
+                SettingsConnector.SaveSettings(db, "order", order);
+                article.ArticleSyncActive = 1;
+                SettingsConnector.SaveSettings(db, "article", article, true);
+
+                var loaded = SettingsConnector.LoadSettings(db);
+                Assert.Equal((1, 1), (loaded.ArticleSyncActive, loaded.OrderSyncActive));
+            }, Login);
+        }
+
+        [Fact]
         public void SavesAndLoadsShopSettingsWithMarketplaceViewsAndAccess() {
             DatabaseConnector.DoWith(db => {
                 var settings = SettingsConnector.LoadSettings(db, Shop);

@@ -416,46 +416,49 @@ namespace Draderel.Scheduler.Tasks
             {
                 // These settings are shared by all workers. They are reloaded, changed and saved
                 // again so that the counter reflects the current stored value.
-                ApplicationSettings settings = SettingsConnector.LoadSettings(this.unicorn);
+                lock (CounterLock)
+                {
+                    ApplicationSettings settings = SettingsConnector.LoadSettings(this.unicorn);
 
-                if (settings == null)
-                {
-                    Log.Error("Error on load application settings");
-                }
+                    if (settings == null)
+                    {
+                        Log.Error("Error on load application settings");
+                    }
 
-                try
-                {
-                    // Running counter of article sync tasks in the shared settings. A zero or
-                    // negative stored value restarts at 1, so 0 becomes 1, -2 becomes 1 and 2
-                    // becomes 3.
-                    settings.ArticleSyncActive = settings.ArticleSyncActive <= 0 ? 1 : settings.ArticleSyncActive + 1;
-                }
-                catch (Exception e)
-                {
-                    Log.Error("Error on getting articleSyncActive from applicationSettings");
-                    Log.Error(e);
-                }
+                    try
+                    {
+                        // Running counter of article sync tasks in the shared settings. A zero or
+                        // negative stored value restarts at 1, so 0 becomes 1, -2 becomes 1 and 2
+                        // becomes 3.
+                        settings.ArticleSyncActive = settings.ArticleSyncActive <= 0 ? 1 : settings.ArticleSyncActive + 1;
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Error on getting articleSyncActive from applicationSettings");
+                        Log.Error(e);
+                    }
 
-                try
-                {
-                    // The shop settings take over the global RemoveTransparency value on every
-                    // task creation.
-                    this.shopSettings.RemoveTransparency = settings.RemoveTransparency;
-                }
-                catch (Exception e)
-                {
-                    Log.Error("Error on getting removeTransparency from application settings");
-                    Log.Error(e);
-                }
+                    try
+                    {
+                        // The shop settings take over the global RemoveTransparency value on every
+                        // task creation.
+                        this.shopSettings.RemoveTransparency = settings.RemoveTransparency;
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Error on getting removeTransparency from application settings");
+                        Log.Error(e);
+                    }
 
-                try
-                {
-                    SettingsConnector.SaveSettings(this.unicorn, "Worker::" + nameof(TaskSyncArtikel), settings, false);
-                }
-                catch (Exception e)
-                {
-                    Log.Error("Error on saving application settings");
-                    Log.Error(e);
+                    try
+                    {
+                        SettingsConnector.SaveSettings(this.unicorn, "Worker::" + nameof(TaskSyncArtikel), settings, false);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Error on saving application settings");
+                        Log.Error(e);
+                    }
                 }
 
                 try
@@ -782,13 +785,16 @@ namespace Draderel.Scheduler.Tasks
                 }
             }
 
-            var settings = SettingsConnector.LoadSettings(this.unicorn);
+            lock (CounterLock)
+            {
+                var settings = SettingsConnector.LoadSettings(this.unicorn);
 
-            // The matching decrement stops at zero, so 1 becomes 0 and 0 or -1 becomes 0. It must
-            // pair with the increment in OnCreate, or the counter drifts.
-            settings.ArticleSyncActive = settings.ArticleSyncActive <= 0 ? 0 : settings.ArticleSyncActive - 1;
+                // The matching decrement stops at zero, so 1 becomes 0 and 0 or -1 becomes 0. It must
+                // pair with the increment in OnCreate, or the counter drifts.
+                settings.ArticleSyncActive = settings.ArticleSyncActive <= 0 ? 0 : settings.ArticleSyncActive - 1;
 
-            SettingsConnector.SaveSettings(this.unicorn, "Worker::" + nameof(TaskSyncArtikel), settings, false);
+                SettingsConnector.SaveSettings(this.unicorn, "Worker::" + nameof(TaskSyncArtikel), settings, false);
+            }
 
             this.licence.Disconnect();
 

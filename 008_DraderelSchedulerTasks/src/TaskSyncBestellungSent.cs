@@ -38,15 +38,18 @@ namespace Draderel.Scheduler.Tasks
       base.OnCreate();
 
       // body
-      DatabaseConnector.DoWith(unicorn =>
-                               {
-                                 // read settings
-                                 var settings = SettingsConnector.LoadSettings(unicorn);
-                                 // body
-                                 settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 1 : settings.OrderSyncActive + 1;
-                                 // save settings
-                                 SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
-                               }, new UnicornLogin());
+      lock (CounterLock)
+      {
+        DatabaseConnector.DoWith(unicorn =>
+                                 {
+                                   // read settings
+                                   var settings = SettingsConnector.LoadSettings(unicorn);
+                                   // body
+                                   settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 1 : settings.OrderSyncActive + 1;
+                                   // save settings
+                                   SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
+                                 }, new UnicornLogin());
+      }
     }
 
     public override void OnDestroy()
@@ -55,15 +58,18 @@ namespace Draderel.Scheduler.Tasks
       // the counter still marks this run as active.
       System.Threading.Thread.Sleep(5000);
       // body
-      DatabaseConnector.DoWith(unicorn =>
-                               {
-                                 // read settings
-                                 var settings = SettingsConnector.LoadSettings(unicorn);
-                                 // body
-                                 settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 0 : settings.OrderSyncActive - 1;
-                                 // save settings
-                                 SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
-                               }, new UnicornLogin());
+      lock (CounterLock)
+      {
+        DatabaseConnector.DoWith(unicorn =>
+                                 {
+                                   // read settings
+                                   var settings = SettingsConnector.LoadSettings(unicorn);
+                                   // body
+                                   settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 0 : settings.OrderSyncActive - 1;
+                                   // save settings
+                                   SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
+                                 }, new UnicornLogin());
+      }
       base.OnDestroy();
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -26,6 +27,11 @@ namespace Draderel.Common.Settings
 
         private Dictionary<string, Dictionary<string, string>> data = new Dictionary<string, Dictionary<string, string>>();
 
+        /// <summary>
+        /// The values as SetData received them.
+        /// </summary>
+        private Dictionary<string, Dictionary<string, string>> loaded = new Dictionary<string, Dictionary<string, string>>();
+
         private string group;
 
         protected SettingsBase(string group)
@@ -36,11 +42,18 @@ namespace Draderel.Common.Settings
         public void SetData(Dictionary<string, Dictionary<string, string>> data)
         {
             this.data = data ?? new Dictionary<string, Dictionary<string, string>>();
+            this.loaded = this.data.ToDictionary(values => values.Key, values => new Dictionary<string, string>(values.Value));
         }
 
+        /// <summary>
+        /// The values set since SetData to another value than the one it received, new keys
+        /// included: a save of this copy leaves the values that another copy changed meanwhile.
+        /// </summary>
         public Dictionary<string, Dictionary<string, string>> GetData()
         {
-            return this.data;
+            return this.data.ToDictionary(values => values.Key, values => values.Value
+                .Where(pair => !(this.loaded.TryGetValue(values.Key, out var loadedValues) && loadedValues.TryGetValue(pair.Key, out var value) && value == pair.Value))
+                .ToDictionary(pair => pair.Key, pair => pair.Value));
         }
 
         /// <summary>
@@ -50,6 +63,7 @@ namespace Draderel.Common.Settings
         {
             var view = new T();
             view.data = this.data;
+            view.loaded = this.loaded;
             view.group = viewGroup;
             return view;
         }

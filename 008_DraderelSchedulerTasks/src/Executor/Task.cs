@@ -23,6 +23,12 @@ namespace Draderel.Scheduler.Executor
         private volatile TaskExecutor executor;
 
         /// <summary>
+        /// Held while a task loads, changes and saves its count of running tasks in the
+        /// application settings, so that tasks ending at once do not save the same count.
+        /// </summary>
+        protected static readonly object CounterLock = new object();
+
+        /// <summary>
         /// Text naming this task in the log and in the executor's list of running tasks.
         /// </summary>
         public string TaskIdentifierName { get; set; }
