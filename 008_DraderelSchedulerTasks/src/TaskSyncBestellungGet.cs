@@ -52,17 +52,7 @@ namespace Draderel.Scheduler.Tasks
     {
       base.OnCreate();
 
-      lock (CounterLock)
-      {
-        DatabaseConnector.DoWith(unicorn =>
-        {
-          var settings = SettingsConnector.LoadSettings(unicorn);
-          // Counts running instances of this task, so overlapping shops or splits each add one; a
-          // missing or negative count restarts at 1 instead of building on a bad value.
-          settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 1 : settings.OrderSyncActive + 1;
-          SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
-        }, new UnicornLogin());
-      }
+      CountOrderTask(1);
     }
 
     public override void OnDestroy()
@@ -71,17 +61,7 @@ namespace Draderel.Scheduler.Tasks
       // while the task winds down.
       Thread.Sleep(5000);
 
-      lock (CounterLock)
-      {
-        DatabaseConnector.DoWith(unicorn =>
-        {
-          var settings = SettingsConnector.LoadSettings(unicorn);
-          // Decrements the shared counter but never below 0, so an extra OnDestroy, for example
-          // after a failed OnCreate, cannot leave it negative.
-          settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 0 : settings.OrderSyncActive - 1;
-          SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
-        }, new UnicornLogin());
-      }
+      CountOrderTask(-1);
       base.OnDestroy();
     }
 

@@ -51,34 +51,14 @@ namespace Draderel.Scheduler.Tasks
         public override void OnCreate()
         {
             base.OnCreate();
-            lock (CounterLock)
-            {
-                DatabaseConnector.DoWith(unicorn =>
-                {
-                    ApplicationSettings settings = SettingsConnector.LoadSettings(unicorn);
-                    // Counts how many order sync workers are running. A stored value of zero or below
-                    // restarts the count at 1, so a stale negative value cannot hide this worker.
-                    settings.OrderSyncActive = settings.OrderSyncActive <= 0L ? 1L : settings.OrderSyncActive + 1L;
-                    SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings, false);
-                }, new UnicornLogin());
-            }
+            CountOrderTask(1);
         }
 
         public override void OnDestroy()
         {
             // Holds the counter raised for five more seconds before this worker is taken off it.
             Thread.Sleep(5000);
-            lock (CounterLock)
-            {
-                DatabaseConnector.DoWith(unicorn =>
-                {
-                    ApplicationSettings settings = SettingsConnector.LoadSettings(unicorn);
-                    // Each destroyed worker lowers the counter by one, but it never drops below zero,
-                    // even if OnDestroy runs more often than OnCreate.
-                    settings.OrderSyncActive = settings.OrderSyncActive <= 0L ? 0L : settings.OrderSyncActive - 1L;
-                    SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings, false);
-                }, new UnicornLogin());
-            }
+            CountOrderTask(-1);
             base.OnDestroy();
         }
 

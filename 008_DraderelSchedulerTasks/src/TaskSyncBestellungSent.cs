@@ -38,18 +38,7 @@ namespace Draderel.Scheduler.Tasks
       base.OnCreate();
 
       // body
-      lock (CounterLock)
-      {
-        DatabaseConnector.DoWith(unicorn =>
-                                 {
-                                   // read settings
-                                   var settings = SettingsConnector.LoadSettings(unicorn);
-                                   // body
-                                   settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 1 : settings.OrderSyncActive + 1;
-                                   // save settings
-                                   SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
-                                 }, new UnicornLogin());
-      }
+      CountOrderTask(1);
     }
 
     public override void OnDestroy()
@@ -58,18 +47,7 @@ namespace Draderel.Scheduler.Tasks
       // the counter still marks this run as active.
       System.Threading.Thread.Sleep(5000);
       // body
-      lock (CounterLock)
-      {
-        DatabaseConnector.DoWith(unicorn =>
-                                 {
-                                   // read settings
-                                   var settings = SettingsConnector.LoadSettings(unicorn);
-                                   // body
-                                   settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? 0 : settings.OrderSyncActive - 1;
-                                   // save settings
-                                   SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
-                                 }, new UnicornLogin());
-      }
+      CountOrderTask(-1);
       base.OnDestroy();
     }
 

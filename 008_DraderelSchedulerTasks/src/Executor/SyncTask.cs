@@ -1,5 +1,6 @@
 namespace Draderel.Scheduler.Executor
 {
+    using System;
     using Draderel.Common;
     using Draderel.Common.Database;
     using Draderel.Common.Database.Licence;
@@ -54,6 +55,25 @@ namespace Draderel.Scheduler.Executor
             wawi.Disconnect();
             unicorn.Disconnect();
             base.OnDestroy();
+        }
+
+        /// <summary>
+        /// Adds step (1 for a starting, -1 for an ending order task) to the count of running order
+        /// tasks in the application settings, under CounterLock. A count of zero or below restarts
+        /// at 1 when raised and stays 0 when lowered, so a stale value can neither hide a running
+        /// task nor leave the count negative.
+        /// </summary>
+        protected static void CountOrderTask(long step)
+        {
+            lock (CounterLock)
+            {
+                DatabaseConnector.DoWith(unicorn =>
+                {
+                    var settings = SettingsConnector.LoadSettings(unicorn);
+                    settings.OrderSyncActive = settings.OrderSyncActive <= 0 ? Math.Max(step, 0) : settings.OrderSyncActive + step;
+                    SettingsConnector.SaveSettings(unicorn, "Worker::TaskSyncBestellung", settings);
+                }, new UnicornLogin());
+            }
         }
     }
 }
