@@ -89,6 +89,22 @@ namespace Draderel.Tests {
         }
 
         [Fact]
+        public void AValueSetBackToItsLoadedValueAfterASaveIsSavedAgain() {
+            DatabaseConnector.DoWith(db => {
+                var first = SettingsConnector.LoadSettings(db, Shop);
+                first.ApiUploadRequestFreeQuota = 5000;
+                SettingsConnector.SaveSettings(db, "test", Shop, first);
+                var settings = SettingsConnector.LoadSettings(db, Shop);
+                settings.ApiUploadRequestFreeQuota = 0;
+                SettingsConnector.SaveSettings(db, "test", Shop, settings);
+                settings.ApiUploadRequestFreeQuota = 5000;
+                SettingsConnector.SaveSettings(db, "test", Shop, settings);
+
+                Assert.Equal(5000, SettingsConnector.LoadSettings(db, Shop).ApiUploadRequestFreeQuota);
+            }, Login);
+        }
+
+        [Fact]
         public void SavesAndLoadsShopSettingsWithMarketplaceViewsAndAccess() {
             DatabaseConnector.DoWith(db => {
                 var settings = SettingsConnector.LoadSettings(db, Shop);

@@ -46,14 +46,27 @@ namespace Draderel.Common.Settings
         }
 
         /// <summary>
-        /// The values set since SetData to another value than the one it received, new keys
-        /// included: a save of this copy leaves the values that another copy changed meanwhile.
+        /// The values set since SetData or the last GetData to another value than the one they
+        /// left, new keys included: a save of this copy leaves the values that another copy
+        /// changed meanwhile. The values handed over count as loaded from then on.
         /// </summary>
         public Dictionary<string, Dictionary<string, string>> GetData()
         {
-            return this.data.ToDictionary(values => values.Key, values => values.Value
+            var changed = this.data.ToDictionary(values => values.Key, values => values.Value
                 .Where(pair => !(this.loaded.TryGetValue(values.Key, out var loadedValues) && loadedValues.TryGetValue(pair.Key, out var value) && value == pair.Value))
                 .ToDictionary(pair => pair.Key, pair => pair.Value));
+            foreach (var values in changed)
+            {
+                if (!this.loaded.TryGetValue(values.Key, out var loadedValues))
+                {
+                    this.loaded[values.Key] = loadedValues = new Dictionary<string, string>();
+                }
+                foreach (var pair in values.Value)
+                {
+                    loadedValues[pair.Key] = pair.Value;
+                }
+            }
+            return changed;
         }
 
         /// <summary>
