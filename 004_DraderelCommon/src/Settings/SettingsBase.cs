@@ -28,7 +28,7 @@ namespace Draderel.Common.Settings
         private Dictionary<string, Dictionary<string, string>> data = new Dictionary<string, Dictionary<string, string>>();
 
         /// <summary>
-        /// The values as SetData received them.
+        /// The values as SetData received them or as GetData last handed them over.
         /// </summary>
         private Dictionary<string, Dictionary<string, string>> loaded = new Dictionary<string, Dictionary<string, string>>();
 
@@ -48,23 +48,17 @@ namespace Draderel.Common.Settings
         /// <summary>
         /// The values set since SetData or the last GetData to another value than the one they
         /// left, new keys included: a save of this copy leaves the values that another copy
-        /// changed meanwhile. The values handed over count as loaded from then on.
+        /// changed meanwhile. All values count as loaded from then on (renewed in place, since views
+        /// share this copy).
         /// </summary>
         public Dictionary<string, Dictionary<string, string>> GetData()
         {
             var changed = this.data.ToDictionary(values => values.Key, values => values.Value
                 .Where(pair => !(this.loaded.TryGetValue(values.Key, out var loadedValues) && loadedValues.TryGetValue(pair.Key, out var value) && value == pair.Value))
                 .ToDictionary(pair => pair.Key, pair => pair.Value));
-            foreach (var values in changed)
+            foreach (var values in this.data)
             {
-                if (!this.loaded.TryGetValue(values.Key, out var loadedValues))
-                {
-                    this.loaded[values.Key] = loadedValues = new Dictionary<string, string>();
-                }
-                foreach (var pair in values.Value)
-                {
-                    loadedValues[pair.Key] = pair.Value;
-                }
+                this.loaded[values.Key] = new Dictionary<string, string>(values.Value);
             }
             return changed;
         }
