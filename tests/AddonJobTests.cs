@@ -44,6 +44,8 @@ namespace Draderel.Tests {
                 + "<span class=\"htit\">Menge</span><p>500 g</p>";
             SaveShopSettings(s => s.Katalogdaten = true);
             DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\") VALUES (10, 'A-10')"), Wawi);
+            // Another article's attribute text of the same value.
+            DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tPK\" (\"cName\", \"kKey\") VALUES ('ttextattr', 5); INSERT INTO \"ttextattr\" (\"kTextAttr\", \"cValue\") VALUES (1, '500 g')"), Wawi);
             var artikel = new Artikel { WawiId = 10, ArtikelNummer = "A-10", Name = "Tasse", Ean = "4006381333931", Mpn = "T-1", Hersteller = new Hersteller() };
 
             List<string> first = null, second = null;
@@ -61,9 +63,11 @@ namespace Draderel.Tests {
             DatabaseConnector.DoWith(wawi => {
                 var row = wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, 10).ExecuteFirst();
                 Assert.Equal(("T-1", "4006381333931"), (row.HAN, row.Barcode));
+                Assert.Equal("Tasse", wawi.Select<Draderel.Wawi.JTL.NewTable.TArtikelBeschreibung>().Where(Draderel.Wawi.JTL.NewTable.TArtikelBeschreibung.Columns.Artikel, 10).ExecuteFirst().Name);
                 Assert.NotNull(wawi.Select<THersteller>().Where(THersteller.Columns.Name, "Acme").ExecuteFirst());
                 var attribut = wawi.Select<TAttribut>().Where(TAttribut.Columns.Artikel, 10).Execute().Single();
                 Assert.Equal("Menge", attribut.Name);
+                Assert.NotEqual(1, attribut.Text);
                 Assert.Equal("500 g", wawi.Select<TTextattr>().Where(TTextattr.Columns.ID, attribut.Text).ExecuteFirst().Value);
                 var stamp = wawi.Select<TArtikelAttribute>().Where(TArtikelAttribute.Columns.Artikel, 10).Execute().Single();
                 Assert.Equal(("unicorn|Katalogdaten|last update C", DateTime.Now.ToString("dd.MM.yyyy")), (stamp.Name, stamp.Value));

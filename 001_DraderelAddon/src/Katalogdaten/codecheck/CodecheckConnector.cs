@@ -138,7 +138,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
 
         private void SendToWawi(DatabaseConnector wawi, Artikel artikel)
         {
-            TArtikel tArtikel = new TArtikel();
+            TArtikel tArtikel = null;
             try
             {
                 tArtikel = wawi.Select<TArtikel>().Where((Enum)TArtikel.Columns.ID, artikel.WawiId).ExecuteFirst();
@@ -154,9 +154,9 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                 tArtikel.Barcode = artikel.Ean;
                 tArtikel.Mod = DateTime.Now;
                 wawi.Save(tArtikel);
-                // When no description row exists, a new one is saved without an article reference
-                // set here.
+                // When no description row exists, a new one is saved for the article.
                 TArtikelBeschreibung tArtikelBeschreibung = wawi.Select<TArtikelBeschreibung>().Where((Enum)TArtikelBeschreibung.Columns.Artikel, tArtikel.Id).ExecuteFirst() ?? new TArtikelBeschreibung();
+                tArtikelBeschreibung.Artikel = tArtikel.Id;
                 tArtikelBeschreibung.Name = artikel.Name;
                 wawi.Save(tArtikelBeschreibung);
                 TLog.ArticleChanged(wawi, artikel, "(Katalogdaten)");
@@ -195,17 +195,16 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                 }
                 if (tAttribut == null)
                 {
-                    // Inserts the text value first, then finds its id with a LIKE query on the
-                    // same value. If the value contains % or _, or another row has a matching
-                    // value, the first match is linked instead.
-                    wawi.Save(new TTextattr
+                    // Inserts the text value first, then reads the new row back by its id.
+                    TTextattr neuerTextattr = new TTextattr
                     {
                         Value = artikelAttribut.Wert
-                    });
+                    };
+                    wawi.Save(neuerTextattr);
                     TTextattr tTextattr = new TTextattr();
                     try
                     {
-                        tTextattr = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.Value, "LIKE", artikelAttribut.Wert).ExecuteFirst();
+                        tTextattr = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.ID, neuerTextattr.Id).ExecuteFirst();
                     }
                     catch (Exception ex)
                     {
@@ -241,14 +240,15 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                     }
                     else
                     {
-                        wawi.Save(new TTextattr
+                        TTextattr neuerTextattr = new TTextattr
                         {
                             Value = artikelAttribut.Wert
-                        });
+                        };
+                        wawi.Save(neuerTextattr);
                         TTextattr tTextattr3 = new TTextattr();
                         try
                         {
-                            tTextattr3 = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.Value, "LIKE", artikelAttribut.Wert).ExecuteFirst();
+                            tTextattr3 = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.ID, neuerTextattr.Id).ExecuteFirst();
                         }
                         catch (Exception ex)
                         {
