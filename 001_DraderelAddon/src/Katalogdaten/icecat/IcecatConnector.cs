@@ -238,7 +238,7 @@ namespace Draderel.Addon.Katalogdaten.icecat
 
         private void SendToWawi(DatabaseConnector wawi, Artikel artikel)
         {
-            TArtikel wawi_artikel = new TArtikel();
+            TArtikel wawi_artikel = null;
             try
             {   
                 wawi_artikel = wawi.Select<TArtikel>()
@@ -259,6 +259,7 @@ namespace Draderel.Addon.Katalogdaten.icecat
 
             if (wawi_artikel != null)
             {
+                wawi_beschreibung.Artikel = wawi_artikel.Id;
                 wawi_beschreibung.Name = artikel.Name;
                 wawi_artikel.HAN = artikel.Mpn;
                 wawi_artikel.Barcode = artikel.Ean;
@@ -322,15 +323,14 @@ namespace Draderel.Addon.Katalogdaten.icecat
                         
                         TTextattr textattr_wert = new TTextattr();
                         textattr_wert.Value = attribut.Wert;
-                        // The value is saved first and then found again by value to obtain its Id
-                        // for the attribute row. If an earlier row has a matching value, that
-                        // row's Id may be the one used.
+                        // The value is saved first and then read back by its own Id for the
+                        // attribute row.
                         wawi.Save(textattr_wert);
                         TTextattr textattr = new TTextattr();
                         try
                         {
                             textattr = wawi.Select<TTextattr>()
-                                .Where(TTextattr.Columns.Value, "LIKE", attribut.Wert)
+                                .Where(TTextattr.Columns.ID, textattr_wert.Id)
                                 .ExecuteFirst();
                         }
                         catch (Exception ex)
@@ -378,7 +378,7 @@ namespace Draderel.Addon.Katalogdaten.icecat
                             try
                             {
                                 new_textattr = wawi.Select<TTextattr>()
-                                    .Where(TTextattr.Columns.Value, "LIKE", attribut.Wert)
+                                    .Where(TTextattr.Columns.ID, textattr_wert.Id)
                                     .ExecuteFirst();
                             }
                             catch (Exception ex)
@@ -830,11 +830,11 @@ namespace Draderel.Addon.Katalogdaten.icecat
             {
                 if (flag)
                 {
-                    parameterBuilder.Append(string.Format(";{0}={1}", key, parameters[key]));
+                    parameterBuilder.Append(string.Format(";{0}={1}", key, Uri.EscapeDataString(Convert.ToString(parameters[key]))));
                 }
                 else
                 {
-                    parameterBuilder.Append(string.Format("{0}={1}", key, parameters[key]));
+                    parameterBuilder.Append(string.Format("{0}={1}", key, Uri.EscapeDataString(Convert.ToString(parameters[key]))));
                     flag = true;
                 }
             }
