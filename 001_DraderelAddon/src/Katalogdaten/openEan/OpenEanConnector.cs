@@ -274,9 +274,8 @@ namespace Draderel.Addon.Katalogdaten.openEan
         /// <param name="artikel">the artikel params</param>
         private void SendToWawi(Common.Database.DatabaseConnector wawi, Draderel.Interface.Artikel artikel)
         {
-            // Starts as a new TArtikel but becomes null when the lookup finds no row, which skips
-            // the article update.
-            TArtikel wArtikel = new TArtikel();
+            // Stays null when the lookup fails or finds no row, which skips the article update.
+            TArtikel wArtikel = null;
 
             try
             {
@@ -295,6 +294,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
                                                         .Where(TArtikelBeschreibung.Columns.Artikel, wArtikel.Id)
                                                         .ExecuteFirst() ?? new TArtikelBeschreibung();
 
+                beschreibung.Artikel = wArtikel.Id;
                 beschreibung.Name = artikel.Name;
 
                 wArtikel.Barcode = artikel.Ean;
@@ -379,7 +379,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
                     try
                     {
                         attributValueExist = wawi.Select<TTextattr>()
-                            .Where(TTextattr.Columns.Value, "LIKE", a.Wert).ExecuteFirst();
+                            .Where(TTextattr.Columns.ID, attributValue.Id).ExecuteFirst();
                     }
                     catch (Exception ex)
                     {
@@ -449,7 +449,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
                         try
                         {
                             attributValueExist = wawi.Select<TTextattr>()
-                                .Where(TTextattr.Columns.Value, "LIKE", a.Wert).ExecuteFirst();
+                                .Where(TTextattr.Columns.ID, attributValueNew.Id).ExecuteFirst();
                         }
                         catch (Exception ex)
                         {
