@@ -165,7 +165,7 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
 
         private void SendToWawi(DatabaseConnector wawi, Artikel artikel)
         {
-            TArtikel wartikel = new TArtikel();
+            TArtikel wartikel = null;
             try
             {
                 wartikel = wawi.Select<TArtikel>()
@@ -185,7 +185,6 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
                     .Where(TArtikelBeschreibung.Columns.Artikel, wartikel.Id)
                     .ExecuteFirst() ?? new TArtikelBeschreibung();
 
-                wawi.Save(artikelBeschreibung);
                 artikelBeschreibung.Name = artikel.Name;
                 wartikel.HAN = artikel.Mpn;
                 wartikel.Barcode = artikel.Ean;
