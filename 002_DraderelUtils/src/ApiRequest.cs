@@ -155,7 +155,7 @@ namespace Draderel.Utils {
             QueryParameter = new Dictionary<string, object>();
             Header = new Dictionary<string, object>();
             PathParameter = new Dictionary<string, object>();
-            ParameterSerializer = (object s) => TextUtils.ToString(s).Replace(" ", "%20");
+            ParameterSerializer = (object s) => Uri.EscapeDataString(TextUtils.ToString(s));
             Authenticator = (ApiRequest request, string ul, string method, string body) => {};
         }
 
@@ -353,7 +353,7 @@ namespace Draderel.Utils {
 			            request.UserAgent = UserAgent;
 
 		            foreach (KeyValuePair<string, object> keyValuePair in Header)
-			            request.Headers.Add(keyValuePair.Key, ParameterSerializer(keyValuePair.Value));
+			            request.Headers.Add(keyValuePair.Key, TextUtils.ToString(keyValuePair.Value));
 
 		            try {
 			            var webResponse = request.GetResponse();
@@ -548,7 +548,7 @@ namespace Draderel.Utils {
                 request.ServicePoint.MaxIdleTime = Timeout;
 
                 foreach (KeyValuePair<string, object> keyValuePair in Header)
-                    request.Headers.Add(keyValuePair.Key, ParameterSerializer(keyValuePair.Value));
+                    request.Headers.Add(keyValuePair.Key, TextUtils.ToString(keyValuePair.Value));
 
                 using (Stream output = request.GetRequestStream()) {
                     output.Write(byteArray, 0, byteArray.Length);
