@@ -38,10 +38,8 @@ namespace Draderel.Utils {
         /// <returns>The <see cref="System.Drawing.Image"/></returns>
         public static System.Drawing.Image ByteArrayToImage(byte[] byteArrayIn) {
             System.Drawing.Image returnImage = null;
-            using (MemoryStream ms = new MemoryStream(byteArrayIn)) {
-                returnImage = System.Drawing.Image.FromStream(ms);
-                ms.Dispose();
-            }
+            MemoryStream ms = new MemoryStream(byteArrayIn);
+            returnImage = System.Drawing.Image.FromStream(ms);
             return returnImage;
         }
 
@@ -63,6 +61,7 @@ namespace Draderel.Utils {
                     }
                     bmp.Save(ms, ImageFormat.Jpeg);
                 }
+                ms.Position = 0;
                 return System.Drawing.Image.FromStream(ms);
             }
 
@@ -81,6 +80,7 @@ namespace Draderel.Utils {
             } catch (ArgumentException) {
                 return false;
             } catch (Exception) {
+                return false;
             }
 
             return true;
