@@ -12,6 +12,12 @@ namespace Draderel.Utils {
             return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(ms);
         }
 
+        public override bool CanWrite {
+            get {
+                return false;
+            }
+        }
+
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) {
             throw new NotSupportedException();
         }
