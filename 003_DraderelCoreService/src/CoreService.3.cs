@@ -276,10 +276,15 @@ namespace Draderel.Core.Service {
                             }
                             
                             var x = i;
+                            Interlocked.Increment(ref onShopWorking);
                             new Thread(() => {
-                                ExceptionUtils.DoCatched(() => {
-                                    onShop(x, unicorn, shopsToUse[x], shopSettings.Get(shopsToUse[x], new ShopSettings()));
-                                });
+                                try {
+                                    ExceptionUtils.DoCatched(() => {
+                                        onShop(x, unicorn, shopsToUse[x], shopSettings.Get(shopsToUse[x], new ShopSettings()));
+                                    });
+                                } finally {
+                                    Interlocked.Decrement(ref onShopWorking);
+                                }
                             }).Start();
                         }
                     } catch (DatabaseException e) {
@@ -298,7 +303,7 @@ namespace Draderel.Core.Service {
                 Log.Error(e);
             }
 
-            while (onShopWorking > 0 && DateTime.Now < time.AddMinutes(1)) {
+            while (Volatile.Read(ref onShopWorking) > 0 && DateTime.Now < time.AddMinutes(1)) {
                 Thread.Sleep(ShutdownCountdown);
             }
             
