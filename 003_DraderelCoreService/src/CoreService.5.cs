@@ -83,6 +83,7 @@ namespace Draderel.Core.Service
 								Verb = "runas"
 							}
 						}.Start();
+						break;
 					}
 				});
 			}
