@@ -271,6 +271,7 @@ namespace Draderel.Common.Database.Unicorn
         public static List<UArtikel> WithError(DatabaseConnector unicorn, UShop shop, ItemError error)
         {
             return unicorn.Select<UArtikel>()
+                .Where(Columns.ShopId, shop.Id)
                 .Where(Columns.ErrorCodes, "like", TextUtils.Fmt("%{0}%", error.Code))
                 .Execute();
         }
@@ -1337,23 +1338,23 @@ namespace Draderel.Common.Database.Unicorn
                         uArtikelNew.LastCheck = artikel.LastCheck ?? DateTime.Now;
                         uArtikelNew.LastProcess = DateTime.Now;
                         uArtikelNew.Condition = artikel.Condition;
-                        if (uArtikel.Status == StatusValue.Scheduled)
+                        if (uArtikelNew.Status == StatusValue.Scheduled)
                         {
-                            if (message.Equals(uArtikel.Message ?? string.Empty))
+                            if (message.Equals(uArtikelNew.Message ?? string.Empty))
                             {
-                                uArtikel.Message = message;
-                                if (DateTime.Now >= (uArtikel.LastError ?? DateTime.Now).AddHours(1))
+                                uArtikelNew.Message = message;
+                                if (DateTime.Now >= (uArtikelNew.LastError ?? DateTime.Now).AddHours(1))
                                 {
-                                    uArtikel.LastError = DateTime.Now;
-                                    uArtikel.ErrorCount += 1;
-                                    if (uArtikel.ErrorCount > UArtikel.ErrorRetryTresholdDay)
+                                    uArtikelNew.LastError = DateTime.Now;
+                                    uArtikelNew.ErrorCount += 1;
+                                    if (uArtikelNew.ErrorCount > UArtikel.ErrorRetryTresholdDay)
                                     {
-                                        uArtikel.SuppressUntil = DateTime.Now.AddDays(1);
+                                        uArtikelNew.SuppressUntil = DateTime.Now.AddDays(1);
                                     }
-                                    if (uArtikel.ErrorCodes != null && uArtikel.ErrorCodes.Count > 0 || uArtikel.Message.HasContent())
+                                    if (uArtikelNew.ErrorCodes != null && uArtikelNew.ErrorCodes.Count > 0 || uArtikelNew.Message.HasContent())
                                     {
                                         ApplicationSettings settings = SettingsConnector.LoadSettings(unicorn);
-                                        if (settings.MailWarningActive && (uArtikel.ErrorCount >= settings.MailWarningTreshold || uArtikel.ErrorCount >= UArtikel.ErrorRetryTresholdRemoveSchedule))
+                                        if (settings.MailWarningActive && (uArtikelNew.ErrorCount >= settings.MailWarningTreshold || uArtikelNew.ErrorCount >= UArtikel.ErrorRetryTresholdRemoveSchedule))
                                         {
                                             addReportFlag = true;
                                         }
@@ -1362,25 +1363,25 @@ namespace Draderel.Common.Database.Unicorn
                             }
                             else
                             {
-                                uArtikel.Message = message;
-                                uArtikel.LastError = DateTime.Now;
-                                uArtikel.ErrorCount = 1;
+                                uArtikelNew.Message = message;
+                                uArtikelNew.LastError = DateTime.Now;
+                                uArtikelNew.ErrorCount = 1;
                                 clearReportFlag = true;
                             }
                         }
                         else
                         {
-                            if (message.Equals(uArtikel.Message ?? string.Empty) && DateTime.Now >= (uArtikel.LastError ?? DateTime.Now).AddHours(1))
+                            if (message.Equals(uArtikelNew.Message ?? string.Empty) && DateTime.Now >= (uArtikelNew.LastError ?? DateTime.Now).AddHours(1))
                             {
-                                uArtikel.ErrorCount += 1;
+                                uArtikelNew.ErrorCount += 1;
                             }
                             else
                             {
-                                uArtikel.ErrorCount = 1;
+                                uArtikelNew.ErrorCount = 1;
                             }
-                            uArtikel.Message = message;
-                            uArtikel.LastError = DateTime.Now;
-                            if ((uArtikel.ErrorCodes != null && uArtikel.ErrorCodes.Count > 0) || uArtikel.Message.HasContent())
+                            uArtikelNew.Message = message;
+                            uArtikelNew.LastError = DateTime.Now;
+                            if ((uArtikelNew.ErrorCodes != null && uArtikelNew.ErrorCodes.Count > 0) || uArtikelNew.Message.HasContent())
                             {
                                 if (SettingsConnector.LoadSettings(unicorn).MailWarningActive)
                                 {
@@ -1937,7 +1938,7 @@ namespace Draderel.Common.Database.Unicorn
 
             if(uArtikel == null) 
             {
-                if (!artikel.ShopId.Contains(Artikel.RawPrefix))
+                if (artikel.ShopId != null && !artikel.ShopId.Contains(Artikel.RawPrefix))
                 {
                     where = unicorn.Select<UArtikel>()
                         .Where(Columns.Playground, SettingsConnector.LoadSettings(unicorn, shop, false).UsePlayground)
@@ -2901,10 +2902,8 @@ namespace Draderel.Common.Database.Unicorn
                 foreach (UArtikel uA in uArtikels)
                 {
                     Draderel.Interface.Artikel ar = uA.ToArtikel();
-                    // Each sub-row is written through the article overload of Update, using the
-                    // row's WawiArtId. That overload looks up the main-article row by WawiId, not
-                    // the sub-row itself.
-                    UArtikel.Update(unicorn, shop, ar, delegate (UArtikel u)
+                    // Each sub-row is reset on the row itself and saved directly.
+                    ((Action<UArtikel>)delegate (UArtikel u)
                     {
                         u.Action = ActionValue.Add;
                         u.Status = StatusValue.Scheduled;
@@ -2915,7 +2914,8 @@ namespace Draderel.Common.Database.Unicorn
                         u.HashArtikel = string.Format($"{nameof(UArtikel)}.{nameof(ReUploadAllOfType)}()");
                         u.LastCheck = DateTime.Parse("1988/07/07 17:48:00");
                         u.ScheduledReason = reason;
-                    }, source: $"{nameof(uArtikel)}.{nameof(ReUploadAllOfType)}({reason ?? $"unknown reason by {nameof(ReUploadAllOfType)}()"})"); //reset them to change status and give them hash modification
+                    })(uA); //reset them to change status and give them hash modification
+                    unicorn.Save(uA);
                 }
             }
         }
