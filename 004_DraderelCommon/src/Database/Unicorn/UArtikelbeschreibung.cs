@@ -62,8 +62,8 @@ namespace Draderel.Common.Database.Unicorn
         }
 
         /// <summary>
-        /// Only a missing row is built here with the current hash and texts. An existing row is
-        /// passed to Save as it was read.
+        /// Only a missing row is built here with the current hash and texts. An existing row gets
+        /// the current hash and texts before it is passed to Save.
         /// </summary>
         public static void Save(DatabaseConnector unicorn, UShop shop, Artikel artikel, string replaced, string spinned)
         {
@@ -79,6 +79,9 @@ namespace Draderel.Common.Database.Unicorn
                     Spinned = spinned,
                 };
             }
+            d.OriginalHash = artikel.Beschreibung.CalculateMd5Hash();
+            d.Replaced = replaced;
+            d.Spinned = spinned;
             unicorn.Save(d);
         }
 
