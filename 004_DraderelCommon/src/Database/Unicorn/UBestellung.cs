@@ -495,8 +495,8 @@ namespace Draderel.Common.Database.Unicorn
         {
             try
             {
-                // The grouping here does not filter on playground or shop, so duplicates are
-                // matched across both.
+                // The grouping here does not filter on playground or shop; the merge below only
+                // joins copies of the same mode and shop.
                 var duplicates = unicorn.Select<UBestellung>().WhereRaw(Columns.WawiOrderId, "in (select cWawiOrderId from tBestellung group by cWawiOrderId having count(cWawiOrderId) > 1)").Execute();
                 if (duplicates != null && duplicates.Count > 0)
                 {
@@ -508,7 +508,14 @@ namespace Draderel.Common.Database.Unicorn
                         var finished = false;
                         var statistic = false;
 
-                        var uOrders = unicorn.Select<UBestellung>().Where(Columns.WawiOrderId, item.WawiOrderId).Execute();
+                        if (item.WawiOrderId <= 0)
+                            continue;
+
+                        var uOrders = unicorn.Select<UBestellung>()
+                            .Where(Columns.Playground, item.Playground)
+                            .Where(Columns.ShopId, item.ShopId)
+                            .Where(Columns.WawiOrderId, item.WawiOrderId)
+                            .Execute();
                         if (uOrders != null && uOrders.Count > 0)
                         {
                             try
