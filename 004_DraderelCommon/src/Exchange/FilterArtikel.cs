@@ -196,17 +196,24 @@ namespace Draderel.Common.Exchange
                     case Customer:
                         if (!(artikel.KundenGruppen == null))
                         {
-                            foreach (Kundengruppe kundengruppe in artikel.KundenGruppen)
+                            try
                             {
-                                // The match is against this.id, the rule's own id, not against the
-                                // "Customer" option that the Type setter creates.
-                                if (kundengruppe.WawiId == this.id)
+                                foreach (Kundengruppe kundengruppe in artikel.KundenGruppen)
                                 {
-                                    artikel.MultiAktiv.ValueFilter = Value;
-                                    if (!Value)
-                                        artikel.InactiveReason = "Artikelregel: Kundengruppe";
-                                    break;
+                                    // The match is against the "Customer" option that the Type setter
+                                    // creates.
+                                    if (kundengruppe.WawiId == Convert.ToInt64(this.Options["Customer"]))
+                                    {
+                                        artikel.MultiAktiv.ValueFilter = Value;
+                                        if (!Value)
+                                            artikel.InactiveReason = "Artikelregel: Kundengruppe";
+                                        break;
+                                    }
                                 }
+                            }
+                            catch (Exception e)
+                            {
+                                Log.Verbose(e);
                             }
                         }
                         break;
