@@ -23,9 +23,10 @@ namespace Draderel.Common.Exchange.Logistiker
       {
          try
          {
-            // Same matching rule as the other carriers. An empty letter prefix matches through
-            // Contains.
+            // Same matching rule as the other carriers. An empty letter prefix matches nothing.
             var tempName = Regex.Match(name.Replace(" ", string.Empty).Trim(), @"(?i)^[a-z]+").ToString().ToUpper();
+            if(tempName.Length == 0)
+               return false;
             if(notationScope.Contains(tempName))
                return true;
             // Compares against the scheme prefix "HTTPS".
