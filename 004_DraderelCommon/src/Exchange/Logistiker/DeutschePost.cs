@@ -27,8 +27,8 @@ namespace Draderel.Common.Exchange.Logistiker
       /// <summary>
       /// The name is stripped of spaces and cut to its leading letters, then matched against the
       /// list, the URL prefix and Name. Example: "Deutsche Post AG" becomes "DEUTSCHEPOSTAG", which
-      /// is not in the list. A name starting with a digit yields an empty prefix, and Contains with
-      /// an empty string is true, so such a name matches. A null name throws inside the try and
+      /// is not in the list. A name starting with a digit yields an empty prefix, which equals no
+      /// entry, so such a name does not match. A null name throws inside the try and
       /// returns false.
       /// </summary>
       public bool IsLogistiker(string name)
@@ -36,11 +36,13 @@ namespace Draderel.Common.Exchange.Logistiker
          try
          {
             var tempName = Regex.Match(name.Replace(" ", string.Empty).Trim(),     @"(?i)^[a-z]+").ToString().ToUpper();
+            if(tempName.Length == 0)
+               return false;
             if(notationScope.Contains(tempName))
                return true;
-            // The URL prefix is only the scheme, "HTTPS", so names like "HTTP" also match here.
+            // The URL prefix is only the scheme, "HTTPS", so only that exact name matches here.
             var url = Regex.Match(TrackingUrl.Replace(" ", string.Empty).Trim(),   @"(?i)^[a-z]+").ToString().ToUpper();
-            if(              url.Contains(tempName))
+            if(              url.Equals(tempName))
                return true;
             var tempNameV2 = Regex.Match(Name.Replace(" ", string.Empty).Trim(),   @"(?i)^[a-z]+").ToString().ToUpper();
             if(         tempNameV2.Contains(tempName))
