@@ -24,11 +24,13 @@ namespace Draderel.Common.Exchange.Logistiker
          {
             
             var tempName = Regex.Match(name.Replace(" ", string.Empty).Trim(), @"(?i)^[a-z]+").ToString().ToUpper();
+            if(string.IsNullOrEmpty(tempName))
+               return false;
             if(notationScope.Contains(tempName))
                return true;
             // The URL prefix is "HTTP".
             var url = Regex.Match(TrackingUrl.Replace(" ", string.Empty).Trim(), @"(?i)^[a-z]+").ToString().ToUpper();
-            if(url.Contains(tempName))
+            if(url.Equals(tempName))
                return true;
             var tempNameV2 = Regex.Match(Name.Replace(" ", string.Empty).Trim(), @"(?i)^[a-z]+").ToString().ToUpper();
             if(tempNameV2.Contains(tempName))
