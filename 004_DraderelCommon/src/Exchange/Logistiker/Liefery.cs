@@ -21,6 +21,8 @@ namespace Draderel.Common.Exchange.Logistiker
          try
          {
             var tempName = Regex.Match(name.Replace(" ", string.Empty).Trim(), @"(?i)^[a-z]+").ToString().ToUpper();
+            if(string.IsNullOrEmpty(tempName))
+               return false;
             if(notationScope.Contains(tempName))
                return true;
             // An empty TrackingUrl gives an empty prefix, so this check only passes for an empty
