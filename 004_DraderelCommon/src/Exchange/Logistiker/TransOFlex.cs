@@ -25,6 +25,8 @@ namespace Draderel.Common.Exchange.Logistiker
          try
          {
             var tempName = Regex.Match(name.Replace(" ", string.Empty).Trim(), @"(?i)^[a-z]+").ToString().ToUpper();
+            if(string.IsNullOrEmpty(tempName))
+               return false;
             if(notationScope.Contains(tempName))
                return true;
             // TrackingUrl is empty, so url is empty and Contains matches only an empty tempName.
