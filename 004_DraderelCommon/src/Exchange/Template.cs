@@ -96,13 +96,13 @@ namespace Draderel.Common.Exchange
                         // index 2 is the text after the opening tag. Without the capture group the
                         // index would need to be 1. If the pattern does not match, index 2 is out
                         // of range and the empty catch leaves body as the full Code.
-                        body = Regex.Split(body, "<body(.*?[^>]?)>")[2];
+                        body = Regex.Split(body, "<body(.*?[^>]?)>", RegexOptions.IgnoreCase)[2];
                         if (body.ToLower().Replace(" ", string.Empty).Contains("</body"))
                         {
                             // Index 0 is everything before the closing tag. The captured group
                             // sits at index 1 and is ignored, so anything after the closing tag is
                             // dropped.
-                            body = Regex.Split(body, "</body(.*?[^>]?)>")[0];
+                            body = Regex.Split(body, "</body(.*?[^>]?)>", RegexOptions.IgnoreCase)[0];
                         }
                     }
                     catch (Exception)
