@@ -299,7 +299,6 @@ namespace Draderel.Updater
 					try
 					{
 						DirectoryUtils.CreateIfNotExists(Environment.GetEnvironmentVariable("TEMP"), true);
-						DirectoryUtils.GrandFullAccessToEveryone(Environment.GetEnvironmentVariable("TEMP"));
 						string updateLogs = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "updateSystem.Net.Logs");
 						if (Directory.Exists(updateLogs))
 						{
@@ -375,7 +374,6 @@ namespace Draderel.Updater
 					try
 					{
 						DirectoryUtils.CreateIfNotExists(Environment.GetEnvironmentVariable("TEMP"), true);
-						DirectoryUtils.GrandFullAccessToEveryone(Environment.GetEnvironmentVariable("TEMP"));
 						string updateLogs = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "updateSystem.Net.Logs");
 						if (Directory.Exists(updateLogs))
 						{
@@ -410,6 +408,9 @@ namespace Draderel.Updater
 
 			controller.updateFound += (sender, args) =>
 			{
+				// An update is being handled, so the wait loop keeps running until Exit ends the
+				// process.
+				end = DateTime.MaxValue;
 				try
 				{
 					applicationSettings.LastUpdateSearch = DateTime.Now;
@@ -1232,7 +1233,6 @@ namespace Draderel.Updater
 									try
 									{
 										DirectoryUtils.CreateIfNotExists(Environment.GetEnvironmentVariable("TEMP"), true);
-										DirectoryUtils.GrandFullAccessToEveryone(Environment.GetEnvironmentVariable("TEMP"));
 										string updateLogs = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "updateSystem.Net.Logs");
 										if (Directory.Exists(updateLogs))
 										{
