@@ -111,7 +111,7 @@ namespace Draderel.Marketplace.Hitmeister
                 {
                     var factor = (100 - percent) / 100;
                     if (factor > 0 && factor < 1)
-                        unit["minimum_price_cs"] = artikel.Preis * factor;
+                        unit["minimum_price_cs"] = (int)Math.Round(artikel.Preis * factor * 100);
                 }
             }
 
@@ -264,6 +264,7 @@ namespace Draderel.Marketplace.Hitmeister
 
         public override void SetVersendet(BestellVersandInfo bestellVersandInfo, Action<VersandInfo> onSuccess, Action<List<ItemError>> onError)
         {
+            var failed = false;
             foreach (LieferscheinVersandInfo lieferscheinVersandInfo in bestellVersandInfo.LieferscheinVersandInfos)
             {
                 foreach (Artikel artikel in lieferscheinVersandInfo.Artikel)
@@ -274,7 +275,7 @@ namespace Draderel.Marketplace.Hitmeister
 
                     var parameters = new Dictionary<string, object>();
                     parameters["ean"] = artikel.Ean;
-                    parameters["offer_id"] = artikel.ShopId;
+                    parameters["offer_id"] = GetOfferId(artikel);
                     parameters["id_unit"] = artikel.OrderItemId;
 
                     if (versandInfo != null)
@@ -288,11 +289,15 @@ namespace Draderel.Marketplace.Hitmeister
 
                     var result = Request("mark_unit_sent", parameters);
                     if (result.Errors.Count != 0)
+                    {
+                        failed = true;
                         onError.Invoke(result.Errors.Map(error => new ItemError(error.Id + ": " + error.Text, false)));
+                    }
                 }
             }
 
-            onSuccess.Invoke(null);
+            if (!failed)
+                onSuccess.Invoke(null);
         }
 
         /// <summary>
