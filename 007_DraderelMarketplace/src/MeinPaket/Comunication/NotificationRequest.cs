@@ -262,8 +262,11 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
 
         }
 
-        // Errors are only read when Confirmations is not null, and Errors itself is not
-        // null-checked, so a response with confirmations but no error element throws here.
+      }
+
+      // Errors are read whether or not Confirmations is present.
+      if (response.Errors != null)
+      {
         foreach (var item in response.Errors)
         {
           var msg = $"{item.ErrorCode}: {item.ErrorMessage}";
