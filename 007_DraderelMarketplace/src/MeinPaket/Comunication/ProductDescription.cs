@@ -188,7 +188,8 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                                 vakoArtikel.Condition == Condition.Damaged_Packing ? "Verpackungsschäden" :
                                 vakoArtikel.Condition == Condition.Refurbished ? "Refurbished" : "B-Ware"
                     };
-                    Attributes.Add(b);
+                    if (!Attributes.Any(a => a.Code == b.Code))
+                        Attributes.Add(b);
                 }
                 catch (Exception ex)
                 {
