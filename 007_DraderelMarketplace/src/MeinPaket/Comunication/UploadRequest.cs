@@ -226,10 +226,10 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                     id = -number;
                 }
                 ArtikelSettings settings = SettingsConnector.LoadSettings(unicorn, shop, new Artikel { WawiId = id });
-                // These group settings are used as they are. A null dictionary here is not
+                // These group settings are used as they are. A null dictionary here is
                 // replaced with an empty one as it is above.
-                VersandkostenGroup = settings.VersandkostenGroup;
-                ShippingCostFreeLimit = settings.ShippingCostFreeLimit;
+                VersandkostenGroup = settings.VersandkostenGroup ?? new Dictionary<string, double>();
+                ShippingCostFreeLimit = settings.ShippingCostFreeLimit ?? new Dictionary<string, double>();
             }
 
             // Each country key produces one international price tied to this offer.
@@ -393,8 +393,8 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                         id = -number;
                     }
                     ArtikelSettings settings = SettingsConnector.LoadSettings(unicorn, shop, new Artikel { WawiId = id });
-                    VersandkostenGroup = settings.VersandkostenGroup;
-                    ShippingCostFreeLimit = settings.ShippingCostFreeLimit;
+                    VersandkostenGroup = settings.VersandkostenGroup ?? new Dictionary<string, double>();
+                    ShippingCostFreeLimit = settings.ShippingCostFreeLimit ?? new Dictionary<string, double>();
                 }
 
                 foreach (KeyValuePair<string, double> internationalPrices in VersandkostenGroup)
@@ -591,13 +591,17 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                     }
                 }
 
-                //Errors
+            }
+
+            //Errors
+            if (response.Errors != null)
+            {
                 foreach (UploadError error in response.Errors)
                 {
                     var errorMessage = error.ErrorCode + ": " + error.ErrorMessage;
                     // The mapped error list is built once per error and shared by every task this
                     // error resolves.
-                    List<ItemError> errors = connector.MapError("unknown", errorMessage, error.ErrorId).ToList();
+                    List<ItemError> errors = connector != null ? connector.MapError("unknown", errorMessage, error.ErrorId).ToList() : new ItemError(error.ErrorId, errorMessage).ToList();
 
                     if (error.ProductDescription != null)
                     {
