@@ -123,7 +123,7 @@ namespace Draderel.Marketplace.MeinPaket
                 {
                     // Pictures that exist only as image data and have no URL are handed to an
                     // upload task, so that they get a URL before the request is sent.
-                    foreach (var image in vakoResultTask.Item.ArtikelBilder)
+                    foreach (var image in vakoResultTask.Item.ArtikelBilder ?? new List<ArtikelBild>())
                     {
                         if (!image.Url.HasContent() && image.Image != null)
                         {
@@ -146,7 +146,7 @@ namespace Draderel.Marketplace.MeinPaket
                     // The new task reuses the variant's success and error callbacks, so results
                     // still reach the caller's variant task.
                     var artikelResultTask = new ResultTask<Interface.Artikel>(vakoResultTask.Item, vakoResultTask.OnSuccess, vakoResultTask.OnError);
-                    foreach (var image in vakoResultTask.Item.ArtikelBilder)
+                    foreach (var image in vakoResultTask.Item.ArtikelBilder ?? new List<ArtikelBild>())
                     {
                         if (!image.Url.HasContent() && image.Image != null)
                         {
