@@ -25,11 +25,13 @@ namespace Draderel.Marketplace.MeinPaket.Xml.Requests.Async
 
             XmlElement documentElement = xmlDoc.DocumentElement;
             if (documentElement != null) {
-                // The call on the next lines throws when the reply lacks getRequestStatusResponse.
+                // When the reply lacks getRequestStatusResponse, RequestId and Status are left unset.
                 // Only the first such element is read.
                 XmlNode node = documentElement.SelectSingleNode("default:getRequestStatusResponse", manager);
-                RequestId = node.GetString("default:requestId", manager);
-                Status = node.GetString("default:status", manager);
+                if (node != null) {
+                    RequestId = node.GetString("default:requestId", manager);
+                    Status = node.GetString("default:status", manager);
+                }
             }
         }
     }
