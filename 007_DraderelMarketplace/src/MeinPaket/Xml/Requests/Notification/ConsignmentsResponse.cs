@@ -85,12 +85,12 @@ namespace Draderel.Marketplace.MeinPaket.Xml.Requests.Notification
 
         /// <summary>
         /// Confirmed ids here are delivery-note ids, since the request sends WawiId as the
-        /// consignmentId. They are compared against the order's ShopId, and only a task whose
-        /// ShopId equals a confirmed id is marked successful.
+        /// consignmentId. They are compared against the WawiIds of each order's delivery notes, and a
+        /// task is marked successful when one of its delivery notes is confirmed.
         /// </summary>
         public void ProcessResults(ConsignmentsRequest request) {
             foreach (var shopId in Confirmations) {
-                var cancellation = request.BestellVersandInfos.Find(stornoTask => Equals(stornoTask.Item.Bestellung.ShopId, shopId));
+                var cancellation = request.BestellVersandInfos.Find(stornoTask => stornoTask.Item.LieferscheinVersandInfos.Exists(l => Equals(l.WawiId.ToString(), shopId)));
                 if (cancellation != null) {
                     cancellation.OnSuccess(null);
                 }
