@@ -47,10 +47,14 @@ namespace Draderel.Marketplace.MeinPaket.Xml.Requests.Query
 
 			var orders = document.CreateElement("orders");
 
-			// OrderId is never written; only Bestellung.ShopId sends an orderId.
+			// The orderId is taken from Bestellung.ShopId, or from OrderId when no Bestellung is set.
 			if (Bestellung != null)
 			{
 				orders.AddSimpleElement(document, "orderId", Bestellung.ShopId);
+			}
+			else if (!string.IsNullOrEmpty(OrderId))
+			{
+				orders.AddSimpleElement(document, "orderId", OrderId);
 			}
 
 			// dateTo is only sent together with dateFrom; a To value without From is dropped.
