@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using Draderel.Common.Database;
 using Draderel.Common.Database.Unicorn;
@@ -91,9 +92,11 @@ namespace Draderel.Marketplace.MeinPaket.Xml.Requests.Upload
 				}
 
 				description.AddAttributeElement(document, "marketplaceCategory", "code", artikel.PortalId);
-				// Throws when the article has no categories, because only the first category is
-				// sent.
-				description.AddAttributeElement(document, "shopCategory", "code", artikel.Kategorien[0].ShopId);
+				// Only the first category is sent; none is sent when the article has no categories.
+				if (artikel.Kategorien.Any())
+				{
+					description.AddAttributeElement(document, "shopCategory", "code", artikel.Kategorien[0].ShopId);
+				}
 
 				foreach (var attribute in artikel.ArtikelAttribute)
 				{
