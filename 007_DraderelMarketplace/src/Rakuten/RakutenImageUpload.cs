@@ -103,9 +103,9 @@ namespace Draderel.Marketplace.Rakuten
           throw new IOException("Could not resolve host webservice.rakuten.de");
         }
 
-        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        var socket = new Socket(addresses[0].AddressFamily, SocketType.Stream, ProtocolType.Tcp);
         socket.Connect(new IPEndPoint(addresses[0], port));
-        netStream = new NetworkStream(socket);
+        netStream = new NetworkStream(socket, true);
       }
     }
 
