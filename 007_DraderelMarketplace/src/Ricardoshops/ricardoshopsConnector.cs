@@ -342,10 +342,8 @@ namespace Draderel.Marketplace.Ricardoshops
 											}
 
 										newprod.deliveryCosts = new deliveryCosts();
-										// A missing Euro entry in Preise throws here. The catch
-										// below then leaves uploaded false, and the next shipping
-										// source is tried.
-										newprod.deliveryCosts.currency = WaehrungsUtil.ToIso(artikel.Preise[Waehrung.Euro] > 0 ? Waehrung.Euro : Waehrung.Franken);
+										// The delivery costs go in the currency of the price.
+										newprod.deliveryCosts.currency = newprod.price.currency;
 										newprod.deliveryCosts.Text = vg.ToString("F", CultureInfo.GetCultureInfo("en-US").NumberFormat);
 
 										uploaded = true;
@@ -379,7 +377,7 @@ namespace Draderel.Marketplace.Ricardoshops
 													}
 
 												newprod.deliveryCosts = new deliveryCosts();
-												newprod.deliveryCosts.currency = WaehrungsUtil.ToIso(artikel.Preise[Waehrung.Euro] > 0 ? Waehrung.Euro : Waehrung.Franken);
+												newprod.deliveryCosts.currency = newprod.price.currency;
 												newprod.deliveryCosts.Text = vg.ToString("F", CultureInfo.GetCultureInfo("en-US").NumberFormat);
 
 												uploaded = true;
@@ -415,7 +413,7 @@ namespace Draderel.Marketplace.Ricardoshops
 												}
 
 											newprod.deliveryCosts = new deliveryCosts();
-											newprod.deliveryCosts.currency = WaehrungsUtil.ToIso(artikel.Preise[Waehrung.Euro] > 0 ? Waehrung.Euro : Waehrung.Franken);
+											newprod.deliveryCosts.currency = newprod.price.currency;
 											newprod.deliveryCosts.Text = vg.ToString("F", CultureInfo.GetCultureInfo("en-US").NumberFormat);
 											}
 										catch
