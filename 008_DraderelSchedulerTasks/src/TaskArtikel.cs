@@ -26,9 +26,10 @@ namespace Draderel.Scheduler.Tasks
 
     protected TaskArtikel(UShop shop, ShopSettings shopSettings, ApplicationSettings appSettings, ModuloSplit split)
     {
-      // Falls back to loading settings through unicorn, which is not yet connected at this point.
+      // Falls back to loading settings through a connection of its own, as unicorn is not yet
+      // connected at this point.
       if (appSettings == null)
-        appSettings = SettingsConnector.LoadSettings(unicorn);
+        appSettings = DatabaseConnector.DoWith(SettingsConnector.LoadSettings, new UnicornLogin());
 
       this.shop = shop;
       this.shopSettings = shopSettings;
@@ -96,12 +97,16 @@ namespace Draderel.Scheduler.Tasks
     public override int GetHashCode()
     {
       // Builds a key such as "TaskX:mp:3:4:1" for shop 3 with split modulo 4 and id 1; this needs
-      // shop and split to be non-null.
-      return new Object[] { GetType().Name, shop.Marketplace, shop.Id, split.Modulo, split.Id }.Implode(":").GetHashCode();
+      // shop to be non-null, and the split part is left out when there is no split.
+      return (split == null
+        ? new Object[] { GetType().Name, shop.Marketplace, shop.Id }
+        : new Object[] { GetType().Name, shop.Marketplace, shop.Id, split.Modulo, split.Id }).Implode(":").GetHashCode();
     }
 
     public override string ToString()
     {
+      if (split == null)
+        return GetType().Name;
       return string.Format("{0} (id % {1} = {2})", GetType().Name, split.Modulo, split.Id);
     }
   }
