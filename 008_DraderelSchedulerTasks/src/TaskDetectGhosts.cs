@@ -134,9 +134,9 @@ namespace Draderel.Scheduler.Tasks
                     // means the record exists but belongs to the wrong parent.
                     if (UArtikel.UpdateFromShopId(unicorn, shop, artikel, artikelBild))
                     {
-                        // This tests the parent item's status, while the reported text comes from
+                        // This tests the image's own status, and the reported text comes from
                         // the image's Action and Status.
-                        if (artikel.Status != StatusValue.Active && artikel.Status != StatusValue.New && artikel.Status != StatusValue.Pending)
+                        if (artikelBild.Status != StatusValue.Active && artikelBild.Status != StatusValue.New && artikelBild.Status != StatusValue.Pending)
                         {
                             status = artikelBild.Action + "/" + artikelBild.Status;
                         }
