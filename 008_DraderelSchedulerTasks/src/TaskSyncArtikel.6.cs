@@ -132,6 +132,7 @@ namespace Draderel.Scheduler.Tasks {
 			if ((t.VakoArtikel.Count > 0 && !(t is VakoArtikel)) && (this.marketplace.Supports(Features.VariationIntegrationTransaction) || (this.marketplace.Supports(Features.HackedSyncAttribute) && this.shopSettings.ForceEmulatedVakos))
 					&& (!this.shopSettings.NoVakoChildListing && !flag)) {
 				onValid(t);
+				return;
 			}
 			base.CheckForInterruptFlag();
 			ProcessUtilsSettings.CheckAndThrottleCPU();
@@ -168,10 +169,11 @@ namespace Draderel.Scheduler.Tasks {
 					list2 = list.Map((ItemError error) => error.Code);
 				} catch (Exception ex3) {
 					Log.Warning(ex3);
+					flag2 = false;
 					text = ex3.ToString();
 					list2.Add((long)ItemError.Sonstiges.ErrorOnAsserting.Code);
 				}
-				if (list.Count == 0) {
+				if (flag2 && list.Count == 0) {
 					onValid(t);
 					return;
 				}
@@ -238,8 +240,8 @@ namespace Draderel.Scheduler.Tasks {
 		}
 
 		/// <summary>
-		/// The hash includes the sync type, yet quick delete equals other types; equal tasks may
-		/// hash differently.
+		/// The hash leaves out the sync type, since quick delete equals other types; equal tasks
+		/// hash alike.
 		/// </summary>
 		public override int GetHashCode() {
 			List<object> list = new List<object>();
@@ -248,7 +250,6 @@ namespace Draderel.Scheduler.Tasks {
 			list.Add(this.shop.Id);
 			list.Add(this.split.Modulo);
 			list.Add(this.split.Id);
-			list.Add(this.syncType);
 			return list.Implode(":").GetHashCode();
 		}
 
