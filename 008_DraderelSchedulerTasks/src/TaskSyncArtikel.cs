@@ -619,6 +619,8 @@ namespace Draderel.Scheduler.Tasks
                         else
                         {
                             UArtikel.SetArtikelInProgress(this.unicorn, this.shop, artikel);
+                            try
+                            {
 
                             // Emulated articles are not uploaded when the marketplace cannot list
                             // variations, unless it supports VariationZero with ForceEmulatedVakos
@@ -648,9 +650,13 @@ namespace Draderel.Scheduler.Tasks
                                 this.SetJob($@"{this.Shop.Marketplace}: Handled {action} {artikel} in {Convert.ToInt32(env)} ms");
                             }
 
-                            // The marker is released after either branch, before the count and
-                            // finish notification.
-                            UArtikel.RemoveArtikelInProgress(this.unicorn, this.shop, artikel);
+                            }
+                            finally
+                            {
+                                // The marker is released after either branch, before the count and
+                                // finish notification.
+                                UArtikel.RemoveArtikelInProgress(this.unicorn, this.shop, artikel);
+                            }
 
                             count++;
                             this.marketplace.OnArtikelFinished();
@@ -770,9 +776,9 @@ namespace Draderel.Scheduler.Tasks
         {
             // Teardown order: marketplace first, then the addons, then the shared counter, the
             // licence connection, and the base last.
-            this.marketplace.OnDestroy();
+            this.marketplace?.OnDestroy();
 
-            foreach (AddonConnector a in this.addons)
+            foreach (AddonConnector a in this.addons ?? new List<AddonConnector>())
             {
                 try
                 {
