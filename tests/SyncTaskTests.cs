@@ -161,6 +161,21 @@ namespace Draderel.Tests {
         }
 
         [Fact]
+        public void BestellungGetBringsAnOrderOfShopgateIntoTheWawi() {
+            var shop = AddShopgateShop();
+            DatabaseConnector.DoWith(wawi => wawi.Execute("DELETE FROM \"tBestellung\""), LoginTo("eazybusiness"));
+            const string address = "{\"gender\":\"f\",\"first_name\":\"Erika\",\"last_name\":\"Muster\",\"street_1\":\"Hauptstr. 1\",\"zipcode\":\"10115\",\"city\":\"Berlin\",\"country\":\"DE\"}";
+            string orders = "{\"error\":0,\"has_more_results\":0,\"offset\":0,\"orders\":[{\"order_number\":\"SG-1\",\"created_time\":\"2026-12-01 10:00:00\",\"currency\":\"EUR\","
+                + "\"mail\":\"erika@example.org\",\"amount_complete\":16.8,\"amount_shipping\":4.9,\"payment_group\":\"PREPAY\",\"invoice_address\":" + address + ",\"delivery_address\":" + address + ","
+                + "\"items\":[{\"item_number\":\"10\",\"item_number_public\":\"A-10\",\"name\":\"Tasse\",\"quantity\":1,\"unit_amount_with_tax\":11.9,\"tax_percent\":\"19.00\",\"options\":[],\"inputs\":[]}]}]}";
+
+            WithProxy(body => body.StartsWith("action=get_orders&") ? orders : "{\"error\":0}", () => DatabaseConnector.DoWithUnicorn(unicorn =>
+                Run(new TaskSyncBestellungGet(shop, unicorn.LoadSettings(shop)))));
+
+            DatabaseConnector.DoWith(wawi => Assert.StartsWith("SG-1", Assert.Single(wawi.Select<TBestellung>().Execute()).InetBestellNr), LoginTo("eazybusiness"));
+        }
+
+        [Fact]
         public void RakutenLooksANewArticleUpByItsNumberAndAddsItWithItsPriceInCentsAndItsDescriptionEncodedOnce() {
             var shop = AddShop(Marketplaces.Rakuten, settings => settings.Access.To<RakutenAccess>().ApiKey = "key");
             Run(new TaskDetectUntrackedArtikel(0, 1, false));

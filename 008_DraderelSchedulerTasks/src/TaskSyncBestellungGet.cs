@@ -93,9 +93,9 @@ namespace Draderel.Scheduler.Tasks
 
     protected override int DoWork()
     {
-      // Marketplaces that support the article feature get no order import from this task and
-      // report 0 orders.
-      if (marketplace.Supports(Features.Artikel))
+      // Marketplaces that do not support the order feature get no order import from this task
+      // and report 0 orders.
+      if (!marketplace.Supports(Features.Bestellungen))
         return 0;
 
       try
