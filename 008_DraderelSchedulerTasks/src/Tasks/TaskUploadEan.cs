@@ -936,10 +936,11 @@ namespace Draderel.Scheduler.Tasks.Tasks
         .ToList()
             .Concat(new List<string>())
             .Concat(properties.ToDictionary(property => property, property => shopSettings.AttributMapping.Get(artikel.FindAttribute(property), artikel.FindAttribute(property)))
+            .Where(pair => !pair.Key.ToLower().Trim().Equals("zustand") && !pair.Key.ToLower().Trim().Equals("condition"))
             .Select(pair =>
             {
-                // Condition properties are returned as null here, so the join turns them into
-                // empty fields.
+                // Condition properties are left out above, just as in the header, so they get no
+                // field.
                 if (!pair.Key.ToLower().Trim().Equals("zustand") && !pair.Key.ToLower().Trim().Equals("condition"))
                 {
                     switch (pair.Key.ToLower())
