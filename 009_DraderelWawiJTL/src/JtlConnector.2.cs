@@ -383,7 +383,15 @@ namespace Draderel.Wawi.JTL
             // to this id stops here instead of recursing again.
             kategorien[tKategorie.Id] = kategorie;
             if (recursive)
-                LoadOberkategorie(wawi, unicorn, tKategorie, tKategorien, kategorien, kategorieList, shop, kategorie, shopSettings);
+                try
+                {
+                    LoadOberkategorie(wawi, unicorn, tKategorie, tKategorien, kategorien, kategorieList, shop, kategorie, shopSettings);
+                }
+                catch (ArgumentException)
+                {
+                    kategorien.Remove(tKategorie.Id);
+                    throw;
+                }
             // The category is added after its parents, so in recursive mode every parent appears
             // in the list before its children.
             kategorieList.Add(kategorie);
