@@ -127,7 +127,7 @@ namespace Draderel.Wawi.JTL
                         artikel.ArtikelType = 1;
                         Draderel.Wawi.JTL.NewTable.TBestellpos t2TWawiBestellpos = CreateBestellPos(wawi, artikel, tArtikel, tBestellung, ref pos);
 
-                        if (artikel is VakoArtikel)
+                        if (artikel is VakoArtikel && t2TWawiBestellpos != null)
                         {
                             // Attributes are only stored for the normal-article path. Configurable
                             // and variant articles get no position attributes here.
