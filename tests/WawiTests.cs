@@ -271,6 +271,17 @@ namespace Draderel.Tests {
         }
 
         [Fact]
+        public void GetVersandWithoutParcelsListsAnOrderWithTwoDeliveryNotesOnce() {
+            var shop = CreateShopUnicorn();
+            DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
+                AddWrittenOrder(wawi, unicorn, shop);
+                wawi.Execute("INSERT INTO \"tLieferschein\" (\"kLieferschein\", \"kBestellung\") VALUES (1, 50), (2, 50)");
+
+                Assert.Single(JtlConnector.Create(wawi, shop).GetVersand(wawi, unicorn, false));
+            }, Wawi), ShopUnicorn);
+        }
+
+        [Fact]
         public void GetStornoReportsOrdersCancelledInTheWawi() {
             var shop = CreateShopUnicorn();
             DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {

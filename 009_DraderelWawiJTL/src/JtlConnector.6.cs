@@ -378,9 +378,10 @@ namespace Draderel.Wawi.JTL
                             break;
                         }
 
-                        // Without getOnlyWithParcel, the same info object is added once for each
+                        // Without getOnlyWithParcel, the order is added once if it has any
                         // delivery note. Orders without any delivery note are not added at all.
                         bestellVersandInfos.Add(bestellVersandInfo);
+                        break;
                     }
                 }
                 if (getOnlyWithParcel && !added)
