@@ -55,8 +55,8 @@ namespace Draderel.Wawi.JTL
                     {
                         try
                         {
-                            // Failures in the fallback lookup are swallowed; tbestellung then
-                            // stays null and the Wawi update is skipped.
+                            // Failures in the fallback lookup are passed on to the outer handler,
+                            // so the order is not marked cancelled and is handled again later.
                             var newWawiOrderId = TBestellungAlt.GetNewWawiOrderId(wawi, ubestellung.WawiOrderId);
                             if (newWawiOrderId > 0)
                             {
@@ -65,6 +65,7 @@ namespace Draderel.Wawi.JTL
                         }
                         catch
                         {
+                            throw;
                         }   
                     }
                     // If no Wawi order is found, the local record is still marked cancelled below;
