@@ -430,9 +430,9 @@ namespace Draderel.Wawi.JTL
 						{
 							Log.ReleaseVerbose("HandleVako()syncType == LazyAdd not needet anymore");
 							Log.Verbose("~HandleArtikel({0})", vako);
-							// Returning here stops processing of every remaining variant, not just
-							// this one, once one LazyAdd action is found to be no longer needed.
-							return;
+							// Only this variant is skipped once its LazyAdd action is found to be
+							// no longer needed.
+							continue;
 						}
 					}
 					// vako.Parent is dereferenced without a null check here, while later code
@@ -463,12 +463,12 @@ namespace Draderel.Wawi.JTL
 							{
 								if (vako.Parent != null && vako.Parent.VakoArtikel != null)
 								{
+									var sentSibling = false;
 									foreach (var otherVako in vako.Parent.VakoArtikel)
 									{
 										// In a configurator variant, the first sibling with the
-										// same VakoHash is sent instead of this variant, and the
-										// method returns, so later variants in the list are not
-										// processed in this call.
+										// same VakoHash is sent instead of this variant, and
+										// processing moves on to the next variant in the list.
 										if (vako.VakoHash.Equals(otherVako.VakoHash))
 										{
 											foreach (var eigenschaft in otherVako.Eigenschaften)
@@ -492,10 +492,11 @@ namespace Draderel.Wawi.JTL
 												if (!tArtikel.Aktiv)
 												{
 													onInactiveArtikel(otherVako);
-													// Return ends the whole loop, not just this variant,
-													// so remaining variants after an inactive
-													// configurator match are skipped.
-													return;
+													// Only this variant is finished; remaining variants
+													// after an inactive configurator match are still
+													// processed.
+													sentSibling = true;
+													break;
 												}
 											}
 
@@ -512,9 +513,12 @@ namespace Draderel.Wawi.JTL
 												Log.Warning(e);
 												onError(e);
 											}
-											return;
+											sentSibling = true;
+											break;
 										}
 									}
+									if (sentSibling)
+										continue;
 								}
 
 
