@@ -251,6 +251,27 @@ namespace Draderel.Tests {
         }
 
         [Fact]
+        public void AnOrderWithTwoCouponsIsWrittenWithBothAndLeavesOtherCustomersAttributes() {
+            var shop = CreateShopUnicorn();
+            DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
+                AddArtikel(wawi);
+                wawi.Execute("INSERT INTO \"tKundenAttribut\" (\"kKundenAttribut\", \"kKunde\", \"cName\", \"cValue\") VALUES (90, 99, 'Marktplatz', 'Ebay')");
+                var bestellung = NewBestellung(shop);
+                bestellung.Gutscheine.Add(new Gutschein { Code = "A", Rabatt = 1m });
+                bestellung.Gutscheine.Add(new Gutschein { Code = "B", Rabatt = 2m });
+                var errors = new List<ItemError>();
+                JtlConnector.Create(wawi, shop).AddBestellung(wawi, unicorn, bestellung, "licence", "10115", Land.DE, b => { }, b => { }, errors.AddRange);
+
+                Assert.Empty(errors);
+                Assert.Equal(new[] { -1m, -2m }, wawi.Select<TBestellpos>().Where(TBestellpos.Columns.Type, 4).Execute().Select(p => p.VKPreis).OrderByDescending(p => p));
+                var kunde = Assert.Single(wawi.Select<TKunde>().Execute());
+                var attribute = wawi.Select<Draderel.Wawi.JTL.Table.TKundenAttribut>().Execute();
+                Assert.Equal("Ebay", attribute.Single(a => a.Id == 90).Value);
+                Assert.Contains(attribute, a => a.Kunde == kunde.Id && a.Name == JtlConnector.MarktplatzAttribut);
+            }, Wawi), ShopUnicorn);
+        }
+
+        [Fact]
         public void GetVersandReadsTheParcelsOfTheOrdersDeliveryNotes() {
             var shop = CreateShopUnicorn();
             DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {

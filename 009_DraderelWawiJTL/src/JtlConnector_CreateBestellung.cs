@@ -390,6 +390,7 @@ namespace Draderel.Wawi.JTL
             {
                 //Check for correct attribute value
                 TKundenAttribut tKundenAttribut = wawi.Select<TKundenAttribut>()
+                    .Where(TKundenAttribut.Columns.Kunde, tKunde.Id)
                     .Where(TKundenAttribut.Columns.Name, MarktplatzAttribut)
                     .ExecuteFirst();
 
@@ -1292,7 +1293,7 @@ namespace Draderel.Wawi.JTL
                     String = couponAnmerkung,
                     //Optional
                     Rabatt = 0,
-                    VKNetto = CalcNetto(-coupon.Rabatt, 19),
+                    VKNetto = CalcNetto(-coupon.Rabatt, fuerDenKram != null ? fuerDenKram.Satz : 19),
                     ArtNr = null,
                     Type = 4,
                     Hinweis = coupon.Bemerkung,
@@ -1313,7 +1314,7 @@ namespace Draderel.Wawi.JTL
                 try
                 {
                     Procedures.Wawi.BestellposAnlegen(wawi, tBestellposCoupon);
-                    rollupDic.Add("TBestellposCoupon", tBestellposCoupon.Id);
+                    rollupDic["TBestellposCoupon"] = tBestellposCoupon.Id;
                     ExceptionUtils.DoCatched(() =>
                         {
                             arikellog += String.Format(" {0} ({1} €),", tBestellposCoupon.String, tBestellposCoupon.VKPreis.ToString("F"));
