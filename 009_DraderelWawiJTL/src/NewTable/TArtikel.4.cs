@@ -153,7 +153,8 @@ namespace Draderel.Wawi.JTL.NewTable
 
             foreach (var i in vako.Eigenschaften)
             {
-                i.Wert.Aktiv = true;
+                if (i.Wert != null)
+                    i.Wert.Aktiv = true;
             }
         }
 
