@@ -88,7 +88,7 @@ namespace Draderel.Wawi.JTL.NewTable
                                                                   (artikel.OriginalPreisReduziert ?? artikel.PreisReduziert) + eigenschaftenWert.Aufpreis > decimal.Zero ?
                                                               (artikel.OriginalPreisReduziert ?? artikel.PreisReduziert) + eigenschaftenWert.Aufpreis : decimal.Zero,
                                                           Grundpreis = artikel.Grundpreis,
-                                                          LagerbestandWawi = Math.Min(artikel.LagerbestandWawi, eigenschaftenWert.Lagerbestand),
+                                                          LagerbestandWawi = eigenschaftenWert.Lagerbestand,
                                                           Lieferzeit = artikel.Lieferzeit,
                                                           VersandKlasse = artikel.VersandKlasse,
                                                           Hersteller = (!settings.NoHersteller ? artikel.Hersteller : new Hersteller()),
@@ -169,6 +169,7 @@ namespace Draderel.Wawi.JTL.NewTable
                     {
                         List<WertEigenschaft> wertEigenschaften = new List<WertEigenschaft>();
                         string aggregate = null;
+                        bool eanAbweichend = false;
                         string artikelNummer = null;
                         // Starts at int.MaxValue so the first value's stock always wins the
                         // Math.Min; the cast to int drops fractions, so 4.9 counts as 4.
@@ -188,15 +189,16 @@ namespace Draderel.Wawi.JTL.NewTable
                                 preisReduziert += wert.Aufpreis;
                             }
                             // The EAN survives only while every value so far has the same one; two
-                            // differing values reset it to null, and the next value then starts a
-                            // new run, so with A, B, C the result is C.
-                            if (aggregate == null)
+                            // differing values reset it to null and it stays null, so with A, B, C
+                            // there is no result.
+                            if (aggregate == null && !eanAbweichend)
                             {
                                 aggregate = wert.Ean;
                             }
-                            else if (!aggregate.Equals(wert.Ean))
+                            else if (aggregate != null && !aggregate.Equals(wert.Ean))
                             {
                                 aggregate = null;
+                                eanAbweichend = true;
                             }
                             // Differing article numbers are concatenated: values "-R" and "-XL"
                             // give "-R-XL", while equal numbers are kept once; a null ArtNr on a
