@@ -553,12 +553,20 @@ namespace Draderel.Wawi.JTL.NewTable
                                     TArtikelBeschreibung.GetComplete(
                                         wawi, new Artikel() {WawiId = tArtikel.Id}, Convert.ToInt32(shopSettings.ArticleDetailsFromShop));
 
-                                // The rate is taken from the first row of this object's
-                                // Steuerklasse with no zone filter. A missing row throws a
-                                // NullReferenceException that is not caught here.
+                                // The rate is taken from the item article's Steuerklasse in tax
+                                // zone 1. A missing row falls back to 19%, as in AddMinimumVakos.
                                 var tSteuersatz = wawi.Select<TSteuersatz>()
-                                    .Where(TSteuersatz.Columns.Steuerklasse, Steuerklasse)
+                                    .Where(TSteuersatz.Columns.Steuerklasse, tArtikel.Steuerklasse)
+                                    .Where(TSteuersatz.Columns.Steuerzone, 1)
                                     .ExecuteFirst();
+                                if (tSteuersatz == null)
+                                {
+                                    Log.Warning("tSteuersatz was null, creating fallback");
+                                    tSteuersatz = new TSteuersatz
+                                    {
+                                        Steuersatz = 19.0m
+                                    };
+                                }
 
                                 // Surcharge starts as the item article's gross price. Example:
                                 // VKNetto 10.00 at 19% gives 11.90 when CalcBrutto simply applies
@@ -566,11 +574,12 @@ namespace Draderel.Wawi.JTL.NewTable
                                 var preisBrutto = JtlConnector.CalcBrutto(tArtikel.VKNetto, Steuer.GetSteuer(tSteuersatz.Steuersatz));
 
                                 // take language from articleofinterest
+                                var tKonfigitemsprache = TKonfigitemsprache.GetLanguage(wawi, unicorn, shop, tKonfigitem);
                                 if (!tKonfigitem.Name &&
-                                    TKonfigitemsprache.GetLanguage(wawi, unicorn, shop, tKonfigitem) != null
-                                    && tKonfiggruppesprache.Name.HasContent())
+                                    tKonfigitemsprache != null
+                                    && tKonfigitemsprache.Name.HasContent())
                                 {
-                                    tArtikelBeschreibung.Name = tKonfiggruppesprache.Name;
+                                    tArtikelBeschreibung.Name = tKonfigitemsprache.Name;
                                 }
 
                                 // Item-specific prices are added on top of the article's gross
