@@ -41,15 +41,15 @@ namespace Draderel.Wawi.JTL.NewTable
                 foreach (WertEigenschaft eigenschaft in vako.Eigenschaften)
                 {
                     TEigenschaft tEigenschaft = wawi.Select<TEigenschaft>().Where(TEigenschaft.Columns.ID, eigenschaft.WawiId).ExecuteFirst();
-                    TEigenschaftSprache tEigenschaftSprache = wawi.Select<TEigenschaftSprache>().Where(TEigenschaftSprache.Columns.Eigenschaft, tEigenschaft.Id).ExecuteFirst();
+                    TEigenschaftSprache tEigenschaftSprache = tEigenschaft == null ? null : wawi.Select<TEigenschaftSprache>().Where(TEigenschaftSprache.Columns.Eigenschaft, tEigenschaft.Id).ExecuteFirst();
 
-                    if (tEigenschaft != null)
+                    if (tEigenschaft != null && tEigenschaftSprache != null)
                         eigenschaft.Name = tEigenschaftSprache.Name;
 
-                    // The value row only decides whether the value is touched. What gets written
+                    // The language row and the value row decide whether the value is touched. What gets written
                     // is the property's name from the language row, not a name read from the value
                     // table.
-                    if (wawi.Select<TEigenschaftwert>().Where(TEigenschaftwert.Columns.ID, eigenschaft.Wert.WawiId).ExecuteFirst() != null)
+                    if (tEigenschaftSprache != null && eigenschaft.Wert != null && wawi.Select<TEigenschaftwert>().Where(TEigenschaftwert.Columns.ID, eigenschaft.Wert.WawiId).ExecuteFirst() != null)
                         eigenschaft.Wert.Wert = tEigenschaftSprache.Name;
                 }
             }
