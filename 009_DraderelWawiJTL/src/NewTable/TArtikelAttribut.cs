@@ -142,8 +142,8 @@ namespace Draderel.Wawi.JTL.NewTable
                                             try
                                             {
                                                 // The article's attribute list is queried again and
-                                                // each entry's name looked up; the match is an
-                                                // exact, case-sensitive compare against the
+                                                // each entry's name looked up; the match is a
+                                                // case-insensitive compare against the
                                                 // lower-case "tabN name".
                                                 foreach (TArtikelAttribut aelem in wawi.Select<TArtikelAttribut>()
                                                     .Where(Columns.Artikel, artikel.WawiId)
@@ -152,7 +152,7 @@ namespace Draderel.Wawi.JTL.NewTable
                                                     TAttributSprache atts = wawi.Select<TAttributSprache>()
                                                         .Where(TAttributSprache.Columns.Attribut, aelem.Attribut)
                                                         .ExecuteFirst();
-                                                    if (atts != null && atts.Name.Equals(tabNameName))
+                                                    if (atts != null && string.Equals(atts.Name, tabNameName, StringComparison.OrdinalIgnoreCase))
                                                     {
                                                         tabNameArtikelAttribut = aelem;
                                                         break;
@@ -200,16 +200,17 @@ namespace Draderel.Wawi.JTL.NewTable
                                                     Dictionary<Sprache, string> sprachWerteList = new Dictionary<Sprache, string>();
                                                     try
                                                     {
-                                                        // Each language maps to the same first value row of
-                                                        // the content attribute, because this query has no
-                                                        // language filter; a null row makes WertVarchar
-                                                        // throw and the whole map is lost to the catch.
+                                                        // Each language maps to the value row of the content
+                                                        // attribute in that language; languages without a
+                                                        // row are left out.
                                                         sprachWerteList = supportedLanguages
                                                                         .Select(s => TSpracheUsed.FindByIso(wawi, s))
                                                                         .Where(s => s != null)
                                                                         .Select(s => new Tuple<Sprache, TArtikelAttributSprache>(s, wawi.Select<TArtikelAttributSprache>()
                                                                                         .Where(TArtikelAttributSprache.Columns.ArtikelAttribut, tArtikelAttribut.Id)
+                                                                                        .Where(TArtikelAttributSprache.Columns.Sprache, s.WawiId)
                                                                                         .ExecuteFirst()))
+                                                                        .Where(t => t.Item2 != null)
                                                                         .ToDictionary(t => t.Item1, t => t.Item2.WertVarchar);
                                                     }
                                                     catch (Exception e)
