@@ -98,7 +98,7 @@ namespace Draderel.Tests {
                 Assert.Equal(30m, eckdaten.Zahlung);
 
                 var bestellung = TBestellung.GetBestellung(wawi, tBestellung.Id);
-                Assert.Equal("AU-1", bestellung.ShopId);
+                Assert.Equal("4711 Ebay", bestellung.ShopId);
                 Assert.Equal(Waehrung.Euro, bestellung.Waehrung);
                 Assert.Equal(Zahlungsart.PayPal, bestellung.Zahlungsart);
                 Assert.Equal("Erika", bestellung.Lieferanschrift.Vorname);
@@ -127,7 +127,7 @@ namespace Draderel.Tests {
                 var tBestellung = AddOrder(wawi);
                 wawi.Execute("INSERT INTO \"tBestellungAlt\" (\"kBestellungAlt\", \"kBestellung\", \"cInetBestellNr\") VALUES (99, " + tBestellung.Id + ", '4711 Ebay')");
 
-                Assert.Equal("AU-1", TBestellung.GetBestellung(wawi, 99).ShopId);
+                Assert.Equal("4711 Ebay", TBestellung.GetBestellung(wawi, 99).ShopId);
                 Assert.Equal(tBestellung.Id, TBestellungAlt.GetNewWawiOrderId(wawi, "4711 Ebay"));
                 Assert.Equal(0, TBestellungAlt.GetNewWawiOrderId(wawi, 98));
             }, Wawi);

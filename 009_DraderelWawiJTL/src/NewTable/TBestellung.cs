@@ -752,7 +752,7 @@ namespace Draderel.Wawi.JTL.NewTable
                 Bestelldatum = Erstellt,
                 Lieferdatum = Lieferdatum,
                 Händlerbemerkung = Anmerkung,
-                ShopId = BestellNr
+                ShopId = InetBestellNr
             };
         }
 
