@@ -142,9 +142,8 @@ namespace Draderel.Wawi.JTL.NewTable
                 .Select<TEigenschaftWertSprache>()
                 .Where(TEigenschaftWertSprache.Columns.EigenschaftWert, this.Id)
                 .ExecuteFirst();
-            // If no language row exists, sprache is null and reading Name throws, so the value is
-            // not converted.
-            var name =  sprache.Name;
+            // If no language row exists, sprache is null and the name is left null.
+            var name =  sprache?.Name;
             // Only some columns reach the exchange object. AufpreisNetto, GewichtDiff, Sort and
             // Packeinheit are not passed on.
             var result = new Eigenschaftswert
