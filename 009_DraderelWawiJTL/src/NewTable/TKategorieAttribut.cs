@@ -96,7 +96,7 @@ namespace Draderel.Wawi.JTL.NewTable
                         {
                             // Cheap pre-filter before the value row is loaded; the exact prefix
                             // check comes after the split.
-                            if (tAttributSprache.Name != null && tAttributSprache.Name.ToLower().Contains("unicorn"))
+                            if (tAttributSprache.Name != null && (tAttributSprache.Name.ToLower().Contains("unicorn") || tAttributSprache.Name.ToLower().Contains("draderel")))
                             {
                                 var tKategorieAttributSprache = wawi.Select<TKategorieAttributSprache>().Where(TKategorieAttributSprache.Columns.KategorieAttribut, tKategorieAttribut.Id).ExecuteFirst();
                                 if (tKategorieAttributSprache != null)
