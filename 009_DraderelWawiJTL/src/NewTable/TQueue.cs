@@ -107,9 +107,10 @@ namespace Draderel.Wawi.JTL.NewTable {
 
 		public static void DeleteAllArtikel(DatabaseConnector wawi, TShop tShop) {
 			ExceptionUtils.DoCatched(() => {
-				// Removes every queue entry of the shop regardless of name or action.
+				// Removes every article queue entry of the shop regardless of action.
 				wawi.Delete<TQueue>().
 						 Where(Columns.Shop, tShop.Id).
+						 Where(Columns.Name, "tArtikel").
 						 Execute();
 			});
 		}
