@@ -236,7 +236,8 @@ namespace Draderel.Wawi.JTL.NewTable
                         if (!UVersand.Contains(unicorn, shop, bestellung, versandInfo))
                         {
                             lieferscheinVersandInfo.VersandInfos.Add(versandInfo);
-                            bestellVersandInfo.LieferscheinVersandInfos.Add(lieferscheinVersandInfo);
+                            if (!bestellVersandInfo.LieferscheinVersandInfos.Contains(lieferscheinVersandInfo))
+                                bestellVersandInfo.LieferscheinVersandInfos.Add(lieferscheinVersandInfo);
                         }
                     }
                 }
@@ -246,23 +247,21 @@ namespace Draderel.Wawi.JTL.NewTable
         }
 
         /// <summary>
-        /// Returns the cached delivery note info, or loads and caches it. Its articles are appended
-        /// on every call, so several shipments on one delivery note add the same positions again.
-        /// If the delivery note is missing, null is returned, but positions are still queried, and
-        /// any position that resolves to an article would then dereference null.
+        /// Returns the cached delivery note info, or loads and caches it. Its articles are added
+        /// only when the info is first loaded. If the delivery note is missing, null is returned.
         /// </summary>
         private static LieferscheinVersandInfo GetLieferscheinVersandInfo(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop, TVersand tVersand, Dictionary<long, LieferscheinVersandInfo> lieferscheinVersandInfos)
         {
             var lieferscheinVersandInfo = lieferscheinVersandInfos.Get(tVersand.Lieferschein, null);
-            if(lieferscheinVersandInfo == null)
-            {
-                var lieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
-                if(lieferschein != null)
-                {
-                    lieferscheinVersandInfo = lieferschein.ToLieferscheinVersandInfo();
-                    lieferscheinVersandInfos[lieferscheinVersandInfo.WawiId] = lieferscheinVersandInfo;
-                }
-            }
+            if(lieferscheinVersandInfo != null)
+                return lieferscheinVersandInfo;
+
+            var lieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
+            if(lieferschein == null)
+                return null;
+
+            lieferscheinVersandInfo = lieferschein.ToLieferscheinVersandInfo();
+            lieferscheinVersandInfos[lieferscheinVersandInfo.WawiId] = lieferscheinVersandInfo;
 
             var positions = wawi.Select<TLieferscheinPos>().Where(TLieferscheinPos.Columns.Lieferschein, tVersand.Lieferschein).Execute();
             foreach(var position in positions)
@@ -286,22 +285,24 @@ namespace Draderel.Wawi.JTL.NewTable
         }
 
         /// <summary>
-        /// The cache is read by delivery note id but written by the order's WawiId. A hit happens
-        /// only where the two ids coincide, so otherwise the order is reloaded for every shipment.
+        /// The cache is read and written by the order id of the shipment's delivery note, so every
+        /// shipment of one order shares the same entry.
         /// </summary>
         private static BestellVersandInfo GetBestellVersandInfo(DatabaseConnector wawi, Dictionary<long, BestellVersandInfo> bestellVersandInfos, TVersand tVersand)
         {
-            var bestellVersandInfo = bestellVersandInfos.Get(tVersand.Lieferschein, null);
-            if(bestellVersandInfo == null)
+            BestellVersandInfo bestellVersandInfo = null;
+            var lieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
+            if(lieferschein != null)
             {
-                var lieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
-                if(lieferschein != null)
+                var bestellungId = lieferschein.Bestellung;
+                bestellVersandInfo = bestellVersandInfos.Get(bestellungId, null);
+                if(bestellVersandInfo == null)
                 {
                     var tBestellung = wawi.Select<TBestellung>().Where(TBestellung.Columns.ID, lieferschein.Bestellung).ExecuteFirst();
                     if (tBestellung != null)
                     {
                         bestellVersandInfo=new BestellVersandInfo(tBestellung.ToBestellung(wawi));
-                        bestellVersandInfos[bestellVersandInfo.WawiId]=bestellVersandInfo;
+                        bestellVersandInfos[bestellungId]=bestellVersandInfo;
                     }
                 }
             }

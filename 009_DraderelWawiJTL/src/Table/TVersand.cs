@@ -169,9 +169,11 @@ namespace Draderel.Wawi.JTL.Table
 				}
 
 				lieferscheinVersandInfo.VersandInfos.Add(versandInfo);
-				// The same delivery note object can be added to one order's list once per
-				// shipment, so an order with two shipments on one note holds that note twice.
-				bestellVersandInfo.LieferscheinVersandInfos.Add(lieferscheinVersandInfo);
+				// A delivery note with several shipments is listed once in its order's list.
+				if (!bestellVersandInfo.LieferscheinVersandInfos.Contains(lieferscheinVersandInfo))
+				{
+					bestellVersandInfo.LieferscheinVersandInfos.Add(lieferscheinVersandInfo);
+				}
 			}
 
 			return bestellVersandInfos.Values.ToList();
