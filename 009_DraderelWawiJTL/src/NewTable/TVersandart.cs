@@ -463,7 +463,7 @@ namespace Draderel.Wawi.JTL.NewTable
                         )
                         land = bestellung.Lieferanschrift.Adresse.Land;
                     else
-                        land = bestellung.Kunde.Adresse.Land;
+                        land = bestellung.Kunde.Adresse.Land ?? Land.DE;
                 }
                 catch (Exception exc)
                 {
