@@ -137,9 +137,8 @@ namespace Draderel.Wawi.JTL.Table
                     string positionRaw = Regex.Match(attributeName, @"\d+").Value;
                     string searchName = "tab" + positionRaw + " " + "inhalt";
 
-                    // candidate.Name is lowercased without a null check, although rows with a null
-                    // name are skipped in the outer loop.
-                    TAttribut value = attributes.Find(candidate => candidate.Name.ToLower().Equals(searchName));
+                    // Rows with a null name are skipped here, as in the outer loop.
+                    TAttribut value = attributes.Find(candidate => candidate.Name != null && candidate.Name.ToLower().Equals(searchName));
                     if (value == null)
                     {
                         continue;
