@@ -62,7 +62,7 @@ namespace Draderel.Wawi.JTL.Table
 
 			// The LIKE filter only narrows the rows; the prefix is checked again after splitting.
 			var tKategorieAttributes = wawi.Select<TKategorieAttribute>().Where(Columns.Kategorie, tKategorie.Id)
-					.Where(Columns.Name, "LIKE", "unicorn%").Execute();
+					.Where(Columns.Name, "LIKE", "%|%|%").Execute();
 
 			if (tKategorieAttributes != null)
 			{
