@@ -51,9 +51,9 @@ namespace Draderel.Wawi.JTL.Table
 		public int Logistik { get { return GetInt32((int)Columns.Logistik); } set { this[(int)Columns.Logistik] = value; } }
 		/// <summary>
 		/// Line breaks are stripped on read so a tracking number pasted with a trailing newline
-		/// still fits into a URL; a null column value would throw here.
+		/// still fits into a URL; a null column value is returned as null.
 		/// </summary>
-		public string IdentCode { get { return ((string)this[(int)Columns.IdentCode]).Replace("\r", string.Empty).Replace("\n", string.Empty); } set { this[(int)Columns.IdentCode] = value; } }
+		public string IdentCode { get { return ((string)this[(int)Columns.IdentCode])?.Replace("\r", string.Empty).Replace("\n", string.Empty); } set { this[(int)Columns.IdentCode] = value; } }
 		public DateTime? Erstellt { get { return (DateTime?)this[(int)Columns.Erstellt]; } set { this[(int)Columns.Erstellt] = value; } }
 		public string Hinweis { get { return (string)this[(int)Columns.Hinweis]; } set { this[(int)Columns.Hinweis] = value; } }
 		public decimal Gewicht { get { return GetDecimal((int)Columns.Gewicht); } set { this[(int)Columns.Gewicht] = value; } }
@@ -187,6 +187,11 @@ namespace Draderel.Wawi.JTL.Table
 		{
 			var lieferscheinVersandInfo = lieferscheinVersandInfos.Get(tVersand.Lieferschein, null);
 
+			if (lieferscheinVersandInfo != null)
+			{
+				return lieferscheinVersandInfo;
+			}
+
 			if (lieferscheinVersandInfo == null)
 			{
 				var tLieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
@@ -203,8 +208,8 @@ namespace Draderel.Wawi.JTL.Table
 				return null;
 			}
 
-			// Runs on every call, even when the note came from the cache, so a note with two
-			// shipments gets its articles appended twice.
+			// Runs only when the note is loaded for the first time, so its articles are
+			// appended once.
 			var tLieferscheinPoss = wawi.Select<TLieferscheinPos>().Where(TLieferscheinPos.Columns.Lieferschein, tVersand.Lieferschein).Execute();
 
 			foreach (var tLieferscheinPos in tLieferscheinPoss)
@@ -234,17 +239,15 @@ namespace Draderel.Wawi.JTL.Table
 		}
 
 		/// <summary>
-		/// The cache is read with the delivery note id but filled with the order's id, so a hit
-		/// only happens when those two ids match.
+		/// The cache is read and filled with the order id of the shipment's delivery note.
 		/// </summary>
 		private static BestellVersandInfo GetBestellVersandInfo(DatabaseConnector wawi, Dictionary<long, BestellVersandInfo> bestellVersandInfos, TVersand tVersand)
 		{
-			var bestellVersandInfo = bestellVersandInfos.Get(tVersand.Lieferschein, null);
+			var tLieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
+			var bestellVersandInfo = tLieferschein != null ? bestellVersandInfos.Get(tLieferschein.Bestellung, null) : null;
 
 			if (bestellVersandInfo == null)
 			{
-				var tLieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
-
 				if (tLieferschein != null)
 				{
 					var tBestellung = wawi.Select<TBestellung>().Where(TBestellung.Columns.ID, tLieferschein.Bestellung).ExecuteFirst();
@@ -254,7 +257,7 @@ namespace Draderel.Wawi.JTL.Table
 						var bestellung = tBestellung.ToBestellung(wawi);
 
 						bestellVersandInfo = new BestellVersandInfo(bestellung);
-						bestellVersandInfos[bestellVersandInfo.WawiId] = bestellVersandInfo;
+						bestellVersandInfos[tLieferschein.Bestellung] = bestellVersandInfo;
 					}
 				}
 			}
