@@ -44,11 +44,11 @@ namespace Draderel.Wawi.JTL.Views
                     lagerbestand = VLagerbestandEx.GetLagerbestand(wawi, singleArticle);
                 });
                 
-                // Add throws on a key that is already present; the error is caught and the
-                // existing entry is kept.
+                // The entry for the article is set, replacing a value already present; an error is
+                // caught and the existing entry is kept.
                 ExceptionUtils.DoCatched(() => 
                 {
-                    result.Add(singleArticle, lagerbestand <= (decimal)Interface.Artikel.QuickPrioLimit ? ActionValue.PriceUpdate : ActionValue.LowPrio);
+                    result[singleArticle] = lagerbestand <= (decimal)Interface.Artikel.QuickPrioLimit ? ActionValue.PriceUpdate : ActionValue.LowPrio;
                 });                
             }
             return result;
