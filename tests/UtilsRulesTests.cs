@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Draderel.Common.Utils;
 using Draderel.Utils;
 using Xunit;
 
@@ -23,6 +24,12 @@ namespace Draderel.Tests {
             string cut = text.Cut(length, points, trim);
             Assert.Equal(expected, cut);
             Assert.True(cut.Length <= length);
+        }
+
+        [Fact]
+        public void ACarrierNameWithoutLeadingLettersIsNoCarriersAndAPartOfOnesNameIsItsOwn() {
+            Assert.Null(LogistikerUtils.GetLogistiker(null, "4PX"));
+            Assert.Equal("Deutsche Post", LogistikerUtils.GetLogistiker(null, "Deutsche-Post").Name);
         }
 
         [Fact]

@@ -27,6 +27,8 @@ namespace Draderel.Common.Exchange.Logistiker
          try
          {
             var tempName = Regex.Match(name.Replace(" ", string.Empty).Trim(),     @"(?i)^[a-z]+").ToString().ToUpper();
+            if(tempName.Length == 0)
+               return false;
             if(notationScope.Contains(tempName))
                return true;
             var url = Regex.Match(TrackingUrl.Replace(" ", string.Empty).Trim(),   @"(?i)^[a-z]+").ToString().ToUpper();
