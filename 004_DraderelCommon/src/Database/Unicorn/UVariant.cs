@@ -690,12 +690,13 @@ namespace Draderel.Common.Database.Unicorn
         }
 
         /// <summary>
-        /// Searches all shops: the shop parameter is not part of the query. Codes are matched by
-        /// substring in the JSON text, so code 12 also matches 123.
+        /// Searches the shop's rows. Codes are matched by substring in the JSON text, so code 12
+        /// also matches 123.
         /// </summary>
         public static List<UVariant> WithError(DatabaseConnector unicorn, UShop shop, ItemError error)
         {
             return unicorn.Select<UVariant>()
+                .Where(Columns.ShopId, shop.Id)
                 .Where(Columns.ErrorCodes, "like", "%{0}%".Fmt(error.Code))
                 .Execute();
         }
@@ -1334,7 +1335,7 @@ namespace Draderel.Common.Database.Unicorn
             var result = selectAction.ExecuteFirst();
             if (result == null)
             {
-                if (!vakoArtikel.ShopId.Contains(Artikel.RawPrefix))
+                if (vakoArtikel.ShopId != null && !vakoArtikel.ShopId.Contains(Artikel.RawPrefix))
                 {
                     selectAction = unicorn.Select<UVariant>()
                         .Where(Columns.Playground, shopSettings.UsePlayground)
@@ -1364,7 +1365,7 @@ namespace Draderel.Common.Database.Unicorn
                     }
 
                 }
-                if (result == null && vakoArtikel.ShopId.Contains(Artikel.RawPrefix))
+                if (result == null && vakoArtikel.ShopId != null && vakoArtikel.ShopId.Contains(Artikel.RawPrefix))
                 {
                     selectAction = unicorn.Select<UVariant>()
                         .Where(Columns.Playground, shopSettings.UsePlayground)
