@@ -122,7 +122,7 @@ namespace Draderel.Marketplace.MeinPaket
 				// before the upload request is built.
 				if (CorrectValues(vakoArtikelResultTask.Item))
 				{
-					foreach (ArtikelBild artikelBild in vakoArtikelResultTask.Item.ArtikelBilder)
+					foreach (ArtikelBild artikelBild in vakoArtikelResultTask.Item.ArtikelBilder ?? new List<ArtikelBild>())
 					{
 						if (!artikelBild.Url.HasContent() && artikelBild.Image != null)
 						{
@@ -141,7 +141,7 @@ namespace Draderel.Marketplace.MeinPaket
 					// The new task reuses the variant's callbacks, so the result is still reported
 					// to the original variant task.
 					ResultTask<Artikel> modifiedArtikelRTask = new ResultTask<Artikel>(vakoArtikelResultTask.Item, vakoArtikelResultTask.OnSuccess, vakoArtikelResultTask.OnError);
-					foreach (ArtikelBild artikelBild in vakoArtikelResultTask.Item.ArtikelBilder)
+					foreach (ArtikelBild artikelBild in vakoArtikelResultTask.Item.ArtikelBilder ?? new List<ArtikelBild>())
 					{
 						if (!artikelBild.Url.HasContent() && artikelBild.Image != null)
 						{

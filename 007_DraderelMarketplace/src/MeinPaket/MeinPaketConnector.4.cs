@@ -131,7 +131,7 @@ namespace Draderel.Marketplace.MeinPaket
 				// as standalone articles.
 				if (CorrectValues(vakoArtikelResultTask.Item))
 				{
-					foreach (ArtikelBild artikelBild in vakoArtikelResultTask.Item.ArtikelBilder)
+					foreach (ArtikelBild artikelBild in vakoArtikelResultTask.Item.ArtikelBilder ?? new List<ArtikelBild>())
 					{
 						if (!artikelBild.Url.HasContent() && artikelBild.Image != null)
 						{
@@ -152,7 +152,7 @@ namespace Draderel.Marketplace.MeinPaket
 					// The new task reuses the variant task's success and error callbacks, so
 					// results still reach the original caller.
 					ResultTask<Interface.Artikel> vakoUploadTask = new ResultTask<Interface.Artikel>(vakoArtikelResultTask.Item, vakoArtikelResultTask.OnSuccess, vakoArtikelResultTask.OnError);
-					foreach (ArtikelBild artikelBild in vakoArtikelResultTask.Item.ArtikelBilder)
+					foreach (ArtikelBild artikelBild in vakoArtikelResultTask.Item.ArtikelBilder ?? new List<ArtikelBild>())
 					{
 						if (!artikelBild.Url.HasContent() && artikelBild.Image != null)
 						{
