@@ -656,7 +656,15 @@ namespace Draderel.Wawi.JTL
             // Parents are added to the list before the child, because the recursion appends them
             // first. That gives the parent-before-child order that GetKategorien needs.
             if (recursive)
-                LoadOberkategorie(wawi, unicorn, tKategorie, tKategorien, kategorien, kategorieList, shop, kategorie);
+                try
+                {
+                    LoadOberkategorie(wawi, unicorn, tKategorie, tKategorien, kategorien, kategorieList, shop, kategorie);
+                }
+                catch (ArgumentException)
+                {
+                    kategorien.Remove(tKategorie.Id);
+                    throw;
+                }
 
             kategorieList.Add(kategorie);
         }
