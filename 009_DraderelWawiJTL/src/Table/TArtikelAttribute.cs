@@ -70,6 +70,7 @@ namespace Draderel.Wawi.JTL.Table
             List<TArtikelAttribute> attributeList = wawi.Select<TArtikelAttribute>()
                 .Where(Columns.Artikel, artikelId)
                 .Where("AND (", Columns.Name, "LIKE", "unicorn%")
+                .Where("OR", Columns.Name, "LIKE", "draderel%")
                 .Where("OR", Columns.Name, "LIKE", "bildname%")
                 .Where("OR", Columns.Name, "LIKE", "keine preissuchmaschinen%")
                 .Where("OR", Columns.Name, "LIKE", "unverkaeuflich%") //Bei Produktexport z.B. ebay-Variante abstellen
