@@ -26,8 +26,8 @@ namespace Draderel.Tests {
         private class Hood : HoodConnector {
             public Hood(DatabaseConnector db = null) : base(HoodShop) {
                 unicorn = db;
-                nx = new ShopSettings();
-                nx.Access.To<HoodAccess>().User = "haendler";
+                shopSettings = new ShopSettings();
+                shopSettings.Access.To<HoodAccess>().User = "haendler";
                 marketplaceSettings = new MarketplaceSettings();
             }
         }

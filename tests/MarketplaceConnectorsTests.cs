@@ -132,7 +132,7 @@ namespace Draderel.Tests {
         private class Rakuten : RakutenConnector {
             public Rakuten() : base(Shop(Marketplaces.Rakuten)) {
                 appSettings = new ApplicationSettings();
-                nx = new ShopSettings();
+                shopSettings = new ShopSettings();
                 marketplaceSettings = new MarketplaceSettings { VersandKlassenMapping = new Dictionary<long, string> { { 2, "5" } } };
                 typeof(RakutenConnector).GetField("rakutenSettings", BindingFlags.NonPublic | BindingFlags.Instance)
                     .SetValue(this, new RakutenShopSettings());

@@ -36,7 +36,7 @@ namespace Draderel.Tests {
                 this.unicorn = unicorn;
                 this.wawi = wawi;
                 appSettings = new ApplicationSettings();
-                nx = new ShopSettings();
+                shopSettings = new ShopSettings();
                 marketplaceSettings = new MarketplaceSettings();
                 typeof(MeinPaketConnector).GetField("access", BindingFlags.NonPublic | BindingFlags.Instance)
                     .SetValue(this, new MeinPaketAccess { User = "haendler", Password = "geheim" });

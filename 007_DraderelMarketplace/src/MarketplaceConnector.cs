@@ -28,11 +28,11 @@ namespace Draderel.Marketplace
         protected DatabaseConnector wawi;
 
         /// <summary>
-        /// Settings loaded in OnCreate: the application's, the marketplace's and the shop's (nx).
+        /// Settings loaded in OnCreate: the application's, the marketplace's and the shop's (shopSettings).
         /// </summary>
         protected ApplicationSettings appSettings;
         protected MarketplaceSettings marketplaceSettings;
-        protected ShopSettings nx;
+        protected ShopSettings shopSettings;
 
         /// <summary>
         /// The licence key of this installation, read in OnCreate (image uploads send it along).
@@ -87,10 +87,10 @@ namespace Draderel.Marketplace
 
             appSettings = unicorn.LoadSettings();
             marketplaceSettings = unicorn.LoadSettings(Shop.Marketplace);
-            nx = unicorn.LoadSettings(Shop, false);
+            shopSettings = unicorn.LoadSettings(Shop, false);
 
             wawi = new DatabaseConnector();
-            wawi.Connect(nx.JtlAccess);
+            wawi.Connect(shopSettings.JtlAccess);
 
             licenceKey = DatabaseConnector.DoWith(licence => Draderel.Licence.Lic.GetLicence(licence), new LicenceLogin());
         }

@@ -85,7 +85,7 @@ namespace Draderel.Marketplace
                     ExceptionUtils.DoCatched(() =>
                     {
                         artikel.ArtikelBilder.ForEach(b => ExceptionUtils.DoCatched(() =>
-                                TArtikelBildContent.LoadImageData(wawi, Shop, b, Supports(Features.WawiProvidedImageData), nx.RemoveTransparency)));
+                                TArtikelBildContent.LoadImageData(wawi, Shop, b, Supports(Features.WawiProvidedImageData), shopSettings.RemoveTransparency)));
                     });
 
                     ExceptionUtils.DoCatched(() =>
@@ -95,7 +95,7 @@ namespace Draderel.Marketplace
                             try
                             {
                                 vakoArtikel.ArtikelBilder.ForEach(b => ExceptionUtils.DoCatched(() =>
-                                                TArtikelBildContent.LoadImageData(wawi, Shop, b, Supports(Features.WawiProvidedImageData), nx.RemoveTransparency)));
+                                                TArtikelBildContent.LoadImageData(wawi, Shop, b, Supports(Features.WawiProvidedImageData), shopSettings.RemoveTransparency)));
 
                                 // A variation is marked as loaded only after its image loop
                                 // completes without throwing.
@@ -114,7 +114,7 @@ namespace Draderel.Marketplace
                     {
                         ExceptionUtils.DoCatched(() =>
                         {
-                            artikel.ArtikelBilder = TArtikelBildContent.SortImages(wawi, Shop, nx, artikel.ArtikelBilder, artikel);
+                            artikel.ArtikelBilder = TArtikelBildContent.SortImages(wawi, Shop, shopSettings, artikel.ArtikelBilder, artikel);
                         });
 
                         ExceptionUtils.DoCatched(() =>
@@ -123,7 +123,7 @@ namespace Draderel.Marketplace
                             {
                                 ExceptionUtils.DoCatched(() =>
                                 {
-                                    vakoArtikel.ArtikelBilder = TArtikelBildContent.SortImages(wawi, Shop, nx, vakoArtikel.ArtikelBilder, vakoArtikel);
+                                    vakoArtikel.ArtikelBilder = TArtikelBildContent.SortImages(wawi, Shop, shopSettings, vakoArtikel.ArtikelBilder, vakoArtikel);
                                 });
                             });
                         });

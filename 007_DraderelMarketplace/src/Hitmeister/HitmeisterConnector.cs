@@ -38,7 +38,7 @@ namespace Draderel.Marketplace.Hitmeister
         {
             base.OnCreate();
             // Keys must be read before any request, because every request is signed with them.
-            var access = nx.Access.To<HitmeisterAccess>();
+            var access = shopSettings.Access.To<HitmeisterAccess>();
             clientKey = access.ClientKey;
             secretKey = access.SecretKey;
         }

@@ -30,14 +30,14 @@ namespace Draderel.Marketplace.Hood
         {
         }
 
-        internal HoodAccess Access => nx.Access.To<HoodAccess>();
+        internal HoodAccess Access => shopSettings.Access.To<HoodAccess>();
 
         /// <summary>
         /// True when the account named in the settings answers with its product limit.
         /// </summary>
         public override bool ValidateCredentials(ShopSettings shopSettings)
         {
-            nx = shopSettings;
+            this.shopSettings = shopSettings;
             string maxProducts = null;
             new AccountValidate(max => maxProducts = max).Send(this);
             return maxProducts != null;

@@ -34,7 +34,7 @@ namespace Draderel.Marketplace.MeinPaket
                 // A variant is rejected only when it carries a shop list, a target shop is
                 // configured (value above zero) and that shop is not in the list. A null shop list
                 // counts as active for every shop.
-                if (vako.Shops != null && nx.ShopInsteadOfTrigger > 0 && !vako.Shops.Any(artikelshop => artikelshop.WawiId == nx.ShopInsteadOfTrigger))
+                if (vako.Shops != null && shopSettings.ShopInsteadOfTrigger > 0 && !vako.Shops.Any(artikelshop => artikelshop.WawiId == shopSettings.ShopInsteadOfTrigger))
                 {
                     resultTask.OnError(ItemError.Artikel.Allgemeines.ArticleNotActiveForThisShop.ToList());
                 }

@@ -28,7 +28,7 @@ namespace Draderel.Marketplace.MeinPaket
 				VakoArtikel vakoArtikel = vakoArtikelResultTask.Item;
 				// Variants are rejected for this shop only if they carry a shop list and a target
 				// shop is set above zero. A variant with no shop list (null) always passes.
-				if (vakoArtikel.Shops != null && nx.ShopInsteadOfTrigger > 0 && !vakoArtikel.Shops.Any(artikelshop => artikelshop.WawiId == nx.ShopInsteadOfTrigger))
+				if (vakoArtikel.Shops != null && shopSettings.ShopInsteadOfTrigger > 0 && !vakoArtikel.Shops.Any(artikelshop => artikelshop.WawiId == shopSettings.ShopInsteadOfTrigger))
 				{
 					vakoArtikelResultTask.OnError(ItemError.Artikel.Allgemeines.ArticleNotActiveForThisShop.ToList());
 				}

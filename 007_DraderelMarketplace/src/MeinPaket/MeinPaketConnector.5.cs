@@ -27,7 +27,7 @@ namespace Draderel.Marketplace.MeinPaket
       // Builds a lookup keyed by the trimmed, lower-cased mapping key so that "Farbe ", "farbe"
       // and "FARBE" all find the same entry. On duplicate normalised keys the first one wins;
       // blank keys are skipped.
-      foreach (var pair in nx.VakoNameMapping)
+      foreach (var pair in shopSettings.VakoNameMapping)
       {
         if (pair.Key.HasContent(true))
         {
@@ -53,13 +53,13 @@ namespace Draderel.Marketplace.MeinPaket
         // Falls back to lookups with the name exactly as written, then trimmed, then lower-cased,
         // in case the normalised table gave nothing or an empty value.
         if (!replacement.HasContent())
-          replacement = nx.VakoNameMapping.Get(eigenschaft.Name, string.Empty);
+          replacement = shopSettings.VakoNameMapping.Get(eigenschaft.Name, string.Empty);
 
         if (!replacement.HasContent())
-          replacement = nx.VakoNameMapping.Get(eigenschaft.Name.Trim(), string.Empty);
+          replacement = shopSettings.VakoNameMapping.Get(eigenschaft.Name.Trim(), string.Empty);
 
         if (!replacement.HasContent())
-          replacement = nx.VakoNameMapping.Get(eigenschaft.Name.Trim().ToLower(), string.Empty);
+          replacement = shopSettings.VakoNameMapping.Get(eigenschaft.Name.Trim().ToLower(), string.Empty);
 
         if (replacement.HasContent())
           eigenschaft.Name = replacement;
@@ -82,7 +82,7 @@ namespace Draderel.Marketplace.MeinPaket
 
         // The value goes through the same mapping table as the names; if it has no entry it stays
         // unchanged.
-        eigenschaft.Wert.Wert = nx.VakoNameMapping.Get(eigenschaft.Wert.Wert, eigenschaft.Wert.Wert) ?? eigenschaft.Wert.Wert;
+        eigenschaft.Wert.Wert = shopSettings.VakoNameMapping.Get(eigenschaft.Wert.Wert, eigenschaft.Wert.Wert) ?? eigenschaft.Wert.Wert;
         var attributeValue = CorrectValue(comparer, attributeName, eigenschaft.Wert.Wert);
 
         if (attributeValue == null)
@@ -318,7 +318,7 @@ namespace Draderel.Marketplace.MeinPaket
     /// </summary>
     private UploadResponse CheckState(string requestId)
     {
-      var statusRequest = new AsyncStatusRequest(nx.Access.To<MeinPaketAccess>());
+      var statusRequest = new AsyncStatusRequest(shopSettings.Access.To<MeinPaketAccess>());
       statusRequest.Add(requestId, true);
 
       var requestStatus = ExecuteSync<AsyncStatusResponse>(statusRequest);
@@ -326,7 +326,7 @@ namespace Draderel.Marketplace.MeinPaket
       var status = requestStatus.GetRequestStatus();
       if (status.HasContent() && status.ToLower().Trim().Equals("finished"))
       {
-        statusRequest = new AsyncStatusRequest(nx.Access.To<MeinPaketAccess>());
+        statusRequest = new AsyncStatusRequest(shopSettings.Access.To<MeinPaketAccess>());
         statusRequest.Add(requestId, false);
         return ExecuteSync<UploadResponse>(statusRequest);
       }
@@ -344,17 +344,17 @@ namespace Draderel.Marketplace.MeinPaket
       {
         // Open orders are fetched within ±BestellungZeitraum days of today and marked as in
         // progress. When ZahlungUebernehmen is set they are also marked as paid.
-        var auto = nx.BestellungArt == ShopSettings.BestellungArtEnum.Auto;
-        var days = (int)nx.BestellungZeitraum;
+        var auto = shopSettings.BestellungArt == ShopSettings.BestellungArtEnum.Auto;
+        var days = (int)shopSettings.BestellungZeitraum;
 
         var bestellungenOpenRequest = new OrdersRequest(access);
         bestellungenOpenRequest.Add(true, true, DateTime.Today.AddDays(-days), DateTime.Today.AddDays(days), "Open");
-        var bestellungen = ExecuteSync<OrdersResponse>(bestellungenOpenRequest).GetBestellungen(unicorn, Shop, wawi, SupportedLanguages.ToList(), SupportedFeatures.ToList(), nx);
+        var bestellungen = ExecuteSync<OrdersResponse>(bestellungenOpenRequest).GetBestellungen(unicorn, Shop, wawi, SupportedLanguages.ToList(), SupportedFeatures.ToList(), shopSettings);
 
         foreach (var bestellung in bestellungen)
         {
           bestellung.BestellStatus = Status.InBearbeitung;
-          if (nx.ZahlungUebernehmen)
+          if (shopSettings.ZahlungUebernehmen)
           {
             bestellung.Bezahlt = true;
           }
@@ -366,7 +366,7 @@ namespace Draderel.Marketplace.MeinPaket
         {
           var bestellungenAllRequest = new OrdersRequest(access);
           bestellungenAllRequest.Add(true, true, DateTime.Today.AddDays(-days), DateTime.Today.AddDays(days), "All");
-          foreach (var bestellung in ExecuteSync<OrdersResponse>(bestellungenAllRequest).GetBestellungen(unicorn, Shop, wawi, SupportedLanguages.ToList(), SupportedFeatures.ToList(), nx))
+          foreach (var bestellung in ExecuteSync<OrdersResponse>(bestellungenAllRequest).GetBestellungen(unicorn, Shop, wawi, SupportedLanguages.ToList(), SupportedFeatures.ToList(), shopSettings))
           {
             if (bestellungen.All(p => p.ShopId != bestellung.ShopId))
             {
@@ -392,7 +392,7 @@ namespace Draderel.Marketplace.MeinPaket
         var bestellungenRequest = new OrdersRequest(access);
         bestellungenRequest.Add(true, true, orderId);
         Log.Verbose("Try get order details for order {0}", orderId);
-        var bestellungen = ExecuteSync<OrdersResponse>(bestellungenRequest).GetBestellungen(unicorn, Shop, wawi, SupportedLanguages.ToList(), SupportedFeatures.ToList(), nx, true);
+        var bestellungen = ExecuteSync<OrdersResponse>(bestellungenRequest).GetBestellungen(unicorn, Shop, wawi, SupportedLanguages.ToList(), SupportedFeatures.ToList(), shopSettings, true);
         Log.Verbose("Fount {0} orders for orderId {1}", bestellungen.Count, orderId);
 
         return Option<Bestellung>.First(bestellungen);
@@ -407,7 +407,7 @@ namespace Draderel.Marketplace.MeinPaket
       var bestellungenRequest = new OrdersRequest(access);
       bestellungenRequest.Add(true, true, DateTime.Today.AddDays(-days), DateTime.Today.AddDays(days), "All");
       var bestellungen = ExecuteSync<OrdersResponse>(bestellungenRequest).GetBestellungen(
-        unicorn, Shop, wawi, SupportedLanguages.ToList(), SupportedFeatures.ToList(), nx);
+        unicorn, Shop, wawi, SupportedLanguages.ToList(), SupportedFeatures.ToList(), shopSettings);
 
       return bestellungen.Where(bestellung => bestellung.Storno != null).Select(bestellung => bestellung.Storno).ToList();
     }

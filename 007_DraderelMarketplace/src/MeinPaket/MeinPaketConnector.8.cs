@@ -52,11 +52,11 @@ namespace Draderel.Marketplace.MeinPaket
 		}
 
 		/// <summary>
-		/// True only when the article's shop is the one configured in nx.ShopInsteadOfTrigger.
+		/// True only when the article's shop is the one configured in shopSettings.ShopInsteadOfTrigger.
 		/// </summary>
 		private bool ShopOrTrigger(WawiShop artikelshop)
 		{
-			return artikelshop.WawiId == nx.ShopInsteadOfTrigger;
+			return artikelshop.WawiId == shopSettings.ShopInsteadOfTrigger;
 		}
 		#endregion
 

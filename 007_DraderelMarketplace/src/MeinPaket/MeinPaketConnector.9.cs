@@ -49,8 +49,8 @@ namespace Draderel.Marketplace.MeinPaket
 		public override void OnCreate()
 		{
 			base.OnCreate();
-			meinPaketShopSettings = nx.To<MeinPaketShopSettings>();
-			access = nx.Access.To<MeinPaketAccess>();
+			meinPaketShopSettings = shopSettings.To<MeinPaketShopSettings>();
+			access = shopSettings.Access.To<MeinPaketAccess>();
 		}
 
 		#region Artikel
@@ -137,7 +137,7 @@ namespace Draderel.Marketplace.MeinPaket
 		private void AutoChefMarktplatzBilder(Artikel artikel, VakoArtikel vakoArtikel = null)
 		{
 			((Artikel)vakoArtikel ?? artikel).ArtikelBilder.ForEach(bild => ExceptionUtils.DoCatched(() =>
-				TArtikelBildContent.LoadImageData(wawi, Shop, bild, Supports(Features.ProgressiveJpeg), nx.RemoveTransparency)));
+				TArtikelBildContent.LoadImageData(wawi, Shop, bild, Supports(Features.ProgressiveJpeg), shopSettings.RemoveTransparency)));
 		}
 
 		/// <summary>
@@ -146,7 +146,7 @@ namespace Draderel.Marketplace.MeinPaket
 		private void MarktplatzBilderSortieren(Artikel artikel, VakoArtikel vakoArtikel = null)
 		{
 			Artikel item = (Artikel)vakoArtikel ?? artikel;
-			item.ArtikelBilder = TArtikelBildContent.SortImages(wawi, Shop, nx, item.ArtikelBilder, item);
+			item.ArtikelBilder = TArtikelBildContent.SortImages(wawi, Shop, shopSettings, item.ArtikelBilder, item);
 		}
 
 		#endregion

@@ -32,7 +32,7 @@ namespace Draderel.Marketplace.MeinPaket {
 					// With a shop set (ShopInsteadOfTrigger > 0), a variant whose shop list lacks
 					// that shop fails with an error and is not uploaded. A null shop list skips
 					// this check.
-					if (nx.ShopInsteadOfTrigger > 0 && vako.Shops.Any(artikelshop => artikelshop.WawiId == nx.ShopInsteadOfTrigger) == false) {
+					if (shopSettings.ShopInsteadOfTrigger > 0 && vako.Shops.Any(artikelshop => artikelshop.WawiId == shopSettings.ShopInsteadOfTrigger) == false) {
 						itWTask.OnError(ItemError.Artikel.Allgemeines.ArticleNotActiveForThisShop.ToList());
 						continue;
 					}

@@ -254,7 +254,7 @@ namespace Draderel.Marketplace.Rakuten {
                 // before it is cut. The limit therefore counts encoded characters: 7500 when the
                 // setting asks for it, otherwise 100000.
                 parameters["description"] = TextUtils.Cut(HtmlUtils.FixEncode(System.Web.HttpUtility.UrlEncode(HtmlUtils.StripControlCharacters(html), Encoding.UTF8)), (rakutenSettings != null && rakutenSettings.Max7500DescLength) ? 7500 : 100000, Points.Drei, true);
-                parameters["cross_selling_title"] = TextUtils.Cut(HtmlUtils.StripTags(HtmlUtils.StripHtml(nx.CrosssellingTitle ?? "Diese Produkte könnten Ihnen auch gefallen", false), disallowedTags), 100, Points.Drei, true);
+                parameters["cross_selling_title"] = TextUtils.Cut(HtmlUtils.StripTags(HtmlUtils.StripHtml(shopSettings.CrosssellingTitle ?? "Diese Produkte könnten Ihnen auch gefallen", false), disallowedTags), 100, Points.Drei, true);
 
                 parameters["rakuten_category_id"] = artikel.PortalId;
 

@@ -143,7 +143,7 @@ namespace Draderel.Marketplace.Rakuten
                 return;
             }
 
-            if (artikel.Shops != null && nx.ShopInsteadOfTrigger > 0 && !artikel.Shops.Any(artikelshop => artikelshop.WawiId == nx.ShopInsteadOfTrigger))
+            if (artikel.Shops != null && shopSettings.ShopInsteadOfTrigger > 0 && !artikel.Shops.Any(artikelshop => artikelshop.WawiId == shopSettings.ShopInsteadOfTrigger))
             {
                 onError(ItemError.Artikel.Allgemeines.ArticleNotActiveForThisShop.ToList());
                 return;
@@ -156,7 +156,7 @@ namespace Draderel.Marketplace.Rakuten
                 // the article goes on to export.
                 if ((artikel.Parent != null && artikel.Parent.WawiId > 0) || artikel is VakoArtikel)
                 {
-                    if (!nx.ForceEmulatedVakos)
+                    if (!shopSettings.ForceEmulatedVakos)
                     {
                         Log.ReleaseVerbose("Artikel {0} is VakoArtikel, rejected!", artikel);
                         onError(ItemError.Artikel.Varianten.VariantNotAllowedAsSingleArticle.ToList());
@@ -344,7 +344,7 @@ namespace Draderel.Marketplace.Rakuten
                 onError(ItemError.Artikel.Preise.PriceMustBeGreater0.ToList());
                 return;
             }
-            if (artikel.Shops != null && nx.ShopInsteadOfTrigger > 0 && !artikel.Shops.Any(artikelshop => artikelshop.WawiId == nx.ShopInsteadOfTrigger))
+            if (artikel.Shops != null && shopSettings.ShopInsteadOfTrigger > 0 && !artikel.Shops.Any(artikelshop => artikelshop.WawiId == shopSettings.ShopInsteadOfTrigger))
             {
                 onError(ItemError.Artikel.Allgemeines.ArticleNotActiveForThisShop.ToList());
                 return;
@@ -580,7 +580,7 @@ namespace Draderel.Marketplace.Rakuten
                 onError(ItemError.Artikel.Preise.PriceMustBeGreater0.ToList());
                 return;
             }
-            if (artikel.Shops != null && nx.ShopInsteadOfTrigger > 0 && !artikel.Shops.Any(artikelshop => artikelshop.WawiId == nx.ShopInsteadOfTrigger))
+            if (artikel.Shops != null && shopSettings.ShopInsteadOfTrigger > 0 && !artikel.Shops.Any(artikelshop => artikelshop.WawiId == shopSettings.ShopInsteadOfTrigger))
             {
                 onError(ItemError.Artikel.Allgemeines.ArticleNotActiveForThisShop.ToList());
                 return;

@@ -620,7 +620,7 @@ namespace Draderel.Marketplace.Shopgate
 
             // When image sorting is enabled, the article's image list is replaced by the sorted
             // one before the URLs are collected.
-            if(this.appSettings.SortImages) artikel.ArtikelBilder = TArtikelBildContent.SortImages(wawi, this.Shop, this.nx, artikel.ArtikelBilder, artikel);
+            if(this.appSettings.SortImages) artikel.ArtikelBilder = TArtikelBildContent.SortImages(wawi, this.Shop, this.shopSettings, artikel.ArtikelBilder, artikel);
             for (var i = 0; i < artikel.ArtikelBilder.Count; i++)
             {
                 var articlePicture = artikel.ArtikelBilder[i];
@@ -908,7 +908,7 @@ namespace Draderel.Marketplace.Shopgate
             get
             {
                 var parameters = new Dictionary<string, object>();
-                var days = nx.BestellungZeitraum;
+                var days = shopSettings.BestellungZeitraum;
                 if (usePlayground)
                 {
                     days = 365;
@@ -1024,7 +1024,7 @@ namespace Draderel.Marketplace.Shopgate
                 // Paid flags are taken over only when the setting asks for it. The status above is
                 // computed either way: for the marketplace's own payment it uses is_paid, for
                 // others it counts every non-debit order as paid.
-                if (nx.ZahlungUebernehmen)
+                if (shopSettings.ZahlungUebernehmen)
                 {
                     bestellung.Bezahlt = Convert.ToBoolean(order.is_paid);
                     bestellung.Paid = Convert.ToBoolean(order.is_paid);
@@ -1185,7 +1185,7 @@ namespace Draderel.Marketplace.Shopgate
                     // The variant is matched by its properties first. If that fails, it is matched
                     // by its option values, which are appended to the note as ";v1;v2". A line
                     // without a matched variant is still added as a plain article.
-                    var vakoArtikel = new VakoArtikel(artikel, values, nx.InheritAttributeToParent);
+                    var vakoArtikel = new VakoArtikel(artikel, values, shopSettings.InheritAttributeToParent);
                     if (UVariant.UpdateFromEigenschaften(unicorn, Shop, vakoArtikel))
                     {
                         artikel.VakoArtikel.Add(vakoArtikel);

@@ -35,9 +35,9 @@ namespace Draderel.Marketplace.SumoScout
         {
             base.OnCreate();
             // Settings must load here, before any request. The access data, the order window and
-            // the attribute inheritance flag all come from nx.
-            nx = SettingsConnector.LoadSettings(unicorn, Shop, false);
-            ServiceReference.LoginPW loginPw = new ServiceReference.LoginPW() { username = nx.Access.To<Common.Settings.Access.SumoScoutAccess>().User, password = nx.Access.To<Common.Settings.Access.SumoScoutAccess>().Password };
+            // the attribute inheritance flag all come from shopSettings.
+            shopSettings = SettingsConnector.LoadSettings(unicorn, Shop, false);
+            ServiceReference.LoginPW loginPw = new ServiceReference.LoginPW() { username = shopSettings.Access.To<Common.Settings.Access.SumoScoutAccess>().User, password = shopSettings.Access.To<Common.Settings.Access.SumoScoutAccess>().Password };
             string token = "getToken";
 
             // Every request reuses this single Login object, so OnCreate has to run before any
@@ -285,7 +285,7 @@ namespace Draderel.Marketplace.SumoScout
 
                 // The window starts at midnight, not at the current time. Example: with
                 // BestellungZeitraum 7 it runs from 00:00 seven days before today until now.
-                int days = (int)nx.BestellungZeitraum;
+                int days = (int)shopSettings.BestellungZeitraum;
                 int page = 1;
                 // Fetches pages of 20 and stops only at the first page that is null or empty.
                 // Every order in the window is held in memory before returning.
@@ -382,7 +382,7 @@ namespace Draderel.Marketplace.SumoScout
                     Menge = item.quantity,
                     Preis = (decimal)item.price
                 };
-                VakoArtikel vako = new VakoArtikel(artikel, nx.InheritAttributeToParent)
+                VakoArtikel vako = new VakoArtikel(artikel, shopSettings.InheritAttributeToParent)
                 {
                     ShopId = artikel.ShopId,
                 };
