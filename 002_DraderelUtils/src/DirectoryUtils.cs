@@ -33,7 +33,7 @@ namespace Draderel.Utils {
         /// <summary>
         /// Gives Everyone full control of the directory, inherited by its files and subfolders.
         /// </summary>
-        public static void GrandFullAccessToEveryone(string path) {
+        public static void GrantFullAccessToEveryone(string path) {
             var info = new DirectoryInfo(path);
             DirectorySecurity security = info.GetAccessControl();
             security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),

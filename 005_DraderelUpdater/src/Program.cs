@@ -938,7 +938,7 @@ namespace Draderel.Updater
 							{
 								Directory.CreateDirectory(UnicornEnvironment.RollupPath);
 							}
-							ExceptionUtils.DoCatched(() =>{ DirectoryUtils.GrandFullAccessToEveryone(UnicornEnvironment.RollupPath);}, false, Log.LogLevel.Debug);
+							ExceptionUtils.DoCatched(() =>{ DirectoryUtils.GrantFullAccessToEveryone(UnicornEnvironment.RollupPath);}, false, Log.LogLevel.Debug);
 
 							// The rollup zip is named after the version installed before this
 							// update.
@@ -1223,7 +1223,7 @@ namespace Draderel.Updater
 									try
 									{
 										DirectoryUtils.CreateIfNotExists(UnicornEnvironment.UpdatePath, true);
-										DirectoryUtils.GrandFullAccessToEveryone(UnicornEnvironment.UpdatePath);
+										DirectoryUtils.GrantFullAccessToEveryone(UnicornEnvironment.UpdatePath);
 									}
 									catch (Exception ex)
 									{

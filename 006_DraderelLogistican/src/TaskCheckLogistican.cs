@@ -45,8 +45,8 @@ namespace Draderel.Logistican
                 {
                     System.IO.Directory.CreateDirectory(shippingDir);
                 }
-                DirectoryUtils.GrandFullAccessToEveryone(awbDir);
-                DirectoryUtils.GrandFullAccessToEveryone(shippingDir);
+                DirectoryUtils.GrantFullAccessToEveryone(awbDir);
+                DirectoryUtils.GrantFullAccessToEveryone(shippingDir);
             }
             catch (Exception ex)
             {

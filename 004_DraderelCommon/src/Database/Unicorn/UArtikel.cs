@@ -1103,12 +1103,12 @@ namespace Draderel.Common.Database.Unicorn
 
         public static void Error(DatabaseConnector unicorn, UShop shop, Artikel artikel, ErrorValue error, string message, List<long> errorCodes, bool setAdd = false)
         {
-            DateTime? suppressUnitl = null;
+            DateTime? suppressUntil = null;
             // Only Activate errors get a delay before retry. Other types keep SuppressUntil null
             // unless the unknown-error match below sets it.
             if (error == ErrorValue.Activate)
             {
-                suppressUnitl = DateTime.Now.AddMinutes(shop.SuppressMinutes);
+                suppressUntil = DateTime.Now.AddMinutes(shop.SuppressMinutes);
             }
 
             if (errorCodes != null)
@@ -1124,7 +1124,7 @@ namespace Draderel.Common.Database.Unicorn
                         message = itemError.Message;
                         errorCodes.Clear();
                         errorCodes.Add(itemError.Code);
-                        suppressUnitl = DateTime.Now.AddMinutes(shop.SuppressMinutes);
+                        suppressUntil = DateTime.Now.AddMinutes(shop.SuppressMinutes);
                     }
                 }
             }
@@ -1184,7 +1184,7 @@ namespace Draderel.Common.Database.Unicorn
                 uArtikel.Status = (error == ErrorValue.Delete ? StatusValue.Deleted : (error == ErrorValue.Inform ? StatusValue.Failed : (noRetry ? StatusValue.Failed : StatusValue.Scheduled)));
                 uArtikel.ScheduledReason = (error == ErrorValue.Delete ? string.Empty : error == ErrorValue.Inform ? string.Empty : $"{nameof(UArtikel)}.{nameof(Error)}, {nameof(ErrorType)} = {error}");
                 uArtikel.ErrorType = error;
-                uArtikel.SuppressUntil = suppressUnitl;
+                uArtikel.SuppressUntil = suppressUntil;
                 uArtikel.ErrorCodes = errorCodes;
                 uArtikel.LastCheck = artikel.LastCheck ?? DateTime.Now;
                 uArtikel.LastProcess = DateTime.Now;
@@ -1435,10 +1435,10 @@ namespace Draderel.Common.Database.Unicorn
         {
             // Only Activate errors get a SuppressMinutes delay here. The unknown-error match below
             // can also set it.
-            DateTime? suppressUnitl = null;
+            DateTime? suppressUntil = null;
             if(error == ErrorValue.Activate)
             {
-                suppressUnitl = DateTime.Now.AddMinutes(shop.SuppressMinutes);
+                suppressUntil = DateTime.Now.AddMinutes(shop.SuppressMinutes);
             }
 
             if(errorCodes != null)
@@ -1451,7 +1451,7 @@ namespace Draderel.Common.Database.Unicorn
                         message = itemError.Message;
                         errorCodes.Clear();
                         errorCodes.Add(itemError.Code);
-                        suppressUnitl = DateTime.Now.AddMinutes(shop.SuppressMinutes);
+                        suppressUntil = DateTime.Now.AddMinutes(shop.SuppressMinutes);
                     }
                 }
             }
@@ -1501,7 +1501,7 @@ namespace Draderel.Common.Database.Unicorn
                 uArtikel.Status = (error == ErrorValue.Delete ? StatusValue.Deleted : (error == ErrorValue.Inform ? StatusValue.Failed : (noRetry ? StatusValue.Failed : StatusValue.Scheduled)));
                 uArtikel.ScheduledReason = (error == ErrorValue.Delete ? string.Empty : error == ErrorValue.Inform ? string.Empty : $"{nameof(UArtikel)}.{nameof(Error)}, {nameof(ErrorType)} = {error}");
                 uArtikel.ErrorType = error;
-                uArtikel.SuppressUntil = suppressUnitl;
+                uArtikel.SuppressUntil = suppressUntil;
                 uArtikel.ErrorCodes = errorCodes;
                 uArtikel.LastCheck = artikel.LastCheck ?? DateTime.Now;
                 uArtikel.LastProcess = DateTime.Now;

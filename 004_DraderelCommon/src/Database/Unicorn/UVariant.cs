@@ -447,12 +447,12 @@ namespace Draderel.Common.Database.Unicorn
         public static void Error(DatabaseConnector unicorn, UShop shop, VakoArtikel vako,
             ErrorValue error, string message, List<long> errorCodes, bool setAdd = false)
         {
-            DateTime? suppressUnitl = null;
+            DateTime? suppressUntil = null;
             // Only plain errors get the short suppression. Asserts, Inactive, and setAdd calls get
             // none from this step, but the repeat rule below can still set one.
             if (error == ErrorValue.Error && !setAdd)
             {
-                suppressUnitl = DateTime.Now.AddMinutes(shop.SuppressMinutes);
+                suppressUntil = DateTime.Now.AddMinutes(shop.SuppressMinutes);
             }
 
             var noRetry = false;
@@ -515,7 +515,7 @@ namespace Draderel.Common.Database.Unicorn
                 // is more than 3, so it is suppressed for one day; the 8th sees 7, which is more
                 // than 6, and its action is also set to none. A changed message resets the count
                 // to 1 and uses the short suppression computed above.
-                uVariant.SuppressUntil = message.Equals(previousMessage) && uVariant.ErrorCount > 3 ? DateTime.Now.AddDays(1) : suppressUnitl;
+                uVariant.SuppressUntil = message.Equals(previousMessage) && uVariant.ErrorCount > 3 ? DateTime.Now.AddDays(1) : suppressUntil;
                 uVariant.ErrorCount = message.Equals(previousMessage) ? uVariant.ErrorCount + 1 : 1;
                 uVariant.ErrorCodes = errorCodes;
                 uVariant.LastCheck = vako.LastCheck ?? DateTime.Now;
@@ -549,10 +549,10 @@ namespace Draderel.Common.Database.Unicorn
         public static void Error(DatabaseConnector unicorn, UShop shop, VakoArtikel vako, MappingObject subObject,
             ErrorValue error, string message, List<long> errorCodes, bool setAdd = false)
         {
-            DateTime? suppressUnitl = null;
+            DateTime? suppressUntil = null;
             if (error == ErrorValue.Error && !setAdd)
             {
-                suppressUnitl = DateTime.Now.AddMinutes(shop.SuppressMinutes);
+                suppressUntil = DateTime.Now.AddMinutes(shop.SuppressMinutes);
             }
 
             var noRetry = false;
@@ -596,7 +596,7 @@ namespace Draderel.Common.Database.Unicorn
                         (noRetry) ? StatusValue.Inactive : StatusValue.Scheduled;
                 uVariant.ErrorType = error;
                 uVariant.Message = message;
-                uVariant.SuppressUntil = message.Equals(previousMessage) && uVariant.ErrorCount > 3 ? DateTime.Now.AddDays(1) : suppressUnitl;
+                uVariant.SuppressUntil = message.Equals(previousMessage) && uVariant.ErrorCount > 3 ? DateTime.Now.AddDays(1) : suppressUntil;
                 uVariant.ErrorCount = message.Equals(previousMessage) ? uVariant.ErrorCount + 1 : 1;
                 uVariant.ErrorCodes = errorCodes;
                 uVariant.LastCheck = vako.LastCheck ?? DateTime.Now;

@@ -317,28 +317,28 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                     //ProductDescriptions
                     try
                     {
-                        ProductDescription productDescritpion = new ProductDescription(wawi, shop, artikel, richArtikel);
+                        ProductDescription productDescription = new ProductDescription(wawi, shop, artikel, richArtikel);
 
                         // Only the first variant in list order is marked as the fixed product. It
                         // carries the parent's name with every known prefix removed, then trimmed.
                         // The other variants keep the name their description built.
                         if (firstVako)
                         {
-                            productDescritpion.VariantGroupInfo.UseAsFixedProduct = true;
-                            productDescritpion.Name = artikel.Name;
-                            productDescritpion.Name = productDescritpion.Name.Replace(VakoArtikel.VariantPrefix, string.Empty);
-                            productDescritpion.Name = productDescritpion.Name.Replace(VakoArtikel.VakoPrefix, string.Empty);
-                            productDescritpion.Name = productDescritpion.Name.Replace(Artikel.ArticlePrefix, string.Empty);
-                            productDescritpion.Name = productDescritpion.Name.Replace(Artikel.EmulatedPrefix, string.Empty);
-                            productDescritpion.Name = productDescritpion.Name.Replace(Artikel.EmulatedVakoChilds, string.Empty);
-                            productDescritpion.Name = productDescritpion.Name.Replace(Artikel.RawPrefix, string.Empty);
-                            productDescritpion.Name = productDescritpion.Name.Trim();
+                            productDescription.VariantGroupInfo.UseAsFixedProduct = true;
+                            productDescription.Name = artikel.Name;
+                            productDescription.Name = productDescription.Name.Replace(VakoArtikel.VariantPrefix, string.Empty);
+                            productDescription.Name = productDescription.Name.Replace(VakoArtikel.VakoPrefix, string.Empty);
+                            productDescription.Name = productDescription.Name.Replace(Artikel.ArticlePrefix, string.Empty);
+                            productDescription.Name = productDescription.Name.Replace(Artikel.EmulatedPrefix, string.Empty);
+                            productDescription.Name = productDescription.Name.Replace(Artikel.EmulatedVakoChilds, string.Empty);
+                            productDescription.Name = productDescription.Name.Replace(Artikel.RawPrefix, string.Empty);
+                            productDescription.Name = productDescription.Name.Trim();
                         }
 
                         // The name check runs after the prefixes are stripped. A parent name made
                         // only of prefixes therefore fails here, and the offer for that variant is
                         // skipped as well.
-                        if (!TextUtils.HasContent(productDescritpion.Name, false))
+                        if (!TextUtils.HasContent(productDescription.Name, false))
                         {
                             task.OnError(ItemError.Artikel.Allgemeines.ArticleHasNoName.ToList());
                             continue;
@@ -348,10 +348,10 @@ namespace Draderel.Marketplace.MeinPaket.Comunication
                         // with condition text "Used" the name "Shirt" becomes "Used: Shirt".
                         if (richArtikel.Condition != Condition.New)
                         {
-                            productDescritpion.Name = string.Format("{0}: {1}", richArtikel.ConditionText, productDescritpion.Name);
+                            productDescription.Name = string.Format("{0}: {1}", richArtikel.ConditionText, productDescription.Name);
                         }
 
-                        this.ProductDescriptions.Add(productDescritpion);
+                        this.ProductDescriptions.Add(productDescription);
                     }
                     catch (Exception e)
                     {
