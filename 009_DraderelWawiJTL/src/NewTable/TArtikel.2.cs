@@ -132,9 +132,9 @@ namespace Draderel.Wawi.JTL.NewTable
 
             if (filter != null)
             {
-                // Customer groups are only loaded when at least one filter of type 2 is
+                // Customer groups are only loaded when at least one customer group filter is
                 // configured.
-                if (filter.Any(f => f.Type == 2))
+                if (filter.Any(f => f.Type == Draderel.Common.Exchange.FilterArtikel.Customer))
                 {
                     TKundenGruppe.AddKundenGruppen(wawi, artikel);
                 }

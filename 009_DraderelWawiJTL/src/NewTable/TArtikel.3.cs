@@ -542,9 +542,9 @@ namespace Draderel.Wawi.JTL.NewTable
             {
                 if (filterArtikelList != null)
                 {
-                    // Filter type 8 turns on the dropshipping supplier lookup; when marketplace
-                    // stock is managed, only suppliers reporting stock above zero count.
-                    if (filterArtikelList.Any(filter => filter.Type == 8))
+                    // The dropshipping filter turns on the dropshipping supplier lookup; when
+                    // marketplace stock is managed, only suppliers reporting stock above zero count.
+                    if (filterArtikelList.Any(filter => filter.Type == FilterArtikel.Dropshipping))
                     {
                         if (artikel.StockPolicy)
                             dropshippingLieferant = wawi.Select<TLiefartikel>().Where(TLiefartikel.Columns.ArtikelKArtikel, artikel.WawiId).Where(TLiefartikel.Columns.DropShipping, 1).Where(TLiefartikel.Columns.Lagerbestand, ">", 0).ExecuteFirst();
@@ -583,10 +583,10 @@ namespace Draderel.Wawi.JTL.NewTable
             {
                 if (filterArtikelList != null)
                 {
-                    // Filter type 13 fills the warehouse list with warehouses that hold stock of
-                    // this article. The list is never cleared here, so warehouses already present
+                    // The warehouse filter fills the warehouse list with warehouses that hold stock
+                    // of this article. The list is never cleared here, so warehouses already present
                     // stay and one warehouse may be added more than once.
-                    if (filterArtikelList.Any(filter => filter.Type == 13))
+                    if (filterArtikelList.Any(filter => filter.Type == FilterArtikel.Lager))
                     {
                         List<TWarenLagerPlatzArtikel> warenPlatzArtikel = wawi.Select<TWarenLagerPlatzArtikel>().Where(TWarenLagerPlatzArtikel.Columns.Artikel, artikel.WawiId).Execute();
                         if (warenPlatzArtikel != null)
