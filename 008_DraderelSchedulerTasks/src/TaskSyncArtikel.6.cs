@@ -115,12 +115,12 @@ namespace Draderel.Scheduler.Tasks {
 			}
 			return true;
 		}
-		protected void Assert<T>(DatabaseConnector unicorn, T t, Action<T> onValid) where T : Artikel {
-			bool flag = false;
-			if (t.FunktionsAttribute != null && t.FunktionsAttribute.ContainsKey("novakochildlisting")) {
+		protected void Assert<T>(DatabaseConnector unicorn, T artikel, Action<T> onValid) where T : Artikel {
+			bool noVakoChildListing = false;
+			if (artikel.FunktionsAttribute != null && artikel.FunktionsAttribute.ContainsKey("novakochildlisting")) {
 				try {
-					if (t.FunktionsAttribute["novakochildlisting"].HasContent(false)) {
-						flag = t.FunktionsAttribute["novakochildlisting"].DecodeBool(false);
+					if (artikel.FunktionsAttribute["novakochildlisting"].HasContent(false)) {
+						noVakoChildListing = artikel.FunktionsAttribute["novakochildlisting"].DecodeBool(false);
 					}
 				} catch (Exception ex) {
 					Log.Warning(ex);
@@ -129,76 +129,76 @@ namespace Draderel.Scheduler.Tasks {
 			// A variation parent is handed on before any validation when the marketplace lists
 			// variations itself, unless child listing is turned off in the shop settings or per
 			// article.
-			if ((t.VakoArtikel.Count > 0 && !(t is VakoArtikel)) && (this.marketplace.Supports(Features.VariationIntegrationTransaction) || (this.marketplace.Supports(Features.HackedSyncAttribute) && this.shopSettings.ForceEmulatedVakos))
-					&& (!this.shopSettings.NoVakoChildListing && !flag)) {
-				onValid(t);
+			if ((artikel.VakoArtikel.Count > 0 && !(artikel is VakoArtikel)) && (this.marketplace.Supports(Features.VariationIntegrationTransaction) || (this.marketplace.Supports(Features.HackedSyncAttribute) && this.shopSettings.ForceEmulatedVakos))
+					&& (!this.shopSettings.NoVakoChildListing && !noVakoChildListing)) {
+				onValid(artikel);
 				return;
 			}
 			base.CheckForInterruptFlag();
 			ProcessUtilsSettings.CheckAndThrottleCPU();
-			bool flag2 = false;
-			List<ItemError> list = new List<ItemError>();
-			string text = string.Empty;
-			List<long> list2 = new List<long>();
+			bool checksRan = false;
+			List<ItemError> errors = new List<ItemError>();
+			string message = string.Empty;
+			List<long> errorCodes = new List<long>();
 			try {
 				// Base checks run first; marketplace article checks run only if these succeed with
 				// no errors, so stored messages come from the first stage that failed.
-				list = t.Assert(this.marketplace.AssertBase());
-				text = list.Map((ItemError error) => error.Message).Implode("; ");
-				list2 = list.Map((ItemError error) => error.Code);
-				flag2 = true;
-			} catch (Exception ex2) {
-				Log.Warning(ex2);
-				flag2 = false;
-				text = ex2.ToString();
+				errors = artikel.Assert(this.marketplace.AssertBase());
+				message = errors.Map((ItemError error) => error.Message).Implode("; ");
+				errorCodes = errors.Map((ItemError error) => error.Code);
+				checksRan = true;
+			} catch (Exception ex) {
+				Log.Warning(ex);
+				checksRan = false;
+				message = ex.ToString();
 				// A thrown check is stored under a single generic code, with the exception text as
 				// the message, so the failure still shows up in the error records.
-				list2.Add((long)ItemError.Sonstiges.ErrorOnAsserting.Code);
+				errorCodes.Add(ItemError.Sonstiges.ErrorOnAsserting.Code);
 			}
-			if (flag2 && list.Count == 0) {
-				if (!t.PortalId.HasContent(false)) {
+			if (checksRan && errors.Count == 0) {
+				if (!artikel.PortalId.HasContent(false)) {
 					// The fallback portal id is set only after the base checks pass and before the
 					// marketplace checks, which may rely on a portal id.
 					ExceptionUtils.DoCatched(delegate {
-						t.PortalFallbackId = this.shopSettings.FallbackPortalId;
+						artikel.PortalFallbackId = this.shopSettings.FallbackPortalId;
 					}, false, Log.LogLevel.TRANSACTION);
 				}
 				try {
-					list = t.Assert(this.marketplace.AssertArtikel());
-					text = list.Map((ItemError error) => error.Message).Implode("; ");
-					list2 = list.Map((ItemError error) => error.Code);
-				} catch (Exception ex3) {
-					Log.Warning(ex3);
-					flag2 = false;
-					text = ex3.ToString();
-					list2.Add((long)ItemError.Sonstiges.ErrorOnAsserting.Code);
+					errors = artikel.Assert(this.marketplace.AssertArtikel());
+					message = errors.Map((ItemError error) => error.Message).Implode("; ");
+					errorCodes = errors.Map((ItemError error) => error.Code);
+				} catch (Exception ex) {
+					Log.Warning(ex);
+					checksRan = false;
+					message = ex.ToString();
+					errorCodes.Add(ItemError.Sonstiges.ErrorOnAsserting.Code);
 				}
-				if (flag2 && list.Count == 0) {
-					onValid(t);
+				if (checksRan && errors.Count == 0) {
+					onValid(artikel);
 					return;
 				}
 				// The check uses the generic type T, so a variant passed in as a plain Artikel is
 				// recorded as an article error.
 				if (typeof(VakoArtikel).IsAssignableFrom(typeof(T))) {
-					UVariant.Error(unicorn, this.marketplace.Shop, t as VakoArtikel, ErrorValue.EData, text, list2, false);
+					UVariant.Error(unicorn, this.marketplace.Shop, artikel as VakoArtikel, ErrorValue.EData, message, errorCodes, false);
 					Log.Transaction("Assert error: variant/vako {0}", new object[] {
-						t
+						artikel
 					});
 				} else {
-					UArtikel.Error(unicorn, this.marketplace.Shop, t, ErrorValue.EData, text, list2, false);
+					UArtikel.Error(unicorn, this.marketplace.Shop, artikel, ErrorValue.EData, message, errorCodes, false);
 					Log.Transaction("Assert error: artikel {0}", new object[] {
-						t
+						artikel
 					});
 				}
 			} else if (typeof(VakoArtikel).IsAssignableFrom(typeof(T))) {
-				UVariant.Error(unicorn, this.marketplace.Shop, t as VakoArtikel, ErrorValue.EData, text, list2, false);
+				UVariant.Error(unicorn, this.marketplace.Shop, artikel as VakoArtikel, ErrorValue.EData, message, errorCodes, false);
 				Log.Transaction("Assert error: variant/vako {0}", new object[] {
-					t
+					artikel
 				});
 			} else {
-				UArtikel.Error(unicorn, this.marketplace.Shop, t, ErrorValue.EData, text, list2, false);
+				UArtikel.Error(unicorn, this.marketplace.Shop, artikel, ErrorValue.EData, message, errorCodes, false);
 				Log.Transaction("Assert error: artikel {0}", new object[] {
-					t
+					artikel
 				});
 			}
 		}
@@ -210,14 +210,14 @@ namespace Draderel.Scheduler.Tasks {
 		protected void Assert(Draderel.Common.Database.DatabaseConnector unicorn, Draderel.Interface.Artikel artikel, Draderel.Interface.VakoArtikel vakoArtikel, Action<Draderel.Interface.VakoArtikel> onValid) {
 			base.CheckForInterruptFlag();
 			ProcessUtilsSettings.CheckAndThrottleCPU();
-			List<ItemError> list = vakoArtikel.Assert(this.marketplace.AssertBase());
-			string text = list.Map((ItemError error) => error.Message).Implode("; ");
-			List<long> list2 = list.Map((ItemError error) => error.Code);
-			if (list.Count > 0) {
-				UVariant.Error(unicorn, this.marketplace.Shop, vakoArtikel, ErrorValue.EData, text, list2, false);
+			List<ItemError> errors = vakoArtikel.Assert(this.marketplace.AssertBase());
+			string message = errors.Map((ItemError error) => error.Message).Implode("; ");
+			List<long> errorCodes = errors.Map((ItemError error) => error.Code);
+			if (errors.Count > 0) {
+				UVariant.Error(unicorn, this.marketplace.Shop, vakoArtikel, ErrorValue.EData, message, errorCodes, false);
 				Log.Transaction("Assert error on {0}: {1}", new object[] {
 					vakoArtikel,
-					text
+					message
 				});
 				return;
 			}

@@ -90,7 +90,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
             TArtikelAttribute tArtikelAttribute = new TArtikelAttribute();
             try
             {
-                tArtikelAttribute = wawi.Select<TArtikelAttribute>().Where((Enum)TArtikelAttribute.Columns.Artikel, artikel.WawiId).Where((Enum)TArtikelAttribute.Columns.Name, attributLastUse).ExecuteFirst();
+                tArtikelAttribute = wawi.Select<TArtikelAttribute>().Where(TArtikelAttribute.Columns.Artikel, artikel.WawiId).Where(TArtikelAttribute.Columns.Name, attributLastUse).ExecuteFirst();
             }
             catch (Exception ex)
             {
@@ -141,7 +141,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
             TArtikel tArtikel = null;
             try
             {
-                tArtikel = wawi.Select<TArtikel>().Where((Enum)TArtikel.Columns.ID, artikel.WawiId).ExecuteFirst();
+                tArtikel = wawi.Select<TArtikel>().Where(TArtikel.Columns.ID, artikel.WawiId).ExecuteFirst();
             }
             catch (Exception ex)
             {
@@ -155,7 +155,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                 tArtikel.Mod = DateTime.Now;
                 wawi.Save(tArtikel);
                 // When no description row exists, a new one is saved for the article.
-                TArtikelBeschreibung tArtikelBeschreibung = wawi.Select<TArtikelBeschreibung>().Where((Enum)TArtikelBeschreibung.Columns.Artikel, tArtikel.Id).ExecuteFirst() ?? new TArtikelBeschreibung();
+                TArtikelBeschreibung tArtikelBeschreibung = wawi.Select<TArtikelBeschreibung>().Where(TArtikelBeschreibung.Columns.Artikel, tArtikel.Id).ExecuteFirst() ?? new TArtikelBeschreibung();
                 tArtikelBeschreibung.Artikel = tArtikel.Id;
                 tArtikelBeschreibung.Name = artikel.Name;
                 wawi.Save(tArtikelBeschreibung);
@@ -166,7 +166,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
             THersteller tHersteller = new THersteller();
             try
             {
-                tHersteller = wawi.Select<THersteller>().Where((Enum)THersteller.Columns.Name, artikel.Hersteller.Name).ExecuteFirst();
+                tHersteller = wawi.Select<THersteller>().Where(THersteller.Columns.Name, artikel.Hersteller.Name).ExecuteFirst();
             }
             catch (Exception ex)
             {
@@ -187,7 +187,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                 TAttribut tAttribut = new TAttribut();
                 try
                 {
-                    tAttribut = wawi.Select<TAttribut>().Where((Enum)TAttribut.Columns.Artikel, artikel.WawiId).Where((Enum)TAttribut.Columns.Name, artikelAttribut.Titel).ExecuteFirst();
+                    tAttribut = wawi.Select<TAttribut>().Where(TAttribut.Columns.Artikel, artikel.WawiId).Where(TAttribut.Columns.Name, artikelAttribut.Titel).ExecuteFirst();
                 }
                 catch (Exception ex)
                 {
@@ -204,7 +204,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                     TTextattr tTextattr = new TTextattr();
                     try
                     {
-                        tTextattr = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.ID, neuerTextattr.Id).ExecuteFirst();
+                        tTextattr = wawi.Select<TTextattr>().Where(TTextattr.Columns.ID, neuerTextattr.Id).ExecuteFirst();
                     }
                     catch (Exception ex)
                     {
@@ -222,10 +222,10 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                 }
                 else
                 {
-                    TTextattr tTextattr2 = new TTextattr();
+                    TTextattr vorhandenerTextattr = new TTextattr();
                     try
                     {
-                        tTextattr2 = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.ID, tAttribut.Text).ExecuteFirst();
+                        vorhandenerTextattr = wawi.Select<TTextattr>().Where(TTextattr.Columns.ID, tAttribut.Text).ExecuteFirst();
                     }
                     catch (Exception ex)
                     {
@@ -233,10 +233,10 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                     }
                     // An existing text row is updated in place. A fresh row is created only when
                     // the referenced text row has gone.
-                    if (tTextattr2 != null)
+                    if (vorhandenerTextattr != null)
                     {
-                        tTextattr2.Value = artikelAttribut.Wert;
-                        wawi.Save(tTextattr2);
+                        vorhandenerTextattr.Value = artikelAttribut.Wert;
+                        wawi.Save(vorhandenerTextattr);
                     }
                     else
                     {
@@ -245,18 +245,18 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                             Value = artikelAttribut.Wert
                         };
                         wawi.Save(neuerTextattr);
-                        TTextattr tTextattr3 = new TTextattr();
+                        TTextattr gespeicherterTextattr = new TTextattr();
                         try
                         {
-                            tTextattr3 = wawi.Select<TTextattr>().Where((Enum)TTextattr.Columns.ID, neuerTextattr.Id).ExecuteFirst();
+                            gespeicherterTextattr = wawi.Select<TTextattr>().Where(TTextattr.Columns.ID, neuerTextattr.Id).ExecuteFirst();
                         }
                         catch (Exception ex)
                         {
                             Log.Warning(ex.Message);
                         }
-                        if (tTextattr3 != null)
+                        if (gespeicherterTextattr != null)
                         {
-                            tAttribut.Text = tTextattr3.Id;
+                            tAttribut.Text = gespeicherterTextattr.Id;
                             // Resetting String to 0 makes the attribute point only at the text
                             // value.
                             tAttribut.String = 0L;
@@ -304,7 +304,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
             TArtikelAttribute tArtikelAttribute = new TArtikelAttribute();
             try
             {
-                tArtikelAttribute = wawi.Select<TArtikelAttribute>().Where((Enum)TArtikelAttribute.Columns.Artikel, artikel.WawiId).Where((Enum)TArtikelAttribute.Columns.Name, attributLastUse).ExecuteFirst();
+                tArtikelAttribute = wawi.Select<TArtikelAttribute>().Where(TArtikelAttribute.Columns.Artikel, artikel.WawiId).Where(TArtikelAttribute.Columns.Name, attributLastUse).ExecuteFirst();
             }
             catch (Exception ex)
             {

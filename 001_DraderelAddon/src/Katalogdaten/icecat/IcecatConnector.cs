@@ -825,17 +825,17 @@ namespace Draderel.Addon.Katalogdaten.icecat
             // Builds key=value pairs joined by ';'. For example, ean_upc=123 and lang=de give
             // "ean_upc=123;lang=de;output=productxml".
             StringBuilder parameterBuilder = new StringBuilder();
-            bool flag = false;
+            bool separatorNeeded = false;
             foreach (string key in parameters.Keys)
             {
-                if (flag)
+                if (separatorNeeded)
                 {
                     parameterBuilder.Append(string.Format(";{0}={1}", key, Uri.EscapeDataString(Convert.ToString(parameters[key]))));
                 }
                 else
                 {
                     parameterBuilder.Append(string.Format("{0}={1}", key, Uri.EscapeDataString(Convert.ToString(parameters[key]))));
-                    flag = true;
+                    separatorNeeded = true;
                 }
             }
             parameterBuilder.Append(";output=productxml");

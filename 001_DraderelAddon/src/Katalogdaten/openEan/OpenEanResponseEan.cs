@@ -13,38 +13,38 @@ namespace Draderel.Addon.Katalogdaten.openEan
 
         public OpenEanResponseEan(string response)
         {
-            List<string> first = new List<string>();
-            List<string> name = new List<string>();
-            bool flag = false;
-            foreach (string str in System.Text.RegularExpressions.Regex.Split(response, "\r\n|\r|\n"))
+            List<string> linesAfterSeparator = new List<string>();
+            List<string> linesBeforeSeparator = new List<string>();
+            bool separatorSeen = false;
+            foreach (string line in System.Text.RegularExpressions.Regex.Split(response, "\r\n|\r|\n"))
             {
-                if (str.Equals("---"))
+                if (line.Equals("---"))
                 {
-                    flag = true;
+                    separatorSeen = true;
                 }
                 else
                 {
-                    if (str.Equals("end"))
+                    if (line.Equals("end"))
                     {
                         break;
                     }
-                    if (str.HasContent() && !str.Equals("---") && !str.Equals("end"))
+                    if (line.HasContent() && !line.Equals("---") && !line.Equals("end"))
                     {
-                        if (!flag)
+                        if (!separatorSeen)
                         {
-                            name.Add(str);
+                            linesBeforeSeparator.Add(line);
                         }
                         else
                         {
-                            first.Add(str);
+                            linesAfterSeparator.Add(line);
                         }
                     }
-                    if ((first.Count > 0 || name.Count > 0))
+                    if ((linesAfterSeparator.Count > 0 || linesBeforeSeparator.Count > 0))
                     {
                         Success = SuccessValue.Found;
                         Result = new OpenEanProduct();
                         Result.Attribute = new List<string>();
-                        Result.EAN = (first.Count <= 0 ? name[0] : first[0]);
+                        Result.EAN = (linesAfterSeparator.Count <= 0 ? linesBeforeSeparator[0] : linesAfterSeparator[0]);
                     }
                     else
                     {

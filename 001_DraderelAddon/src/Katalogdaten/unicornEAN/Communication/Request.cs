@@ -43,45 +43,44 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN.Communication
 
 		private static Dictionary<string, object> BuildParameters(string action, Dictionary<string, string> parameterDic)
 		{
-			Dictionary<string, object> strs = new Dictionary<string, object>();
-			string str = Request.NextNonce().ToString().CalculateMd5Hash();
-			string empty = (str + Request.MD5_ADD).CalculateMd5Hash();
-			strs["api_key1"] = str;
-			strs["api_key2"] = empty;
+			Dictionary<string, object> parameters = new Dictionary<string, object>();
+			string apiKey1 = Request.NextNonce().ToString().CalculateMd5Hash();
+			string apiKey2 = (apiKey1 + Request.MD5_ADD).CalculateMd5Hash();
+			parameters["api_key1"] = apiKey1;
+			parameters["api_key2"] = apiKey2;
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append(string.Concat("action=", action));
-			foreach (KeyValuePair<string, string> strs1 in parameterDic)
+			foreach (KeyValuePair<string, string> entry in parameterDic)
 			{
-				if (!strs1.Key.HasContent() || !strs1.Value.HasContent())
+				if (!entry.Key.HasContent() || !entry.Value.HasContent())
 				{
 					continue;
 				}
-				string key = strs1.Key;
-				string value = strs1.Value;
+				string key = entry.Key;
+				string value = entry.Value;
 				key = HttpUtility.UrlEncode(HtmlUtils.StripControlCharacters(key), Encoding.Default).FixEncode();
 				value = HttpUtility.UrlEncode(HtmlUtils.StripControlCharacters(value), Encoding.Default).FixEncode();
 				stringBuilder.Append(string.Concat("&", key, "=", value));
 			}
-			strs["data"] = UCrypter.Encrypt(stringBuilder.ToString());
-			return strs;
+			parameters["data"] = UCrypter.Encrypt(stringBuilder.ToString());
+			return parameters;
 		}
 
         public Answer Send(string action, Dictionary<string, string> parameterDic)
 		{
-			string empty = string.Empty;
-			Dictionary<string, object> strs = Request.BuildParameters(action, parameterDic);
-			foreach (KeyValuePair<string, object> str in strs)
+			string postData = string.Empty;
+			Dictionary<string, object> parameters = Request.BuildParameters(action, parameterDic);
+			foreach (KeyValuePair<string, object> parameter in parameters)
 			{
-				KeyValuePair<string, object> keyValuePair = str;
-                empty = string.Concat(empty, "&", keyValuePair.Key, "=", keyValuePair.Value);
+                postData = string.Concat(postData, "&", parameter.Key, "=", parameter.Value);
 			}
-			string text = (new MyWebRequest(Request.URL, Request.REQUEST_METHOD, empty)).GetResponse();
+			string responseText = (new MyWebRequest(Request.URL, Request.REQUEST_METHOD, postData)).GetResponse();
 			try
 			{
-				if (text.HasContent())
+				if (responseText.HasContent())
 				{
-					AnswerState answerState = JsonConvert.DeserializeObject<AnswerState>(text);
-					if (answerState.key.Equals((strs["api_key2"] + Request.MD5_ADD).CalculateMd5Hash()))
+					AnswerState answerState = JsonConvert.DeserializeObject<AnswerState>(responseText);
+					if (answerState.key.Equals((parameters["api_key2"] + Request.MD5_ADD).CalculateMd5Hash()))
 					{
 						if (answerState.state == 100)
 						{
@@ -108,8 +107,8 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN.Communication
                 Answer answer = null;
 				try
 				{
-                    answer = JsonConvert.DeserializeObject<Answer>(text);
-                    Log.Verbose(text);
+                    answer = JsonConvert.DeserializeObject<Answer>(responseText);
+                    Log.Verbose(responseText);
 
                     if (answer != null && answer.answer != null)
                     {
@@ -161,7 +160,7 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN.Communication
                     Log.Warning("Could not get api answer");
                     Log.Warning("method: " + action);
 
-                    Log.Warning("response: " + text);
+                    Log.Warning("response: " + responseText);
                     Log.Warning(ex);
 				}
 				return answer;
