@@ -75,19 +75,19 @@ namespace Draderel.Core.Service
 
             try
             {
-                var p = Assembly.GetExecutingAssembly().Location;
-                if (!string.IsNullOrEmpty(p))
+                var assemblyPath = Assembly.GetExecutingAssembly().Location;
+                if (!string.IsNullOrEmpty(assemblyPath))
                 {
-                    var wp = Path.GetDirectoryName(p);
-                    if (!string.IsNullOrEmpty(wp))
+                    var assemblyDirectory = Path.GetDirectoryName(assemblyPath);
+                    if (!string.IsNullOrEmpty(assemblyDirectory))
                     {
-                        var f = Path.Combine(wp, "parameters.json");
+                        var parameterFile = Path.Combine(assemblyDirectory, "parameters.json");
 
-                        if (File.Exists(f))
+                        if (File.Exists(parameterFile))
                         {
                             // A missing or unreadable file leaves coreParameterFile null, and
                             // CoreParameter is still built from it.
-                            coreParameterFile = JsonConvert.DeserializeObject<CoreParameterFile>(new StreamReader(f).ReadToEnd());
+                            coreParameterFile = JsonConvert.DeserializeObject<CoreParameterFile>(new StreamReader(parameterFile).ReadToEnd());
                         }
                     }
                 }
@@ -107,15 +107,15 @@ namespace Draderel.Core.Service
 
             try
             {
-                var p = Assembly.GetExecutingAssembly().Location;
-                if (!string.IsNullOrEmpty(p))
+                var assemblyPath = Assembly.GetExecutingAssembly().Location;
+                if (!string.IsNullOrEmpty(assemblyPath))
                 {
-                    var wp = Path.GetDirectoryName(p);
-                    if (!string.IsNullOrEmpty(wp))
+                    var assemblyDirectory = Path.GetDirectoryName(assemblyPath);
+                    if (!string.IsNullOrEmpty(assemblyDirectory))
                     {
                         // Deleted on every start and written again only when Dump is set. A
                         // dump.json present on disk therefore always comes from the current start.
-                        var dump = Path.Combine(wp, "dump.json");
+                        var dump = Path.Combine(assemblyDirectory, "dump.json");
 
                         if (File.Exists(dump)) File.Delete(dump);
                     }
@@ -131,13 +131,13 @@ namespace Draderel.Core.Service
             {
                 try
                 {
-                    var p = Assembly.GetExecutingAssembly().Location;
-                    if (!string.IsNullOrEmpty(p))
+                    var assemblyPath = Assembly.GetExecutingAssembly().Location;
+                    if (!string.IsNullOrEmpty(assemblyPath))
                     {
-                        var wp = Path.GetDirectoryName(p);
-                        if (!string.IsNullOrEmpty(wp))
+                        var assemblyDirectory = Path.GetDirectoryName(assemblyPath);
+                        if (!string.IsNullOrEmpty(assemblyDirectory))
                         {
-                            var dump = Path.Combine(wp, "dump.json");
+                            var dump = Path.Combine(assemblyDirectory, "dump.json");
 
                             // Serialises the effective CoreParameter, not the raw file, so values
                             // that came from CoreParameter itself also appear in the dump.
@@ -242,13 +242,13 @@ namespace Draderel.Core.Service
                                 // Math.Round rounds halves to even, so 2500 / 1000 gives 2. A
                                 // result of 0 is stored as 1, so every stored modulo is at least
                                 // 1.
-                                var syncModulo = (int)Math.Round(count / coreParameter[shop.Marketplace].QuickPrioArtikelPerTask);
-                                var syncModulo2 = (int)Math.Round(count / coreParameter[shop.Marketplace].QuickArtikelPerTask);
-                                var syncModulo3 = (int)Math.Round(count / coreParameter[shop.Marketplace].LazyArtikelPerTask);
+                                var quickPrioModulo = (int)Math.Round(count / coreParameter[shop.Marketplace].QuickPrioArtikelPerTask);
+                                var quickModulo = (int)Math.Round(count / coreParameter[shop.Marketplace].QuickArtikelPerTask);
+                                var lazyModulo = (int)Math.Round(count / coreParameter[shop.Marketplace].LazyArtikelPerTask);
 
-                                quickPrioShopModulo[shop] = syncModulo > 0 ? syncModulo : 1;
-                                quickShopModulo[shop] = syncModulo2 > 0 ? syncModulo2 : 1;
-                                lazyShopModulo[shop] = syncModulo3 > 0 ? syncModulo3 : 1;
+                                quickPrioShopModulo[shop] = quickPrioModulo > 0 ? quickPrioModulo : 1;
+                                quickShopModulo[shop] = quickModulo > 0 ? quickModulo : 1;
+                                lazyShopModulo[shop] = lazyModulo > 0 ? lazyModulo : 1;
                             }, shopSettings.JtlAccess);
                         }
                         catch (Exception e)
@@ -835,8 +835,8 @@ namespace Draderel.Core.Service
             // Unsettled settings are checked once right away, not only after the first interval.
             AddTimer(coreParameter.CheckSettingsIntervall, CheckSettingsTasks.CheckForUnsettles, true);
             // A shop's root category that the Wawi no longer holds is reset on the same interval.
-            AddTimer(coreParameter.CheckSettingsIntervall, cc);
-            AddTimer(coreParameter.SearchNewArtiklesCheckIntervall, () => CheckSettingsTasks.CheckNewArtikles(coreParameter.SearchNewArtiklesCheckIntervall));
+            AddTimer(coreParameter.CheckSettingsIntervall, CheckRootKategorie);
+            AddTimer(coreParameter.SearchNewArtiklesCheckIntervall, () => CheckSettingsTasks.CheckNewArtikel(coreParameter.SearchNewArtiklesCheckIntervall));
 
             // These four lists are declared outside the lazy timer, so every tick adds to the same
             // instances. They are emptied at the end of each tick, after being handed to the
@@ -1403,7 +1403,7 @@ namespace Draderel.Core.Service
             }, true);
 
             // Parcel notifications to the buyers go out on the same interval.
-            AddTimer(coreParameter.SMSIntervall, cf);
+            AddTimer(coreParameter.SMSIntervall, SendNotifications);
 
             AddTimer(coreParameter.EANPortalUploadIntervall, () =>
             {
@@ -1629,7 +1629,7 @@ namespace Draderel.Core.Service
                 }
             }, false);
 #else
-            AddTimer(coreParameter.RescheduleOldArtikelIntervall, ci, false);
+            AddTimer(coreParameter.RescheduleOldArtikelIntervall, RescheduleOldArtikel, false);
 #endif
 
             // Same logic as the start-up block in OnStart, but gated by CompleteUpdateTimeSpans
@@ -1808,7 +1808,7 @@ namespace Draderel.Core.Service
                         {
                             // The highest known version is saved on every run, whether or not
                             // updates were found.
-                            UVersion.KvKey = (long)WindowsUpdateApi.HighestWawiVersion;
+                            UVersion.KvKey = WindowsUpdateApi.HighestWawiVersion;
                             UVersion.Save(unicorn);
 
                             if (hasUpdates)
@@ -1940,7 +1940,7 @@ namespace Draderel.Core.Service
                 }
             }, true);
 #else
-            AddTimer(coreParameter.InactiveScheduleIntervall, cj, true);
+            AddTimer(coreParameter.InactiveScheduleIntervall, InactiveSchedule, true);
 #endif
 
             Log.Info("Started Timers");

@@ -241,10 +241,10 @@ namespace Draderel.Core.Service
             // UpdateScheme repairs at most one database per call. The second call can repair the
             // licence database once the first has made the unicorn database consistent. Each step
             // is caught on its own, so one failure does not skip the ones after it.
-            ExceptionUtils.DoCatched((Action) (() => CoreService.UpdateScheme(unicorn)));
-            ExceptionUtils.DoCatched((Action) (() => CoreService.ClearOldSql(unicorn)));
-            ExceptionUtils.DoCatched((Action) (() => CoreService.UpdateScheme(unicorn)));
-            ExceptionUtils.DoCatched(new Action(ExecuteSqlFile));
+            ExceptionUtils.DoCatched(() => CoreService.UpdateScheme(unicorn));
+            ExceptionUtils.DoCatched(() => CoreService.ClearOldSql(unicorn));
+            ExceptionUtils.DoCatched(() => CoreService.UpdateScheme(unicorn));
+            ExceptionUtils.DoCatched(ExecuteSqlFile);
             Log.Info("Databases updated");
           }
           if (manualUpdate)
@@ -261,15 +261,15 @@ namespace Draderel.Core.Service
             catch (Exception)
             {
             }
-            ExceptionUtils.DoCatched((Action) (() => Draderel.Updater.Program.RemoveUpdateFlags()));
+            ExceptionUtils.DoCatched(() => Draderel.Updater.Program.RemoveUpdateFlags());
             // A null token falls back to a fixed default.
-            ExceptionUtils.DoCatched((Action) (() => Draderel.Updater.Program.SetToken(applicationSettings.Token ?? "12345")));
+            ExceptionUtils.DoCatched(() => Draderel.Updater.Program.SetToken(applicationSettings.Token ?? "12345"));
             // The version is only ever raised. When it is already at or above the standard
             // version, the version write, log entry, install time and notification are all
             // skipped.
             if (VersionUtils.Version < VersionUtils.Standardversion)
             {
-              ExceptionUtils.DoCatched((Action) (() => Draderel.Updater.Program.SetVersion(VersionUtils.Standardversion)));
+              ExceptionUtils.DoCatched(() => Draderel.Updater.Program.SetVersion(VersionUtils.Standardversion));
               try
               {
                 try
@@ -293,7 +293,7 @@ namespace Draderel.Core.Service
               {
                 Log.Warning(ex);
               }
-              ExceptionUtils.DoCatched((Action) (() => Log.Update("Successfully MANUALLY updated to version {0}", (object) VersionUtils.Standardversion)));
+              ExceptionUtils.DoCatched(() => Log.Update("Successfully MANUALLY updated to version {0}", VersionUtils.Standardversion));
               try
               {
                 applicationSettings.LastUpdateInstall = DateTime.Now;
@@ -302,7 +302,7 @@ namespace Draderel.Core.Service
               catch
               {
               }
-              ApplicationSettings.SetGuiNotification(string.Format("unicorn 2 wurde erfolgreich manuell geupdatet (Version: {0})", (object) VersionUtils.Standardversion));
+              ApplicationSettings.SetGuiNotification(string.Format("unicorn 2 wurde erfolgreich manuell geupdatet (Version: {0})", VersionUtils.Standardversion));
             }
           }
         })).Start();
@@ -422,7 +422,7 @@ namespace Draderel.Core.Service
     {
       Log.Info("Updating database");
       string appToken = string.Empty;
-      DatabaseConnector.DoWith((Action<DatabaseConnector>) (unicorn =>
+      DatabaseConnector.DoWith(unicorn =>
       {
         try
         {
@@ -434,7 +434,7 @@ namespace Draderel.Core.Service
         catch
         {
         }
-      }), (ILogin) new UnicornLogin());
+      }, (ILogin) new UnicornLogin());
       Log.Info("Check permissions");
       string registryToken = string.Empty;
       try
@@ -460,7 +460,7 @@ namespace Draderel.Core.Service
           string tableName = firstChar.Equals('U') ? "t" + unicornError.Key.Name.Substring(1) : unicornError.Key.Name;
           // This only changes the log wording; views go through the same table handling below.
           bool isView = tableName.ToLower().StartsWith("v");
-          Log.Info("{0}: {1}", isView ? (object) "View" : (object) "Table", (object) tableName);
+          Log.Info("{0}: {1}", isView ? "View" : "Table", tableName);
           List<string> existingTables = new List<string>();
           MasterLogin masterLogin = new MasterLogin();
           // Types whose full name contains "Licence" target the licence database, and all others
@@ -522,7 +522,7 @@ namespace Draderel.Core.Service
                 // sysobjects guard with one or two spaces before WITH, with or without the
                 // draderel_ prefix. Both sides are upper-cased, so case is ignored. The closing
                 // quote keeps tShop from matching tShopItem.
-                if (!inCreateBlock && (line.ToUpper().Contains(string.Format("CREATE TABLE \"{0}\"", (object) tableName.ToUpper())) || line.ToUpper().Contains(string.Format("IF NOT EXISTS (SELECT * FROM SYSOBJECTS WITH (NOLOCK) WHERE NAME = '{0}'", (object) tableName.ToUpper())) || line.ToUpper().Contains(string.Format("IF NOT EXISTS (SELECT * FROM SYSOBJECTS  WITH (NOLOCK) WHERE NAME = '{0}'", (object) tableName.ToUpper())) || (line.ToUpper().Contains(string.Format("IF NOT EXISTS (SELECT * FROM SYSOBJECTS WITH (NOLOCK) WHERE NAME = 'DRADEREL_{0}'", (object) tableName.ToUpper())) || line.ToUpper().Contains(string.Format("IF NOT EXISTS (SELECT * FROM SYSOBJECTS  WITH (NOLOCK) WHERE NAME = 'DRADEREL_{0}'", (object) tableName.ToUpper())))))
+                if (!inCreateBlock && (line.ToUpper().Contains(string.Format("CREATE TABLE \"{0}\"", tableName.ToUpper())) || line.ToUpper().Contains(string.Format("IF NOT EXISTS (SELECT * FROM SYSOBJECTS WITH (NOLOCK) WHERE NAME = '{0}'", tableName.ToUpper())) || line.ToUpper().Contains(string.Format("IF NOT EXISTS (SELECT * FROM SYSOBJECTS  WITH (NOLOCK) WHERE NAME = '{0}'", tableName.ToUpper())) || (line.ToUpper().Contains(string.Format("IF NOT EXISTS (SELECT * FROM SYSOBJECTS WITH (NOLOCK) WHERE NAME = 'DRADEREL_{0}'", tableName.ToUpper())) || line.ToUpper().Contains(string.Format("IF NOT EXISTS (SELECT * FROM SYSOBJECTS  WITH (NOLOCK) WHERE NAME = 'DRADEREL_{0}'", tableName.ToUpper())))))
                 {
                   inCreateBlock = true;
                   query = line + "\r\n";
@@ -533,7 +533,7 @@ namespace Draderel.Core.Service
             {
               if (tableExists)
               {
-                Log.Info("{0} already exists: {1}", isView ? (object) "View" : (object) "Table", (object) tableName.ToUpper());
+                Log.Info("{0} already exists: {1}", isView ? "View" : "Table", tableName.ToUpper());
                 if (unicornError.Value != null && unicornError.Value.Count == 0)
                   Log.Warning("No missed column found");
                 foreach (string columnError in unicornError.Value)
@@ -547,23 +547,23 @@ namespace Draderel.Core.Service
                   missingColumn = missingColumn.Replace(" ", string.Empty);
                   if (TextUtils.HasContent(missingColumn, false))
                   {
-                    Log.Info("missing column found: {0}", (object) missingColumn);
-                    Log.ReleaseVerbose("Query is {0}", (object) query);
+                    Log.Info("missing column found: {0}", missingColumn);
+                    Log.ReleaseVerbose("Query is {0}", query);
                     string columnQuery = string.Empty;
                     using (StringReader queryReader = new StringReader(query))
                     {
                       string queryLine;
                       while ((queryLine = queryReader.ReadLine()) != null)
                       {
-                        Log.ReleaseVerbose("Check line for missing column: {0}", (object) queryLine);
+                        Log.ReleaseVerbose("Check line for missing column: {0}", queryLine);
                         // The first line of the block that contains the name anywhere, ignoring
                         // case, wins. The header lines are searched too, so a name that is part of
                         // another column's name or of the table name can match an earlier line.
                         if (queryLine.ToUpper().Contains(missingColumn.ToUpper()))
                         {
                           Log.ReleaseVerbose("Found column");
-                          columnQuery = string.Format("ALTER TABLE {0} ADD {1}", (object) tableName, (object) queryLine);
-                          Log.ReleaseVerbose("ColumnQuery is: {0}", (object) columnQuery);
+                          columnQuery = string.Format("ALTER TABLE {0} ADD {1}", tableName, queryLine);
+                          Log.ReleaseVerbose("ColumnQuery is: {0}", columnQuery);
                           break;
                         }
                       }
@@ -577,7 +577,7 @@ namespace Draderel.Core.Service
                       if (TextUtils.LastChar(columnQuery).Equals(","))
                         columnQuery = columnQuery.Substring(0, columnQuery.Length - 1);
                       columnQuery = columnQuery + ";";
-                      DatabaseConnector.DoWith((Action<DatabaseConnector>) (master => master.Execute(columnQuery)), (ILogin) masterLogin);
+                      DatabaseConnector.DoWith(master => master.Execute(columnQuery), (ILogin) masterLogin);
                     }
                     else
                       Log.Warning("ColumnQuery is empty!");
@@ -586,10 +586,10 @@ namespace Draderel.Core.Service
               }
               else
               {
-                Log.Info("{0} is missing: {1}", isView ? (object) "View" : (object) "Table", (object) tableName.ToUpper());
+                Log.Info("{0} is missing: {1}", isView ? "View" : "Table", tableName.ToUpper());
                 // For a missing table, the whole collected block is executed, starting at its
                 // guard or CREATE line.
-                DatabaseConnector.DoWith((Action<DatabaseConnector>) (master => master.Execute(query)), (ILogin) masterLogin);
+                DatabaseConnector.DoWith(master => master.Execute(query), (ILogin) masterLogin);
               }
             }
             else
@@ -620,7 +620,7 @@ namespace Draderel.Core.Service
             jtlAccessSet.Add(shopSettings.JtlAccess);
         }
         foreach (ILogin login in jtlAccessSet)
-          DatabaseConnector.DoWith((Action<DatabaseConnector>) (wawi => wawi.Execute(Properties.Resources.wawiClear)), login);
+          DatabaseConnector.DoWith(wawi => wawi.Execute(Properties.Resources.wawiClear), login);
       }
       catch (Exception ex)
       {

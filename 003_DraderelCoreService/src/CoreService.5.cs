@@ -287,7 +287,7 @@ namespace Draderel.Core.Service
 			}
 		}
 
-		private void ca()
+		private void RestartAutomatically()
 		{
 			// Returning early when a stop is pending makes repeated calls do nothing.
 			if (awaitingStop)
@@ -483,7 +483,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 			}
 		}
 
-		private void cc()
+		private void CheckRootKategorie()
 		{
 			ForEachShop("Settings", (unicorn, shop, shopSettings) =>
 			{
@@ -516,7 +516,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 			});
 		}
 
-		private void ce()
+		private void RequestSearchNewArtikel()
 		{
 			if (LicenceActive)
 			{
@@ -560,7 +560,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 			}
 		}
 
-		private void cf()
+		private void SendNotifications()
 		{
 			if (LicenceActive)
 			{
@@ -595,8 +595,8 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 			}
 		}
 
-#if OTHER_TASK_GENERATION // cg/ch: EanPortalUploader and VMostErrors exist nowhere; nothing calls them
-		private void cg()
+#if OTHER_TASK_GENERATION // UploadEanPortal/SendMostErrorsStatistic: EanPortalUploader and VMostErrors exist nowhere; nothing calls them
+		private void UploadEanPortal()
 		{
 			if (LicenceActive)
 			{
@@ -632,7 +632,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 			}
 		}
 
-		private void ch()
+		private void SendMostErrorsStatistic()
 		{
 			if (LicenceActive)
 			{
@@ -675,7 +675,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 		}
 
 #endif
-		private void ci()
+		private void RescheduleOldArtikel()
 		{
 			if (LicenceActive)
 			{
@@ -710,7 +710,7 @@ Bitte aktivieren Sie ebenfalls die automatische Dienste-Neustartung in den unico
 			}
 		}
 
-		private void cj()
+		private void InactiveSchedule()
 		{
 			if (LicenceActive)
 			{

@@ -354,7 +354,7 @@ namespace Draderel.Core.Service
             /// As OnStart does once: each shop syncing articles, inside its LazyTimeSpans, whose last
             /// search for new articles is older than the check interval, searches again.
             /// </summary>
-            public static void CheckNewArtikles(int interval)
+            public static void CheckNewArtikel(int interval)
             {
                 DatabaseConnector.DoWithUnicorn(unicorn =>
                 {
