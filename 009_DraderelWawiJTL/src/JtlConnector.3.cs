@@ -26,7 +26,7 @@ namespace Draderel.Wawi.JTL
 {
 	public partial class JtlConnector
 	{
-		public virtual bool AddBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, String licence, String haendlerPlz, Land haendlerLand, Action<Bestellung> checkAddress, Action<Bestellung> onSucces,
+		public virtual bool AddBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, String licence, String haendlerPlz, Land haendlerLand, Action<Bestellung> checkAddress, Action<Bestellung> onSuccess,
 			Action<List<ItemError>> onError)
 		{
 			var uShop = unicorn.Select<UShop>().Where(UShop.Columns.ID, bestellung.Shop.Id).ExecuteFirst();
@@ -182,7 +182,7 @@ namespace Draderel.Wawi.JTL
 						ExceptionUtils.DoCatched(() => { checkAddress(bestellung); });
 
 						Log.ReleaseVerbose("Bestellung is new, {0}", bestellung.ShopId);
-						CreateBestellung(wawi, unicorn, bestellung, tZahlungsart, licence, haendlerPlz, haendlerLand, uShop, zahlungsartBestellung, settings, onSucces, onError);
+						CreateBestellung(wawi, unicorn, bestellung, tZahlungsart, licence, haendlerPlz, haendlerLand, uShop, zahlungsartBestellung, settings, onSuccess, onError);
 					}
 					else
 					{
@@ -194,7 +194,7 @@ namespace Draderel.Wawi.JTL
 						{
 							Procedures.Wawi.BestellungLoeschen(wawi, tBestellung.Id);
 							Log.ReleaseVerbose("Bestellung is new, {0}", bestellung.ShopId);
-							CreateBestellung(wawi, unicorn, bestellung, tZahlungsart, licence, haendlerPlz, haendlerLand, uShop, zahlungsartBestellung, settings, onSucces, onError);
+							CreateBestellung(wawi, unicorn, bestellung, tZahlungsart, licence, haendlerPlz, haendlerLand, uShop, zahlungsartBestellung, settings, onSuccess, onError);
 						}
 						else
 						{
@@ -564,23 +564,23 @@ namespace Draderel.Wawi.JTL
 				return kundenummer;
 			}
 
-			var num = wawi.Select<TLaufendeNummern>().Where(TLaufendeNummern.Columns.Firma, tBenutzer.Firma).Where(TLaufendeNummern.Columns.Name, "Kunde").ExecuteFirst()
+			var laufendeNummer = wawi.Select<TLaufendeNummern>().Where(TLaufendeNummern.Columns.Firma, tBenutzer.Firma).Where(TLaufendeNummern.Columns.Name, "Kunde").ExecuteFirst()
 				?? wawi.Select<TLaufendeNummern>().Where(TLaufendeNummern.Columns.Firma, 0).Where(TLaufendeNummern.Columns.Name, "Kunde").ExecuteFirst();
 
-			if (num != null)
+			if (laufendeNummer != null)
 			{
 				// Prefix, number and suffix are joined and then the counter is incremented; for
 				// example, prefix "K", number 41 and an empty suffix give "K41", and the counter
 				// is stored as 42.
-				kundenummer = num.Prefix + num.Nummer + num.Suffix;
-				num.Nummer++;
-				wawi.Update(num).Execute();
+				kundenummer = laufendeNummer.Prefix + laufendeNummer.Nummer + laufendeNummer.Suffix;
+				laufendeNummer.Nummer++;
+				wawi.Update(laufendeNummer).Execute();
 			}
 			else
 			{
 				// When no counter exists, one is created for the user's company. It hands out
 				// number 1 now and is stored with 2 as the next value.
-				num = new TLaufendeNummern
+				laufendeNummer = new TLaufendeNummern
 				{
 					Name = "Kunde",
 					Nummer = 1,
@@ -588,9 +588,9 @@ namespace Draderel.Wawi.JTL
 					Table = "tkunde",
 					Column = "cKundenNr"
 				};
-				kundenummer = num.Prefix + num.Nummer + num.Suffix;
-				num.Nummer++;
-				wawi.Insert(num);
+				kundenummer = laufendeNummer.Prefix + laufendeNummer.Nummer + laufendeNummer.Suffix;
+				laufendeNummer.Nummer++;
+				wawi.Insert(laufendeNummer);
 			}
 			return kundenummer;
 		}

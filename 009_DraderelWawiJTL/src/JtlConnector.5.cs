@@ -85,7 +85,7 @@ namespace Draderel.Wawi.JTL
                 Log.ReleaseVerbose("found article by kArtikel");
                 
                 //setting tax
-                Steuer lmwst = artikel.MwSt;
+                Steuer urspruenglicheMwSt = artikel.MwSt;
                 try
                 {
                     artikel.MwSt = NewTable.TArtikel.GetSteuer(wawi, shop, lieferland, artikel);
@@ -94,14 +94,14 @@ namespace Draderel.Wawi.JTL
                 {
                     Log.Warning("Exception on getting steuer");
                     Log.Warning(ex);
-                    artikel.MwSt = lmwst;
+                    artikel.MwSt = urspruenglicheMwSt;
                 }
                 // On the t3n marketplace the tax rate that came with the order is always kept,
                 // even when the database supplies one. An Undefined result also falls back to the
                 // rate that came with the order.
                 if(artikel.MwSt == Steuer.Undefined || bestellung.Shop.Marketplace == Marketplaces.t3n)
                 {
-                    artikel.MwSt = lmwst;
+                    artikel.MwSt = urspruenglicheMwSt;
                 }
 
                 //try to get article ean from wawi
@@ -125,13 +125,13 @@ namespace Draderel.Wawi.JTL
 
                         //import as normal article
                         artikel.ArtikelType = 1;
-                        Draderel.Wawi.JTL.NewTable.TBestellpos t2TWawiBestellpos = CreateBestellPos(wawi, artikel, tArtikel, tBestellung, ref pos);
+                        Draderel.Wawi.JTL.NewTable.TBestellpos tBestellpos = CreateBestellPos(wawi, artikel, tArtikel, tBestellung, ref pos);
 
-                        if (artikel is VakoArtikel && t2TWawiBestellpos != null)
+                        if (artikel is VakoArtikel && tBestellpos != null)
                         {
                             // Attributes are only stored for the normal-article path. Configurable
                             // and variant articles get no position attributes here.
-                            AddBestellEigenschaften(wawi, (VakoArtikel)artikel, t2TWawiBestellpos.Id);
+                            AddBestellEigenschaften(wawi, (VakoArtikel)artikel, tBestellpos.Id);
                         }
                     }
                     else
@@ -187,7 +187,7 @@ namespace Draderel.Wawi.JTL
                 //import as custom freeposition
 
                 //setting tax
-                Steuer lmwst = artikel.MwSt;
+                Steuer urspruenglicheMwSt = artikel.MwSt;
                 try
                 {
                     artikel.MwSt = NewTable.TArtikel.GetSteuer(wawi, shop, lieferland, artikel);
@@ -196,11 +196,11 @@ namespace Draderel.Wawi.JTL
                 {
                     Log.Warning("Exception on getting steuer");
                     Log.Warning(ex);
-                    artikel.MwSt = lmwst;
+                    artikel.MwSt = urspruenglicheMwSt;
                 }
                 if(artikel.MwSt == Steuer.Undefined)
                 {
-                    artikel.MwSt = lmwst;
+                    artikel.MwSt = urspruenglicheMwSt;
                 }
 
                 tArtikel = new NewTable.TArtikel() { ArtNr = artikel.ArtikelNummer ?? "unknown" };
@@ -255,7 +255,7 @@ namespace Draderel.Wawi.JTL
                     Bestellung_kBestellung = (int)tBestellung.Id,
                     VKPreis = artikel.Preis,
                     Anzahl = (decimal)artikel.Menge,
-                    Rabatt = (decimal)artikel.Rabatt,
+                    Rabatt = artikel.Rabatt,
                     String = (TextUtils.HasContent(artName, false) ? (artName) : (artikel.Name)),
                     ArtNr = tArtikel != null ? tArtikel.ArtNr : string.Empty,
                     Type = artikel.ArtikelType,
@@ -554,7 +554,7 @@ namespace Draderel.Wawi.JTL
                     // The gross price is derived from the stored net price of the parent article,
                     // not from the shop price, e.g. net 100.00 at 19 gives 119.00. The shop price
                     // only enters through the summand computed below.
-                    tVaterbestellpos.VKPreis = CalcBrutto(vaterArtikel.VKNetto, Steuer.GetSteuer((decimal)tVaterbestellpos.MwSt));
+                    tVaterbestellpos.VKPreis = CalcBrutto(vaterArtikel.VKNetto, Steuer.GetSteuer(tVaterbestellpos.MwSt));
                 }
                 catch(Exception ex)
                 {
@@ -562,7 +562,7 @@ namespace Draderel.Wawi.JTL
                     Log.Warning(ex);
                     // The fallback price is computed before MwSt is set, so a failure in the first
                     // attempt still leaves the price and the rate consistent at 19.
-                    tVaterbestellpos.VKPreis = CalcBrutto(vaterArtikel.VKNetto, Steuer.GetSteuer(19));
+                    tVaterbestellpos.VKPreis = CalcBrutto(vaterArtikel.VKNetto, Steuer.MwSt19);
                     tVaterbestellpos.MwSt = 19;
                 }
             }

@@ -108,7 +108,7 @@ namespace Draderel.Wawi.JTL
 
                             // If any step fails, the line falls back to 19 so it is still saved
                             // with a price.
-                            bestellPos.VKPreis = CalcBrutto(kindArtikel.VKNetto, Steuer.GetSteuer(19M));
+                            bestellPos.VKPreis = CalcBrutto(kindArtikel.VKNetto, Steuer.MwSt19);
                             bestellPos.MwSt = 19M;
                         }
                     }
@@ -133,7 +133,7 @@ namespace Draderel.Wawi.JTL
                             }
                             catch (Exception)
                             {
-                                bestellPos.VKNetto = CalcNetto(sum, Steuer.GetSteuer(19M));
+                                bestellPos.VKNetto = CalcNetto(sum, Steuer.MwSt19);
                             }
                         }
                         catch (Exception)

@@ -60,12 +60,12 @@ namespace Draderel.Wawi.JTL
 			{
 				return JtlConnector2.CategoryExists(wawi, kategorie);
 			}
-			var e = false;
+			var exists = false;
 			ExceptionUtils.DoCatched(() =>
 			{
-				e = wawi.Select<NewTable.TKategorie>().Where(NewTable.TKategorie.Columns.ID, kategorie.WawiKatId).ExecuteFirst() != null;
+				exists = wawi.Select<NewTable.TKategorie>().Where(NewTable.TKategorie.Columns.ID, kategorie.WawiKatId).ExecuteFirst() != null;
 			});
-			return e;
+			return exists;
 		}
 
 		public static bool HasImage(DatabaseConnector wawi, UShop shop, Interface.Artikel artikel, ArtikelBild artikelBild)

@@ -29,7 +29,6 @@ namespace Draderel.Wawi.JTL
     public class JtlConnector2 : JtlConnector
     {
         private const string ErrorArticlesPlaceholder = "$#_DRADEREL_PLACEHOLDER_4_ERROR_ARTICLES_#$";
-        private const int MarketplacePlatform = 140;
 
         public JtlConnector2(UShop shop)
             : base(shop)
@@ -684,7 +683,7 @@ namespace Draderel.Wawi.JTL
             }
         }
 
-        public override bool AddBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, string licence, string haendlerPlz, Land haendlerLand, Action<Bestellung> checkAddress, Action<Bestellung> onSucces, Action<List<ItemError>> onError)
+        public override bool AddBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, string licence, string haendlerPlz, Land haendlerLand, Action<Bestellung> checkAddress, Action<Bestellung> onSuccess, Action<List<ItemError>> onError)
         {
             var uShop = unicorn.Select<UShop>().Where(UShop.Columns.ID, bestellung.Shop.Id).ExecuteFirst();
             var settings = SettingsConnector.LoadSettings(unicorn, uShop);
@@ -805,7 +804,7 @@ namespace Draderel.Wawi.JTL
 
                         Log.ReleaseVerbose($"Bestellung is new, {bestellung.ShopId}");
 
-                        CreateBestellung(wawi, unicorn, bestellung, tZahlungsart, licence, haendlerPlz, haendlerLand, zahlungsartOriginal, settings, onSucces, onError);
+                        CreateBestellung(wawi, unicorn, bestellung, tZahlungsart, licence, haendlerPlz, haendlerLand, zahlungsartOriginal, settings, onSuccess, onError);
                     }
                     else
                     {
@@ -819,7 +818,7 @@ namespace Draderel.Wawi.JTL
                         {
                             wawi.Delete(tBestellung).Execute();
                             Log.ReleaseVerbose($"Bestellung is new, {bestellung.ShopId}");
-                            CreateBestellung(wawi, unicorn, bestellung, tZahlungsart, licence, haendlerPlz, haendlerLand, zahlungsartOriginal, settings, onSucces, onError);
+                            CreateBestellung(wawi, unicorn, bestellung, tZahlungsart, licence, haendlerPlz, haendlerLand, zahlungsartOriginal, settings, onSuccess, onError);
                         }
                         else
                         {
@@ -1253,7 +1252,7 @@ namespace Draderel.Wawi.JTL
             Log.Info("Finished rollup process");
         }
 
-        private void CreateBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, TZahlungsart tZahlungsart, string licence, string haendlerPlz, Land haendlerLand, string zahlungsartOriginal, ShopSettings orderSettings, Action<Bestellung> onSucces, Action<List<ItemError>> onError)
+        private void CreateBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, TZahlungsart tZahlungsart, string licence, string haendlerPlz, Land haendlerLand, string zahlungsartOriginal, ShopSettings orderSettings, Action<Bestellung> onSuccess, Action<List<ItemError>> onError)
         {
             TLieferadresse tLieferadresse;
             // Every insert below records its id here, so that any failure can call RollUp and
@@ -2095,7 +2094,7 @@ namespace Draderel.Wawi.JTL
                 RechnungsAdresse = (int)tRechnungsadresse.Id,
                 LieferAdresse = (int)tLieferadresse.Id,
                 Anmerkung = bestellung.Anmerkung,
-                Platform = MarketplacePlatform,
+                Platform = JtlConnector.PlatformDraderel,
                 Firma = iFirma,
                 Benutzer_kBenutzer = tBenutzer.Id,
                 Kunde_kKunde = tKunde.Id,
@@ -2382,7 +2381,7 @@ namespace Draderel.Wawi.JTL
                 Anzahl = 1,
                 String = VersandName,
                 Rabatt = 0,
-                VKNetto = (float)JtlConnector.CalcNetto(bestellung.Versandkosten, maxSteuer != null ? maxSteuer.Satz : 19.0m),
+                VKNetto = (float)JtlConnector.CalcNetto(bestellung.Versandkosten, (maxSteuer ?? Steuer.MwSt19).Satz),
                 ArtNr = null,
                 Type = 2,
                 Hinweis = null,
@@ -2581,7 +2580,7 @@ namespace Draderel.Wawi.JTL
                 UBestellung.SetStatistic(unicorn, Shop, bestellung, true);
             }
 
-            onSucces(bestellung);
+            onSuccess(bestellung);
         }
 
 
@@ -2919,8 +2918,7 @@ namespace Draderel.Wawi.JTL
                 builder.Append((char)((int)'A' + random.Next(letters + 1)));
             }
 
-            string random10Letters = builder.ToString();
-            return random10Letters;
+            return builder.ToString();
         }
 
 
@@ -3107,7 +3105,7 @@ namespace Draderel.Wawi.JTL
             var tBestellungen = wawi
                 .Select<TBestellung>()
                 .Where(TBestellung.Columns.Storno, 1)
-                .Where(TBestellung.Columns.Platform, MarketplacePlatform)
+                .Where(TBestellung.Columns.Platform, JtlConnector.PlatformDraderel)
                 .Where(TBestellung.Columns.Erstellt, ">=", DateTime.Now.AddDays(-days))
                 .Execute();
             foreach (var tBestellung in tBestellungen)

@@ -41,11 +41,11 @@ namespace Draderel.Wawi.JTL
         /// <summary>
         /// Writes one marketplace order into the inventory database. Each row it inserts is
         /// recorded in rollupDic so that RollUp can remove them all if a later step fails. Every
-        /// failure path calls RollUp and then onError, and returns without calling onSucces.
-        /// onSucces runs only after the whole method, including the steps after the commit marker,
+        /// failure path calls RollUp and then onError, and returns without calling onSuccess.
+        /// onSuccess runs only after the whole method, including the steps after the commit marker,
         /// has finished.
         /// </summary>
-        private void CreateBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, TZahlungsart tZahlungsart, String licence, String haendlerPlz, Land haendlerLand, UShop shop, String zahlungsartOriginal, ShopSettings settings, Action<Bestellung> onSucces, Action<List<ItemError>> onError)
+        private void CreateBestellung(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, TZahlungsart tZahlungsart, String licence, String haendlerPlz, Land haendlerLand, UShop shop, String zahlungsartOriginal, ShopSettings settings, Action<Bestellung> onSuccess, Action<List<ItemError>> onError)
         {
             // Rollup on ItemError
             Dictionary<String, Int64> rollupDic = new Dictionary<String, Int64>();
@@ -1238,22 +1238,22 @@ namespace Draderel.Wawi.JTL
             }
 
             //Steuersatz rausfinden mit der höchsten Wahrscheinlichkeit
-            Steuer fuerDenKram = null;
+            Steuer haeufigsteSteuer = null;
             // This pass picks the highest rate among the item rates. It sets the tie-breaker for
             // the next pass.
             foreach (Steuer s in steuerToAnzahl.Keys)
             {
                 //Falls leer nehme den ersten Steuersatz
-                if (fuerDenKram == null)
+                if (haeufigsteSteuer == null)
                 {
-                    fuerDenKram = s;
+                    haeufigsteSteuer = s;
                     continue;
                 }
 
                 //Falls der Satz höher ist
-                if (s.Satz > fuerDenKram.Satz)
+                if (s.Satz > haeufigsteSteuer.Satz)
                 {
-                    fuerDenKram = s;
+                    haeufigsteSteuer = s;
                     continue;
                 }
             }
@@ -1262,16 +1262,16 @@ namespace Draderel.Wawi.JTL
             foreach (Steuer s in steuerToAnzahl.Keys)
             {
                 //Falls leer nehme den ersten Steuersatz
-                if (fuerDenKram == null)
+                if (haeufigsteSteuer == null)
                 {
-                    fuerDenKram = s;
+                    haeufigsteSteuer = s;
                     continue;
                 }
 
                 //Falls der jeweilige Wert mehr Positionen hat
-                if (steuerToAnzahl[s] > steuerToAnzahl[fuerDenKram])
+                if (steuerToAnzahl[s] > steuerToAnzahl[haeufigsteSteuer])
                 {
-                    fuerDenKram = s;
+                    haeufigsteSteuer = s;
                     continue;
                 }
             }
@@ -1287,13 +1287,13 @@ namespace Draderel.Wawi.JTL
                 {
                     Artikel_kArtikel = 0,
                     Bestellung_kBestellung = Convert.ToInt32(tBestellung.Id),
-                    VKPreis = (Decimal)(-coupon.Rabatt),
-                    MwSt = (fuerDenKram ?? Steuer.MwSt19).Satz,
+                    VKPreis = -coupon.Rabatt,
+                    MwSt = (haeufigsteSteuer ?? Steuer.MwSt19).Satz,
                     Anzahl = 1,
                     String = couponAnmerkung,
                     //Optional
                     Rabatt = 0,
-                    VKNetto = CalcNetto(-coupon.Rabatt, fuerDenKram != null ? fuerDenKram.Satz : 19),
+                    VKNetto = CalcNetto(-coupon.Rabatt, (haeufigsteSteuer ?? Steuer.MwSt19).Satz),
                     ArtNr = null,
                     Type = 4,
                     Hinweis = coupon.Bemerkung,
@@ -1353,13 +1353,13 @@ namespace Draderel.Wawi.JTL
                     Artikel_kArtikel = 0, //cArtNr
                     Bestellung_kBestellung = Convert.ToInt32(tBestellung.Id),
                     VKPreis = bestellung.Versandkosten,
-                    MwSt = (fuerDenKram ?? Steuer.MwSt19).Satz,
+                    MwSt = (haeufigsteSteuer ?? Steuer.MwSt19).Satz,
                     Anzahl = 1,
                     String = versandName,
 
                     //Optional
                     Rabatt = 0,
-                    VKNetto = CalcNetto(bestellung.Versandkosten, fuerDenKram != null ? fuerDenKram.Satz : 19),
+                    VKNetto = CalcNetto(bestellung.Versandkosten, (haeufigsteSteuer ?? Steuer.MwSt19).Satz),
                     ArtNr = null,
                     Type = 2,
                     Hinweis = null,
@@ -1688,7 +1688,7 @@ namespace Draderel.Wawi.JTL
 
             /* END COMMIT */
 
-            onSucces(bestellung);
+            onSuccess(bestellung);
         }
         #endregion Private Methods
 

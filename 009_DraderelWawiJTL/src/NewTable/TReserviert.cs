@@ -106,7 +106,7 @@ namespace Draderel.Wawi.JTL.NewTable
             TReserviert reserviert = wawi.Select<TReserviert>()
                 .Where(Columns.Artikel, artikel.WawiId)
                 .Where(Columns.Key, (int)tBestellpos.Id)
-                .Where(Columns.Plattform, 140)
+                .Where(Columns.Plattform, JtlConnector.PlatformDraderel)
                 .ExecuteFirst();
 
             if (reserviert == null)
@@ -114,17 +114,16 @@ namespace Draderel.Wawi.JTL.NewTable
                 reserviert = new TReserviert();
                 reserviert.Artikel = (int)artikel.WawiId;
                 reserviert.Key = (int)tBestellpos.Id;
-                reserviert.Plattform = 140;
+                reserviert.Plattform = JtlConnector.PlatformDraderel;
             }
 
-            TReserviert betrag = reserviert;
             // The quantity is added, not set, so calling this twice for the same order line
             // reserves the amount twice.
-            betrag.Anzahl += (decimal)artikel.Menge;
-            wawi.Update(betrag)
+            reserviert.Anzahl += (decimal)artikel.Menge;
+            wawi.Update(reserviert)
                 .Where(Columns.Artikel, artikel.WawiId)
                 .Where(Columns.Key, (int)tBestellpos.Id)
-                .Where(Columns.Plattform, 140)
+                .Where(Columns.Plattform, JtlConnector.PlatformDraderel)
                 .Execute();
         }
     }
