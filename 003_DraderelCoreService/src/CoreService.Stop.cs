@@ -118,7 +118,7 @@ namespace Draderel.Core.Service {
             return shopModulos.Aggregate(string.Empty, (current, shopModulo) => current + "|" + shopModulo.Key.Id + "-" + shopModulo.Value + "|");
         }
 
-#if OTHER_TASK_GENERATION // needs the Release workers (WorkerCoreThreadsWorker, TypeConstants, ...) that exist nowhere; only CoreService.6 calls it
+#if OTHER_TASK_GENERATION // needs the Release workers (WorkerCoreThreadsWorker, TypeConstants, ...) that exist nowhere; only CoreService.LazySync calls it
         private void ForEachShop(string type, Dictionary<UShop, int> shopModulo, ActionValue action, Action<int, DatabaseConnector, UShop, ShopSettings> onShop, Action<object> onFinished) {
             if (awaitingStop) {
                 Log.Verbose("Core service awaiting stop, aborted {0} Task", type);
