@@ -421,14 +421,14 @@ namespace Draderel.Updater
 					
 				}
 				
-				Random rnd2 = new Random();
-				int minutes2 = 0;
+				Random random = new Random();
+				int waitMinutes = 0;
 				// Random load-control delay of 0 to 4 minutes (Next excludes the upper bound). It
 				// applies only once InitialUpdateDone is set, so a first install downloads at
 				// once.
 				if (InitialUpdateDone)
-					minutes2 = rnd2.Next(0, 5);
-				DateTime x = DateTime.Now.AddMinutes(minutes2);
+					waitMinutes = random.Next(0, 5);
+				DateTime downloadTime = DateTime.Now.AddMinutes(waitMinutes);
 
 				// The last package in the list is taken as the newest. The skip check below
 				// compares only this version.
@@ -483,8 +483,8 @@ namespace Draderel.Updater
 							Convert.ToDateTime(updatePackage.ReleaseDate).ToString("HH:mm:ss")));
 						sbChangelog.AppendLine(string.Format("Gefunden am {0} um {1} Uhr", DateTime.Now.ToString("dd.MM.yyyy"),
 							DateTime.Now.ToString("HH:mm:ss")));
-						sbChangelog.AppendLine(string.Format("Download am {0} um {1} Uhr", x.ToString("dd.MM.yyyy"),
-							x.ToString("HH:mm:ss")));
+						sbChangelog.AppendLine(string.Format("Download am {0} um {1} Uhr", downloadTime.ToString("dd.MM.yyyy"),
+							downloadTime.ToString("HH:mm:ss")));
 						// 1048576 is 1024 * 1024 bytes. For example, 5767168 bytes gives 5.5 and
 						// prints "5.5". "##.##" drops zeros, so 0.5 MB prints ".5".
 						sbChangelog.AppendLine(string.Format("Größe: {0} MB",
@@ -528,10 +528,10 @@ namespace Draderel.Updater
 				}
 				Log.Info(@"See changelog at {0}", pathConfigLog);
 
-				Log.Info(@"Wait for download {0} minutes (load control) (= {1})", minutes2, x);
+				Log.Info(@"Wait for download {0} minutes (load control) (= {1})", waitMinutes, downloadTime);
 				// A System.Timers.Timer rejects an interval of 0, so no delay becomes 1 ms. For
 				// example, 3 minutes gives 180000 ms. AutoReset false makes it fire once.
-				Timer t = new Timer(minutes2*60*1000 > 0 ? minutes2*60*1000 : 1) {AutoReset = false};
+				Timer t = new Timer(waitMinutes*60*1000 > 0 ? waitMinutes*60*1000 : 1) {AutoReset = false};
 				t.Elapsed += (s, a) =>
 				{
 					Timer father = s as Timer;

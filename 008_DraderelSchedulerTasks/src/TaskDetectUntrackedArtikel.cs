@@ -201,20 +201,20 @@ namespace Draderel.Scheduler.Tasks
             // so on.
             var query = wawi.Select<VNotExistingArtikel>()
                 .Where(VNotExistingArtikel.Columns.ArtikelNr, " % " + max + " = ", id);
-            var list = query.Execute();
+            var notExisting = query.Execute();
 
-            Log.Info("Found {0} not existing article for shop {1}", list.Count, shop.Id);
+            Log.Info("Found {0} not existing article for shop {1}", notExisting.Count, shop.Id);
             Log.Info("Found {0} uploaded article for shop {1}", marketplace.UploadedArticleCount, shop.Id);
 
             // Add new articles if not already uploaded/queued
-            foreach (var wawiArtikel in list)
+            foreach (var wawiArtikel in notExisting)
             {
                 // Counts only items actually queued as New, so the limit check below reflects
                 // items queued in this run.
                 if (UArtikel.CheckAction(unicorn, shop, new Artikel()
                 {
                     WawiId = wawiArtikel.Id
-                }, marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace, ActionValue.New, false, false, true, null, String.Format("TaskDetectUntrackedArtikel.Check (at NOT existing article)")) == ActionValue.New)
+                }, marketplace.UploadedArticleCount >= marketplace.MaxArticleOnMarketplace, ActionValue.New, false, false, true, null, "TaskDetectUntrackedArtikel.Check (at NOT existing article)") == ActionValue.New)
                 {
                     marketplace.UploadedArticleCount++;
                 }
@@ -227,14 +227,14 @@ namespace Draderel.Scheduler.Tasks
                 }
             }
 
-            var query2 = wawi.Select<VExistingArtikel>()
+            var existingQuery = wawi.Select<VExistingArtikel>()
                 .Where(VExistingArtikel.Columns.ID, " % " + max + " = ", id);
-            var list2 = query2.Execute();
+            var stillExisting = existingQuery.Execute();
 
-            Log.Info("Found {0} still existing article for shop {1}", list2.Count, shop.Id);
+            Log.Info("Found {0} still existing article for shop {1}", stillExisting.Count, shop.Id);
 
             // Update lastcheck timestamp for all still existing articles
-            foreach (var wawiArtikel in list2)
+            foreach (var wawiArtikel in stillExisting)
             {
                 var artikel = new Artikel()
                 {
@@ -252,7 +252,7 @@ namespace Draderel.Scheduler.Tasks
             }
             TExistingArtikel.Clear(wawi);
             // Sum of untracked and still existing items in this partition.
-            return list.Count + list2.Count;
+            return notExisting.Count + stillExisting.Count;
         }
 
         /// <summary>

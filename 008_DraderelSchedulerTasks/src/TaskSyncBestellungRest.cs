@@ -146,10 +146,8 @@ namespace Draderel.Scheduler.Tasks
             List<BestellungsInfo> paidOrders = jtl.GetBezahlt(wawi, unicorn);
             Log.ReleaseVerbose("Got {0} paid Bestellungen from marketplace", paidOrders.Count);
             SetJob(string.Format("Got {1} paid Bestellungen from marketplace for shop {0}", marketplace.Shop, paidOrders.Count));
-            foreach (BestellungsInfo bestellungsInfo in paidOrders)
+            foreach (BestellungsInfo paidInfo in paidOrders)
             {
-                // Local copy captured by the callbacks below.
-                BestellungsInfo paidInfo = bestellungsInfo;
                 ProcessUtilsSettings.CheckAndThrottleCPU();
                 marketplace.SettBezahlt(paidInfo, ignore =>
                 {
@@ -194,9 +192,8 @@ namespace Draderel.Scheduler.Tasks
             List<Storno> stornos = jtl.GetStorno(wawi, unicorn, days);
             Log.ReleaseVerbose("Got {0} canceled Bestellungen from wawi", stornos.Count);
             SetJob(string.Format("Got {1} canceled Bestellungen from wawi for shop {0}", marketplace.Shop, stornos.Count));
-            foreach (Storno currentStorno in stornos)
+            foreach (Storno storno in stornos)
             {
-                Storno storno = currentStorno;
                 ProcessUtilsSettings.CheckAndThrottleCPU();
                 marketplace.SettStorno(storno, ignore =>
                 {

@@ -226,20 +226,18 @@ namespace Draderel.Marketplace.Hitmeister
                     // below can match the offer.
                     artikel.ShopId = string.Format("{0};{1}", csv[i, "ean"], csv[i, "id_offer"]);
                     artikel.OrderItemId = csv[i, "id_unit"];
-                    Artikel hitmeisterArtikel = artikel;
 
-                    var vakoArtikel = new VakoArtikel(hitmeisterArtikel, set.InheritAttributeToParent);
-                    vakoArtikel.ShopId = hitmeisterArtikel.ShopId;
-                    VakoArtikel vakoVariant = vakoArtikel;
+                    var vakoArtikel = new VakoArtikel(artikel, set.InheritAttributeToParent);
+                    vakoArtikel.ShopId = artikel.ShopId;
 
                     // If the variant lookup succeeds, the article is attached as a variant.
                     // Otherwise the lookup falls back to a plain article by ShopId.
-                    if (UVariant.UpdateFromShopIdAndParent(unicorn, Shop, vakoVariant))
-                        hitmeisterArtikel.VakoArtikel.Add(vakoVariant);
+                    if (UVariant.UpdateFromShopIdAndParent(unicorn, Shop, vakoArtikel))
+                        artikel.VakoArtikel.Add(vakoArtikel);
                     else
-                        UArtikel.UpdateFromShopId(unicorn, Shop, hitmeisterArtikel);
+                        UArtikel.UpdateFromShopId(unicorn, Shop, artikel);
 
-                    bestellung.Artikel.Add(hitmeisterArtikel);
+                    bestellung.Artikel.Add(artikel);
                     bestellungen.Add(bestellung);
                 }
 

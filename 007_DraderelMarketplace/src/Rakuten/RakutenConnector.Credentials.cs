@@ -24,7 +24,7 @@ namespace Draderel.Marketplace.Rakuten
                     return false; // Secret must be filled
                 }
                 apiKey = secret.ToString();
-                bool successed = true;
+                bool valid = true;
                 this.RequestJson("misc/getKeyInfo", new Dictionary<string, dynamic>(), success =>
                 {
                     try
@@ -45,37 +45,37 @@ namespace Draderel.Marketplace.Rakuten
                                                     TextUtils.HasContent(success.Key.Permission.Products)      && success.Key.Permission.Products.ToLower().Trim().Equals("write")    &&
                                                     TextUtils.HasContent(success.Key.Permission.Categories)    && success.Key.Permission.Categories.ToLower().Trim().Equals("write"))
                                                 {
-                                                    successed = true;
+                                                    valid = true;
                                                     return;
                                                 }
                                             }
-                                            catch (Exception ex4)
+                                            catch (Exception ex)
                                             {
                                                 Log.Warning("#6");
-                                                Log.Warning(ex4);
+                                                Log.Warning(ex);
                                             }
                                         }
                                     }
-                                    catch (Exception ex3)
+                                    catch (Exception ex)
                                     {
                                         Log.Warning("#5");
-                                        Log.Warning(ex3);
+                                        Log.Warning(ex);
                                     }
                                 }
                             }
-                            catch (Exception ex2)
+                            catch (Exception ex)
                             {
                                 Log.Warning("#4");
-                                Log.Warning(ex2);
+                                Log.Warning(ex);
                             }
                         }
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
                         Log.Warning("#2");
-                        Log.Warning(ex1);
+                        Log.Warning(ex);
                     }
-                    successed = false;
+                    valid = false;
                 }, (errors, message, parameter) =>
                 {
                     try
@@ -90,7 +90,7 @@ namespace Draderel.Marketplace.Rakuten
                                     error.Code == 37 ||
                                     error.Code == 38)
                                 {
-                                    successed = false;
+                                    valid = false;
                                 }
                             }
                         }
@@ -101,7 +101,7 @@ namespace Draderel.Marketplace.Rakuten
                         Log.Warning(ex);
                     }
                 });
-                return successed;
+                return valid;
             }
             catch (Exception ex)
             {

@@ -1654,10 +1654,10 @@ namespace Draderel.Marketplace.Shopgate
             // Starts as 999 so that an empty or unreadable body counts as a failure.
             // DeserializeObject returns null for an empty string, and the ?? then keeps this
             // default.
-            var res2 = new Json_Objects.ErrorResponse {error = Convert.ToInt32(Success.UnknownError)};
+            var errorResponse = new Json_Objects.ErrorResponse {error = Convert.ToInt32(Success.UnknownError)};
             try
             {
-                res2 = JsonConvert.DeserializeObject<Json_Objects.ErrorResponse>(result) ?? res2;
+                errorResponse = JsonConvert.DeserializeObject<Json_Objects.ErrorResponse>(result) ?? errorResponse;
             }
             catch (Exception ex)
             {
@@ -1666,57 +1666,57 @@ namespace Draderel.Marketplace.Shopgate
             }
 
             // The full query is logged for every non-zero code, including item and order data.
-            if (res2.error != 0)
+            if (errorResponse.error != 0)
             {
                 logging.Warning(query);
             }
 
-            switch ((Success) res2.error)
+            switch ((Success) errorResponse.error)
             {
                 case Success.UnknownAction:
-                    logging.Warning("Method is unknown: " + method + "\r\n" + res2.error_text);
+                    logging.Warning("Method is unknown: " + method + "\r\n" + errorResponse.error_text);
                     break;
                 case Success.ShopNumberNotSet:
-                    logging.Warning("ShopNumber was not set\r\n" + res2.error_text);
+                    logging.Warning("ShopNumber was not set\r\n" + errorResponse.error_text);
                     break;
                 case Success.MerchantNotFound:
-                    logging.Warning("Merchant was not found\r\n" + res2.error_text);
+                    logging.Warning("Merchant was not found\r\n" + errorResponse.error_text);
                     break;
                 case Success.ShopNotFound:
-                    logging.Warning("Shop was not found\r\n" + res2.error_text);
+                    logging.Warning("Shop was not found\r\n" + errorResponse.error_text);
                     break;
                 case Success.MissingParameter:
-                    logging.Warning("Parameter is missing\r\n" + res2.error_text);
+                    logging.Warning("Parameter is missing\r\n" + errorResponse.error_text);
                     break;
                 case Success.ParameterWrongType:
-                    logging.Warning("Parameter has wrong type\r\n" + res2.error_text);
+                    logging.Warning("Parameter has wrong type\r\n" + errorResponse.error_text);
                     break;
                 case Success.AuthNotSet:
-                    logging.Warning("Authorization was not set\r\n" + res2.error_text);
+                    logging.Warning("Authorization was not set\r\n" + errorResponse.error_text);
                     break;
                 case Success.AuthUserInvalid:
-                    logging.Warning("Authorization User was not set or has an invalid format\r\n" + res2.error_text);
+                    logging.Warning("Authorization User was not set or has an invalid format\r\n" + errorResponse.error_text);
                     break;
                 case Success.AuthPassInvalid:
-                    logging.Warning("Authorization Password was not set or invalid\r\n" + res2.error_text);
+                    logging.Warning("Authorization Password was not set or invalid\r\n" + errorResponse.error_text);
                     break;
                 case Success.UnknownError:
-                    logging.Warning("Unknown Error:\r\n" + res2.error_text);
+                    logging.Warning("Unknown Error:\r\n" + errorResponse.error_text);
                     break;
                 case Success.CategoryNotFound:
-                    logging.Warning("Category not found\r\n" + res2.error_text);
+                    logging.Warning("Category not found\r\n" + errorResponse.error_text);
                     break;
                 case Success.ChildCannotMap:
-                    logging.Warning("Child items cannot be mapped to categories\r\n" + res2.error_text);
+                    logging.Warning("Child items cannot be mapped to categories\r\n" + errorResponse.error_text);
                     break;
                 case Success.ShipIdNotExists:
-                    logging.Warning("shipping_service_id does not exists\r\n" + res2.error_text);
+                    logging.Warning("shipping_service_id does not exists\r\n" + errorResponse.error_text);
                     break;
                 case Success.ShipStatusAlreadyCompleted:
-                    logging.Warning("Order shipping status already completed\r\n" + res2.error_text);
+                    logging.Warning("Order shipping status already completed\r\n" + errorResponse.error_text);
                     break;
                 case Success.InternalErrorSaving:
-                    logging.Warning("Internal error occurred while saving\r\n" + res2.error_text);
+                    logging.Warning("Internal error occurred while saving\r\n" + errorResponse.error_text);
                     // Retries by recursion with the same query. Each retry builds a fresh
                     // timestamp and token.
                     if (tryCount <= 5)
@@ -1728,41 +1728,41 @@ namespace Draderel.Marketplace.Shopgate
                     break;
 
                 case Success.OrderNotFound:
-                    logging.Warning("Order not found\r\n" + res2.error_text);
+                    logging.Warning("Order not found\r\n" + errorResponse.error_text);
                     break;
                 case Success.OrderNotHold:
-                    logging.Warning("Order on hold\r\n" + res2.error_text);
+                    logging.Warning("Order on hold\r\n" + errorResponse.error_text);
                     break;
                 case Success.OrderAlreadyCompleted:
-                    logging.Warning("Order already completed\r\n" + res2.error_text);
+                    logging.Warning("Order already completed\r\n" + errorResponse.error_text);
                     break;
                 case Success.OrderAlreadyCancelled:
-                    logging.Warning("Order already canceled\r\n" + res2.error_text);
+                    logging.Warning("Order already canceled\r\n" + errorResponse.error_text);
                     break;
                 case Success.CancelInvalidItems:
-                    logging.Warning("Cancellation invalid items\r\n" + res2.error_text);
+                    logging.Warning("Cancellation invalid items\r\n" + errorResponse.error_text);
                     break;
                 case Success.CancelInvalidItemQty:
-                    logging.Warning("Cancellation invalid item quantity\r\n" + res2.error_text);
+                    logging.Warning("Cancellation invalid item quantity\r\n" + errorResponse.error_text);
                     break;
                 case Success.ShippingCostAlreadyCancelled:
-                    logging.Warning("Cancellation shipping costs already canceled\r\n" + res2.error_text);
+                    logging.Warning("Cancellation shipping costs already canceled\r\n" + errorResponse.error_text);
                     break;
                 case Success.CancelInvalidArguments:
-                    logging.Warning("Cancellation invalid arguments\r\n" + res2.error_text);
+                    logging.Warning("Cancellation invalid arguments\r\n" + errorResponse.error_text);
                     break;
                 case Success.CategoryAlreadyExist:
-                    logging.Warning("Category name already exists\r\n" + res2.error_text);
+                    logging.Warning("Category name already exists\r\n" + errorResponse.error_text);
                     break;
                 case Success.ParentCategoryNotFound:
-                    logging.Warning("Parent category not found\r\n" + res2.error_text);
+                    logging.Warning("Parent category not found\r\n" + errorResponse.error_text);
                     break;
                 case Success.CategoryNumberAlreadyExists2:
                 case Success.CategoryNumberAlreadyExists:
-                    logging.Warning("Category number already exists\r\n" + res2.error_text);
+                    logging.Warning("Category number already exists\r\n" + errorResponse.error_text);
                     break;
                 case Success.InternalErrorDeleting:
-                    logging.Warning("Internal error occurred while deleting\r\n" + res2.error_text);
+                    logging.Warning("Internal error occurred while deleting\r\n" + errorResponse.error_text);
                     if (tryCount <= 5)
                     {
                         tryCount++;
@@ -1771,34 +1771,34 @@ namespace Draderel.Marketplace.Shopgate
 
                     break;
                 case Success.ItemNotFound:
-                    logging.Warning("Item not found\r\n" + res2.error_text);
+                    logging.Warning("Item not found\r\n" + errorResponse.error_text);
                     break;
                 case Success.ErrorDeleteItemCatMapping:
-                    logging.Warning("Error on delete item to category mapping\r\n" + res2.error_text);
+                    logging.Warning("Error on delete item to category mapping\r\n" + errorResponse.error_text);
                     break;
                 case Success.ErrorImageDownload:
-                    logging.Warning("Error on image download\r\n" + res2.error_text);
+                    logging.Warning("Error on image download\r\n" + errorResponse.error_text);
                     break;
                 case Success.ParentNotFound:
-                    logging.Warning("Parent item not found\r\n" + res2.error_text);
+                    logging.Warning("Parent item not found\r\n" + errorResponse.error_text);
                     break;
                 case Success.ItemAlreadyExist:
-                    logging.Warning("Item already exist\r\n" + res2.error_text);
+                    logging.Warning("Item already exist\r\n" + errorResponse.error_text);
                     break;
                 case Success.ErrorDeleteItem:
-                    logging.Warning("Error deleting item\r\n" + res2.error_text);
+                    logging.Warning("Error deleting item\r\n" + errorResponse.error_text);
                     break;
                 case Success.ErrorBatchElement:
-                    logging.Warning("Error for one or more elements in batch\r\n" + res2.error_text);
+                    logging.Warning("Error for one or more elements in batch\r\n" + errorResponse.error_text);
                     break;
                 case Success.TooManyElements:
-                    logging.Warning("There are too many elements, only x allowed\r\n" + res2.error_text);
+                    logging.Warning("There are too many elements, only x allowed\r\n" + errorResponse.error_text);
                     break;
             }
 
             // A connection failure overrides any parsed code. Otherwise the call succeeds only
             // when the marketplace returned code 0.
-            return requestResult ?? new RequestResult(result, res2.error == (int)Success.Success);
+            return requestResult ?? new RequestResult(result, errorResponse.error == (int)Success.Success);
         }
 
         /// <summary>

@@ -917,7 +917,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
             if (!artikel.Ean.HasContent(true))
                 return new List<string>();
 
-            var array = new List<string> {
+            var fields = new List<string> {
                                             artikel.PortalId,
                                             artikel.PortalName,
                                             artikel.Ean,
@@ -987,7 +987,7 @@ namespace Draderel.Scheduler.Tasks.Tasks
                 }
             }
 
-            return array.Concat(imageArray);
+            return fields.Concat(imageArray);
         }
     }
 }

@@ -765,23 +765,23 @@ namespace Draderel.Wawi.JTL.NewTable
             {
                 if (shopSettings.FindUrlInDesc)
                 {
-                    TArtikelBeschreibung b = TArtikelBeschreibung.GetComplete(wawi, new Artikel { WawiId = Id },
+                    TArtikelBeschreibung beschreibung = TArtikelBeschreibung.GetComplete(wawi, new Artikel { WawiId = Id },
                          Convert.ToInt32(shopSettings.ArticleDetailsFromShop));
-                    if (b.Beschreibung != null && b.Beschreibung.Length > 0)
+                    if (beschreibung.Beschreibung != null && beschreibung.Beschreibung.Length > 0)
                     {
-                        List<HtmlLink> links = HtmlUtils.ExtractHtmlLinks(b.Beschreibung);
+                        List<HtmlLink> links = HtmlUtils.ExtractHtmlLinks(beschreibung.Beschreibung);
                         int i = 0;
-                        foreach (HtmlLink temp in links)
+                        foreach (HtmlLink link in links)
                         {
                             try
                             {
-                                if (temp.Url.HasContent() && HtmlUtils.checkURL(temp.Url))
+                                if (link.Url.HasContent() && HtmlUtils.checkURL(link.Url))
                                 {
 
-                                    ArtikelLink tempArtikelLink = new ArtikelLink
+                                    ArtikelLink artikelLink = new ArtikelLink
                                     {
-                                        Name = temp.Name.HasContent() ? temp.Name : (i++).ToString(),
-                                        Url = temp.Url
+                                        Name = link.Name.HasContent() ? link.Name : (i++).ToString(),
+                                        Url = link.Url
                                     };
                                     // A link is skipped when an existing one has the same name or
                                     // the same URL, so neither names nor URLs repeat; comparisons
@@ -789,15 +789,15 @@ namespace Draderel.Wawi.JTL.NewTable
                                     bool exists = false;
                                     foreach (ArtikelLink existing in artikel.ArtikelLinks)
                                     {
-                                        if (existing.Name.Equals(tempArtikelLink.Name))
+                                        if (existing.Name.Equals(artikelLink.Name))
                                             exists = true;
-                                        if (existing.Url.Equals(tempArtikelLink.Url))
+                                        if (existing.Url.Equals(artikelLink.Url))
                                             exists = true;
                                         if (exists)
                                             break;
                                     }
                                     if (!exists)
-                                        artikel.ArtikelLinks.Add(tempArtikelLink);
+                                        artikel.ArtikelLinks.Add(artikelLink);
                                 }
                             }
                             catch (Exception e)

@@ -232,13 +232,12 @@ namespace Draderel.Wawi.JTL.Table
 		private Kategorie CreateKategorieFlat(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop)
 		{
 			var marketplace = shop.Marketplace;
-			var unicornKategorie = new Kategorie(TKategorieAttribute.GetAttributes(wawi, marketplace, this));
-			unicornKategorie.WawiId = Id;
+			var kategorie = new Kategorie(TKategorieAttribute.GetAttributes(wawi, marketplace, this));
+			kategorie.WawiId = Id;
 			// Falls back to the id as position when nSort is 0 or negative, e.g. Sort 0 and Id 42
 			// gives position 42.
-			unicornKategorie.KategoriePosition = (Sort > 0) ? Sort : (int) Id;
+			kategorie.KategoriePosition = (Sort > 0) ? Sort : (int) Id;
 
-			var kategorie = unicornKategorie;
 			kategorie.MultiName.ValueWawi = Name;
 			kategorie.MultiBeschreibung.ValueWawi = Beschreibung;
 			kategorie.MultiMetaTitle.ValueWawi = Seo;

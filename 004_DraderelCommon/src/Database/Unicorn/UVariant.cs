@@ -2295,8 +2295,7 @@ namespace Draderel.Common.Database.Unicorn
         /// </summary>
         public VakoArtikel ToVakoArtikel(Artikel parent)
         {
-            var vakoArtikel = new VakoArtikel(parent) { WawiId = WawiArtId, ShopId = ShopArtId, Status = Status, Message = Message, Eigenschaften = WertEigenschaft.FromString(OriginBoth), LagerbestandWawi = Bestand };
-            return vakoArtikel;
+            return new VakoArtikel(parent) { WawiId = WawiArtId, ShopId = ShopArtId, Status = Status, Message = Message, Eigenschaften = WertEigenschaft.FromString(OriginBoth), LagerbestandWawi = Bestand };
         }
 
         /// <summary>
@@ -2304,8 +2303,7 @@ namespace Draderel.Common.Database.Unicorn
         /// </summary>
         public T ToSubArtikel<T>() where T : MappingObject, new()
         {
-            var subArtikel = new T { ShopId = ShopArtId, WawiId = SubSubWawiArtId, Status = Status, Message = Message };
-            return subArtikel;
+            return new T { ShopId = ShopArtId, WawiId = SubSubWawiArtId, Status = Status, Message = Message };
         }
 
         public override string ToString()

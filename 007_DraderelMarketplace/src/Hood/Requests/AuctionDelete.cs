@@ -106,15 +106,15 @@ namespace Draderel.Marketplace.Hood.Requests
                 // The checks run in this order and the first match decides the error.
                 if (error.Contains("No auctions found in Request"))
                 {
-                    task.OnError(((ItemError)ItemError.Sonstiges.Kommunikation.NoProductsInRequest).ToList());
+                    task.OnError(ItemError.Sonstiges.Kommunikation.NoProductsInRequest.ToList());
                 }
                 else if (error.Contains("wurde bereits gelöscht") || error.Contains("wurde nicht gefunden") || error.Contains("exestiert nicht") || error.Contains("#xf6;scht"))
                 {
-                    task.OnError(((ItemError)ItemError.Artikel.Allgemeines.ArticleNotFound).ToList());
+                    task.OnError(ItemError.Artikel.Allgemeines.ArticleNotFound.ToList());
                 }
                 else if (error.Contains("auctionID not numeric"))
                 {
-                    task.OnError(((ItemError)ItemError.Artikel.Allgemeines.ShopIdIsInvalid).ToList());
+                    task.OnError(ItemError.Artikel.Allgemeines.ShopIdIsInvalid.ToList());
                 }
                 else if (error.Contains("|"))
                 {
