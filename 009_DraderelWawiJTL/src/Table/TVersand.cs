@@ -192,15 +192,12 @@ namespace Draderel.Wawi.JTL.Table
 				return lieferscheinVersandInfo;
 			}
 
-			if (lieferscheinVersandInfo == null)
-			{
-				var tLieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
+			var tLieferschein = wawi.Select<TLieferschein>().Where(TLieferschein.Columns.ID, tVersand.Lieferschein).ExecuteFirst();
 
-				if (tLieferschein != null)
-				{
-					lieferscheinVersandInfo = tLieferschein.ToLieferscheinVersandInfo();
-					lieferscheinVersandInfos[lieferscheinVersandInfo.WawiId] = lieferscheinVersandInfo;
-				}
+			if (tLieferschein != null)
+			{
+				lieferscheinVersandInfo = tLieferschein.ToLieferscheinVersandInfo();
+				lieferscheinVersandInfos[lieferscheinVersandInfo.WawiId] = lieferscheinVersandInfo;
 			}
 
 			if (lieferscheinVersandInfo == null)

@@ -2901,20 +2901,17 @@ namespace Draderel.Common.Database.Unicorn
 
                 foreach (UArtikel uA in uArtikels)
                 {
-                    Draderel.Interface.Artikel ar = uA.ToArtikel();
-                    // Each sub-row is reset on the row itself and saved directly.
-                    ((Action<UArtikel>)delegate (UArtikel u)
-                    {
-                        u.Action = ActionValue.Add;
-                        u.Status = StatusValue.Scheduled;
-                        u.Message = null;
-                        u.SuppressUntil = null;
-                        u.ErrorCount = 0;
-                        u.ErrorCodes = new List<long>();
-                        u.HashArtikel = string.Format($"{nameof(UArtikel)}.{nameof(ReUploadAllOfType)}()");
-                        u.LastCheck = DateTime.Parse("1988/07/07 17:48:00");
-                        u.ScheduledReason = reason;
-                    })(uA); //reset them to change status and give them hash modification
+                    // Each sub-row is reset on the row itself and saved directly: reset them to
+                    // change status and give them hash modification.
+                    uA.Action = ActionValue.Add;
+                    uA.Status = StatusValue.Scheduled;
+                    uA.Message = null;
+                    uA.SuppressUntil = null;
+                    uA.ErrorCount = 0;
+                    uA.ErrorCodes = new List<long>();
+                    uA.HashArtikel = string.Format($"{nameof(UArtikel)}.{nameof(ReUploadAllOfType)}()");
+                    uA.LastCheck = DateTime.Parse("1988/07/07 17:48:00");
+                    uA.ScheduledReason = reason;
                     unicorn.Save(uA);
                 }
             }
