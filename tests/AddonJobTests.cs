@@ -95,7 +95,8 @@ namespace Draderel.Tests {
                 + "INSERT INTO \"tlogistik\" (\"kLogistik\", \"cName\") VALUES (3, 'Hermes');"
                 + "INSERT INTO \"tkunde\" (\"kKunde\", \"cVorname\", \"cName\", \"cMail\", \"cLand\") VALUES (7, 'Erika', 'Muster', 'erika@example.org', 'Schweiz')"), Wawi);
 
-            // The mail server can't be reached: the log names the mail that was built.
+            // The mail server can't be reached: the log names the mail that was built, and the record
+            // names no address it went to.
             var log = new StringWriter();
             var console = Console.Out;
             Console.SetOut(log);
@@ -113,7 +114,7 @@ namespace Draderel.Tests {
             Assert.Contains("Could not send mail \"Ihre Bestellung M-4711 wird heute zugestellt\"", log.ToString());
             DatabaseConnector.DoWithUnicorn(unicorn => {
                 var record = Assert.Single(unicorn.Select<UBenachrichtigung>().Execute());
-                Assert.Equal(new object[] { "M-4711", "Hermes", "H-123", "erika@example.org", null },
+                Assert.Equal(new object[] { "M-4711", "Hermes", "H-123", null, null },
                     new[] { UBenachrichtigung.Columns.MarketplaceOrderId, UBenachrichtigung.Columns.Logistiker, UBenachrichtigung.Columns.IdentCode, UBenachrichtigung.Columns.EMail, UBenachrichtigung.Columns.SMS }.Select(c => record[c]));
             });
         }

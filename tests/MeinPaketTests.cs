@@ -77,6 +77,8 @@ namespace Draderel.Tests {
             var rot = Variant(parent, 11, "Rot", "M");
             rot.ArtikelBilder.Add(new ArtikelBild { WawiId = 4, Url = "http://img.example/4.jpg" });
             var blau = Variant(parent, 12, "Blau", "L");
+            var gruen = Variant(parent, 13, "Grün", "S");
+            gruen.LagerbestandWawi = 0;
             var answered = new List<string>();
             string reply = "<uploadResponse xmlns=\"http://www.meinpaket.de/xsd/dietmar/1.0/products\" xmlns:c=\"http://www.meinpaket.de/xsd/dietmar/1.0/common\">"
                 + "<confirmation><productOffer><c:productId>S-11 (11)</c:productId></productOffer></confirmation>"
@@ -86,9 +88,11 @@ namespace Draderel.Tests {
                 connector => {
                     connector.AdddVako(parent, rot, id => answered.Add("rot"), errors => Assert.Fail(errors.AsString()));
                     connector.AdddVako(parent, blau, id => answered.Add("blau"), errors => Assert.Fail(errors.AsString()));
+                    // Without stock a variant is not sent; its task gets the stock error.
+                    connector.AdddVako(parent, gruen, id => Assert.Fail("no success expected"), errors => answered.Add(errors.AsString()));
                 });
 
-            Assert.Equal(new[] { "rot", "blau" }, answered);
+            Assert.Equal(new[] { "rot", "blau", ItemError.Artikel.Allgemeines.AvailbilityMustBeGreater0.ToList().AsString() }, answered);
             var descriptions = uploads.Select(upload => upload.Descendants(Products + "productDescription").Single()).ToList();
             Assert.Equal(new[] { "S-11 (11)", "S-12 (12)" }, descriptions.Select(d => (string)d.Element(Common + "productId")));
             Assert.Equal("haendler", (string)uploads[0].Descendants(Common + "login").Single());

@@ -311,8 +311,8 @@ namespace Draderel.Tests {
                 var attribut = Assert.Single(wawi.Select<Draderel.Wawi.JTL.Table.TAttribut>().Where(Draderel.Wawi.JTL.Table.TAttribut.Columns.Artikel, 10).Execute());
                 Assert.Equal("Inhalt", attribut.Name);
                 Assert.Equal("300 ml", wawi.Select<Draderel.Wawi.JTL.Table.TTextattr>().Where(Draderel.Wawi.JTL.Table.TTextattr.Columns.ID, attribut.Text).ExecuteFirst().Value);
-                Assert.Equal(new[] { "JPEG", "JPEG" }, wawi.Select<Draderel.Wawi.JTL.Table.TArtikelBildFull>().Where(Draderel.Wawi.JTL.Table.TArtikelBildFull.Columns.Artikel, 10).Execute()
-                    .Select(bild => System.Text.Encoding.ASCII.GetString(bild.Pict)));
+                Assert.Equal(new[] { "JPEG 01", "JPEG 02" }, wawi.Select<Draderel.Wawi.JTL.Table.TArtikelBildFull>().Where(Draderel.Wawi.JTL.Table.TArtikelBildFull.Columns.Artikel, 10).Execute()
+                    .Select(bild => System.Text.Encoding.ASCII.GetString(bild.Pict) + " " + bild.InetPict));
                 var beschreibung = Assert.Single(wawi.Select<Draderel.Wawi.JTL.NewTable.TArtikelBeschreibung>().Where(Draderel.Wawi.JTL.NewTable.TArtikelBeschreibung.Columns.Artikel, 10).Execute());
                 Assert.Equal("Eine Tasse<br><br>Aus Porzellan", beschreibung.Beschreibung);
             }, LoginTo("eazybusiness"));

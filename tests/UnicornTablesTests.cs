@@ -156,6 +156,18 @@ namespace Draderel.Tests {
         }
 
         [Fact]
+        public void ACategoryErrorCountsRepeatsOfItsMessageAndANewMessageStartsAgain() {
+            With(unicorn => {
+                var kategorie = new Kategorie { WawiId = 30 };
+                foreach (var message in new[] { "A", "A", "B" }) {
+                    UKategorie.Error(unicorn, shop, kategorie, ErrorValue.ItemError, message, new List<long>());
+                }
+                var row = UKategorie.GetOrCreate(unicorn, shop, kategorie);
+                Assert.Equal(("B", 1L), ((string)row[UKategorie.Columns.Message], row.ErrorCount));
+            });
+        }
+
+        [Fact]
         public void AnOrderImportedAgainIsFoundInsteadOfDuplicated() {
             With(unicorn => {
                 var bestellung = new Bestellung { ShopId = "ORDER-1", Shop = shop.Convert(), Gesammtkosten = 12.5m, Bestelldatum = DateTime.Today };

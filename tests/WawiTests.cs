@@ -66,7 +66,7 @@ namespace Draderel.Tests {
         public WawiTests() {
             DatabaseConnector.DoWith(db => {
                 foreach (var table in new[] { "tArtikel", "tArtikelBeschreibung", "tSpracheUsed", "tFirma", "tSteuerzoneLand", "tSteuersatz", "vLagerbestandEx", "tBild", "tArtikelbildPlattform", "tKunde", "tAdresse", "tKundenAttribut", "tKontodaten", "tBestellungAttribute", "tInetzahlungsinfo", "tbenutzer", "tLog", "tLieferschein", "tLieferscheinPos", "tVersand", "tlogistik", "tBestellung", "tbestellpos", "tbestelleigenschaft", "tBestellungEckDaten", "tZahlung", "tZahlungsart",
-                             "tlieferadresse", "tRechnungsadresse", "tBestellungAlt", "tLaufendeNummern", "tversion", "tPK" }) {
+                             "tlieferadresse", "tRechnungsadresse", "tBestellungAlt", "tLaufendeNummern", "tversion", "tPK", "tReserviert", "tKundenGruppe" }) {
                     db.Execute("DELETE FROM \"" + table + "\"");
                 }
             }, Wawi);
@@ -251,6 +251,47 @@ namespace Draderel.Tests {
         }
 
         [Fact]
+        public void AFailedOrderOfAnOldWawiIsRolledBackWithItsItemLinesAndTheirReservations() {
+            var shop = CreateShopUnicorn();
+            DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
+                AddArtikel(wawi);
+                wawi.Execute("UPDATE \"tversion\" SET \"cVersion\" = '0.9.9.1000'");
+                wawi.Execute("INSERT INTO \"tKundenGruppe\" (\"kKundenGruppe\", \"cName\", \"nStandard\") VALUES (1, 'Endkunden', 1)");
+                wawi.Execute("INSERT INTO \"tbestellpos\" (\"kBestellPos\", \"tBestellung_kBestellung\") VALUES (2, 999)");
+                var errors = new List<ItemError>();
+                JtlConnector.Create(wawi, shop).AddBestellung(wawi, unicorn, NewBestellung(shop), "licence", "10115", Land.DE, b => { }, b => { }, errors.AddRange);
+
+                // As above, but the old Wawi's rollback finds the order's lines itself.
+                Assert.Equal("Error occured on TBestellposVersand", Assert.Single(errors).Message);
+                Assert.Empty(wawi.Select<TBestellung>().Execute());
+                Assert.Equal(new long[] { 2 }, wawi.Select<TBestellpos>().Execute().Select(p => p.Id));
+                Assert.Empty(wawi.Select<TReserviert>().Execute());
+            }, Wawi), ShopUnicorn);
+        }
+
+        [Fact]
+        public void APaymentOfAnOrderMissingInTheWawiIsBookedOnceTheOrderIsThere() {
+            var shop = CreateShopUnicorn();
+            DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
+                var settings = unicorn.LoadSettings(shop);
+                settings.ZahlungUebernehmen = true;
+                unicorn.SaveSettings("test", shop, settings);
+                // The order was imported unpaid and is paid while the Wawi's order cannot be found.
+                var bestellung = AddWrittenOrder(wawi, unicorn, shop);
+                UBestellung.SetPaid(unicorn, shop, bestellung, false);
+                wawi.Execute("UPDATE \"tBestellung\" SET \"kBestellung\" = 51");
+                var connector = JtlConnector.Create(wawi, shop);
+                connector.AddBestellung(wawi, unicorn, NewBestellung(shop), "licence", "10115", Land.DE, b => { }, b => { }, errors => { });
+                Assert.Empty(wawi.Select<TZahlung>().Execute());
+
+                wawi.Execute("UPDATE \"tBestellung\" SET \"kBestellung\" = 50");
+                connector.AddBestellung(wawi, unicorn, NewBestellung(shop), "licence", "10115", Land.DE, b => { }, b => { }, errors => { });
+                Assert.Equal(28.70m, Assert.Single(wawi.Select<TZahlung>().Execute()).Betrag);
+                Assert.True(UBestellung.GetByShopId(unicorn, shop, bestellung).Paid);
+            }, Wawi), ShopUnicorn);
+        }
+
+        [Fact]
         public void AnOrderWithTwoCouponsIsWrittenWithBothAndLeavesOtherCustomersAttributes() {
             var shop = CreateShopUnicorn();
             DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
@@ -268,6 +309,7 @@ namespace Draderel.Tests {
                 var attribute = wawi.Select<Draderel.Wawi.JTL.Table.TKundenAttribut>().Execute();
                 Assert.Equal("Ebay", attribute.Single(a => a.Id == 90).Value);
                 Assert.Contains(attribute, a => a.Kunde == kunde.Id && a.Name == JtlConnector.MarktplatzAttribut);
+                Assert.Equal(2m, Assert.Single(wawi.Select<TReserviert>().Execute()).Anzahl);
             }, Wawi), ShopUnicorn);
         }
 

@@ -1607,7 +1607,7 @@ namespace Draderel.Core.Service
 
                                 if (shopSettings != null && shopSettings.SyncArtikel)
                                 {
-                                    var date = (long)((TimeUtils.CurrentTimeMillis / 1000 - shopSettings.RreshcheduleArtikelAfterSecondsWithoutUpdate) / 1000);
+                                    var date = TimeUtils.CurrentTimeMillis / 1000 - shopSettings.RreshcheduleArtikelAfterSecondsWithoutUpdate;
 
                                     unicorn.Update<UArtikel>()
                                            .Set(UArtikel.Columns.LastFullSync.FullName, 0.ToString())

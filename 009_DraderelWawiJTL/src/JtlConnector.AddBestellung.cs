@@ -404,9 +404,6 @@ namespace Draderel.Wawi.JTL
 			{
 				// BESTELLUNG BEZAHLT
 				Log.ReleaseVerbose("Bestellung bezahlt setzen, {0}", bestellung.ShopId);
-				// The paid flag is set before the payment row is written, so an error below is not
-				// retried on the next import.
-				UBestellung.SetPaid(unicorn, this.Shop, bestellung, true);
 				var tBestellung = wawi.Select<TBestellung>().Where(TBestellung.Columns.ID, uBestellung.WawiOrderId).ExecuteFirst();
 				if (tBestellung == null)
 				{
@@ -422,6 +419,10 @@ namespace Draderel.Wawi.JTL
 					{
 					}
 				}
+				// The paid flag is set once the Wawi order is found, before the payment row is
+				// written, so an error below is not retried on the next import; a missing order is.
+				if (tBestellung != null)
+					UBestellung.SetPaid(unicorn, this.Shop, bestellung, true);
 
 				if (settings.ZahlungUebernehmen && tBestellung != null)
 				{

@@ -948,8 +948,10 @@ namespace Draderel.Wawi.JTL
 
             if (!hasUBestellungHasBeenPaid && hasBestellungBeenPaid)
             {
-                UBestellung.SetPaid(unicorn, Shop, bestellung, true);
                 var tBestellung = wawi.Select<TBestellung>().Where(TBestellung.Columns.ID, uBestellung.WawiOrderId).ExecuteFirst();
+                // A missing Wawi order leaves the flag unset, so the payment is tried again.
+                if (tBestellung != null)
+                    UBestellung.SetPaid(unicorn, Shop, bestellung, true);
                 // Fakt ist Zahlung nach Wunsch einlesen
                 if (settings.ZahlungUebernehmen && tBestellung != null)
                 {
@@ -1188,6 +1190,18 @@ namespace Draderel.Wawi.JTL
 
             if (rollupDic.ContainsKey(nameof(TBestellung)))
             {
+                // The order's lines go first, each with its properties, bill of materials rows
+                // and stock reservation.
+                ExceptionUtils.DoCatched(() =>
+                {
+                    foreach (var tBestellpos in wawi.Select<TBestellpos>().Where(TBestellpos.Columns.Bestellung_kBestellung, rollupDic[nameof(TBestellung)]).Execute())
+                    {
+                        wawi.Delete<TBestelleigenschaft>().Where(TBestelleigenschaft.Columns.BestellPos, tBestellpos.Id).Execute();
+                        wawi.Delete<TBestellStueckliste>().Where(TBestellStueckliste.Columns.BestellPos, tBestellpos.Id).Execute();
+                        wawi.Delete<TReserviert>().Where(TReserviert.Columns.Key, tBestellpos.Id).Where(TReserviert.Columns.Plattform, PlatformDraderel).Execute();
+                        wawi.Delete(tBestellpos).Execute();
+                    }
+                }, false, Log.LogLevel.Warning);
                 ExceptionUtils.DoCatched(() => wawi.Delete(new NewTable.TBestellung
                 {
                     Id = rollupDic[nameof(TBestellung)]

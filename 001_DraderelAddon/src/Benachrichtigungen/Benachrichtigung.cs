@@ -107,8 +107,8 @@ namespace Draderel.Addon.Benachrichtigungen
             {
               try
               {
-                Carrier.SMS.Send(sending, shop);
-                sms = sending.Kunde.Mobil;
+                if (Carrier.SMS.Send(sending, shop))
+                  sms = sending.Kunde.Mobil;
               }
               catch (Exception e)
               {
@@ -123,8 +123,8 @@ namespace Draderel.Addon.Benachrichtigungen
               {
                 try
                 {
-                  Carrier.EMail.Send(sending, shop);
-                  email = sending.Kunde.Email;
+                  if (Carrier.EMail.Send(sending, shop))
+                    email = sending.Kunde.Email;
                 }
                 catch (Exception e)
                 {
@@ -133,8 +133,8 @@ namespace Draderel.Addon.Benachrichtigungen
               }
             }
 
-            // The record is saved even when nothing was sent or the send threw, with a null sms
-            // and email; the duplicate check in GetSendings then blocks this parcel for good.
+            // The record is saved even when nothing was sent, the send failed or threw, with a
+            // null sms and email; the duplicate check in GetSendings then blocks this parcel for good.
             DatabaseConnector.DoWith(unicorn =>
             {
               UBenachrichtigung.Save(unicorn, shop, sending, email, sms);

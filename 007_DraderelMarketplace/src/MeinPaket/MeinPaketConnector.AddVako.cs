@@ -56,10 +56,11 @@ namespace Draderel.Marketplace.MeinPaket
 				}
 
 				// A rejected variant never reaches this check. Variants with zero or negative
-				// stock are left out without any callback, so their result tasks are never
-				// completed here.
+				// stock are left out with the stock error.
 				if (vakoArtikel.Lagerbestand > 0)
 					validVakoArtikelList.Add(vakoArtikelResultTask);
+				else
+					vakoArtikelResultTask.OnError(ItemError.Artikel.Allgemeines.AvailbilityMustBeGreater0.ToList());
 			}
 
 			List<ResultTask<VakoArtikel>> modifiedVakoArtikelList = new List<ResultTask<VakoArtikel>>();

@@ -52,10 +52,12 @@ namespace Draderel.Marketplace.MeinPaket {
 
 				}
 
-				// Variants with zero or negative stock are neither errored nor uploaded; their
-				// tasks get no result here.
+				// Variants with zero or negative stock are not uploaded; their tasks get the stock
+				// error.
 				if (vako.Lagerbestand > 0) {
 					uploadTasks.Add(itWTask);
+				} else {
+					itWTask.OnError(ItemError.Artikel.Allgemeines.AvailbilityMustBeGreater0.ToList());
 				}
 			}
 			List<ResultTask<VakoArtikel>> updatedUploadTasks = new List<ResultTask<VakoArtikel>>();

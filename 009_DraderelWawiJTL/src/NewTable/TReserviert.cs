@@ -115,6 +115,7 @@ namespace Draderel.Wawi.JTL.NewTable
                 reserviert.Artikel = (int)artikel.WawiId;
                 reserviert.Key = (int)tBestellpos.Id;
                 reserviert.Plattform = JtlConnector.PlatformDraderel;
+                wawi.Insert(reserviert);
             }
 
             // The quantity is added, not set, so calling this twice for the same order line

@@ -167,9 +167,8 @@ namespace Draderel.Addon.Benachrichtigungen.Carrier
                     if (answer != null && answer.Length >= 2 && TextUtils.HasContent(answer[1]))
                     {
                         UpdateSMS(sending.Kunde.Mobil, id, answer[1]);
+                        return true;
                     }
-
-                    return true;
                 }
             }
             return false;

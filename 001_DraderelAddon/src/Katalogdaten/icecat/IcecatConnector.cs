@@ -433,15 +433,15 @@ namespace Draderel.Addon.Katalogdaten.icecat
                                 artikelBildFull.Nr = 1;
                             }
 
-                            if (wawi.Select<TArtikelBildFull>().Where(TArtikelBildFull.Columns.Artikel, artikel.WawiId).Where(TArtikelBildFull.Columns.Size, Convert.ToInt32(bild.Size)).ExecuteFirst() == null)
+                            if (wawi.Select<TArtikelBildFull>().Where(TArtikelBildFull.Columns.Artikel, artikel.WawiId).Where(TArtikelBildFull.Columns.InetPict, "01").ExecuteFirst() == null)
                             {
                                 artikelBildFull.InetPict = "01";
                             }
-                            else if (wawi.Select<TArtikelBildFull>().Where(TArtikelBildFull.Columns.Artikel, artikel.WawiId).Where(TArtikelBildFull.Columns.Size, Convert.ToInt32(bild.Size)).ExecuteFirst() == null)
+                            else if (wawi.Select<TArtikelBildFull>().Where(TArtikelBildFull.Columns.Artikel, artikel.WawiId).Where(TArtikelBildFull.Columns.InetPict, "02").ExecuteFirst() == null)
                             {
                                 artikelBildFull.InetPict = "02";
                             }
-                            else if (wawi.Select<TArtikelBildFull>().Where(TArtikelBildFull.Columns.Artikel, artikel.WawiId).Where(TArtikelBildFull.Columns.Size, Convert.ToInt32(bild.Size)).ExecuteFirst() == null)
+                            else if (wawi.Select<TArtikelBildFull>().Where(TArtikelBildFull.Columns.Artikel, artikel.WawiId).Where(TArtikelBildFull.Columns.InetPict, "03").ExecuteFirst() == null)
                             {
                                 artikelBildFull.InetPict = "03";
                             }

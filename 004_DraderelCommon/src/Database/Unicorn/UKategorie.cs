@@ -286,18 +286,17 @@ namespace Draderel.Common.Database.Unicorn
                     ? string.Empty
                     : $"UKategorie.Error, ErrorType = {error}";
                 uKategorie.ErrorType = error;
-                uKategorie.Message = message;
                 uKategorie.ErrorCodes = errorCodes;
                 // Escalates the back-off: once the same message has repeated more than 3 times,
-                // the next retry waits a full day instead of shop.SuppressMinutes. Here Message
-                // already holds the new text, so the comparison is always true and only ErrorCount
-                // decides.
+                // the next retry waits a full day instead of shop.SuppressMinutes. Message still
+                // holds the previous text here.
                 uKategorie.SuppressUntil = (message.Equals(uKategorie.Message ?? string.Empty) && uKategorie.ErrorCount > 3)
                     ? DateTime.Now.AddDays(1)
                     : DateTime.Now.AddMinutes(shop.SuppressMinutes);
-                // Counts consecutive identical messages; because Message was just assigned above,
-                // this always increments, e.g. a count of 4 becomes 5.
+                // Counts consecutive identical messages, e.g. a count of 4 becomes 5; a new
+                // message starts again at 1.
                 uKategorie.ErrorCount = message.Equals(uKategorie.Message ?? string.Empty) ? uKategorie.ErrorCount + 1 : 1;
+                uKategorie.Message = message;
             });
         }
 

@@ -2055,12 +2055,12 @@ namespace Draderel.Common.Database.Unicorn
 
         /// <summary>
         /// An image counts as changed when it has never been checked or when the last check is
-        /// later than the image's last change.
+        /// earlier than the image's last change.
         /// </summary>
         public static void Filter(DatabaseConnector unicorn, UShop shop, VakoArtikel vakoArtikel, ArtikelBild artikelBild, Action<ArtikelBild> onAdd, Action<ArtikelBild> onChange)
         {
             Filter(unicorn, shop, vakoArtikel, artikelBild, onAdd,
-                (uVariant, bild) => uVariant.LastCheck == null || uVariant.LastCheck > bild.LastChange, onChange
+                (uVariant, bild) => uVariant.LastCheck == null || uVariant.LastCheck < bild.LastChange, onChange
             );
         }
 
@@ -2366,9 +2366,8 @@ namespace Draderel.Common.Database.Unicorn
         }
 
         /// <summary>
-        /// Re-queues every stored row of the article. Once an update has been turned into create
-        /// for one row, the rest of the loop keeps create, because action is the shared loop
-        /// variable.
+        /// Re-queues every stored row of the article. An update is turned into create for a row
+        /// that is not uploaded; the other rows keep the action asked for.
         /// </summary>
         public static void ReSchedule(DatabaseConnector unicorn, Artikel artikel, UShop shop, ActionValue action, string reason)
         {
@@ -2378,17 +2377,18 @@ namespace Draderel.Common.Database.Unicorn
                 foreach (var vakoArtikel in vakoArtikelList)
                 {
                     var uVariant = GetOrCreate(unicorn, shop, vakoArtikel);
+                    var variantAction = action;
 
-                    if (action == ActionValue.Update && !IsUploaded(uVariant))
+                    if (variantAction == ActionValue.Update && !IsUploaded(uVariant))
                     {
-                        action = ActionValue.Create;
+                        variantAction = ActionValue.Create;
                     }
 
-                    if (action == ActionValue.Create || IsUploaded(uVariant))
+                    if (variantAction == ActionValue.Create || IsUploaded(uVariant))
                     {
                         Update(unicorn, shop, vakoArtikel, uA =>
                         {
-                            uA.Action = action;
+                            uA.Action = variantAction;
                             uA.Status = StatusValue.Scheduled;
                             uA.Message = null;
                             uA.SuppressUntil = null;
