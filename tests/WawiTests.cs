@@ -230,23 +230,31 @@ namespace Draderel.Tests {
             return bestellung;
         }
 
+        /// <summary>
+        /// Imports an order whose shipping position gets key 2 from spgetandupdatepk, which another
+        /// order holds: the import fails there, and the order and its item position are gone again.
+        /// </summary>
+        private static void AddFailingOrder(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop) {
+            wawi.Execute("INSERT INTO \"tbestellpos\" (\"kBestellPos\", \"tBestellung_kBestellung\") VALUES (2, 999)");
+            var errors = new List<ItemError>();
+            JtlConnector.Create(wawi, shop).AddBestellung(wawi, unicorn, NewBestellung(shop), "licence", "10115", Land.DE, b => { }, b => { }, errors.AddRange);
+
+            Assert.Equal("Error occured on TBestellposVersand", Assert.Single(errors).Message);
+            Assert.Empty(wawi.Select<TBestellung>().Execute());
+            Assert.Equal(new long[] { 2 }, wawi.Select<TBestellpos>().Execute().Select(p => p.Id));
+        }
+
         [Fact]
         public void AFailedOrderIsRolledBack() {
             var shop = CreateShopUnicorn();
             DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
                 AddArtikel(wawi);
-                // The shipping position gets key 2 from spgetandupdatepk, which another order holds.
-                wawi.Execute("INSERT INTO \"tbestellpos\" (\"kBestellPos\", \"tBestellung_kBestellung\") VALUES (2, 999)");
-                var errors = new List<ItemError>();
-                JtlConnector.Create(wawi, shop).AddBestellung(wawi, unicorn, NewBestellung(shop), "licence", "10115", Land.DE, b => { }, b => { }, errors.AddRange);
+                AddFailingOrder(wawi, unicorn, shop);
 
-                // Customer, addresses, order and item position were written before the shipping
-                // position failed; all of them are gone again.
-                Assert.Equal("Error occured on TBestellposVersand", Assert.Single(errors).Message);
-                Assert.Empty(wawi.Select<TBestellung>().Execute());
+                // Customer and addresses were written before the shipping position failed; they
+                // are gone again too.
                 Assert.Empty(wawi.Select<TKunde>().Execute());
                 Assert.Empty(wawi.Select<TLieferadresse>().Execute());
-                Assert.Equal(new long[] { 2 }, wawi.Select<TBestellpos>().Execute().Select(p => p.Id));
             }, Wawi), ShopUnicorn);
         }
 
@@ -257,14 +265,9 @@ namespace Draderel.Tests {
                 AddArtikel(wawi);
                 wawi.Execute("UPDATE \"tversion\" SET \"cVersion\" = '0.9.9.1000'");
                 wawi.Execute("INSERT INTO \"tKundenGruppe\" (\"kKundenGruppe\", \"cName\", \"nStandard\") VALUES (1, 'Endkunden', 1)");
-                wawi.Execute("INSERT INTO \"tbestellpos\" (\"kBestellPos\", \"tBestellung_kBestellung\") VALUES (2, 999)");
-                var errors = new List<ItemError>();
-                JtlConnector.Create(wawi, shop).AddBestellung(wawi, unicorn, NewBestellung(shop), "licence", "10115", Land.DE, b => { }, b => { }, errors.AddRange);
+                AddFailingOrder(wawi, unicorn, shop);
 
-                // As above, but the old Wawi's rollback finds the order's lines itself.
-                Assert.Equal("Error occured on TBestellposVersand", Assert.Single(errors).Message);
-                Assert.Empty(wawi.Select<TBestellung>().Execute());
-                Assert.Equal(new long[] { 2 }, wawi.Select<TBestellpos>().Execute().Select(p => p.Id));
+                // The old Wawi's rollback finds the order's lines itself, with their reservations.
                 Assert.Empty(wawi.Select<TReserviert>().Execute());
             }, Wawi), ShopUnicorn);
         }
