@@ -139,7 +139,6 @@ namespace Draderel.Tests {
         [Fact]
         public void LazyTimerQueuesNoOrderTasksWhileAnOrderTaskIsCountedAsRunning() {
             SetUpInstance();
-            AddShop(settings => settings.SyncArtikel = settings.SyncOrder = true);
             WriteParameters(new Dictionary<string, int> { { "LazyIntervall", 500 } });
             void OrderSyncActive(long count) => DatabaseConnector.DoWithUnicorn(unicorn => {
                 var settings = unicorn.LoadSettings();
@@ -148,8 +147,10 @@ namespace Draderel.Tests {
             });
 
             // Behind the licence check, with an order task counted as running (after the
-            // constructor's reset of the counters).
+            // constructor's reset of the counters), for a shop added after the start: the
+            // constructor gave it no modulo.
             service = new CoreService();
+            AddShop(settings => settings.SyncArtikel = settings.SyncOrder = true);
             OrderSyncActive(1);
             StartTimers();
             var executor = Executors().Last(e => e.Name == "ExecutorAddParallel");

@@ -66,7 +66,8 @@ namespace Draderel.Tests {
         public WawiTests() {
             DatabaseConnector.DoWith(db => {
                 foreach (var table in new[] { "tArtikel", "tArtikelBeschreibung", "tSpracheUsed", "tFirma", "tSteuerzoneLand", "tSteuersatz", "vLagerbestandEx", "tBild", "tArtikelbildPlattform", "tKunde", "tAdresse", "tKundenAttribut", "tKontodaten", "tBestellungAttribute", "tInetzahlungsinfo", "tbenutzer", "tLog", "tLieferschein", "tLieferscheinPos", "tVersand", "tlogistik", "tBestellung", "tbestellpos", "tbestelleigenschaft", "tBestellungEckDaten", "tZahlung", "tZahlungsart",
-                             "tlieferadresse", "tRechnungsadresse", "tBestellungAlt", "tLaufendeNummern", "tversion", "tPK", "tReserviert", "tKundenGruppe" }) {
+                             "tlieferadresse", "tRechnungsadresse", "tBestellungAlt", "tLaufendeNummern", "tversion", "tPK", "tReserviert", "tKundenGruppe",
+                             "tAttribut", "tAttributSprache", "tArtikelAttribut", "tArtikelAttributSprache", "tMerkmal", "tMerkmalSprache", "tArtikelMerkmal", "tMerkmalWertSprache" }) {
                     db.Execute("DELETE FROM \"" + table + "\"");
                 }
             }, Wawi);
@@ -183,6 +184,15 @@ namespace Draderel.Tests {
             var shop = CreateShopUnicorn();
             DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
                 AddArtikel(wawi);
+                // An own field of the group Draderel for Rakuten, and a feature named in English before German.
+                wawi.Execute("INSERT INTO \"tAttribut\" (\"kAttribut\", \"nIstMehrsprachig\", \"kFeldTyp\", \"cGruppeName\") VALUES (1, 0, 1, 'Draderel')");
+                wawi.Execute("INSERT INTO \"tAttributSprache\" (\"kAttribut\", \"kSprache\", \"cName\") VALUES (1, 1, 'Rakuten|Lieferzeit')");
+                wawi.Execute("INSERT INTO \"tArtikelAttribut\" (\"kArtikelAttribut\", \"kArtikel\", \"kAttribut\") VALUES (1, 10, 1)");
+                wawi.Execute("INSERT INTO \"tArtikelAttributSprache\" (\"kArtikelAttribut\", \"kSprache\", \"cWertVarchar\") VALUES (1, 1, 'drei Tage')");
+                wawi.Execute("INSERT INTO \"tMerkmal\" (\"kMerkmal\") VALUES (1)");
+                wawi.Execute("INSERT INTO \"tMerkmalSprache\" (\"kMerkmal\", \"kSprache\", \"cName\") VALUES (1, 2, 'Colour'), (1, 1, 'Farbe')");
+                wawi.Execute("INSERT INTO \"tArtikelMerkmal\" (\"kMerkmal\", \"kMerkmalWert\", \"kArtikel\") VALUES (1, 5, 10)");
+                wawi.Execute("INSERT INTO \"tMerkmalWertSprache\" (\"kMerkmalWert\", \"kSprache\", \"cWert\") VALUES (5, 1, 'Rot')");
                 UArtikel.CheckAction(unicorn, shop, new Artikel { WawiId = 10, ArtikelNummer = "A-10" }, false, ActionValue.Add, false, false);
 
                 var read = new List<Artikel>();
@@ -199,6 +209,9 @@ namespace Draderel.Tests {
                 Assert.Equal(5m, artikel.LagerbestandWawi);
                 Assert.Equal("4006381333931", artikel.Ean);
                 Assert.Equal(new long[] { 3 }, artikel.ArtikelBilder.Select(b => b.WawiId));
+                Assert.Equal("drei Tage", artikel.FunktionsAttribute["lieferzeit"]);
+                var merkmal = Assert.Single(artikel.ArtikelMerkmale);
+                Assert.Equal(("Farbe", "Rot"), (merkmal.Titel, merkmal.Wert));
             }, Wawi), ShopUnicorn);
         }
 
@@ -279,16 +292,23 @@ namespace Draderel.Tests {
                 var settings = unicorn.LoadSettings(shop);
                 settings.ZahlungUebernehmen = true;
                 unicorn.SaveSettings("test", shop, settings);
-                // The order was imported unpaid and is paid while the Wawi's order cannot be found.
+                // The order was imported unpaid and is paid while the Wawi's order cannot be found;
+                // it is in francs, at a rate that converts its total for the statistics.
+                unicorn.Execute("INSERT INTO \"tKurs\" (\"cWaehrung\", \"fKurs\") VALUES ('Franken', 1.1)");
                 var bestellung = AddWrittenOrder(wawi, unicorn, shop);
                 UBestellung.SetPaid(unicorn, shop, bestellung, false);
                 wawi.Execute("UPDATE \"tBestellung\" SET \"kBestellung\" = 51");
                 var connector = JtlConnector.Create(wawi, shop);
-                connector.AddBestellung(wawi, unicorn, NewBestellung(shop), "licence", "10115", Land.DE, b => { }, b => { }, errors => { });
+                Bestellung Paid() {
+                    var paid = NewBestellung(shop);
+                    paid.Waehrung = Waehrung.Franken;
+                    return paid;
+                }
+                connector.AddBestellung(wawi, unicorn, Paid(), "licence", "10115", Land.DE, b => { }, b => { }, errors => { });
                 Assert.Empty(wawi.Select<TZahlung>().Execute());
 
                 wawi.Execute("UPDATE \"tBestellung\" SET \"kBestellung\" = 50");
-                connector.AddBestellung(wawi, unicorn, NewBestellung(shop), "licence", "10115", Land.DE, b => { }, b => { }, errors => { });
+                connector.AddBestellung(wawi, unicorn, Paid(), "licence", "10115", Land.DE, b => { }, b => { }, errors => { });
                 Assert.Equal(28.70m, Assert.Single(wawi.Select<TZahlung>().Execute()).Betrag);
                 Assert.True(UBestellung.GetByShopId(unicorn, shop, bestellung).Paid);
             }, Wawi), ShopUnicorn);

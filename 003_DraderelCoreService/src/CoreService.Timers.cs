@@ -208,8 +208,8 @@ namespace Draderel.Core.Service
                     ExceptionUtils.DoCatched(() => { ApiRequest.Expect100Continue = appSettings.Expect100Continue; });
 
                     // A shop whose settings or article count fail here gets no entry in the three
-                    // modulo maps. The lazy timer reads these maps by indexer for each shop that
-                    // has a sync flag set.
+                    // modulo maps. The lazy timer reads these maps for each shop that has a sync
+                    // flag set, taking 1 for a shop without an entry.
                     foreach (var shop in UShop.GetShops(unicorn, false))
                     {
                         try
@@ -879,7 +879,7 @@ namespace Draderel.Core.Service
 
                             // Counts the shop's lazy passes (read by the modulo checks below) up to its
                             // lazy modulo, then starts again at 1.
-                            shopSettings.ActiveEveryXTask = shopSettings.ActiveEveryXTask >= lazyShopModulo[shop] ? 1 : shopSettings.ActiveEveryXTask + 1;
+                            shopSettings.ActiveEveryXTask = shopSettings.ActiveEveryXTask >= lazyShopModulo.Get(shop, 1) ? 1 : shopSettings.ActiveEveryXTask + 1;
                             SettingsConnector.SaveSettings(unicorn, "Core", shop, shopSettings, false);
 
                             if (shopSettings.SyncArtikel && shopSettings.ArticleSyncActive <= 0)
@@ -893,7 +893,7 @@ namespace Draderel.Core.Service
                                 // is skipped. This applies while its ActiveEveryXTask counter is
                                 // still below the shop's lazy modulo, so large catalogues are
                                 // touched only on every n-th pass.
-                                if (TimeUtils.MinutesSince(shopSettings.LastFullSync) >= shopSettings.LazyInactive && shopSettings.ActiveEveryXTask < lazyShopModulo[shop])
+                                if (TimeUtils.MinutesSince(shopSettings.LastFullSync) >= shopSettings.LazyInactive && shopSettings.ActiveEveryXTask < lazyShopModulo.Get(shop, 1))
                                 {
                                     continue;
                                 }
@@ -934,7 +934,7 @@ namespace Draderel.Core.Service
                             // stock sync is active, and ActiveEveryXTask has reached the lazy
                             // modulo. Categories at 811 and orders at 827 use the quick modulo
                             // instead.
-                            if (shopSettings.SyncStock && TimeUtils.MinutesSince(shopSettings.LastStockSync) >= shopSettings.StockSyncIntervalInMinutes && shopSettings.StockSyncActive <= 0 && shopSettings.ActiveEveryXTask >= lazyShopModulo[shop])
+                            if (shopSettings.SyncStock && TimeUtils.MinutesSince(shopSettings.LastStockSync) >= shopSettings.StockSyncIntervalInMinutes && shopSettings.StockSyncActive <= 0 && shopSettings.ActiveEveryXTask >= lazyShopModulo.Get(shop, 1))
                             {
                                 Log.Verbose("Starting stock sync for shop {0}", shop.Name);
 
@@ -943,7 +943,7 @@ namespace Draderel.Core.Service
                                 parallelModTasks.Add(new TaskSyncArtikel(SyncType.QuickRestPrio, shop, shopSettings, appSettings));
                             }
 
-                            if (shopSettings.ActiveEveryXTask >= quickShopModulo[shop] && shopSettings.SyncCategorie && shopSettings.CategorieSyncActive <= 0)
+                            if (shopSettings.ActiveEveryXTask >= quickShopModulo.Get(shop, 1) && shopSettings.SyncCategorie && shopSettings.CategorieSyncActive <= 0)
                             {
                                 Log.Verbose("Starting categorie sync for shop {0}", shop.Name);
 
@@ -962,7 +962,7 @@ namespace Draderel.Core.Service
                             }
 #endif
 
-                            if (shopSettings.ActiveEveryXTask >= quickShopModulo[shop] && shopSettings.SyncOrder && shopSettings.OrderSyncActive <= 0)
+                            if (shopSettings.ActiveEveryXTask >= quickShopModulo.Get(shop, 1) && shopSettings.SyncOrder && shopSettings.OrderSyncActive <= 0)
                             {
                                 Log.Verbose("Starting order sync for shop {0}", shop.Name);
 

@@ -306,6 +306,7 @@ namespace Draderel.Scheduler.Tasks
                                 // Kategorien
                                 DatabaseConnector.DoWith((wawi) =>
                                 {
+                                    ids = new List<long>();
                                     Dictionary<Kategorie, ActionValue> dict = new Dictionary<Kategorie, ActionValue>();
                                     try
                                     {
@@ -795,7 +796,7 @@ namespace Draderel.Scheduler.Tasks
                                                     {
                                                         try
                                                         {
-                                                            currentCounts[shop] = (currentCount + 1);
+                                                            currentCounts[shop] = ++currentCount;
                                                         }
                                                         catch (Exception e)
                                                         {

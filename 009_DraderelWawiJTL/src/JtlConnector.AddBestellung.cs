@@ -293,6 +293,8 @@ namespace Draderel.Wawi.JTL
 		private void CheckFlags(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, UBestellung uBestellung, TZahlungsart tZahlungsart, String licence, String haendlerPlz,
 			Land haendlerLand, UShop uShop, ShopSettings settings)
 		{
+			// The payment below books the order's own total, not the one converted for statistics.
+			decimal gesammtkosten = bestellung.Gesammtkosten;
 			// Statistics are sent only while the flag is unset, and the flag is set only after a
 			// successful send, so failed sends are retried on the next import.
 			if (!uBestellung.Statistic)
@@ -429,7 +431,7 @@ namespace Draderel.Wawi.JTL
 					tBestellung.Bezahlt = DateTime.Now;
 					TZahlung tZahlung = new TZahlung();
 					tZahlung.Datum = DateTime.Now;
-					tZahlung.Betrag = bestellung.Gesammtkosten;
+					tZahlung.Betrag = gesammtkosten;
 					tZahlung.Bestellung = (int)tBestellung.Id;
 					tZahlung.Anzahlung = 0;
 					tZahlung.Hinweis = null;

@@ -889,6 +889,8 @@ namespace Draderel.Wawi.JTL
 
         private void CheckFlags(DatabaseConnector wawi, DatabaseConnector unicorn, Bestellung bestellung, UBestellung uBestellung, TZahlungsart tZahlungsart, string licence, string haendlerPlz, Land haendlerLand, UShop uShop, ShopSettings settings)
         {
+            // The payment below books the order's own total, not the one converted for statistics.
+            var gesammtkosten = bestellung.Gesammtkosten;
             // Statistics are sent only once per order. A cancelled order sends a cancellation
             // instead.
             if (!uBestellung.Statistic)
@@ -972,7 +974,7 @@ namespace Draderel.Wawi.JTL
                     var tZahlung = new TZahlung
                     {
                         Datum = DateTime.Now,
-                        Betrag = bestellung.Gesammtkosten,
+                        Betrag = gesammtkosten,
                         Bestellung = (int)tBestellung.Id,
                         Anzahlung = 0,
                         Hinweis = null,

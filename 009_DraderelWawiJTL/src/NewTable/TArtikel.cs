@@ -46,11 +46,11 @@ namespace Draderel.Wawi.JTL.NewTable
                     if (tEigenschaft != null && tEigenschaftSprache != null)
                         eigenschaft.Name = tEigenschaftSprache.Name;
 
-                    // The language row and the value row decide whether the value is touched. What gets written
-                    // is the property's name from the language row, not a name read from the value
-                    // table.
-                    if (tEigenschaftSprache != null && eigenschaft.Wert != null && wawi.Select<TEigenschaftwert>().Where(TEigenschaftwert.Columns.ID, eigenschaft.Wert.WawiId).ExecuteFirst() != null)
-                        eigenschaft.Wert.Wert = tEigenschaftSprache.Name;
+                    // The value row decides whether the value is touched. What gets written is the
+                    // value's name from its first language row.
+                    TEigenschaftwert tWert = eigenschaft.Wert == null ? null : wawi.Select<TEigenschaftwert>().Where(TEigenschaftwert.Columns.ID, eigenschaft.Wert.WawiId).ExecuteFirst();
+                    if (tWert != null)
+                        eigenschaft.Wert.Wert = tWert.Convert(wawi).Wert;
                 }
             }
         }

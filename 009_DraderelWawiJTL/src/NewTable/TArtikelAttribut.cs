@@ -614,13 +614,12 @@ namespace Draderel.Wawi.JTL.NewTable
                                 // In this branch the name must have exactly two parts.
                                 if (attributeKeys.Length == 2)
                                 {
-                                    string uniKey = attributeKeys[0].Trim().ToLower();
+                                    string uniKey = gruppe;
 
                                     if (uniKey.Equals("unicorn") || uniKey.Equals("draderel") || uniKey.Equals("unicorn 2"))
                                     {
-                                        // The market key is taken from the first part, the same as
-                                        // uniKey, so it only matches when the marketplace name
-                                        // equals that first part.
+                                        // The group is the uni key here, so the first part is the
+                                        // market key and the second the attribute key.
                                         string marketplaceKey = attributeKeys[0].Trim().ToLower();
                                         string attributKey = attributeKeys[1].Trim().ToLower();
 

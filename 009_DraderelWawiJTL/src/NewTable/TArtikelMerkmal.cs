@@ -101,8 +101,8 @@ namespace Draderel.Wawi.JTL.NewTable
                             TMerkmal merkmal = wawi.Select<TMerkmal>().Where(TMerkmal.Columns.ID, t.Merkmal).ExecuteFirst();
                             if (merkmal != null)
                             {
-                                // Takes the first language row for the feature with no language
-                                // filter, so which name is used depends on row order.
+                                // Any language row of the feature lets it through; the title is
+                                // taken in the language of the value text below.
                                 TMerkmalSprache merkmalSprache =
                                     wawi.Select<TMerkmalSprache>().Where(TMerkmalSprache.Columns.Merkmal, merkmal.Id).ExecuteFirst();
                                 if (merkmalSprache != null)
@@ -117,7 +117,7 @@ namespace Draderel.Wawi.JTL.NewTable
                                         ArtikelAttribut artikelAttribut = new ArtikelAttribut
                                         {
                                             WawiId = merkmal.Id,
-                                            Titel = merkmalSprache.Name,
+                                            Titel = (wawi.Select<TMerkmalSprache>().Where(TMerkmalSprache.Columns.Merkmal, merkmal.Id).Where(TMerkmalSprache.Columns.Sprache, ppp.Sprache).ExecuteFirst() ?? merkmalSprache).Name,
                                             Wert = ppp.Wert
                                         };
                                         // All() on an empty list is true, so the first attribute

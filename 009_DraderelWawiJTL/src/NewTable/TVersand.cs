@@ -201,7 +201,7 @@ namespace Draderel.Wawi.JTL.NewTable
             // Selects shipments whose tracking number is NULL or empty. The first Where opens a
             // parenthesis and the second closes it, so the OR stays grouped inside the outer
             // query's AND.
-            var tVersands = wawi.Select<TVersand>().Where("AND (", Columns.IdentCode, "IS NULL", string.Empty).Where("OR", Columns.IdentCode, "=", string.Empty, string.Empty).Execute();
+            var tVersands = wawi.Select<TVersand>().Where("AND (", Columns.IdentCode, "IS NULL", string.Empty).Where("OR", Columns.IdentCode, "=", string.Empty, ")").Execute();
             var lieferscheinVersandInfos = new Dictionary<long, LieferscheinVersandInfo>();
             var bestellVersandInfos = new Dictionary<long, BestellVersandInfo>();
             foreach(var tVersand in tVersands)

@@ -106,11 +106,11 @@ namespace Draderel.Wawi.JTL.Table
 		/// </summary>
 		public static List<BestellVersandInfo> GetNonTrackingIdBestellVersandInfos(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop)
 		{
-			// The "AND (" opener and the trailing empty string in the OR clause are meant to wrap
-			// both tests in one parenthesised group, so other conditions added to the query do not
-			// bind to just one of them.
+			// The "AND (" opener and the ")" tail of the OR clause wrap both tests in one
+			// parenthesised group, so other conditions added to the query do not bind to just one
+			// of them.
 			var tVersands = wawi.Select<TVersand>().Where("AND (", Columns.IdentCode, "IS NULL", string.Empty)
-												 .Where("OR", Columns.IdentCode, "=", string.Empty, string.Empty)
+												 .Where("OR", Columns.IdentCode, "=", string.Empty, ")")
 												 .Execute();
 			// Both caches are keyed by WawiId, so a delivery note or order with several shipments
 			// is loaded only once per call.
