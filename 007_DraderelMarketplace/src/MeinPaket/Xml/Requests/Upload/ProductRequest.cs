@@ -121,7 +121,7 @@ namespace Draderel.Marketplace.MeinPaket.Xml.Requests.Upload
 				// "12.50" and not "12,50".
 				offer.AddSimpleElement(document, "price", $"{artikel.Preis:0.00}".Replace(',', '.'));
 				offer.AddSimpleElement(document, "taxGroup", MapSteuer(artikel.MwSt));
-				offer.AddSimpleElement(document, "availability", System.Math.Floor(artikel.Lagerbestand) < 0 ? 0 : (long)System.Math.Floor(artikel.Lagerbestand));
+				offer.AddSimpleElement(document, "availability", System.Math.Max(0L, (long)System.Math.Floor(artikel.Lagerbestand)));
 				var lieferzeit = artikel.Lieferzeit;
 				// Delivery time is capped at 29 days before GreaterZero is applied, e.g. 45 is
 				// sent as 29.
