@@ -318,6 +318,30 @@ namespace Draderel.Tests {
             }, LoginTo("eazybusiness"));
         }
 
+        [Fact]
+        public void CatalogueDataGiveAnArticleWithoutManufacturerTheOneTheyNameLinkedInTheWawi() {
+            var shop = AddShop(change: settings => settings.Katalogdaten = true);
+            DatabaseConnector.DoWith(wawi => wawi.Execute("INSERT INTO \"tArtikel\" (\"kArtikel\", \"cArtNr\", \"fVKNetto\", \"cAktiv\", \"kSteuerklasse\", \"cBarcode\", \"kVaterArtikel\", \"dMod\") "
+                + "VALUES (11, 'A-11', 20.00, 'Y', 1, '4006381333948', 0, NOW()), (12, 'A-12', 20.00, 'Y', 1, '4006381333955', 0, NOW());"
+                + "INSERT INTO \"tArtikelBeschreibung\" (\"kArtikel\", \"kSprache\", \"kPlattform\", \"kShop\", \"cName\") VALUES (11, 1, 1, 0, 'Kanne'), (12, 1, 1, 0, 'Teller');"
+                + "INSERT INTO \"vLagerbestandEx\" (\"kArtikel\", \"fLagerbestand\", \"fLokalerBestand\") VALUES (11, 1, 1), (12, 1, 1)"), LoginTo("eazybusiness"));
+            Run(new TaskDetectUntrackedArtikel(0, 1, false));
+            // Codecheck names the maker of the Tasse; openEAN names that of the Teller, and knows the Kanne without a vendor.
+            string Reply((string Url, string Body) request) => request.Url == "http://www.codecheck.info/product.search?q=4006381333931" ? "<!-- Details zum Produkt --><span class=\"htit\">Hersteller</span>Acme"
+                : request.Url.StartsWith("http://openean.kaufkauf.net/?ean=4006381333948&") ? "error=0\n---\nname=Kanne\nvendor=\n---"
+                : request.Url.StartsWith("http://openean.kaufkauf.net/?ean=4006381333955&") ? "error=0\n---\nname=Teller\nvendor=Porzellan AG, Selb\n---"
+                : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n";
+
+            Sync(shop, Reply);
+
+            DatabaseConnector.DoWith(wawi => {
+                var hersteller = wawi.Select<Draderel.Wawi.JTL.Table.THersteller>().Execute().ToDictionary(h => h.Id, h => h.Name);
+                Assert.Equal(new[] { "A-10=Acme", "A-11=", "A-12=Porzellan AG" }, wawi.Select<Draderel.Wawi.JTL.NewTable.TArtikel>().Execute().OrderBy(a => a.ArtNr)
+                    .Select(a => a.ArtNr + "=" + (a.Hersteller == 0 ? "" : hersteller[a.Hersteller])));
+                Assert.Equal(2, hersteller.Count);
+            }, LoginTo("eazybusiness"));
+        }
+
         /// <summary>
         /// The article sync as the service runs it, keeping the count of articles it handled.
         /// </summary>

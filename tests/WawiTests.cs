@@ -67,7 +67,8 @@ namespace Draderel.Tests {
             DatabaseConnector.DoWith(db => {
                 foreach (var table in new[] { "tArtikel", "tArtikelBeschreibung", "tSpracheUsed", "tFirma", "tSteuerzoneLand", "tSteuersatz", "vLagerbestandEx", "tBild", "tArtikelbildPlattform", "tKunde", "tAdresse", "tKundenAttribut", "tKontodaten", "tBestellungAttribute", "tInetzahlungsinfo", "tbenutzer", "tLog", "tLieferschein", "tLieferscheinPos", "tVersand", "tlogistik", "tBestellung", "tbestellpos", "tbestelleigenschaft", "tBestellungEckDaten", "tZahlung", "tZahlungsart",
                              "tlieferadresse", "tRechnungsadresse", "tBestellungAlt", "tLaufendeNummern", "tversion", "tPK", "tReserviert", "tKundenGruppe",
-                             "tAttribut", "tAttributSprache", "tArtikelAttribut", "tArtikelAttributSprache", "tMerkmal", "tMerkmalSprache", "tArtikelMerkmal", "tMerkmalWertSprache" }) {
+                             "tAttribut", "tAttributSprache", "tArtikelAttribut", "tArtikelAttributSprache", "tMerkmal", "tMerkmalSprache", "tArtikelMerkmal", "tMerkmalWertSprache",
+                             "teigenschaft", "tEigenschaftSprache", "teigenschaftwert", "tEigenschaftWertSprache" }) {
                     db.Execute("DELETE FROM \"" + table + "\"");
                 }
             }, Wawi);
@@ -212,6 +213,34 @@ namespace Draderel.Tests {
                 Assert.Equal("drei Tage", artikel.FunktionsAttribute["lieferzeit"]);
                 var merkmal = Assert.Single(artikel.ArtikelMerkmale);
                 Assert.Equal(("Farbe", "Rot"), (merkmal.Titel, merkmal.Wert));
+            }, Wawi), ShopUnicorn);
+        }
+
+        [Fact]
+        public void GetArtikelGivesEachCombinationOfTwoPropertiesTheEanItsValuesShare() {
+            var shop = CreateShopUnicorn();
+            DatabaseConnector.DoWith(unicorn => DatabaseConnector.DoWith(wawi => {
+                // Item 10 varies by Farbe (Rot, Blau) and Größe (M, L) without child articles; Rot and M, Blau and L share an EAN.
+                AddArtikel(wawi);
+                wawi.Execute("INSERT INTO \"teigenschaft\" (\"kEigenschaft\", \"kArtikel\", \"nSort\", \"cTyp\", \"cAktiv\") VALUES (1, 10, 1, '', 'Y'), (2, 10, 2, '', 'Y')");
+                wawi.Execute("INSERT INTO \"tEigenschaftSprache\" (\"kEigenschaft\", \"kSprache\", \"cName\") VALUES (1, 1, 'Farbe'), (2, 1, 'Größe')");
+                wawi.Execute("INSERT INTO \"teigenschaftwert\" (\"kEigenschaftWert\", \"kEigenschaft\", \"nSort\", \"cAktiv\", \"cName\", \"cBarcode\") "
+                    + "VALUES (11, 1, 1, 'Y', 'Rot', '4006381333948'), (12, 1, 2, 'Y', 'Blau', '4006381333955'), (21, 2, 1, 'Y', 'M', '4006381333948'), (22, 2, 2, 'Y', 'L', '4006381333955')");
+                wawi.Execute("INSERT INTO \"tEigenschaftWertSprache\" (\"kEigenschaftWert\", \"kSprache\", \"cName\") VALUES (11, 1, 'Rot'), (12, 1, 'Blau'), (21, 1, 'M'), (22, 1, 'L')");
+                UArtikel.CheckAction(unicorn, shop, new Artikel { WawiId = 10, ArtikelNummer = "A-10" }, false, ActionValue.Add, false, false);
+
+                var read = new List<Artikel>();
+                var errors = new List<Exception>();
+                JtlConnector.Create(wawi, shop).GetArtikel(wawi, unicorn, new List<Sprache> { Sprache.Deutsch }, new List<Features> { Features.Vakos }, false, null, ActionValue.Add,
+                    new Artikel { WawiId = 10 }, read.Add, a => errors.Add(new Exception("inactive " + a)), errors.Add, 10);
+
+                var artikel = Assert.Single(read);
+                TArtikel.LoadVakoDetails(wawi, unicorn, shop, new List<Sprache> { Sprache.Deutsch }, new Dictionary<long, Artikel>(), artikel, new List<Features> { Features.Vakos },
+                    SettingsConnector.LoadSettings(unicorn, shop, false), 10);
+
+                Assert.Empty(errors);
+                Assert.Equal(new[] { "Rot/M=4006381333948", "Rot/L=", "Blau/M=", "Blau/L=4006381333955" },
+                    artikel.VakoArtikel.Select(vako => string.Join("/", vako.Eigenschaften.Select(e => e.Wert.Wert)) + "=" + vako.Ean));
             }, Wawi), ShopUnicorn);
         }
 

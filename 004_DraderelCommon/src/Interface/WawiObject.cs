@@ -2,7 +2,8 @@ namespace Draderel.Interface
 {
 	/// <summary>
 	/// An object that has an id in the Wawi. Two objects of the same type with the same WawiId are
-	/// equal, so lookups by a freshly built key find the stored object.
+	/// equal, so lookups by a freshly built key find the stored object; one without a WawiId (0)
+	/// equals only itself.
 	/// </summary>
 	public class WawiObject
 	{
@@ -10,7 +11,7 @@ namespace Draderel.Interface
 
 		public override bool Equals(object obj)
 		{
-			return obj != null && obj.GetType() == GetType() && ((WawiObject)obj).WawiId == WawiId;
+			return ReferenceEquals(this, obj) || obj != null && obj.GetType() == GetType() && WawiId != 0 && ((WawiObject)obj).WawiId == WawiId;
 		}
 
 		public override int GetHashCode()

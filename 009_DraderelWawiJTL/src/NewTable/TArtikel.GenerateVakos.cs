@@ -233,7 +233,7 @@ namespace Draderel.Wawi.JTL.NewTable
                                                           OriginalWaehrung = artikel.OriginalWaehrung,
                                                           PreisReduziert = preisReduziert >= decimal.Zero ? preisReduziert : (decimal.Zero),
                                                           ArtikelNummer = artikelNummer ?? artikel.ArtikelNummer,
-                                                          Ean = settings.NoEan ? string.Empty : (artikel.Ean ?? aggregate),
+                                                          Ean = settings.NoEan ? string.Empty : aggregate,
                                                           LagerbestandWawi = lagerbestand,
                                                           VersandKlasse = artikel.VersandKlasse,
                                                           Menge = artikel.Menge,

@@ -162,7 +162,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                 TLog.ArticleChanged(wawi, artikel, "(Katalogdaten)");
             }
             // Manufacturers are matched by exact name. A new one is created only when no row with
-            // that name exists. The article row itself is not linked to it here.
+            // that name exists and the name has content; an article without one is linked to it.
             THersteller tHersteller = new THersteller();
             try
             {
@@ -172,12 +172,17 @@ namespace Draderel.Addon.Katalogdaten.codecheck
             {
                 Log.Warning(ex.Message);
             }
-            if (tHersteller == null)
+            if (tHersteller == null && TextUtils.HasContent(artikel.Hersteller.Name, false))
             {
-                wawi.Save(new THersteller
+                wawi.Save(tHersteller = new THersteller
                 {
                     Name = artikel.Hersteller.Name
                 });
+            }
+            if (tArtikel != null && tArtikel.Hersteller == 0 && tHersteller != null && TextUtils.HasContent(tHersteller.Name, false))
+            {
+                tArtikel.Hersteller = (int)tHersteller.Id;
+                wawi.Save(tArtikel);
             }
             foreach (ArtikelAttribut artikelAttribut in artikel.ArtikelAttribute)
             {
@@ -271,8 +276,9 @@ namespace Draderel.Addon.Katalogdaten.codecheck
         {
             // Data already present is kept; the manufacturer is only filled in when it is empty.
             // An empty string is stored when the site gives no manufacturer.
-            if (!TextUtils.HasContent(artikel.Hersteller.Name, false))
+            if (!TextUtils.HasContent(artikel.Hersteller?.Name, false))
             {
+                artikel.Hersteller = artikel.Hersteller ?? new Hersteller();
                 artikel.Hersteller.Name = (codecheckResponse.Result.Hersteller ?? string.Empty);
                 Log.Info("got new hersteller data for {0}: {1}", new object[]
                 {

@@ -287,13 +287,18 @@ namespace Draderel.Addon.Katalogdaten.icecat
             {
                 Log.Warning(ex.Message);
             }
-            // A vendor that is not yet known by name is created. The article itself is not linked
-            // to it here.
-            if (wawi_hersteller == null)
+            // A vendor with a name that is not yet known is created; an article without a vendor
+            // is linked to it.
+            if (wawi_hersteller == null && TextUtils.HasContent(artikel.Hersteller.Name))
             {
                 THersteller hersteller = new THersteller();
                 hersteller.Name = artikel.Hersteller.Name;
-                wawi.Save(hersteller);
+                wawi.Save(wawi_hersteller = hersteller);
+            }
+            if (wawi_artikel != null && wawi_artikel.Hersteller == 0 && wawi_hersteller != null && TextUtils.HasContent(wawi_hersteller.Name))
+            {
+                wawi_artikel.Hersteller = (int)wawi_hersteller.Id;
+                wawi.Save(wawi_artikel);
             }
 
             if (this.icecatActiveAttribute)
@@ -525,8 +530,9 @@ namespace Draderel.Addon.Katalogdaten.icecat
                 Log.Info("got new name data for {0}: {1}", artikel.Name, icecatResponse.Result.Name);
             }
 
-            if (!TextUtils.HasContent(artikel.Hersteller.Name))
+            if (!TextUtils.HasContent(artikel.Hersteller?.Name))
             {
+                artikel.Hersteller = artikel.Hersteller ?? new Hersteller();
                 // The vendor name is taken as the title with the product name removed. For title
                 // "Acme Widget 5" and name "Widget 5" this gives "Acme ", keeping the trailing
                 // space.

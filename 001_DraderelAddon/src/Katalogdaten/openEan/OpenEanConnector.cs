@@ -158,8 +158,9 @@ namespace Draderel.Addon.Katalogdaten.openEan
         {
             // Fields are only filled when empty, so existing article data is never overwritten,
             // apart from the description append below.
-            if (!TextUtils.HasContent(artikel.Hersteller.Name))
+            if (!TextUtils.HasContent(artikel.Hersteller?.Name))
             {
+                artikel.Hersteller = artikel.Hersteller ?? new Hersteller();
                 artikel.Hersteller.Name = openEanResponse.Result.Hersteller ?? string.Empty;
                 Log.Info("got new hersteller data for {0}: {1}", artikel.Name, openEanResponse.Result.Hersteller);
             }
@@ -326,8 +327,8 @@ namespace Draderel.Addon.Katalogdaten.openEan
             }
 
             // Creates a manufacturer row named after the article's manufacturer when none with
-            // that name exists.
-            if (h == null)
+            // that name exists and the name has content; an article without one is linked to it.
+            if (h == null && TextUtils.HasContent(artikel.Hersteller.Name))
             {
                 h = new THersteller();
                 h.Name = artikel.Hersteller.Name;
@@ -339,6 +340,11 @@ namespace Draderel.Addon.Katalogdaten.openEan
                 {
                     Log.Warning(ex.Message);
                 }
+            }
+            if (wArtikel != null && wArtikel.Hersteller == 0 && h != null && TextUtils.HasContent(h.Name))
+            {
+                wArtikel.Hersteller = (int)h.Id;
+                wawi.Save(wArtikel);
             }
 
             foreach (ArtikelAttribut a in artikel.ArtikelAttribute)

@@ -97,7 +97,7 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
 
                             ean.EAN = artikel.Ean;
                             ean.Sync = true;
-                            ean.Hersteller = artikel.Hersteller.Name;
+                            ean.Hersteller = artikel.Hersteller?.Name;
                             ean.Kurzbeschreibung = artikel.KurzBeschreibung;
                             ean.Langbeschreibung = artikel.Beschreibung;
                             ean.MPN = artikel.Mpn;
@@ -345,12 +345,17 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
             {
                 Log.Warning(ex.Message);
             }
-            // Hersteller speichern falls er nicht existiert
-            if (h == null)
+            // Hersteller speichern falls er nicht existiert, und einem Artikel ohne Hersteller zuordnen
+            if (h == null && TextUtils.HasContent(artikel.Hersteller.Name))
             {
                 THersteller neu = new THersteller();
                 neu.Name = artikel.Hersteller.Name;
-                wawi.Save(neu);
+                wawi.Save(h = neu);
+            }
+            if (wartikel != null && wartikel.Hersteller == 0 && h != null && TextUtils.HasContent(h.Name))
+            {
+                wartikel.Hersteller = (int)h.Id;
+                wawi.Save(wartikel);
             }
         }
 
@@ -370,8 +375,9 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
                 result = result.Substring(0, result.IndexOf(','));
             }
 
-            if (result != null && !TextUtils.HasContent(artikel.Hersteller.Name))
+            if (result != null && !TextUtils.HasContent(artikel.Hersteller?.Name))
             {
+                artikel.Hersteller = artikel.Hersteller ?? new Hersteller();
                 artikel.Hersteller.Name = result;
                 Log.Info("got new hersteller data for {0}: {1}", artikel.Name, result);
             }
