@@ -180,6 +180,17 @@ namespace Draderel.Tests {
             }, Wawi), Unicorn);
         }
 
+        /// <summary>
+        /// Item 10 as the shop's article sync reads it once it is queued; what the read reports goes to errors.
+        /// </summary>
+        private static Artikel ReadTasse(DatabaseConnector wawi, DatabaseConnector unicorn, UShop shop, List<Features> features, List<Exception> errors) {
+            UArtikel.CheckAction(unicorn, shop, new Artikel { WawiId = 10, ArtikelNummer = "A-10" }, false, ActionValue.Add, false, false);
+            var read = new List<Artikel>();
+            JtlConnector.Create(wawi, shop).GetArtikel(wawi, unicorn, new List<Sprache> { Sprache.Deutsch }, features, false, null, ActionValue.Add,
+                new Artikel { WawiId = 10 }, read.Add, a => errors.Add(new Exception("inactive " + a)), errors.Add, 10);
+            return Assert.Single(read);
+        }
+
         [Fact]
         public void GetArtikelReadsAnItemWithPriceStockAndImages() {
             var shop = CreateShopUnicorn();
@@ -194,15 +205,10 @@ namespace Draderel.Tests {
                 wawi.Execute("INSERT INTO \"tMerkmalSprache\" (\"kMerkmal\", \"kSprache\", \"cName\") VALUES (1, 2, 'Colour'), (1, 1, 'Farbe')");
                 wawi.Execute("INSERT INTO \"tArtikelMerkmal\" (\"kMerkmal\", \"kMerkmalWert\", \"kArtikel\") VALUES (1, 5, 10)");
                 wawi.Execute("INSERT INTO \"tMerkmalWertSprache\" (\"kMerkmalWert\", \"kSprache\", \"cWert\") VALUES (5, 1, 'Rot')");
-                UArtikel.CheckAction(unicorn, shop, new Artikel { WawiId = 10, ArtikelNummer = "A-10" }, false, ActionValue.Add, false, false);
-
-                var read = new List<Artikel>();
                 var errors = new List<Exception>();
-                JtlConnector.Create(wawi, shop).GetArtikel(wawi, unicorn, new List<Sprache> { Sprache.Deutsch }, new List<Features>(), false, null, ActionValue.Add,
-                    new Artikel { WawiId = 10 }, read.Add, a => errors.Add(new Exception("inactive " + a)), errors.Add, 10);
+                var artikel = ReadTasse(wawi, unicorn, shop, new List<Features>(), errors);
 
                 Assert.Empty(errors);
-                var artikel = Assert.Single(read);
                 Assert.Equal("A-10", artikel.ArtikelNummer);
                 Assert.Equal("Tasse", artikel.Name);
                 Assert.Equal(Steuer.MwSt19, artikel.MwSt);
@@ -227,14 +233,8 @@ namespace Draderel.Tests {
                 wawi.Execute("INSERT INTO \"teigenschaftwert\" (\"kEigenschaftWert\", \"kEigenschaft\", \"nSort\", \"cAktiv\", \"cName\", \"cBarcode\") "
                     + "VALUES (11, 1, 1, 'Y', 'Rot', '4006381333948'), (12, 1, 2, 'Y', 'Blau', '4006381333955'), (21, 2, 1, 'Y', 'M', '4006381333948'), (22, 2, 2, 'Y', 'L', '4006381333955')");
                 wawi.Execute("INSERT INTO \"tEigenschaftWertSprache\" (\"kEigenschaftWert\", \"kSprache\", \"cName\") VALUES (11, 1, 'Rot'), (12, 1, 'Blau'), (21, 1, 'M'), (22, 1, 'L')");
-                UArtikel.CheckAction(unicorn, shop, new Artikel { WawiId = 10, ArtikelNummer = "A-10" }, false, ActionValue.Add, false, false);
-
-                var read = new List<Artikel>();
                 var errors = new List<Exception>();
-                JtlConnector.Create(wawi, shop).GetArtikel(wawi, unicorn, new List<Sprache> { Sprache.Deutsch }, new List<Features> { Features.Vakos }, false, null, ActionValue.Add,
-                    new Artikel { WawiId = 10 }, read.Add, a => errors.Add(new Exception("inactive " + a)), errors.Add, 10);
-
-                var artikel = Assert.Single(read);
+                var artikel = ReadTasse(wawi, unicorn, shop, new List<Features> { Features.Vakos }, errors);
                 TArtikel.LoadVakoDetails(wawi, unicorn, shop, new List<Sprache> { Sprache.Deutsch }, new Dictionary<long, Artikel>(), artikel, new List<Features> { Features.Vakos },
                     SettingsConnector.LoadSettings(unicorn, shop, false), 10);
 

@@ -179,11 +179,7 @@ namespace Draderel.Addon.Katalogdaten.codecheck
                     Name = artikel.Hersteller.Name
                 });
             }
-            if (tArtikel != null && tArtikel.Hersteller == 0 && tHersteller != null && TextUtils.HasContent(tHersteller.Name, false))
-            {
-                tArtikel.Hersteller = (int)tHersteller.Id;
-                wawi.Save(tArtikel);
-            }
+            LinkHersteller(wawi, tArtikel, tHersteller);
             foreach (ArtikelAttribut artikelAttribut in artikel.ArtikelAttribute)
             {
                 // Titles are cut to 44 characters before lookup and insert. Lookups and inserts

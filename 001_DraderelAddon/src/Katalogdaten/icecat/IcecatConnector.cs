@@ -295,11 +295,7 @@ namespace Draderel.Addon.Katalogdaten.icecat
                 hersteller.Name = artikel.Hersteller.Name;
                 wawi.Save(wawi_hersteller = hersteller);
             }
-            if (wawi_artikel != null && wawi_artikel.Hersteller == 0 && wawi_hersteller != null && TextUtils.HasContent(wawi_hersteller.Name))
-            {
-                wawi_artikel.Hersteller = (int)wawi_hersteller.Id;
-                wawi.Save(wawi_artikel);
-            }
+            LinkHersteller(wawi, wawi_artikel, wawi_hersteller);
 
             if (this.icecatActiveAttribute)
             {

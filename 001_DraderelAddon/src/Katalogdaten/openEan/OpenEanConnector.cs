@@ -341,11 +341,7 @@ namespace Draderel.Addon.Katalogdaten.openEan
                     Log.Warning(ex.Message);
                 }
             }
-            if (wArtikel != null && wArtikel.Hersteller == 0 && h != null && TextUtils.HasContent(h.Name))
-            {
-                wArtikel.Hersteller = (int)h.Id;
-                wawi.Save(wArtikel);
-            }
+            LinkHersteller(wawi, wArtikel, h);
 
             foreach (ArtikelAttribut a in artikel.ArtikelAttribute)
             {

@@ -352,11 +352,7 @@ namespace Draderel.Addon.Katalogdaten.unicornEAN
                 neu.Name = artikel.Hersteller.Name;
                 wawi.Save(h = neu);
             }
-            if (wartikel != null && wartikel.Hersteller == 0 && h != null && TextUtils.HasContent(h.Name))
-            {
-                wartikel.Hersteller = (int)h.Id;
-                wawi.Save(wartikel);
-            }
+            LinkHersteller(wawi, wartikel, h);
         }
 
         private Artikel VerarbeiteResponse(DatabaseConnector wawi, Artikel artikel, Answers answer)
